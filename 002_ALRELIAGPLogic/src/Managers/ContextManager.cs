@@ -1,0 +1,18 @@
+using System;
+using ALRELIA.GP.gpConfig;
+using ALRELIA.GP.Logic.Entities;
+using ALRELIA.GP.Common.Logging;
+using ALRELIA.GP.gpConfig.Exceptions;
+using ALRELIA.GP.Common.Data;
+
+namespace ALRELIA.GP.Logic.Managers
+{
+    public class ContextManager
+    {
+        public static TimeSpan SearchTime;
+        public static User CurrentUser;
+        
+        public static int tmpCounter = 50105101;
+
+    }
+}

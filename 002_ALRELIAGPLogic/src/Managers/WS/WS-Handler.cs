@@ -1,0 +1,132 @@
+using System;
+using System.Runtime.Serialization.Formatters.Binary;
+using ALRELIA.GP.Common;
+using ALRELIA.GP.Web.FendevoServer;
+using System.ServiceModel.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.ServiceModel;
+using System.Xml.Serialization;
+
+namespace ALRELIA.GP.Logic.Managers.WS
+{
+    /// <summary>
+    /// This Message for laser warnings
+    /// </summary>
+    [Serializable]
+    public class F_LaserWarning : IGPSender
+    {
+        private string _locationCode;
+        private string _message;
+
+        public string locationCode
+        {
+            set
+            {
+                _locationCode = value;
+            }
+
+            get
+            {
+                return _locationCode;
+            }
+        }
+        public string message
+        {
+            set
+            {
+                _message = value;
+            }
+
+            get
+            {
+                return _message;
+            }
+        }
+
+        #region IGPSender Members
+
+        public string GetFileName()
+        {
+            string file = Config.LocationCode + "_" + this.GetType().Name + ".xml";
+            return file;
+        }
+
+        public void SendToGPServer()
+        {
+            IGPServer gpServer = WSManager.channelFactory.CreateChannel();
+            try
+            {
+                ResultCode rc = gpServer.RaiseGPLaserWarning(locationCode, message);
+                if (rc.Code != CodeType.Success)
+                {
+                    throw new Exception(rc.Code.ToString());
+                }
+            }
+            catch (Exception er)
+            {
+                throw er;
+            }
+            finally
+            {
+                ((IClientChannel)gpServer).Close();
+            }
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// This Message for registrtions and Certificates
+    /// </summary>
+    [Serializable]
+    public class F_SendGNCert : IGPSender
+    {
+        private RegistrationInfo regInfo;
+
+        public RegistrationInfo _regInfo
+        {
+            set
+            {
+                regInfo = value;
+            }
+
+            get
+            {
+                return regInfo;
+            }
+        }
+
+         #region IGPSender Members
+
+        static uint counter = 0;
+        public string GetFileName()
+        {
+            DateTime dt = DateTime.Now;
+            string file = dt.ToString("yyyyMMdd_HHmmss_") + (++counter % 100).ToString("000") + "_" + this.GetType().Name + ".xml";
+            return file;
+        }
+
+        public void SendToGPServer()
+        {
+            IGPServer gpServer = WSManager.channelFactory.CreateChannel();
+            try
+            {
+                ResultCode rc = gpServer.SendGNCert(WSHelper.GetMd5Hash(_regInfo.GetCode()), _regInfo);
+                 if (rc.Code != CodeType.Success)
+                {
+                    throw new Exception(rc.Code.ToString());
+                }
+            }
+            catch (Exception er)
+            {
+                throw er;
+            }
+            finally
+            {
+                ((IClientChannel)gpServer).Close();
+            }
+        }
+
+        #endregion
+    }
+}
