@@ -10,8 +10,6 @@ using System.Configuration;
 using System.Threading;
 using System.Windows.Forms;
 using ALRELIA.GP.GPMATCH.GPMATCH;
-using Emgu.CV;
-using Emgu.CV.Structure;
 using System.Diagnostics;
 
 namespace ALRELIA.GP.gpIsiDevice

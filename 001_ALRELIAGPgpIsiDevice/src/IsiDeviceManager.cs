@@ -4,8 +4,6 @@ using System.Threading;
 using System.Windows.Forms;
 using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.Common;
-using Emgu.CV;
-using Emgu.CV.Structure;
 using TIS.Imaging;
 
 namespace ALRELIA.GP.gpIsiDevice

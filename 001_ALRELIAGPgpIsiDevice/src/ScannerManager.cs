@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.Common;
-using Emgu.CV;
-using Emgu.CV.Structure;
 
 
 namespace ALRELIA.GP.gpIsiDevice

@@ -20,7 +20,7 @@ using ALRELIA.GP.gpIsiDevice;
 
 namespace ALRELIA.GP.Logic.Managers
 {
-    public class DataManager
+    public partial class DataManager
     {
         public static LPDataMining retrieveLPDataMining(string stoneNumber)
         {

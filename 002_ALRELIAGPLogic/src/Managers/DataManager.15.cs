@@ -17,7 +17,7 @@ using System.Windows.Forms;
 using System.IO.Ports;
 namespace ALRELIA.GP.Logic.Managers
 {
-    public class DataManager
+    public partial class DataManager
     {
         private static List<ShapeObject> _shapeObjects = null;
         private static List<StateObject> _stateObjects = null;
