@@ -1,5 +1,3 @@
-using System;
-using System.Data.SqlClient;
 
 namespace ALRELIA.GP.Logic
 {

@@ -1,9 +1,5 @@
 using System;
-using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.Logic.Entities;
-using ALRELIA.GP.Common.Logging;
-using ALRELIA.GP.gpConfig.Exceptions;
-using ALRELIA.GP.Common.Data;
 
 namespace ALRELIA.GP.Logic.Managers
 {

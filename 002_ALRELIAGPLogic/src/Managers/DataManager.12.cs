@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using ALRELIA.GP.Logic.Entities;
 using System.Data;
 using System.Data.SqlClient;
@@ -381,8 +380,8 @@ namespace ALRELIA.GP.Logic.Managers
                                      FROM [GlobalLightPerformance]
                                     where [DiamondCode] = @DiamondCode";
 
-                IDbConnection dbConn = ALRELIA.GP.Logic.MyDB.GetSqlConnection();
-                IDbCommand dbCmd = ALRELIA.GP.Logic.MyDB.GetSqlCommand();
+                IDbConnection dbConn = MyDB.GetSqlConnection();
+                IDbCommand dbCmd = MyDB.GetSqlCommand();
                 dbConn.Open();
                 dbCmd.Connection = dbConn;
                 dbCmd.CommandType = CommandType.Text;
@@ -417,9 +416,9 @@ namespace ALRELIA.GP.Logic.Managers
 
         public static void updateLP_Printed(string DiamondCode)
         {
-            IDbConnection dbConn = ALRELIA.GP.Logic.MyDB.GetSqlConnection();
-            IDbCommand dbCmd = ALRELIA.GP.Logic.MyDB.GetSqlCommand();
-            dbCmd = ALRELIA.GP.Logic.MyDB.GetSqlCommand();
+            IDbConnection dbConn = MyDB.GetSqlConnection();
+            IDbCommand dbCmd = MyDB.GetSqlCommand();
+            dbCmd = MyDB.GetSqlCommand();
             dbCmd.Connection = dbConn;
             dbCmd.CommandType = CommandType.Text;
             dbCmd.CommandText = @"Update [LightPerformance] Set [Printed] = @Printed where [DiamondCode] = @DiamondCode";
@@ -435,8 +434,8 @@ namespace ALRELIA.GP.Logic.Managers
         public static State_Cities_Zip getCityandStatebyZip(int zipcode)
         {
             State_Cities_Zip sczip = new State_Cities_Zip();
-            IDbConnection dbConn = ALRELIA.GP.Logic.MyDB.GetSqlConnection();
-            IDbCommand dbCmd = ALRELIA.GP.Logic.MyDB.GetSqlCommand();
+            IDbConnection dbConn = MyDB.GetSqlConnection();
+            IDbCommand dbCmd = MyDB.GetSqlCommand();
             dbCmd.Connection = dbConn;
             dbCmd.CommandType = CommandType.Text;
             dbCmd.CommandText = "SELECT [State], [City] FROM [ZipcodeData] WHERE [Zipcode] = @Zipcode";

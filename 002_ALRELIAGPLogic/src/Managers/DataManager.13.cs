@@ -7,13 +7,11 @@ using System.Data.SqlClient;
 using System.Drawing;
 using ALRELIA.GP.Logic.Helpers;
 using ALRELIA.GP.gpIsiDevice;
-using SqlCeTools;
 using System.Collections.Generic;
 using ALRELIA.GP.Common;
 using System.Configuration;
 using ALRELIA.GP.Logic.Managers.WS;
 using ALRELIA.GP.gpConfig;
-using System.Data.SqlTypes;
 
 namespace ALRELIA.GP.Logic.Managers
 {

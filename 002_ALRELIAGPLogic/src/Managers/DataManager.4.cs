@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Text;
 using ALRELIA.GP.Web.FendevoServer;
 using ALRELIA.GP.GPMATCH.GPMATCH;
 using System.Data;
@@ -10,7 +8,6 @@ using ALRELIA.GP.Common;
 
 using System.IO;
 using ALRELIA.GP.gpConfig;
-using ALRELIA.GP.Logic.Remote;
 using ALRELIA.GP.Logic.Entities;
 
 

@@ -2,11 +2,9 @@
 
 using System;
 using System.Data;
-using System.Drawing;
 using System.Windows.Forms;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.gpConfig;
-using ALRELIA.GP.GPMATCH.Imaging.Imaging;
 using ALRELIA.GP.Logic.Entities;
 
 #endregion

@@ -1,25 +1,17 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.OleDb;
-using System.Windows.Forms;
 using System.Configuration;
 using Microsoft.Win32;
 using System.Data.SqlClient;
-using System.Security.Cryptography;
                      
 using ALRELIA.GP.Logic;
 using ALRELIA.GP.GPMATCH;                                   
 using ALRELIA.GP.gpIsiDevice;
 using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.gpFile;
-using ALRELIA.GP.GPMATCH.Logic.Entities;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.Logic.Entities;
-using ALRELIA.GP.Logic.GPTools;
-using ALRELIA.GP.Web.FendevoServer.Interfaces;
-using ALRELIA.GP.GPMATCH.Imaging;
-using System.Drawing;
 
 namespace ALRELIA.GP.Logic.Managers
 {

@@ -3,13 +3,10 @@ using ALRELIA.GP.Logic.Entities;
 using ALRELIA.GP.Logic.Helpers;
 using ALRELIA.GP.Logic.Managers.WS;
 using ALRELIA.GP.Web.FendevoServer;
-using ALRELIA.GP.Web.FendevoServer.Interfaces;
 using ALRELIA.GP.gpConfig;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
-using System.ServiceModel;
 
 namespace ALRELIA.GP.Logic.Managers
 {

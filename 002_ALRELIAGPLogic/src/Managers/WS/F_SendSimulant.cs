@@ -1,13 +1,7 @@
 using System;
 using ALRELIA.GP.Web.FendevoServer;
-using System.Windows.Forms;
-using ALRELIA.GP.gpConfig.Entities.Setting.pc;
-using System.Xml.Serialization;
 using ALRELIA.GP.Logic.Managers;
 using System.ServiceModel;
-using ALRELIA.GP.Logic.Cache;
-using ALRELIA.GP.Logic.Managers.File;
-using ALRELIA.GP.Common.Extensions;
 
 namespace ALRELIA.GP.Logic.Managers.WS
 {

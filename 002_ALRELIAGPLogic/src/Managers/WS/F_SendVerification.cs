@@ -1,6 +1,4 @@
 using System;
-using ALRELIA.GP.Web.FendevoServer.Interfaces;
-using System.Xml.Serialization;
 using ALRELIA.GP.Web.FendevoServer;
 
 namespace ALRELIA.GP.Logic.Managers.WS

@@ -1,11 +1,6 @@
 using System;
-using ALRELIA.GP.Common.Data;
-using System.Xml.Serialization;
-using ALRELIA.GP.Logic.Managers.ETL;
-using System.Windows.Forms;
 using ALRELIA.GP.Logic.Managers;
 using ALRELIA.GP.Logic.Entities;
-using System.Data.SqlServerCe;
 using System.ServiceModel;
 using ALRELIA.GP.Logic.Managers.WS;
 using ALRELIA.GP.Web.FendevoServer;

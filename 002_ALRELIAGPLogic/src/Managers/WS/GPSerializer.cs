@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using ALRELIA.GP.Logic.Entities;
-using ALRELIA.GP.Common;
 using System.Xml.Serialization;
-using ALRELIA.GP.Logic.Mapping;
-using ALRELIA.GP.Common.Logging;
 using System.Configuration;
 
 namespace ALRELIA.GP.Logic.Managers.WS

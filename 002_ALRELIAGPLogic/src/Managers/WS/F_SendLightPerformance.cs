@@ -1,0 +1,32 @@
+using System;
+
+using ALRELIA.GP.Web.FendevoServer;
+
+namespace ALRELIA.GP.Logic.Managers.WS
+{
+    [Serializable]
+    public class F_SendLightPerformance : IGPSender
+    {
+        public LightPerformanceInfo _lpInfo { get; set; }
+
+        static uint counter = 0;
+        public string GetFileName()
+        {
+            string file = DateTime.Now.ToString("yyyyMMdd_HHmmss_") + ((++counter) % 100).ToString("000") + "_" + this.GetType().Name + ".xml";
+            return file;
+        }
+
+        public void SendToGPServer()
+        {
+            IGPServer gm = WSManager.channelFactory.CreateChannel();
+
+            try
+            {
+                ResultCode result = gm.SendLightPerformance(_lpInfo);
+                if (result.Code != CodeType.OK) { throw new Exception(result.Code.ToString()); }
+            }
+            catch (Exception ex) { throw ex; }
+            finally { ((System.ServiceModel.ICommunicationObject)gm).Close(); }
+        }
+    }
+}

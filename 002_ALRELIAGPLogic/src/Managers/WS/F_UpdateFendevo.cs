@@ -1,0 +1,33 @@
+using System;
+
+using ALRELIA.GP.Web.FendevoServer;
+
+namespace ALRELIA.GP.Logic.Managers.WS
+{
+    [Serializable]
+    public class F_UpdateFendevo : IGPSender
+    {
+        public FendevoInfo _gpInfo { get; set; }
+
+        public string GetFileName()
+        {
+            // one pending update per stone: a newer one overwrites it
+            string file = _gpInfo.DiamondCode + "_" +
+            this.GetType().Name + ".xml";
+            return file;
+        }
+
+        public void SendToGPServer()
+        {
+            IGPServer gm = WSManager.channelFactory.CreateChannel();
+
+            try
+            {
+                ResultCode result = gm.UpdateFendevo(WSHelper.GetMd5Hash(_gpInfo.GetCode()), _gpInfo);
+                if (result.Code != CodeType.OK) { throw new Exception(result.Code.ToString()); }
+            }
+            catch (Exception ex) { throw ex; }
+            finally { ((System.ServiceModel.ICommunicationObject)gm).Close(); }
+        }
+    }
+}
