@@ -4,6 +4,8 @@ using Xunit;
 
 namespace ALRELIA.GP.Tests
 {
+    // SaveConfig rewrites the config file that ConfigurationManager reads: not at the same time as the database tests
+    [Collection("Config file")]
     public class SettingsTests
     {
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Globalization;
+using System.Reflection;
 
 namespace ALRELIA.GP.gpConfig
 {
@@ -65,6 +66,11 @@ namespace ALRELIA.GP.gpConfig
             {
                 Current.Save(ConfigurationSaveMode.Modified);
                 ConfigurationManager.RefreshSection("appSettings");
+                // Mono's RefreshSection does not read the file again: drop the copy its ConfigurationManager keeps
+                object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+                FieldInfo cached = system?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (cached != null)
+                    cached.SetValue(system, null);
             }
         }
 
