@@ -14,7 +14,7 @@ namespace ALRELIA.GP.Tests
     {
         // A stone's fingerprint as the scanner gives it: 80 laser spots (a dimmer rim around a bright core) on a dark
         // field, at places set by the stone (seed), moved by (shiftX, shiftY) and scaled by the laser's brightness.
-        static Bitmap Draw(int seed, int shiftX, int shiftY, double brightness)
+        internal static Bitmap Draw(int seed, int shiftX, int shiftY, double brightness)
         {
             Random random = new Random(seed);
             List<Point> spots = new List<Point>();
