@@ -2575,7 +2575,7 @@ namespace ALRELIA.GP.gpIsiDevice
             Logging.LogMessage("Pt2.Y" + pt2.Y);
             Result = (Math.Sqrt(Math.Pow((double)(pt1.X - pt2.X), 2) + Math.Pow((double)(pt1.Y - pt2.Y), 2)) / diagnolMove);
 
-            pitch_roll_angele = Math.Atan((double)(Math.Abs(pt1.Y - pt2.Y) / Math.Abs(pt1.X - pt2.X)));
+            pitch_roll_angele = Math.Atan((double)Math.Abs(pt1.Y - pt2.Y) / Math.Abs(pt1.X - pt2.X));
             return Result;
         }
 

@@ -100,6 +100,7 @@ namespace ALRELIA.GP.gpIsiDevice
                 Bitmap bmp = m_cameraManage.CaptureBMP() ;
                 Bitmap white = null ;
                     white = BitmapManager._ISiGetCropped(bmp, LaserManager.RawPowerLevel(Settings.PowerLevel), 0);
+                SimulantScore = SimulantManager.GetScore(white);
 
                 Logging.LogMessage("Image capture successful...");
                 
