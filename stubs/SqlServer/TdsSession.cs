@@ -45,26 +45,34 @@ namespace SqlServerStub
                 byte[] msg;
                 while ((msg = ReadMessage(out type, out status)) != null)
                 {
+                    _w = new BinaryWriter(new MemoryStream(), Encoding.Unicode);
                     if ((status & 0x08) != 0 && _tran != null)  // RESETCONNECTION: a pooled connection is used again
                         EndTransaction(false);
-                    _w = new BinaryWriter(new MemoryStream(), Encoding.Unicode);
                     bool open = true;
-                    if (type == 0x12)
-                        PreLogin();
-                    else if (type == 0x10)
-                        open = Login(msg);
-                    else if (_db == null)
-                        open = false;
-                    else if (type == 0x01)
-                        Batch(msg);
-                    else if (type == 0x03)
-                        Rpc(msg);
-                    else if (type == 0x0E)
-                        TransactionRequest(msg);
-                    else if (type == 0x06)
-                        Done(DONE, DONE_ATTN, 0, 0);
-                    else
-                        Fail("The stand-in does not take TDS message type " + type + ".", DONE);
+                    try
+                    {
+                        if (type == 0x12)
+                            PreLogin();
+                        else if (type == 0x10)
+                            open = Login(msg);
+                        else if (_db == null)
+                            open = false;
+                        else if (type == 0x01)
+                            Batch(msg);
+                        else if (type == 0x03)
+                            Rpc(msg);
+                        else if (type == 0x0E)
+                            TransactionRequest(msg);
+                        else if (type == 0x06)
+                            Done(DONE, DONE_ATTN, 0, 0);
+                        else
+                            Fail("The stand-in does not take TDS message type " + type + ".", DONE);
+                    }
+                    catch (Exception ex) when (!(ex is IOException) && !(ex is ObjectDisposedException))
+                    {
+                        Fail(ex.Message, DONE);
+                        open = _db != null;                 // a failed login ends the connection
+                    }
                     Send();
                     if (!open)
                         break;
@@ -222,19 +230,11 @@ namespace SqlServerStub
             }
             pos += 2;                                  // option flags
             List<SqliteParameter> parameters = new List<SqliteParameter>();
-            try
+            while (pos < msg.Length)
             {
-                while (pos < msg.Length)
-                {
-                    string name = Encoding.Unicode.GetString(msg, pos + 1, msg[pos] * 2);
-                    pos += 1 + msg[pos] * 2 + 1;       // name, status flags
-                    parameters.Add(new SqliteParameter(name, ReadValue(msg, ref pos) ?? DBNull.Value));
-                }
-            }
-            catch (NotSupportedException ex)
-            {
-                Fail(ex.Message, DONEPROC);
-                return;
+                string name = Encoding.Unicode.GetString(msg, pos + 1, msg[pos] * 2);
+                pos += 1 + msg[pos] * 2 + 1;           // name, status flags
+                parameters.Add(new SqliteParameter(name, ReadValue(msg, ref pos) ?? DBNull.Value));
             }
 
             string sql;
@@ -317,8 +317,7 @@ namespace SqlServerStub
                 _tran.Rollback();
             _tran.Dispose();
             _tran = null;
-            if (_w != null)
-                EnvChange(commit ? (byte)9 : (byte)10, new byte[0], BitConverter.GetBytes(_tranId), false);
+            EnvChange(commit ? (byte)9 : (byte)10, new byte[0], BitConverter.GetBytes(_tranId), false);
         }
 
         /// <summary>Runs the T-SQL on SQLite and writes its result sets and row counts; on an error writes an ERROR token.</summary>

@@ -120,7 +120,8 @@ namespace ALRELIA.GP.Tests
         public void FailuresComeBackAsSqlExceptions()
         {
             Assert.Throws<SqlException>(() => new SqlConnection(_connection.Replace("Password=gp", "Password=xx") + "GlobalFendevo").Open());
-            Assert.Throws<SqlException>(() => new SqlConnection(_connection + "NoSuchDatabase").Open());
+            // SqlClient retries a login to a missing database (error 4060) after ConnectRetryInterval unless told not to
+            Assert.Throws<SqlException>(() => new SqlConnection("ConnectRetryCount=0;" + _connection + "NoSuchDatabase").Open());
             using (SqlConnection cn = new SqlConnection(_connection + "GlobalFendevo"))
             {
                 cn.Open();
