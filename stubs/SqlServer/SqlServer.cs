@@ -127,7 +127,7 @@ namespace SqlServerStub
         {
             string file = Path.Combine(dataFolder, "logins.txt");
             return File.Exists(file) && Array.Exists(File.ReadAllLines(file),
-                l => l.Length == name.Length + 1 + password.Length && l.StartsWith(name + "=", StringComparison.OrdinalIgnoreCase) && l.EndsWith("=" + password));
+                l => l.StartsWith(name + "=", StringComparison.OrdinalIgnoreCase) && l.Substring(name.Length + 1) == password);
         }
 
         internal static string DatabaseFile(string dataFolder, string database)
