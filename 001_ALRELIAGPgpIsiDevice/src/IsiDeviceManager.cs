@@ -186,7 +186,7 @@ namespace ALRELIA.GP.gpIsiDevice
 
         public static void SetPrimFocusSpeed_Stage(int s)
         {
-            ScannerManager.SetPrimZoomSpeed_Stage(s);
+            ScannerManager.SetPrimFocusSpeed_Stage(s);
         }
 
         

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.Common;
 
@@ -12,6 +11,8 @@ namespace ALRELIA.GP.gpIsiDevice
     /// </summary>
     public class ScannerManager
     {
+        /// <summary>The nine views of a stone, as image indices.</summary>
+        public enum Direction { CENTER = 0, TR, MR, BR, BC, BL, ML, TL, TC }
 
 
 
@@ -733,6 +734,8 @@ namespace ALRELIA.GP.gpIsiDevice
                     ret[0] = Convert.ToInt32(responseData[5], 16) * 256 + Convert.ToInt32(responseData[4], 16);
                     ret[1] = Convert.ToInt32(responseData[8], 16) * 256 + Convert.ToInt32(responseData[7], 16);
                     ret[2] = Convert.ToInt32(responseData[6], 16);
+                    currentRollPos = ret[0];
+                    currentPitchPos = ret[1];
 
 
 
@@ -767,6 +770,8 @@ namespace ALRELIA.GP.gpIsiDevice
                     ret[0] = Convert.ToInt32(responseData[5], 16) * 256 + Convert.ToInt32(responseData[4], 16);
                     ret[1] = Convert.ToInt32(responseData[8], 16) * 256 + Convert.ToInt32(responseData[7], 16);
                     ret[2] = Convert.ToInt32(responseData[6], 16);
+                    currentXpos = ret[0];
+                    currentYpos = ret[1];
 
 
 
