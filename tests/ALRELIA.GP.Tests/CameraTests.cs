@@ -165,7 +165,7 @@ namespace ALRELIA.GP.Tests
                         leds.Save(LedImage, ImageFormat.Bmp);
                     }
                     cm.ChangeCameraDevice(true);
-                    DetectedLed_s found = (DetectedLed_s)Marshal.PtrToStructure(IsiDeviceManager.GetDetectedLed(), typeof(DetectedLed_s));
+                    DetectedLed_s found = (DetectedLed_s)Marshal.PtrToStructure(BitmapManager._ISiGetDetectedLed(), typeof(DetectedLed_s));
                     Assert.InRange(found.ul_x, 201, 205);
                     Assert.InRange(found.lr_y, 607, 611);
                     Assert.InRange(Spots(BitmapManager._ISiGetCropped(cm.CaptureBMP(), 0, 0))[1].X, 333, 338);
