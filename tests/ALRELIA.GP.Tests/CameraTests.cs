@@ -92,7 +92,8 @@ namespace ALRELIA.GP.Tests
                 CameraManager.RefreshVideoDevice();
                 Assert.True(CameraManager.IsCameraValid());
                 CameraManager.ShutDownVideo();
-                video.Dispose();
+                // closing the main window stops the live video
+                form.Close();
             }
         }
 
@@ -161,7 +162,6 @@ namespace ALRELIA.GP.Tests
                         g.Clear(Color.Black);
                         foreach (Point p in new[] { new Point(200, 120), new Point(440, 120), new Point(200, 360), new Point(440, 360) })
                             g.FillEllipse(Brushes.White, p.X - 4, p.Y - 4, 8, 8);
-                        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(LedImage)));
                         leds.Save(LedImage, ImageFormat.Bmp);
                     }
                     cm.ChangeCameraDevice(true);
