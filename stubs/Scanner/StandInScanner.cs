@@ -149,8 +149,9 @@ namespace ALRELIA.GP.Stubs
                         answer = Handle(pending.GetRange(0, len).ToArray());
                         pending.RemoveRange(0, len);
                     }
-                    write(master, answer, (IntPtr)answer.Length);
+                    // the state is on file before the program has the answer
                     WriteState();
+                    write(master, answer, (IntPtr)answer.Length);
                 }
             }
         }

@@ -41,7 +41,6 @@ namespace ALRELIA.GP.Tests
             ScannerManager.SetCalibrated(false);
             Settings.GimbleMotorEnable = false;
             Settings.ScannerFirmwareVersion = firmwareBefore;
-            Settings.SaveConfig();
             if (scanner != null)
                 scanner.Stop();
             File.Delete(stateFile);

@@ -1,6 +1,8 @@
 using System;
 using System.Configuration;
 using System.Globalization;
+using System.IO;
+using System.Reflection;
 
 namespace ALRELIA.GP.gpConfig
 {
@@ -63,8 +65,20 @@ namespace ALRELIA.GP.gpConfig
         {
             lock (_lock)
             {
-                Current.Save(ConfigurationSaveMode.Modified);
+                // Full: under Mono a Modified save with nothing left to save (another thread's save wrote the changes)
+                // empties the file. Written aside and renamed, so that a reader never meets a half-written file.
+                string path = Current.FilePath;
+                Current.SaveAs(path + ".tmp", ConfigurationSaveMode.Full, true);
+                if (File.Exists(path))
+                    File.Replace(path + ".tmp", path, null);
+                else
+                    File.Move(path + ".tmp", path);
                 ConfigurationManager.RefreshSection("appSettings");
+                // Mono's RefreshSection does nothing: drop its loaded copy, so that the next read loads the saved file
+                object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
+                FieldInfo loaded = system?.GetType().GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (loaded != null)
+                    loaded.SetValue(system, null);
             }
         }
 
