@@ -74,11 +74,11 @@ namespace ALRELIA.GP.gpConfig
                 else
                     File.Move(path + ".tmp", path);
                 ConfigurationManager.RefreshSection("appSettings");
-                // Mono's RefreshSection does nothing: drop its loaded copy, so that the next read loads the saved file
-                object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
-                FieldInfo loaded = system?.GetType().GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic);
-                if (loaded != null)
-                    loaded.SetValue(system, null);
+                // Mono's RefreshSection does not read the file again: drop the copy its ConfigurationManager keeps
+                object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+                FieldInfo cached = system?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (cached != null)
+                    cached.SetValue(system, null);
             }
         }
 
