@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Configuration;
-using Microsoft.Win32;
 using System.Data.SqlClient;
                      
 using ALRELIA.GP.Logic;

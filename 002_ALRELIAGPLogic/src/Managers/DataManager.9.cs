@@ -6,7 +6,6 @@ using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.Web.FendevoServer;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.gpIsiDevice;
-using ALRELIA.GP.GPMATCH.GPMATCH;
 using ALRELIA.GP.Logic.Managers.WS;
 
 namespace ALRELIA.GP.Logic.Managers

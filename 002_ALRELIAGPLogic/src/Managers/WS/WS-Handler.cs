@@ -1,7 +1,6 @@
 using System;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.Web.FendevoServer;
-using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 
 namespace ALRELIA.GP.Logic.Managers.WS
