@@ -1640,7 +1640,7 @@ namespace ALRELIA.GP.gpIsiDevice
 
             }
             bm.UnlockBits(bmData);
-            int scan0 = (int)handle.AddrOfPinnedObject();
+            IntPtr scan0 = handle.AddrOfPinnedObject();
             Bitmap bm2 = new Bitmap(width, height, stride, PixelFormat.Format8bppIndexed, (IntPtr)scan0);
             #endregion
             return bm2;

@@ -58,12 +58,16 @@ namespace ALRELIA.GP.gpIsiDevice
                 Logging.LogMessage("Calibrating, first run: " + m_firstRun);
                 IsiDeviceManager.SetCalibrated(false);
                 ShowStep("Calibrating the stage ...");
+                // the stage from its centre, the motors on
+                AutoAlignManager.Centerstage();
                 if (!m_autoAlignManager.NewCalibrate())
                     throw new Exception("The stage calibration failed.");
                 ShowStep("Finding the table center ...");
                 m_autoAlignManager.findTableCenter();
                 ShowStep("Measuring pixels per motor step ...");
                 m_autoAlignManager.recalculatePPM();
+                // its moves do not come back: the stage back to the centre just found
+                AutoAlignManager.Centerstage();
                 ShowStep("Locating the laser hole ...");
                 m_autoAlignManager.GetPriLaserHolePosition(m_cameraManager.CaptureRawBMP());
                 IsiDeviceManager.SetCalibrated(true);

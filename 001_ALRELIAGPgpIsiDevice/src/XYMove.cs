@@ -230,7 +230,7 @@ namespace ALRELIA.GP.gpIsiDevice
 
             bm.UnlockBits(bmData);
 
-            int scan0 = (int)handle.AddrOfPinnedObject();
+            IntPtr scan0 = handle.AddrOfPinnedObject();
             Bitmap bmpOut = new Bitmap(width, height, width2, PixelFormat.Format8bppIndexed, (System.IntPtr)scan0);
 
             return bmpOut;

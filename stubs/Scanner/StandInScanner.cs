@@ -3,6 +3,11 @@
 // scanner's framing from the state it keeps, and writes that state after every command to a state file
 // (key=value lines, read by the camera stand-in).
 //
+// The gimbal: Roll and Pitch are the positions it reports, counted from its zero; GimbalRoll and GimbalPitch are
+// where it physically stands (what the camera sees). A relative move ("d") moves both; setting the zero ("5")
+// zeroes the counters only; "C" brings the yaw (the pitch axis) back to its zero; enabling the motors homes the
+// gimbal to its zero (CenterStage turns them off and on for that).
+//
 // The laser's commands (LaserManager; ScannerManager does not use these bytes):
 //   'P' (50) L H     set the raw laser power, uint16 little-endian, 0..1024
 //   'O' (4F) 00|01   laser off / on
@@ -29,7 +34,7 @@ namespace ALRELIA.GP.Stubs
         private const int SerialNumber = 0x0107;
 
         // the state file's keys, in its order
-        private static readonly string[] Keys = { "LaserOn", "LaserPower", "MotorsOn", "Roll", "Pitch", "X", "Y",
+        private static readonly string[] Keys = { "LaserOn", "LaserPower", "MotorsOn", "Roll", "Pitch", "GimbalRoll", "GimbalPitch", "X", "Y",
             "PriZoom", "PriFocus", "PriIris", "SecZoom", "SecFocus", "SecIris", "DLA", "ShippingMode",
             "SavedSecZoom", "SavedSecFocus", "SavedSecIris", "StageSpeed", "XYSpeed", "YawSpeed", "DLASpeed",
             "PriZoomSpeed", "PriFocusSpeed", "SecZoomSpeed", "SecFocusSpeed", "Firmware", "Serial", "Restarts" };
@@ -149,8 +154,9 @@ namespace ALRELIA.GP.Stubs
                         answer = Handle(pending.GetRange(0, len).ToArray());
                         pending.RemoveRange(0, len);
                     }
-                    write(master, answer, (IntPtr)answer.Length);
+                    // the state first: whoever got the answer may read it at once
                     WriteState();
+                    write(master, answer, (IntPtr)answer.Length);
                 }
             }
         }
@@ -176,6 +182,8 @@ namespace ALRELIA.GP.Stubs
                 int v = s.Args == 1 ? c[1] : c[1] | c[2] << 8;
                 if (v > s.Max)
                     return Frame(Nak, c[0]);
+                if (cmd == '0' && v == 1 && state["MotorsOn"] == 0)
+                    MoveGimbal(-state["Roll"], -state["Pitch"]);
                 state[s.Key] = v;
                 return Frame(c[0], Ack);
             }
@@ -188,17 +196,25 @@ namespace ALRELIA.GP.Stubs
                 case '3': return Frame(c[0], Lo("Roll"), Hi("Roll"), Status(), Lo("Pitch"), Hi("Pitch"), 0);
                 case '8': return Frame(c[0], Lo("X"), Hi("X"), Status(), Lo("Y"), Hi("Y"), 0);
                 // relative moves, int16 LE: the gimbal's pitch then roll; the X and Y stage
-                case 'd': state["Pitch"] += (short)(c[1] | c[2] << 8); state["Roll"] += (short)(c[3] | c[4] << 8); break;
+                case 'd': MoveGimbal((short)(c[3] | c[4] << 8), (short)(c[1] | c[2] << 8)); break;
                 case '1': state["X"] += (short)(c[1] | c[2] << 8); break;
                 case '2': state["Y"] += (short)(c[1] | c[2] << 8); break;
-                // zero positions: the gimbal here, the XY stage, the yaw (pitch) back to its zero
+                // zero positions: the gimbal's and the XY stage's here; the yaw (pitch) moved back to its zero
                 case '5': state["Roll"] = 0; state["Pitch"] = 0; break;
                 case '@': state["X"] = 0; state["Y"] = 0; break;
-                case 'C': state["Pitch"] = 0; break;
+                case 'C': MoveGimbal(0, -state["Pitch"]); break;
                 case 'N': state["SavedSecZoom"] = state["SecZoom"]; state["SavedSecFocus"] = state["SecFocus"]; state["SavedSecIris"] = state["SecIris"]; break;
                 case '\'': state["Restarts"]++; PowerOn(); break;
             }
             return Frame(c[0], Ack);
+        }
+
+        private void MoveGimbal(int roll, int pitch)
+        {
+            state["Roll"] += roll;
+            state["GimbalRoll"] += roll;
+            state["Pitch"] += pitch;
+            state["GimbalPitch"] += pitch;
         }
 
         // status bits: 01 motors enabled, 20 laser wave (on, with power), 40 shipping mode

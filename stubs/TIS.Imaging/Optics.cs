@@ -3,8 +3,11 @@
 // - The stone's light pattern is the image file named by the setting CameraPatternFile: the view with the gimbal at
 //   its zero position and the laser at raw power 512 (of 1024). No such file: no camera is connected.
 // - The stand-in scanner writes its state to the file named by the setting ScannerStateFile (key=value lines).
-//   Each gimbal step moves the pattern by 0.75 pattern pixels: Roll towards the lower left, Pitch towards the lower
-//   right. LaserOn and LaserPower set its brightness (off: dark). No state file: the pattern as it is.
+//   Each step of the gimbal (where it physically stands: GimbalRoll, GimbalPitch) moves the pattern by 0.75 pattern
+//   pixels: Roll towards the lower left, Pitch towards the lower right. LaserOn and LaserPower set its brightness
+//   (off: dark). No state file: the pattern as it is.
+// - The laser comes through a hole in the middle of the screen (the table centre, 256,256 of a 512x512 pattern),
+//   HoleRadius pattern pixels wide: what lands there (the table's reflection, once aligned) is not seen.
 // - A frame of any size shows the pattern filling the frame's height, centred, as grey 24bpp.
 using System;
 using System.Collections.Generic;
@@ -20,6 +23,7 @@ namespace TIS.Imaging
     {
         private const double StepPixels = 0.75;
         private const double PatternPower = 512;
+        private const double HoleRadius = 5;
 
         private static readonly object sync = new object();
         private static string patternPath;
@@ -51,19 +55,24 @@ namespace TIS.Imaging
             if (state != null)
             {
                 gain = Value(state, "LaserOn") == 0 ? 0 : Value(state, "LaserPower") / PatternPower;
-                int roll = Value(state, "Roll"), pitch = Value(state, "Pitch");
+                int roll = Value(state, "GimbalRoll"), pitch = Value(state, "GimbalPitch");
                 dx = (pitch - roll) * StepPixels / Math.Sqrt(2);
                 dy = (pitch + roll) * StepPixels / Math.Sqrt(2);
             }
 
-            // bilinear sampling in fixed point (8 fractional bits)
+            // bilinear sampling in fixed point (8 fractional bits) of the pattern framed by a dark pixel; s: where on
+            // the screen, in pattern pixels; col: the left sample's index in a padded row, -1 off the pattern
             double scale = (double)height / sh;
-            int[] u0 = new int[width], fu = new int[width];
+            int pw = sw + 2;
+            int[] col = new int[width], fu = new int[width];
+            double[] sx = new double[width];
             for (int x = 0; x < width; x++)
             {
-                double u = (x + 0.5 - width / 2.0) / scale + sw / 2.0 - 0.5 - dx;
-                u0[x] = (int)Math.Floor(u);
-                fu[x] = (int)((u - u0[x]) * 256);
+                sx[x] = (x + 0.5 - width / 2.0) / scale - 0.5;
+                double u = sx[x] + sw / 2.0 - dx;
+                int u0 = (int)Math.Floor(u);
+                col[x] = u0 < -1 || u0 >= sw ? -1 : u0 + 1;
+                fu[x] = (int)((u - u0) * 256);
             }
             int g = (int)(gain * 256);
             byte[] row = new byte[width * 3];
@@ -71,15 +80,21 @@ namespace TIS.Imaging
             BitmapData data = frame.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
             for (int y = 0; y < height; y++)
             {
-                double v = (y + 0.5 - height / 2.0) / scale + sh / 2.0 - 0.5 - dy;
+                double sy = (y + 0.5 - height / 2.0) / scale - 0.5;
+                double v = sy + sh / 2.0 - dy;
                 int v0 = (int)Math.Floor(v), fv = (int)((v - v0) * 256);
+                bool holeRow = Math.Abs(sy) < HoleRadius;
                 for (int x = 0; x < width; x++)
                 {
-                    int a = Pixel(src, sw, sh, u0[x], v0), b = Pixel(src, sw, sh, u0[x] + 1, v0);
-                    int c = Pixel(src, sw, sh, u0[x], v0 + 1), d = Pixel(src, sw, sh, u0[x] + 1, v0 + 1);
-                    int top = (a << 8) + (b - a) * fu[x], bottom = (c << 8) + (d - c) * fu[x];
-                    int val = ((((top << 8) + (bottom - top) * fv) >> 16) * g) >> 8;
-                    row[x * 3] = row[x * 3 + 1] = row[x * 3 + 2] = (byte)Math.Min(255, val);
+                    int val = 0;
+                    if (col[x] >= 0 && v0 >= -1 && v0 < sh && !(holeRow && sx[x] * sx[x] + sy * sy < HoleRadius * HoleRadius))
+                    {
+                        int i = (v0 + 1) * pw + col[x];
+                        int a = src[i], b = src[i + 1], c = src[i + pw], d = src[i + pw + 1];
+                        int top = (a << 8) + (b - a) * fu[x], bottom = (c << 8) + (d - c) * fu[x];
+                        val = Math.Min(255, ((((top << 8) + (bottom - top) * fv) >> 16) * g) >> 8);
+                    }
+                    row[x * 3] = row[x * 3 + 1] = row[x * 3 + 2] = (byte)val;
                 }
                 Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length);
             }
@@ -87,12 +102,7 @@ namespace TIS.Imaging
             return frame;
         }
 
-        private static int Pixel(byte[] src, int w, int h, int x, int y)
-        {
-            return x < 0 || y < 0 || x >= w || y >= h ? 0 : src[y * w + x];
-        }
-
-        // the pattern as grey levels, read again when its file changes
+        // the pattern as grey levels with a dark border, read again when its file changes
         private static void LoadPattern()
         {
             string path = Settings.Get("CameraPatternFile");
@@ -105,14 +115,14 @@ namespace TIS.Imaging
             using (Bitmap bmp = new Bitmap(fs))
             {
                 int w = bmp.Width, h = bmp.Height;
-                byte[] grey = new byte[w * h];
+                byte[] grey = new byte[(w + 2) * (h + 2)];
                 byte[] row = new byte[w * 3];
                 BitmapData data = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
                 for (int y = 0; y < h; y++)
                 {
                     Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
                     for (int x = 0; x < w; x++)
-                        grey[y * w + x] = (byte)((row[x * 3] + row[x * 3 + 1] + row[x * 3 + 2]) / 3);
+                        grey[(y + 1) * (w + 2) + x + 1] = (byte)((row[x * 3] + row[x * 3 + 1] + row[x * 3 + 2]) / 3);
                 }
                 bmp.UnlockBits(data);
                 pattern = grey;

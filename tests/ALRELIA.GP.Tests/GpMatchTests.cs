@@ -8,8 +8,8 @@ using Xunit;
 
 namespace ALRELIA.GP.Tests
 {
-    // Config.MinSpots is process-wide: tests that change it share this collection.
-    [Collection("Config.MinSpots")]
+    // Config.MinSpots is process-wide: tests that change it share a collection (the device's jobs set it too).
+    [Collection("Scanner")]
     public class GpMatchTests
     {
         // A stone's fingerprint as the scanner gives it: 80 laser spots (a dimmer rim around a bright core) on a dark
