@@ -154,7 +154,7 @@ namespace ALRELIA.GP.Stubs
                         answer = Handle(pending.GetRange(0, len).ToArray());
                         pending.RemoveRange(0, len);
                     }
-                    // the state first: whoever got the answer may read it at once
+                    // the state is on file before the program has the answer
                     WriteState();
                     write(master, answer, (IntPtr)answer.Length);
                 }
