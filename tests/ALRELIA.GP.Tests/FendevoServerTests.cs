@@ -2,10 +2,9 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Security.Cryptography;
 using System.ServiceModel;
-using System.Text;
 using ALRELIA.GP.GPMATCH.GPMATCH;
+using ALRELIA.GP.Logic.Managers.WS;
 using ALRELIA.GP.Web.FendevoServer;
 using FendevoServerStub;
 using Xunit;
@@ -35,18 +34,6 @@ namespace ALRELIA.GP.Tests
             Directory.Delete(_data, true);
         }
 
-        // WSHelper.GetMd5Hash: MD5 of the UTF-8 text, as lower-case hex
-        static string Hash(string code)
-        {
-            using (MD5 md5 = MD5.Create())
-            {
-                StringBuilder sb = new StringBuilder();
-                foreach (byte b in md5.ComputeHash(Encoding.UTF8.GetBytes(code)))
-                    sb.Append(b.ToString("x2"));
-                return sb.ToString();
-            }
-        }
-
         static SourceItem Features(Bitmap fingerprint)
         {
             SourceItem item = new SourceItem(fingerprint);
@@ -56,7 +43,7 @@ namespace ALRELIA.GP.Tests
         }
 
         // a stone as DataManager.SaveRecord sends it
-        static FendevoInfo Stone(string diamondCode, Bitmap fingerprint)
+        internal static FendevoInfo Stone(string diamondCode, Bitmap fingerprint)
         {
             SourceItem item = Features(fingerprint);
             MemoryStream bmp = new MemoryStream();
@@ -87,14 +74,14 @@ namespace ALRELIA.GP.Tests
         {
             gpInfo = new FendevoInfo { DiamondCode = diamondCode, LocationCode = "TST2", ScannerSerialNumber = "GP-TEST-0002" };
             gpInfo2 = new FendevoInfo { DiamondCode = diamondCode, LocationCode = "TST2", ScannerSerialNumber = "GP-TEST-0002" };
-            return _server.GetFendevo_New(Hash(gpInfo.GetCode()), ref gpInfo, ref gpInfo2).Code;
+            return _server.GetFendevo_New(WSHelper.GetMd5Hash(gpInfo.GetCode()), ref gpInfo, ref gpInfo2).Code;
         }
 
         [Fact]
         public void StoneSentWithBothFingerprintsIsReadBackFromAnotherLocation()
         {
             FendevoInfo front = Stone("D1001", GpMatchTests.Draw(11, 0, 0, 1.0)), back = Stone("D1001", GpMatchTests.Draw(12, 0, 0, 1.0));
-            Assert.Equal(CodeType.OK, _server.SendFendevo_New(Hash(front.GetCode()), front, back).Code);
+            Assert.Equal(CodeType.OK, _server.SendFendevo_New(WSHelper.GetMd5Hash(front.GetCode()), front, back).Code);
 
             FendevoInfo gpInfo, gpInfo2;
             Assert.Equal(CodeType.Success, Read("D1001", out gpInfo, out gpInfo2));
@@ -113,24 +100,24 @@ namespace ALRELIA.GP.Tests
         public void CompareScoresTheSameStoneHighAnotherLowAndAnUnknownOneNotFound()
         {
             FendevoInfo stone = Stone("D2001", GpMatchTests.Draw(21, 0, 0, 1.0));
-            Assert.Equal(CodeType.OK, _server.SendFendevo(Hash(stone.GetCode()), stone).Code);
+            Assert.Equal(CodeType.OK, _server.SendFendevo(WSHelper.GetMd5Hash(stone.GetCode()), stone).Code);
 
             CompareInfo same = Compared("D2001", GpMatchTests.Draw(21, 4, -3, 0.8));
             CompareInfo other = Compared("D2001", GpMatchTests.Draw(22, 0, 0, 1.0));
             CompareInfo unknown = Compared("D2002", GpMatchTests.Draw(21, 0, 0, 1.0));
             int score;
-            Assert.Equal(CodeType.Success, _server.ComparOneToOne(Hash(same.GetCode()), same, out score).Code);
+            Assert.Equal(CodeType.Success, _server.ComparOneToOne(WSHelper.GetMd5Hash(same.GetCode()), same, out score).Code);
             Assert.InRange(score, 90, 100);
-            Assert.Equal(CodeType.Success, _server.ComparOneToOne(Hash(other.GetCode()), other, out score).Code);
+            Assert.Equal(CodeType.Success, _server.ComparOneToOne(WSHelper.GetMd5Hash(other.GetCode()), other, out score).Code);
             Assert.InRange(score, 0, 10);
-            Assert.Equal(CodeType.NotFound, _server.ComparOneToOne(Hash(unknown.GetCode()), unknown, out score).Code);
+            Assert.Equal(CodeType.NotFound, _server.ComparOneToOne(WSHelper.GetMd5Hash(unknown.GetCode()), unknown, out score).Code);
         }
 
         [Fact]
         public void RequestWhoseHashDoesNotMatchItsDataIsRefused()
         {
             FendevoInfo stone = Stone("D3001", GpMatchTests.Draw(31, 0, 0, 1.0));
-            string hash = Hash(stone.GetCode());
+            string hash = WSHelper.GetMd5Hash(stone.GetCode());
             stone.LocationCode = "TST9";
             Assert.Equal(CodeType.InvalidHash, _server.SendFendevo(hash, stone).Code);
             FendevoInfo gpInfo, gpInfo2;
