@@ -10,7 +10,8 @@ using Xunit;
 namespace ALRELIA.GP.Tests
 {
     /// <summary>Mono's SqlClient against the SQL Server stand-in, which each test starts on a free port.</summary>
-    [Collection("SqlServer")]
+    // the stand-in's listener is process-wide: with the SQL Server edition's jobs (SqlServerJobsTests), which set Edition
+    [Collection("Config file")]
     public class SqlServerTests : IDisposable
     {
         readonly string _data = Path.Combine(Path.GetTempPath(), "sqlserver-" + Guid.NewGuid().ToString("N"));
@@ -22,12 +23,18 @@ namespace ALRELIA.GP.Tests
             SqlServer.AddLogin(_data, "gp", "gp");
             SqlServer.CreateDatabase(_data, "GlobalFendevo", Path.Combine(stubs, "GlobalFendevo.sql"));
             SqlServer.CreateDatabase(_data, "ALRELIAGrading", Path.Combine(stubs, "Procedures.sql"), Path.Combine(stubs, "ALRELIAGrading.sql"));
+            _connection = Start(_data);
+        }
+
+        /// <summary>Starts the stand-in on a free port; returns the connection string of login gp, its database left to add.</summary>
+        internal static string Start(string data)
+        {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            SqlServer.Start(port, _data);
-            _connection = "Data Source=127.0.0.1," + port + ";User ID=gp;Password=gp;Initial Catalog=";
+            SqlServer.Start(port, data);
+            return "Data Source=127.0.0.1," + port + ";User ID=gp;Password=gp;Initial Catalog=";
         }
 
         public void Dispose()

@@ -46,7 +46,7 @@ namespace ALRELIA.GP.Logic.Managers
             }
             reader0.Close();
 
-            conn = new SqlConnection("Data Source=sqlserver01.example;INITIAL CATALOG=GCALDB;Integrated Security=True");
+            conn = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             cmd = MyDB.GetSqlCommand();
             cmd.Connection = conn;
             cmd.CommandType = CommandType.Text;
@@ -97,7 +97,7 @@ namespace ALRELIA.GP.Logic.Managers
             }
             reader0.Close();
 
-            conn = new SqlConnection("Data Source=sqlserver01.example;INITIAL CATALOG=GCALDB;Integrated Security=True");
+            conn = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             cmd = MyDB.GetSqlCommand();
             cmd.Connection = conn;
             cmd.CommandType = CommandType.Text;
@@ -145,7 +145,7 @@ namespace ALRELIA.GP.Logic.Managers
             ShapeObject so = null;
 
             IDbConnection conn;
-            conn = new SqlConnection("Data Source=sqlserver01.example;INITIAL CATALOG=" + DB + ";Integrated Security=false;User Id=sa;Password=<password>;");
+            conn = new SqlConnection(ConfigurationManager.AppSettings[DB + "ConnectionString"]);
             IDbCommand cmd = MyDB.GetSqlCommand();
             cmd.Connection = conn;
             cmd.CommandType = CommandType.Text;

@@ -368,7 +368,7 @@ namespace ALRELIA.GP.Logic.Managers
             
             try
             {
-                SqlConnection SqlCon = new SqlConnection("Data Source=203.0.113.10;INITIAL CATALOG=GlobalFendevo;Integrated Security=false;User Id=sa;Password=<password>;");
+                SqlConnection SqlCon = new SqlConnection(gpConfig.Settings.Get("GlobalFendevoConnectionString"));
                 SqlCon.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = SqlCon;

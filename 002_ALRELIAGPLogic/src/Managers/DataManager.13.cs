@@ -321,7 +321,7 @@ namespace ALRELIA.GP.Logic.Managers
         private static int GetLabUserID(string LoginName)
         {
             int ret = 0;
-            SqlConnection con = new SqlConnection("Data Source=gradingdb.example;INITIAL CATALOG=ALRELIAGrading;Integrated Security=True;");
+            SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["ALRELIAGradingConnectionString"]);
             con.Open();
             SqlCommand Comm = new SqlCommand();
             Comm.Connection = con;
@@ -349,7 +349,7 @@ namespace ALRELIA.GP.Logic.Managers
                 String[] strLines = System.IO.File.ReadAllLines(@"C:\temp\LVLogIn.txt");
                 if (strLines.Length > 0) {
                     string LoginName = strLines[0].Trim();
-                    SqlConnection con = new SqlConnection("Data Source=gradingdb.example;Initial Catalog=ALRELIAGrading;Integrated Security=false;uid=sa;pwd=<password>");
+                    SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["ALRELIAGradingConnectionString"]);
                     con.Open();
                     try {
                         SqlCommand Comm = new SqlCommand();

@@ -367,7 +367,7 @@ namespace ALRELIA.GP.Logic.Managers
             {
                 System.Net.Mail.SmtpClient mail = new System.Net.Mail.SmtpClient();
                 mail.Port = 25;
-                mail.Host = "mail.company.example";
+                mail.Host = System.Configuration.ConfigurationManager.AppSettings["MailServer"];
                 mail.EnableSsl = false;
               mail.Timeout = 10000;
 
@@ -394,7 +394,7 @@ namespace ALRELIA.GP.Logic.Managers
         public static string GetPreviousStoneNumber(string currentBarcode)
         {
             string previousStone = "";
-            SqlConnection conn = new SqlConnection("Data Source=appserver.example;INITIAL CATALOG=GCALDB;Integrated Security=True;");
+            SqlConnection conn = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             conn.Open();
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = conn;
@@ -417,7 +417,7 @@ namespace ALRELIA.GP.Logic.Managers
         {
             try
             {
-                SqlConnection conn = new SqlConnection("Data Source=appserver.example;Initial Catalog=GCALDB;Integrated Security=false;uid=sa;pwd=<password>");
+                SqlConnection conn = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["GCALDBConnectionString"]);
                 conn.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = conn;
@@ -446,7 +446,7 @@ namespace ALRELIA.GP.Logic.Managers
         private static string GetCertNoByBarcode(string barcode)
         {
             string CertNo = "";
-            SqlConnection conn = new SqlConnection("Data Source=appserver.example;INITIAL CATALOG=GCALDB;Integrated Security=true;");
+            SqlConnection conn = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             conn.Open();
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = conn;
@@ -468,7 +468,7 @@ namespace ALRELIA.GP.Logic.Managers
         private static string GetCustomerNoByBarcode(string barcode)
         {
             string CustomerNo = "";
-            SqlConnection conn = new SqlConnection("Data Source=appserver.example;INITIAL CATALOG=GCALDB;Integrated Security=true;");
+            SqlConnection conn = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             conn.Open();
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = conn;
@@ -490,7 +490,7 @@ namespace ALRELIA.GP.Logic.Managers
         private static string GetCertNo(string barcode)
         {
             string certNo = "";
-            SqlConnection conn = new SqlConnection("Data Source=appserver.example;INITIAL CATALOG=GCALDB;Integrated Security=True");
+            SqlConnection conn = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             conn.Open();
 
             try

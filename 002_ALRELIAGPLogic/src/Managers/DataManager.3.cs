@@ -24,7 +24,7 @@ namespace ALRELIA.GP.Logic.Managers
         {
             string barcode = "";
 
-            SqlConnection connection = new SqlConnection("Data Source=sqlhost01.example;INITIAL CATALOG=GCALDB;Integrated Security=true;");
+            SqlConnection connection = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             SqlCommand command = new SqlCommand();
             command.Connection = connection;
             command.CommandType = CommandType.Text;
@@ -56,7 +56,7 @@ namespace ALRELIA.GP.Logic.Managers
                 connection.Close();
               
                 
-                SqlConnection connection_grading = new SqlConnection("Data Source=sqlhost01.example;INITIAL CATALOG=ALRELIAGrading;Integrated Security=true;");
+                SqlConnection connection_grading = new SqlConnection(ConfigurationManager.AppSettings["ALRELIAGradingConnectionString"]);
                 SqlCommand command_grading = new SqlCommand();
                 command_grading.Connection = connection_grading;
                 command_grading.CommandType = CommandType.Text;

@@ -23,7 +23,7 @@ namespace ALRELIA.GP.Logic.Managers
         {
             try
             {
-                SqlConnection con = new SqlConnection("Data Source=dbserver.example;Initial Catalog=GCALDB;Integrated Security=false;uid=sa;pwd=YOUR_PASSWORD");
+                SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
                 con.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = con;
@@ -48,7 +48,7 @@ namespace ALRELIA.GP.Logic.Managers
             List<String> CertNumbers = new List<string>();
             try
             {
-                SqlConnection con = new SqlConnection("Data Source=dbserver.example;Initial Catalog=GCALDB;Integrated Security=false;uid=sa;pwd=YOUR_PASSWORD");
+                SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
                 con.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = con;
@@ -120,7 +120,7 @@ namespace ALRELIA.GP.Logic.Managers
         {
             try
             {
-                SqlConnection con = new SqlConnection("Data Source=dbserver.example;Initial Catalog=GCALDB;Integrated Security=false;uid=sa;pwd=YOUR_PASSWORD");
+                SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
                 con.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = con;
@@ -145,7 +145,7 @@ namespace ALRELIA.GP.Logic.Managers
             string result = "";
             try
             {
-                SqlConnection con = new SqlConnection("Data Source=dbserver.example;Initial Catalog=GCALDB;Integrated Security=false;uid=sa;pwd=YOUR_PASSWORD");
+                SqlConnection con = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
                 con.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = con;
@@ -236,7 +236,7 @@ namespace ALRELIA.GP.Logic.Managers
             {
 
 
-                SqlConnection fendevoConnection = new SqlConnection("Data Source=dbserver.example;INITIAL CATALOG=GCALDB;Integrated Security=True;");
+                SqlConnection fendevoConnection = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
                 IDbCommand dbCommand = new SqlCommand();
                 dbCommand.Connection = fendevoConnection;
                 dbCommand.CommandType = CommandType.Text;
@@ -331,7 +331,7 @@ namespace ALRELIA.GP.Logic.Managers
         {
             string result = "";
 
-            SqlConnection fendevoConnection = new SqlConnection("Data Source=dbserver.example;INITIAL CATALOG=GCALDB;Integrated Security=true;");
+            SqlConnection fendevoConnection = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             fendevoConnection.Open();
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = fendevoConnection;
@@ -357,7 +357,7 @@ namespace ALRELIA.GP.Logic.Managers
             string result = "";
             try
             {
-                SqlConnection fendevoConnection = new SqlConnection("Data Source=dbserver.example;INITIAL CATALOG=GradingDiamonds;Integrated Security=True;");
+                SqlConnection fendevoConnection = new SqlConnection(ConfigurationManager.AppSettings["GradingDiamondsConnectionString"]);
                 IDbCommand dbCommand = new SqlCommand();
                 dbCommand.Connection = fendevoConnection;
                 dbCommand.CommandType = CommandType.Text;
@@ -436,7 +436,7 @@ namespace ALRELIA.GP.Logic.Managers
         public static LPData getLPData_Local(string DiamondCode, string shapeCat)
         {
             LPData lpdata = null;
-            IDbConnection _connection = new SqlConnection("Data Source=203.0.113.10;INITIAL CATALOG=GlobalFendevo;Integrated Security=false;uid=sa;pwd=YOUR_PASSWORD");
+            IDbConnection _connection = new SqlConnection(ConfigurationManager.AppSettings["GlobalFendevoConnectionString"]);
             IDbCommand dbCommand = MyDB.GetSqlCommand();
             dbCommand = MyDB.GetSqlCommand();
             dbCommand.Connection = _connection;

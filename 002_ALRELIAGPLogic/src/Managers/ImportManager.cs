@@ -353,7 +353,7 @@ namespace ALRELIA.GP.Logic.Managers
                 if(ALRELIA.GP.Common.Config.LocationCode=="NY02" || ALRELIA.GP.Common.Config.LocationCode=="NY04")
                 {
                     //AUDIT DATABASE
-                    SqlConnection _auditdb = new SqlConnection("Data Source=appserver01.example;INITIAL CATALOG=GCALDB;Integrated Security=true;");
+                    SqlConnection _auditdb = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
                     SqlCommand _auditcmd = new SqlCommand();
 
                     _auditcmd.Connection = _auditdb;
@@ -375,7 +375,7 @@ namespace ALRELIA.GP.Logic.Managers
 
                     if (_service.ToLower().Contains("alreza"))
                     {
-                        _auditdb = new SqlConnection("Data Source=appserver01.example;INITIAL CATALOG=ALRELIAGrading;Integrated Security=true;");
+                        _auditdb = new SqlConnection(ConfigurationManager.AppSettings["ALRELIAGradingConnectionString"]);
                         _auditcmd = new SqlCommand();
 
                         _auditcmd.Connection = _auditdb;
@@ -475,7 +475,7 @@ namespace ALRELIA.GP.Logic.Managers
         public static string GetHistoryReportNumber(string certnumber)
         {
             string report = "";
-            SqlConnection db = new SqlConnection("Data Source=appserver01.example;Initial Catalog=GCALDB;Integrated Security=True;");
+            SqlConnection db = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             db.Open();
 
             try
@@ -702,7 +702,7 @@ namespace ALRELIA.GP.Logic.Managers
             ImportData _data = null;
 
             //EasySoft DB
-            SqlConnection db = new SqlConnection("Data Source=203.0.113.10;INITIAL CATALOG=Easysoft;Integrated Security=false;User Id=gem;Password=YOUR_PASSWORD;");
+            SqlConnection db = new SqlConnection(ConfigurationManager.AppSettings["EasysoftConnectionString"]);
             SqlCommand cmd = new SqlCommand();
 
             cmd.Connection = db;
@@ -799,7 +799,7 @@ namespace ALRELIA.GP.Logic.Managers
         {
             bool result = false;
             
-            SqlConnection db = new SqlConnection("Data Source=appserver01.example;INITIAL CATALOG=GCALDB;Integrated Security=true;");
+            SqlConnection db = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             SqlCommand cmd = new SqlCommand();
 
             cmd.Connection = db;
@@ -1845,7 +1845,7 @@ namespace ALRELIA.GP.Logic.Managers
             try
             {
                 //ALRELIA DB
-                 SqlConnection db = new SqlConnection("Data Source=appserver01.example;Initial Catalog=ALRELIACustomer;Integrated Security=True");
+                 SqlConnection db = new SqlConnection(ConfigurationManager.AppSettings["ALRELIACustomerConnectionString"]);
                 SqlCommand cmd = new SqlCommand();
 
                 cmd.Connection = db;
@@ -2887,7 +2887,7 @@ namespace ALRELIA.GP.Logic.Managers
                     System.IO.Directory.CreateDirectory(@"C:\Fendevo\temp");
 
                 WebClient client = new WebClient();
-                client.DownloadFile("http://packets.example/webservice/packetlistservlet?usr=YOUR_USER&pwd=YOUR_PASSWORD",
+                client.DownloadFile(ConfigurationManager.AppSettings["BBY1PacketListUrl"],
                     "C:\\\\Fendevo\\\\temp\\\\BBY1Import.xml");
 
             }

@@ -224,7 +224,7 @@ namespace ALRELIA.GP.Logic.Managers
         
         public static void Migrate()
         {
-            string connectionString = "Data Source=db01.example;INITIAL CATALOG=EuroGRS;Integrated Security=true";
+            string connectionString = System.Configuration.ConfigurationManager.AppSettings["EuroGRSConnectionString"];
 
             System.Data.SqlClient.SqlConnection cn = new System.Data.SqlClient.SqlConnection(connectionString);
 
@@ -279,7 +279,7 @@ namespace ALRELIA.GP.Logic.Managers
 
             cn.Close();
 
-            connectionString = "Data Source=db01.example;INITIAL CATALOG=data_dumping;Integrated Security=true";
+            connectionString = System.Configuration.ConfigurationManager.AppSettings["DataDumpingConnectionString"];
 
             System.Data.SqlClient.SqlConnection cn1 = new System.Data.SqlClient.SqlConnection(connectionString);
 
@@ -448,8 +448,7 @@ namespace ALRELIA.GP.Logic.Managers
         {
             bool result = true;
 
-            string connectionString = "Data Source=db01.example;INITIAL CATALOG=EuroGRS;" +
-                                 "Integrated Security=false;User Id=<user>;Password=<password>;";
+            string connectionString = System.Configuration.ConfigurationManager.AppSettings["EuroGRSConnectionString"];
 
             System.Data.SqlClient.SqlConnection cn = new System.Data.SqlClient.SqlConnection(connectionString);
 
@@ -537,7 +536,7 @@ namespace ALRELIA.GP.Logic.Managers
                     idx += 8;
                 }
 
-                connectionString = "Data Source=db01.example;INITIAL CATALOG=Fendevo;Integrated Security=true";
+                connectionString = System.Configuration.ConfigurationManager.AppSettings["LabFendevoConnectionString"];
 
                 System.Data.SqlClient.SqlConnection cn1 = new System.Data.SqlClient.SqlConnection(connectionString);
                 cn1.Open();

@@ -146,7 +146,7 @@ namespace ALRELIA.GP.Logic.Managers
                 {
                     string shapeName="";
                     // get shape name from NY SQL Server
-                    IDbConnection connLive = new SqlConnection("Data Source=GCALAPP01;INITIAL CATALOG=GCALDB;Integrated Security=True");
+                    IDbConnection connLive = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
                     IDbCommand commandLive = new SqlCommand();
                     commandLive.CommandText = @"SELECT TOP 1 [shapecut]
                                     FROM [GCALDB].[dbo].[g_diamond]

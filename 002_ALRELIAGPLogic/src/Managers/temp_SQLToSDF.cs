@@ -12,7 +12,7 @@ namespace ALRELIA.GP.Logic.Managers
 
             SqlCeConnection sdfConnection = new SqlCeConnection(@"Data Source = C:\My Work 2008\Test\Fendevo.sdf; Password = '<SDF_PASSWORD>'");
 
-            String connstr = "Data Source=dbserver.example;INITIAL CATALOG=Fendevo;Integrated Security=True";
+            String connstr = System.Configuration.ConfigurationManager.AppSettings["LabFendevoConnectionString"];
             SqlConnection sqlConnection = new SqlConnection(connstr);
 
             SqlCommand sqlCommand = new SqlCommand();

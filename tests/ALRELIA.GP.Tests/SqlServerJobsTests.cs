@@ -1,0 +1,152 @@
+using System;
+using System.Data.SqlClient;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using ALRELIA.GP.Common;
+using ALRELIA.GP.gpConfig;
+using ALRELIA.GP.Logic;
+using ALRELIA.GP.Logic.Entities;
+using ALRELIA.GP.Logic.Managers;
+using SqlServerStub;
+using Xunit;
+
+namespace ALRELIA.GP.Tests
+{
+    // The SQL Server edition's jobs on the SQL Server stand-in, started on a free port with the local Fendevo database
+    // made as its README says. MyDB and SecurityManager keep the edition and the connection string in static fields read
+    // once: they are set to the stand-in here and given back after (with Edition, in the collection of the config file).
+    [Collection("Config file")]
+    public class SqlServerJobsTests : IDisposable
+    {
+        readonly string _data = Path.Combine(Path.GetTempPath(), "sqlserverjobs-" + Guid.NewGuid().ToString("N"));
+        readonly string _connection;
+        readonly string _edition = Settings.Get("Edition");
+        readonly string[] _queued;
+
+        static readonly FieldInfo MyDBEdition = typeof(MyDB).GetField("_edition", BindingFlags.NonPublic | BindingFlags.Static);
+        static readonly FieldInfo MyDBConnection = typeof(MyDB).GetField("_connectionString", BindingFlags.NonPublic | BindingFlags.Static);
+        static readonly FieldInfo SecurityConnection = typeof(SecurityManager).GetField("_connectionString", BindingFlags.NonPublic | BindingFlags.Static);
+        readonly object[] _saved = { MyDBEdition.GetValue(null), MyDBConnection.GetValue(null), SecurityConnection.GetValue(null) };
+
+        public SqlServerJobsTests()
+        {
+            string root = SqlServerTests.RepoRoot();
+            string stubs = Path.Combine(root, "stubs", "SqlServer");
+            SqlServer.AddLogin(_data, "gp", "gp");
+            SqlServer.CreateDatabase(_data, "Fendevo", Path.Combine(root, "002_ALRELIAGPLogic", "Database", "Fendevo.sql"),
+                Path.Combine(stubs, "Procedures.sql"), Path.Combine(stubs, "Fendevo.sql"));
+            _connection = SqlServerTests.Start(_data) + "Fendevo";
+            Settings.Set("Edition", "Enterprise");
+            MyDBEdition.SetValue(null, "Enterprise");
+            MyDBConnection.SetValue(null, _connection);
+            SecurityConnection.SetValue(null, _connection);
+            // the queue's folder, made at the program's start by WSManager.Start (its sender is not needed here)
+            Directory.CreateDirectory(Settings.Get("GPTransactionsFolder"));
+            _queued = QueueFiles();
+
+            using (SqlConnection cn = new SqlConnection(_connection))
+            {
+                cn.Open();
+                new SqlCommand(@"INSERT INTO UserLevels (UserLevelCode, CanCapture) VALUES ('Operator', 1), ('Viewer', 0);
+                    INSERT INTO Users (LoginName, FullName, Password, IsWindows, IsActive, UserLevelCode) VALUES
+                    ('anna', 'Anna Operator', 'secret', 0, 1, 'Operator'), ('LAB\bob', 'Bob Viewer', '', 1, 1, 'Viewer'),
+                    ('carl', 'Carl Gone', 'secret', 0, 0, 'Operator')", cn).ExecuteNonQuery();
+            }
+        }
+
+        public void Dispose()
+        {
+            MyDBEdition.SetValue(null, _saved[0]);
+            MyDBConnection.SetValue(null, _saved[1]);
+            SecurityConnection.SetValue(null, _saved[2]);
+            Settings.Set("Edition", _edition);
+            SqlServer.Stop();
+            SqlConnection.ClearAllPools();
+            Directory.Delete(_data, true);
+            // what SaveRecord queued for the Fendevo server
+            foreach (string file in QueueFiles())
+                if (Array.IndexOf(_queued, file) < 0)
+                    File.Delete(file);
+        }
+
+        static string[] QueueFiles()
+        {
+            return Directory.GetFiles(Settings.Get("GPTransactionsFolder"));
+        }
+
+        [Fact]
+        public void LogInNeedsAnActiveUserAndItsPasswordUnlessWindows()
+        {
+            User anna = SecurityManager.LogIn("anna", "secret", false);
+            Assert.Equal("Anna Operator", anna.FullName);
+            Assert.Equal("Operator", anna.UserLevel.levelName);
+            Assert.True(anna.UserLevel.CanCapture);
+            // a Windows login is not asked for the password
+            Assert.False(SecurityManager.LogIn("LAB\\bob", "anything", true).UserLevel.CanCapture);
+
+            Assert.Throws<UserNotFoundException>(() => SecurityManager.LogIn("anna", "wrong", false));
+            Assert.Throws<UserNotFoundException>(() => SecurityManager.LogIn("carl", "secret", false));
+            Assert.Throws<UserNotFoundException>(() => SecurityManager.LogIn("nobody", "", true));
+        }
+
+        // SelectLogin finds a user whatever its state; the list holds the active users only
+        [Fact]
+        public void SelectLoginFindsAnyUserAndTheListTheActiveOnes()
+        {
+            User carl = SecurityManager.SelectLogin("carl");
+            Assert.False(carl.IsActive);
+            Assert.Equal("secret", carl.Password);
+            Assert.Null(SecurityManager.SelectLogin("nobody"));
+
+            Assert.Equal(new[] { "LAB\\bob", "anna" }, SecurityManager.GetUserList().Select(u => u.LoginName).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void CapturedStoneSavedThroughMyDBReadsBack()
+        {
+            Bitmap fingerprint = GpMatchTests.Draw(3, 0, 0, 1.0);
+            User anna = SecurityManager.LogIn("anna", "secret", false);
+            DataManager.SaveRecord(anna, "SQL-1", fingerprint, null, new ShapeObject("Round Brilliant", "Round"), fingerprint,
+                "LOT7", 2.5m, "R-9", 1.234m, 6.51m, 6.48m, 3.97m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "first", false, "", "", 32, 495);
+
+            // queued for the Fendevo server
+            Assert.Single(QueueFiles().Except(_queued), f => f.EndsWith("_F_SendFendevo.xml"));
+
+            GPRecord record;
+            using (DeviceTests.Answer("MessageBoxForm", "OK"))
+                record = DataManager.GetGPRecord("SQL-1");
+            Assert.Equal("TST1-1000", record.DiamondCode);
+            Assert.Equal("Round", record.ShapeCatName);
+            Assert.Equal(1.234m, record.Weight);
+            Assert.Equal(3.97m, record.Depth);
+            Assert.Equal("LOT7", record.LotNumber);
+            Assert.Equal(32, record.powerlevel);
+            Assert.Equal(80, record.NbNeurons);
+            Assert.Equal(new Size(512, 512), record.GpImage.Size);
+            Assert.Null(record.GpImage2);
+            Assert.Null(record.VerifyResult);
+            Assert.InRange(record.DateRegistered, DateTime.Now.AddMinutes(-5), DateTime.Now.AddMinutes(1));
+
+            // the next stone of the location takes the next number; an unknown stone has no record
+            DataManager.SaveRecord(anna, "SQL-2", fingerprint, null, null, fingerprint,
+                "", 0m, "", 1m, 1m, 1m, 1m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "", false, "", "", 32, 495);
+            Assert.Equal("TST1-1001", DataManager.GetGPID("SQL-2"));
+            Assert.Null(DataManager.GetGPRecord("SQL-3"));
+        }
+
+        // the server gone, the save fails before anything is queued
+        [Fact]
+        public void SaveRecordThrowsWhenTheServerIsDown()
+        {
+            SqlServer.Stop();
+            SqlConnection.ClearAllPools();
+            MyDBConnection.SetValue(null, _connection + ";Connect Timeout=2");
+            Bitmap fingerprint = GpMatchTests.Draw(4, 0, 0, 1.0);
+            Assert.Throws<SqlException>(() => DataManager.SaveRecord(new User { LoginName = "anna" }, "SQL-4", fingerprint, null, null,
+                fingerprint, "", 0m, "", 1m, 1m, 1m, 1m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "", false, "", "", 32, 495));
+            Assert.Equal(_queued, QueueFiles());
+        }
+    }
+}
