@@ -3,6 +3,8 @@ using System.Data.SqlClient;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.gpConfig;
@@ -32,12 +34,12 @@ namespace ALRELIA.GP.Tests
 
         public SqlServerJobsTests()
         {
-            string root = SqlServerTests.RepoRoot();
+            string root = RepoRoot();
             string stubs = Path.Combine(root, "stubs", "SqlServer");
             SqlServer.AddLogin(_data, "gp", "gp");
             SqlServer.CreateDatabase(_data, "Fendevo", Path.Combine(root, "002_ALRELIAGPLogic", "Database", "Fendevo.sql"),
                 Path.Combine(stubs, "Procedures.sql"), Path.Combine(stubs, "Fendevo.sql"));
-            _connection = SqlServerTests.Start(_data) + "Fendevo";
+            _connection = Start(_data) + "Fendevo";
             Settings.Set("Edition", "Enterprise");
             MyDBEdition.SetValue(null, "Enterprise");
             MyDBConnection.SetValue(null, _connection);
@@ -54,6 +56,25 @@ namespace ALRELIA.GP.Tests
                     ('anna', 'Anna Operator', 'secret', 0, 1, 'Operator'), ('LAB\bob', 'Bob Viewer', '', 1, 1, 'Viewer'),
                     ('carl', 'Carl Gone', 'secret', 0, 0, 'Operator')", cn).ExecuteNonQuery();
             }
+        }
+
+        /// <summary>Starts the stand-in on a free port; returns the connection string of login gp, its database left to add.</summary>
+        static string Start(string data)
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            SqlServer.Start(port, data);
+            return "Data Source=127.0.0.1," + port + ";User ID=gp;Password=gp;Initial Catalog=";
+        }
+
+        static string RepoRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "ALRELIA.GP.sln")))
+                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            return dir;
         }
 
         public void Dispose()

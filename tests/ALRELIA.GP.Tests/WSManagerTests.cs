@@ -88,6 +88,30 @@ namespace ALRELIA.GP.Tests
             return stream.ToArray();
         }
 
+        static SourceItem Features(Bitmap fingerprint)
+        {
+            SourceItem item = new SourceItem(fingerprint);
+            item.CalculateRects();
+            item.CreateAllShadows(0);
+            return item;
+        }
+
+        // a stone as DataManager.SaveRecord sends it
+        static FendevoInfo Stone(string diamondCode, Bitmap fingerprint)
+        {
+            SourceItem item = Features(fingerprint);
+            MemoryStream bmp = new MemoryStream();
+            fingerprint.Save(bmp, ImageFormat.Bmp);
+            return new FendevoInfo
+            {
+                DiamondCode = diamondCode, StoneNumber = "S" + diamondCode, ShapeName = "Round Brilliant", ShapeCategoryName = "Round",
+                Weight = 1.01m, Dimension1 = 6.41m, Dimension2 = 6.45m, Depth = 3.98m, DateModified = DateTime.Now, ModifiedBy = "tester",
+                GpImage = bmp.ToArray(), NbNeurons = item.blobMap.blobs.Length, NbDistinct = item.shadowsList.Count,
+                DistinctRays = item.raysList.ToArray(), DistinctShadows = Helper.GetBytes(item.shadowsList.ToArray()),
+                NbBlocks8 = item.AvgNbBlocks8, LocationCode = "TST1", ScannerSerialNumber = "GP-TEST-0001"
+            };
+        }
+
         static FendevoInfo Stone(string diamondCode, string location, string shape, int shade)
         {
             return new FendevoInfo
@@ -220,7 +244,7 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void SearchesFindTheSentStone()
         {
-            Send(FendevoServerTests.Stone("TST1-5000", GpMatchTests.Draw(61, 0, 0, 1.0)), FendevoServerTests.Stone("TST1-5001", GpMatchTests.Draw(62, 0, 0, 1.0)));
+            Send(Stone("TST1-5000", GpMatchTests.Draw(61, 0, 0, 1.0)), Stone("TST1-5001", GpMatchTests.Draw(62, 0, 0, 1.0)));
             Bitmap seen = GpMatchTests.Draw(61, 3, -2, 0.9);
             Assert.InRange(DataManager.WSComparOneToOne("TST1-5000", seen), 90, 100);
             Assert.Equal("NotFound", Assert.Throws<Exception>(() => DataManager.WSComparOneToOne("TST1-5002", seen)).Message);
