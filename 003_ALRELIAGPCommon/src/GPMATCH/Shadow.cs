@@ -26,6 +26,39 @@ namespace ALRELIA.GP.GPMATCH.GPMATCH
             return bytes;
         }
 
+        /// <summary>
+        /// Labels the 8-connected groups of pixels brighter than threshold (levels: one byte a pixel, rows of width):
+        /// the n-th group met in scan order gets n, other pixels 0. Returns the number of groups.
+        /// </summary>
+        public static int LabelSpots(byte[] levels, int width, int threshold, int[] labels)
+        {
+            int height = levels.Length / width, count = 0;
+            int[] stack = new int[levels.Length];
+            for (int p = 0; p < levels.Length; p++)
+            {
+                if (levels[p] <= threshold || labels[p] != 0) continue;
+                int label = ++count, top = 0;
+                stack[top++] = p;
+                labels[p] = label;
+                while (top > 0)
+                {
+                    int q = stack[--top];
+                    int qx = q % width, qy = q / width;
+                    for (int ny = Math.Max(0, qy - 1); ny <= Math.Min(height - 1, qy + 1); ny++)
+                        for (int nx = Math.Max(0, qx - 1); nx <= Math.Min(width - 1, qx + 1); nx++)
+                        {
+                            int r = ny * width + nx;
+                            if (labels[r] == 0 && levels[r] > threshold)
+                            {
+                                labels[r] = label;
+                                stack[top++] = r;
+                            }
+                        }
+                }
+            }
+            return count;
+        }
+
         /// <summary>The shadows read back from stored bytes (none from null).</summary>
         internal static List<Shadow> ToShadows(byte[] bytes)
         {

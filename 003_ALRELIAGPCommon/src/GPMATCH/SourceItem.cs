@@ -93,41 +93,26 @@ namespace ALRELIA.GP.GPMATCH.GPMATCH
 
             // label the 8-connected groups of lit pixels: spot n gets n (1-based), groups too small -1, dark 0
             labels = new int[levels.Length];
-            int[] stack = new int[levels.Length];
-            int[] members = new int[levels.Length];
+            int groups = Helper.LabelSpots(levels, width, threshold, labels);
+            int[] areas = new int[groups + 1];
+            foreach (int label in labels)
+                areas[label]++;
+            int[] spotOf = new int[groups + 1];
             List<Blob> blobs = new List<Blob>();
             LGpointsCount = 0;
-            for (int p = 0; p < levels.Length; p++)
+            for (int g = 1; g <= groups; g++)
             {
-                if (levels[p] <= threshold || labels[p] != 0) continue;
-                int label = blobs.Count + 1, area = 0, top = 0;
-                stack[top++] = p;
-                labels[p] = label;
-                while (top > 0)
+                if (areas[g] < MinSpotArea)
                 {
-                    int q = stack[--top];
-                    members[area++] = q;
-                    int qx = q % width, qy = q / width;
-                    for (int ny = Math.Max(0, qy - 1); ny <= Math.Min(height - 1, qy + 1); ny++)
-                        for (int nx = Math.Max(0, qx - 1); nx <= Math.Min(width - 1, qx + 1); nx++)
-                        {
-                            int r = ny * width + nx;
-                            if (labels[r] == 0 && levels[r] > threshold)
-                            {
-                                labels[r] = label;
-                                stack[top++] = r;
-                            }
-                        }
-                }
-                if (area < MinSpotArea)
-                {
-                    for (int k = 0; k < area; k++)
-                        labels[members[k]] = -1;
+                    spotOf[g] = -1;
                     continue;
                 }
-                blobs.Add(new Blob { Area = area });
-                LGpointsCount += area;
+                blobs.Add(new Blob { Area = areas[g] });
+                spotOf[g] = blobs.Count;
+                LGpointsCount += areas[g];
             }
+            for (int p = 0; p < labels.Length; p++)
+                labels[p] = spotOf[labels[p]];
             blobMap = new BlobMap(blobs.ToArray());
         }
 
