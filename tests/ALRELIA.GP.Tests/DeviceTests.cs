@@ -19,7 +19,7 @@ namespace ALRELIA.GP.Tests
     // The device's jobs from IsiDeviceManager, on the stand-in scanner and camera (the scanner's collection: same
     // port, same statics). The camera sees the pattern file the test shows it: the empty scanner or a stone.
     [Collection("Scanner")]
-    public class DeviceTests : IClassFixture<DeviceTests.Rig>, IDisposable
+    public partial class DeviceTests : IClassFixture<DeviceTests.Rig>, IDisposable
     {
         // the scanner, the primary camera and the device's managers wired as the program wires them
         public class Rig : IDisposable

@@ -8,6 +8,10 @@ using ALRELIA.GP.gpIsiDevice;
 using ALRELIA.GP.Stubs;
 using Xunit;
 
+// the jobs of one test may need the scanner, the databases and the Fendevo server at once (shared statics, settings and
+// ports): the collections run one after the other
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ALRELIA.GP.Tests
 {
     // test classes that drive the scanner (its port, the motor flag in Settings) share this collection

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Drawing;
 using System.IO;
@@ -11,6 +12,8 @@ using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.Logic;
 using ALRELIA.GP.Logic.Entities;
 using ALRELIA.GP.Logic.Managers;
+using ALRELIA.GP.Logic.Managers.WS;
+using FendevoServerStub;
 using SqlServerStub;
 using Xunit;
 
@@ -20,12 +23,15 @@ namespace ALRELIA.GP.Tests
     // made as its README says. MyDB and SecurityManager keep the edition and the connection string in static fields read
     // once: they are set to the stand-in here and given back after (with Edition, in the collection of the config file).
     [Collection("Config file")]
-    public class SqlServerJobsTests : IDisposable
+    public partial class SqlServerJobsTests : IDisposable
     {
         readonly string _data = Path.Combine(Path.GetTempPath(), "sqlserverjobs-" + Guid.NewGuid().ToString("N"));
         readonly string _connection;
         readonly string _edition = Settings.Get("Edition");
         readonly string[] _queued;
+        readonly string _server;
+        readonly Dictionary<string, string> _settings = new Dictionary<string, string>();
+        bool _fendevoServer;
 
         static readonly FieldInfo MyDBEdition = typeof(MyDB).GetField("_edition", BindingFlags.NonPublic | BindingFlags.Static);
         static readonly FieldInfo MyDBConnection = typeof(MyDB).GetField("_connectionString", BindingFlags.NonPublic | BindingFlags.Static);
@@ -39,7 +45,10 @@ namespace ALRELIA.GP.Tests
             SqlServer.AddLogin(_data, "gp", "gp");
             SqlServer.CreateDatabase(_data, "Fendevo", Path.Combine(root, "002_ALRELIAGPLogic", "Database", "Fendevo.sql"),
                 Path.Combine(stubs, "Procedures.sql"), Path.Combine(stubs, "Fendevo.sql"));
-            _connection = Start(_data) + "Fendevo";
+            _server = Start(_data);
+            _connection = _server + "Fendevo";
+            Use("ConnectionString", _connection);
+            Use("LabFendevoConnectionString", _connection);
             Settings.Set("Edition", "Enterprise");
             MyDBEdition.SetValue(null, "Enterprise");
             MyDBConnection.SetValue(null, _connection);
@@ -69,6 +78,56 @@ namespace ALRELIA.GP.Tests
             return "Data Source=127.0.0.1," + port + ";User ID=gp;Password=gp;Initial Catalog=";
         }
 
+        // The databases of README's start command, made when a test first needs one; the settings that name one point at it
+        static readonly Dictionary<string, string[]> Databases = new Dictionary<string, string[]>
+        {
+            { "data_dumping", new[] { "DataDumping", "../../002_ALRELIAGPLogic/Database/Fendevo.sql" } },
+            { "GCALDB", new[] { "GCALDB", "GCALDB.sql" } },
+            { "GradingDiamonds", new[] { "GradingDiamonds", "GradingDiamonds.sql" } },
+            { "ALRELIAGrading", new[] { "ALRELIAGrading", "Procedures.sql", "ALRELIAGrading.sql" } },
+            { "GlobalFendevo", new[] { "GlobalFendevo", "GlobalFendevo.sql" } },
+            { "EuroGRS", new[] { "EuroGRS", "Components.sql" } },
+            { "PolaroidGRS", new[] { "PolaroidGRS", "Components.sql" } },
+            { "ALRELIACustomer", new[] { "ALRELIACustomer", "ALRELIACustomer.sql" } },
+            { "ImportDB", new[] { "Import,DBValue", "Procedures.sql", "ImportDB.sql" } },
+            { "Easysoft", new[] { "Easysoft", "Procedures.sql", "ImportDB.sql" } },
+        };
+
+        /// <summary>Makes the stand-in's database name (once a test) and points its settings there; its connection string.</summary>
+        string Database(string name)
+        {
+            string[] made = Databases[name];
+            string connection = _server + name;
+            if (!File.Exists(Path.Combine(_data, name + ".db")))
+            {
+                string stubs = Path.Combine(RepoRoot(), "stubs", "SqlServer");
+                SqlServer.CreateDatabase(_data, name, made.Skip(1).Select(s => Path.GetFullPath(Path.Combine(stubs, s))).ToArray());
+                foreach (string key in made[0].Split(','))
+                    Use(key == "DBValue" ? key : key + "ConnectionString", connection);
+            }
+            return connection;
+        }
+
+        /// <summary>Sets a setting in the program's config file, where ConfigurationManager reads it; given back after the test.</summary>
+        void Use(string key, string value)
+        {
+            if (!_settings.ContainsKey(key))
+                _settings[key] = Settings.Get(key);
+            Settings.SaveConfig(key, value);
+        }
+
+        /// <summary>The Fendevo server stand-in at the endpoint's address and the queue's sender, as the program starts them;
+        /// LiveSearch2 writes into the local database. Its store: Rows(ServerStore, sql).</summary>
+        void StartFendevoServer()
+        {
+            WSManager.Start();
+            FendevoServer.Start(WSManager.channelFactory.Endpoint.Address.Uri.ToString(), Path.Combine(_data, "server"),
+                "Data Source=" + Path.Combine(_data, "Fendevo.db"));
+            _fendevoServer = true;
+        }
+
+        string ServerStore { get { return Path.Combine(_data, "server", "GlobalFendevo.db"); } }
+
         static string RepoRoot()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -83,6 +142,14 @@ namespace ALRELIA.GP.Tests
             MyDBConnection.SetValue(null, _saved[1]);
             SecurityConnection.SetValue(null, _saved[2]);
             Settings.Set("Edition", _edition);
+            foreach (KeyValuePair<string, string> kv in _settings)
+                Settings.Set(kv.Key, kv.Value);
+            Settings.SaveConfig();
+            if (_fendevoServer)
+            {
+                WSManager.Stop();
+                FendevoServer.Stop();
+            }
             SqlServer.Stop();
             SqlConnection.ClearAllPools();
             Directory.Delete(_data, true);

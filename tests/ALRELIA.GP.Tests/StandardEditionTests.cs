@@ -17,7 +17,7 @@ namespace ALRELIA.GP.Tests
     // The jobs of the Standard edition (Config.Edition "Standard"): the local database is the SQL CE stand-in's
     // Fendevo.sdf, made from Database/Fendevo.sql. MyDB and Config are shared statics, hence the collection.
     [Collection("Config file")]
-    public class StandardEditionTests : IDisposable
+    public partial class StandardEditionTests : IDisposable
     {
         readonly string _location = "S" + Guid.NewGuid().ToString("N").Substring(0, 7).ToUpper();
         readonly string _queue = ConfigurationManager.AppSettings["GPTransactionsFolder"];

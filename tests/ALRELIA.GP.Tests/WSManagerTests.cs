@@ -23,7 +23,7 @@ namespace ALRELIA.GP.Tests
     // the Standard edition's local database (Fendevo.sdf) get a location of their own; the server writes LiveSearch2's
     // hits into that database's SearchResult table.
     [Collection("Config file")]
-    public class WSManagerTests : IDisposable
+    public partial class WSManagerTests : IDisposable
     {
         readonly string _data = Path.Combine(Path.GetTempPath(), "WSManagerTests-" + Guid.NewGuid().ToString("N"));
         readonly string _queue = ConfigurationManager.AppSettings["GPTransactionsFolder"];
@@ -63,8 +63,14 @@ namespace ALRELIA.GP.Tests
         // the first column of the rows of a query on the server's store
         List<string> Stored(string sql)
         {
+            return Rows(Path.Combine(_data, "GlobalFendevo.db"), sql);
+        }
+
+        // the first column of the rows of a query on a SQLite file (a stand-in's store)
+        internal static List<string> Rows(string file, string sql)
+        {
             List<string> values = new List<string>();
-            using (SqliteConnection cn = new SqliteConnection("Data Source=" + Path.Combine(_data, "GlobalFendevo.db")))
+            using (SqliteConnection cn = new SqliteConnection("Data Source=" + file))
             {
                 cn.Open();
                 using (SqliteCommand cmd = new SqliteCommand(sql, cn))
