@@ -272,8 +272,8 @@ namespace ALRELIA.GP.gpIsiDevice
 
             cal_RollPPM = RollPPM;
             cal_PitchPPM = PitchPPM;
-            Settings.SaveConfig("Calibration RollPPM", cal_RollPPM.ToString());
-            Settings.SaveConfig("Calibration PitchPPM", cal_PitchPPM.ToString());
+            Settings.SaveConfig("Calibration_RollPPM", cal_RollPPM.ToString());
+            Settings.SaveConfig("Calibration_PitchPPM", cal_PitchPPM.ToString());
             Settings.CalibrationSpotWeight = (CalMR.SpotWeight + CalBC.SpotWeight) / 2;
 
             Thread.Sleep(1000);
@@ -441,8 +441,8 @@ namespace ALRELIA.GP.gpIsiDevice
 
             cal_RollPPM = RollPPM;
             cal_PitchPPM = PitchPPM;
-            Settings.SaveConfig("Calibration RollPPM", cal_RollPPM.ToString());
-            Settings.SaveConfig("Calibration PitchPPM", cal_PitchPPM.ToString());
+            Settings.SaveConfig("Calibration_RollPPM", cal_RollPPM.ToString());
+            Settings.SaveConfig("Calibration_PitchPPM", cal_PitchPPM.ToString());
             Settings.CalibrationSpotWeight = (horizontalScore1 + pitchScore + rawBottomRightScore1 + bottomscore + rawBottomLeftScore3 + pitchScore2 + rightScore3 + topscores) / 8;
             Logging.LogMessage("Jordan CalibrationSpotWeight: " + Settings.CalibrationSpotWeight);
             return success;

@@ -16,10 +16,14 @@
 //   a query's body is its payload; an executed command's body is 80.
 //   A command it does not know, or a value out of range, is rejected: 02 07 00 | 15 | command byte | checksum 03.
 //
-// Run: mono Scanner.exe [stateFile] [portFile] - prints the pseudo-terminal's path and writes it to portFile.
+// Run: mono Scanner.exe [stateFile] [portFile] [program [arguments]] - prints the pseudo-terminal's path and links
+// portFile to it (a fixed name for the program's port setting); given a program, runs it as its child process, which
+// inherits PtyModemLines (a Mono program there opens the port), and ends with it, with its exit code.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -61,9 +65,15 @@ namespace ALRELIA.GP.Stubs
         public static void Main(string[] args)
         {
             StandInScanner scanner = Start(args.Length > 0 ? args[0] : "scanner.state");
-            File.WriteAllText(args.Length > 1 ? args[1] : "scanner.port", scanner.DevicePath + "\n");
+            string portFile = args.Length > 1 ? args[1] : "scanner.port";
+            File.Delete(portFile);
+            symlink(scanner.DevicePath, portFile);
             Console.WriteLine(scanner.DevicePath);
-            Thread.Sleep(Timeout.Infinite);
+            if (args.Length < 3)
+                Thread.Sleep(Timeout.Infinite);
+            Process program = Process.Start(new ProcessStartInfo(args[2], string.Join(" ", args.Skip(3).Select(a => "\"" + a + "\""))) { UseShellExecute = false });
+            program.WaitForExit();
+            Environment.Exit(program.ExitCode);
         }
 
         /// <summary>
@@ -274,5 +284,6 @@ namespace ALRELIA.GP.Stubs
         [DllImport("libc")] private static extern int tcsetattr(int fd, int when, byte[] termios);
         [DllImport("libc")] private static extern void cfmakeraw([In, Out] byte[] termios);
         [DllImport("libc")] private static extern int rename(string from, string to);
+        [DllImport("libc")] private static extern int symlink(string target, string linkPath);
     }
 }

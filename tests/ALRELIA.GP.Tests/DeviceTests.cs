@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -374,6 +375,8 @@ namespace ALRELIA.GP.Tests
                 rig.Show(rig.StoneA);
                 IsiDeviceManager.EnableMotor(true);
                 Assert.True(rig.Aligner.Calibrate());
+                // its pixels per step are kept under the keys the next start reads
+                Assert.Equal(AutoAlignManager.cal_RollPPM.ToString(), ConfigurationManager.AppSettings["Calibration_RollPPM"]);
                 AutoAlignManager.updateAutoAlignSettings(AutoAlignMode.Center, null);
                 // its blocks were laid out for another gimbal: seen through this one they do not agree
                 Exception ex = Assert.Throws<Exception>(() => rig.Aligner.AutoAlign(false, false));
