@@ -566,6 +566,7 @@ namespace ALRELIA.GP.Logic.Managers
                 int TotalBrightness = 0;
                 LPManager.CalculateScores_BLOB(bitmaps[0], ref TotalNumSpots, ref TotalBrightness);
                 LP_cmd.Parameters.Add(MyDB.GetSqlParameter("@TotalNumSpots", TotalNumSpots));
+                LP_cmd.Parameters.Add(MyDB.GetSqlParameter("@TotalBrightness", TotalBrightness));
 
                 int TotalNumSpots1 = 0;
                 int TotalBrightness1 = 0;
