@@ -5,7 +5,8 @@
 // @@identity -> last_insert_rowid(), [db].[dbo]. / dbo. prefixes dropped, N'..' -> '..', '+' next to a string literal
 // -> '||', statements run together without ';' are separated, UPDATE t SET ... FROM t -> UPDATE t SET ...;
 // in CREATE TABLE: (max) dropped, int IDENTITY(s,i) [PRIMARY KEY] -> INTEGER PRIMARY KEY AUTOINCREMENT, character
-// columns get COLLATE NOCASE (SQL Server compares text without case), CLUSTERED/NONCLUSTERED dropped.
+// columns get COLLATE NOCASE (SQL Server compares text without case), CLUSTERED/NONCLUSTERED dropped, and a table's
+// decimal(p,s) columns are rounded to their scale after each insert and update (triggers), as SQL Server stores them.
 // The other type names (nvarchar(n), decimal(p,s), bit, datetime, int, float, varbinary, image) stay as they are:
 // Mono.Data.Sqlite hands values back typed by the declared name (decimal, bool, DateTime, int, byte[]).
 using System.Collections.Generic;
@@ -292,6 +293,7 @@ namespace System.Data.SqlServerCe
                     open++;
                 int close = Closing(t, open);
                 int depth = 0;
+                List<string> scaled = new List<string>();
                 for (int k = open; k < close; k++)
                 {
                     if (Is(t, k, "("))
@@ -308,6 +310,8 @@ namespace System.Data.SqlServerCe
                         typeEnd = Closing(t, n);
                     if (Array.Exists(TextTypes, x => Is(t, k, x)) && Prev(t, k) >= 0 && (t[Prev(t, k)].Kind == 'b' || t[Prev(t, k)].Kind == 'w'))
                         t[typeEnd].After += " COLLATE NOCASE";
+                    else if ((Is(t, k, "decimal") || Is(t, k, "numeric")) && typeEnd > k && Is(t, Prev(t, Prev(t, typeEnd)), ","))
+                        scaled.Add(t[Prev(t, k)].Text + " = round(" + t[Prev(t, k)].Text + ", " + t[Prev(t, typeEnd)].Text + ")");
                     else if (Is(t, k, "identity"))
                     {
                         t[Prev(t, k)].Text = "INTEGER";
@@ -319,6 +323,10 @@ namespace System.Data.SqlServerCe
                                 Blank(t, m, Next(t, m));
                     }
                 }
+                string table = t[Prev(t, open)].Text, round = " ON " + table + " BEGIN UPDATE " + table + " SET " + string.Join(", ", scaled) + " WHERE rowid = new.rowid; END";
+                if (scaled.Count > 0)
+                    t[close].After += "; CREATE TRIGGER [" + table.Trim('[', ']') + "_scale_insert] AFTER INSERT" + round
+                        + "; CREATE TRIGGER [" + table.Trim('[', ']') + "_scale_update] AFTER UPDATE" + round;
                 i = close;
             }
         }
