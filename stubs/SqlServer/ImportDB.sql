@@ -61,3 +61,13 @@ GO
 INSERT INTO StandInProcedures (Name, Body) VALUES ('usp_FendeVo',
   'SELECT Shape, Weight, ReportNumber, Length, Width, Depth, Lab AS ReportLab FROM vFendevo WHERE StockNumber = @ItemId')
 GO
+-- AGA3's stock tables (ImportManager.GetImportDataforAGA3); its function dbo.SplitMeasurements is the stand-in's own (SqlServer.cs)
+CREATE TABLE parcels (stockno nvarchar(50) NOT NULL PRIMARY KEY, weight decimal(18,3) NULL, Shape nvarchar(50) NULL, mm_size nvarchar(50) NULL)
+GO
+CREATE TABLE pargia (stockno nvarchar(50) NOT NULL, ndefault bit NOT NULL, weight decimal(18,3) NULL, certno nvarchar(50) NULL,
+  size nvarchar(50) NULL, [by] nvarchar(10) NULL)
+GO
+CREATE TABLE shape (shape nvarchar(50) NOT NULL PRIMARY KEY, AlternateShapeFendeVo nvarchar(50) NULL)
+GO
+CREATE TABLE Codes (code nvarchar(10) NOT NULL, [type] nvarchar(10) NOT NULL, [desc] nvarchar(50) NULL)
+GO

@@ -4,9 +4,11 @@
 // stand-in (TSqlToSqlite). SQL logins are the "name=password" lines of logins.txt in the data folder.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Data.SqlServerCe;
 using Mono.Data.Sqlite;
@@ -17,6 +19,11 @@ namespace SqlServerStub
     {
         static TcpListener _listener;
         static readonly List<TcpClient> _clients = new List<TcpClient>();
+
+        static SqlServer()
+        {
+            SqliteFunction.RegisterFunction(typeof(SplitMeasurements));
+        }
 
         public static int Main(string[] args)
         {
@@ -140,6 +147,20 @@ namespace SqlServerStub
             SqliteConnection cn = new SqliteConnection("Data Source=" + file + ";Default Timeout=30");
             cn.Open();
             return cn;
+        }
+    }
+
+    /// <summary>The table-valued function dbo.SplitMeasurements(text) of a location's stock database (AGA3), which gives a
+    /// measurement such as "6.50 x 6.45 x 3.98" as one row (Length, Width, Depth: its first, second and third number);
+    /// called as SplitMeasurements(text, 'column') once CROSS APPLY is translated (TSqlToSqlite).</summary>
+    [SqliteFunction(Name = "SplitMeasurements", Arguments = 2, FuncType = FunctionType.Scalar)]
+    class SplitMeasurements : SqliteFunction
+    {
+        public override object Invoke(object[] args)
+        {
+            MatchCollection numbers = Regex.Matches(Convert.ToString(args[0]), @"\d+(?:\.\d+)?");
+            int n = Array.IndexOf(new[] { "length", "width", "depth" }, Convert.ToString(args[1]).ToLowerInvariant());
+            return n >= 0 && n < numbers.Count ? (object)double.Parse(numbers[n].Value, CultureInfo.InvariantCulture) : null;
         }
     }
 }

@@ -241,7 +241,11 @@ namespace SqlServerStub
             if (proc == "sp_executesql")
             {
                 sql = (string)parameters[0].Value;      // then the parameter declarations, then the parameters
+                MatchCollection declared = Regex.Matches(parameters.Count > 1 ? parameters[1].Value as string ?? "" : "", @"@\w+");
                 parameters.RemoveRange(0, Math.Min(2, parameters.Count));
+                for (int i = 0; i < parameters.Count && i < declared.Count; i++)
+                    if (parameters[i].ParameterName.Length == 0)  // sent unnamed (FreeTDS): named by their declarations, in order
+                        parameters[i].ParameterName = declared[i].Value;
             }
             else
             {
@@ -267,6 +271,7 @@ namespace SqlServerStub
             using (SqliteCommand cmd = _db.CreateCommand())
             {
                 cmd.CommandText = "SELECT Body FROM StandInProcedures WHERE Name = @name";
+                cmd.Transaction = _tran;
                 cmd.Parameters.Add(new SqliteParameter("@name", name));
                 try
                 {
@@ -277,6 +282,22 @@ namespace SqlServerStub
                     return null;
                 }
             }
+        }
+
+        /// <summary>A statement that calls a stored procedure, "[EXEC] name arg, ..." (as FreeTDS's ODBC driver sends "name ?"):
+        /// the procedure's statement, its parameters (in the order they first appear there) replaced by the arguments; else null.</summary>
+        string ProcedureCall(string tsql)
+        {
+            Match call = Regex.Match(tsql, @"^\s*(?:exec(?:ute)?\s+)?([\w.\[\]]+)(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            string body = call.Success ? ProcedureBody(Regex.Replace(call.Groups[1].Value, @"^.*\.|[\[\]]", "")) : null;
+            if (body == null)
+                return null;
+            MatchCollection args = Regex.Matches(call.Groups[2].Value, @"N?'(?:[^']|'')*'|[^,\s;][^,;]*");
+            Dictionary<string, string> byName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (Match name in Regex.Matches(body, @"(?<!@)@\w+"))
+                if (!byName.ContainsKey(name.Value) && byName.Count < args.Count)
+                    byName[name.Value] = args[byName.Count].Value.Trim();
+            return Regex.Replace(body, @"(?<!@)@\w+", m => byName.ContainsKey(m.Value) ? byName[m.Value] : m.Value);
         }
 
         void TransactionRequest(byte[] msg)
@@ -327,7 +348,7 @@ namespace SqlServerStub
             {
                 using (SqliteCommand cmd = _db.CreateCommand())
                 {
-                    cmd.CommandText = TSqlToSqlite.Translate(tsql);
+                    cmd.CommandText = TSqlToSqlite.Translate(ProcedureCall(tsql) ?? tsql);
                     cmd.Transaction = _tran;
                     cmd.Parameters.AddRange(parameters.ToArray());
                     using (SqliteDataReader reader = cmd.ExecuteReader())

@@ -3,7 +3,8 @@
 // Translates: TOP n / TOP (n) -> LIMIT n (also in sub-queries), IF [NOT] EXISTS (...) SELECT ... ELSE SELECT ...
 // -> SELECT CASE WHEN ..., getdate() -> datetime('now','localtime'), ISNULL -> IFNULL, LEN -> LENGTH,
 // @@identity -> last_insert_rowid(), [db].[dbo]. / dbo. prefixes dropped, N'..' -> '..', '+' next to a string literal
-// -> '||', statements run together without ';' are separated, UPDATE t SET ... FROM t -> UPDATE t SET ...;
+// -> '||', statements run together without ';' are separated, UPDATE t SET ... FROM t -> UPDATE t SET ...,
+// CROSS APPLY f(args) m -> dropped, f(args, 'col') in place of each m.col (the stand-in registers f);
 // in CREATE TABLE: (max) dropped, int IDENTITY(s,i) [PRIMARY KEY] -> INTEGER PRIMARY KEY AUTOINCREMENT, character
 // columns get COLLATE NOCASE (SQL Server compares text without case), CLUSTERED/NONCLUSTERED dropped.
 // The other type names (nvarchar(n), decimal(p,s), bit, datetime, int, float, varbinary, image) stay as they are:
@@ -40,6 +41,7 @@ namespace System.Data.SqlServerCe
                 return tsql;
             List<Token> t = Tokenize(TranslateIfExists(tsql));
             TranslateWords(t);
+            TranslateApply(t);
             TranslateTop(t);
             TranslateStatements(t);
             TranslateCreateTable(t);
@@ -217,6 +219,28 @@ namespace System.Data.SqlServerCe
                 int p = Prev(t, i), n = Next(t, i);
                 if (Is(t, i, "+") && ((p >= 0 && t[p].Kind == 's') || (n >= 0 && t[n].Kind == 's')))
                     t[i].Text = "||";
+            }
+        }
+
+        // CROSS APPLY f(args) [AS] m -> dropped, each m.col -> f(args, 'col'): a table-valued function of one row, as the
+        // scalar function of two arguments that the stand-in registers under its name
+        static void TranslateApply(List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                int apply = Next(t, i), name = Next(t, apply), open = Next(t, name);
+                if (!Is(t, i, "cross") || !Is(t, apply, "apply") || !Is(t, open, "("))
+                    continue;
+                int close = Closing(t, open), alias = Next(t, close);
+                alias = Is(t, alias, "as") ? Next(t, alias) : alias;
+                string call = t[name].Text.Trim('[', ']') + "(" + Join(t, open + 1, close) + ", '", aliasName = t[alias].Text.Trim('[', ']');
+                Blank(t, i, alias);
+                for (int k = 0; k + 2 < t.Count; k++)
+                    if (IsName(t, k, aliasName) && Is(t, k + 1, ".") && (t[k + 2].Kind == 'w' || t[k + 2].Kind == 'b'))
+                    {
+                        t[k].Text = call + t[k + 2].Text.Trim('[', ']') + "')";
+                        Blank(t, k + 1, k + 2);
+                    }
             }
         }
 
