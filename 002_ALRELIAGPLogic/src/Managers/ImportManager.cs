@@ -839,6 +839,9 @@ namespace ALRELIA.GP.Logic.Managers
 
             if (_adr.Read())
             {
+                _data = new ImportData { shapeObject = DataManager.GetShapeObject((string)_adr["shape"]), weight = decimal.Parse(_adr["weight"].ToString()),
+                    CertNo = _adr["CertNumber"].ToString(), dim1 = decimal.Parse(_adr["Dim1"].ToString()), dim2 = decimal.Parse(_adr["Dim2"].ToString()),
+                    depth = decimal.Parse(_adr["Dim3"].ToString()), ReportLab = _adr["ReportLab"].ToString() };
             }
 
             _adr.Close();
