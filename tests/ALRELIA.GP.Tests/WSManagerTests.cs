@@ -103,7 +103,7 @@ namespace ALRELIA.GP.Tests
         }
 
         // a stone as DataManager.SaveRecord sends it
-        static FendevoInfo Stone(string diamondCode, Bitmap fingerprint)
+        internal static FendevoInfo Stone(string diamondCode, Bitmap fingerprint)
         {
             SourceItem item = Features(fingerprint);
             MemoryStream bmp = new MemoryStream();
