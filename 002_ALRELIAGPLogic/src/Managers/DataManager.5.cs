@@ -470,7 +470,7 @@ namespace ALRELIA.GP.Logic.Managers
 
                     MemoryStream ms5 = new MemoryStream();
                     RawImageCorrected.Save(ms5, System.Drawing.Imaging.ImageFormat.Bmp);
-                    gemp.RawImageCorrected = ms5.ToArray();
+                    gemp2.RawImageCorrected = ms5.ToArray();
                     if (Config.LocationCode != "FBI1")
                         WSManager.SaveFendevo_New(gemp, gemp2);
                 }
