@@ -53,7 +53,7 @@ CREATE TABLE CustomerEmailAddress (CustomerId int NOT NULL, Email nvarchar(100) 
 GO
 CREATE TABLE tblStockMst (ItemCD nvarchar(50) NOT NULL PRIMARY KEY, LastVerifiedDate datetime NULL, IsRegisteredInDevice bit NOT NULL DEFAULT 0)
 GO
-CREATE TABLE g_diamond (barcode nvarchar(50) NOT NULL, certnumber int NULL, JewelryItem nvarchar(50) NULL)
+CREATE TABLE g_diamond (barcode nvarchar(50) NOT NULL, certnumber int NULL, JewelryItem nvarchar(50) NULL, date_modified datetime NULL)
 GO
 INSERT INTO StandInProcedures (Name, Body) VALUES ('sp_GetImportData',
   'SELECT Shape AS shape, Weight AS weight, ReportNumber AS CertNumber, Dimension1 AS Dim1, Dimension2 AS Dim2, Depth AS Dim3, ReportLab, LotNumber, RoughID, RoughWeight FROM ImportedData WHERE StoneNumber = @itemID')
