@@ -1,4 +1,3 @@
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -22,18 +21,10 @@ namespace ALRELIA.GP.Tests
             string db = Database("ImportDB");
             Use("AutoImportByView", "false");
             if (sql.Length > 0)
-                ImportRows(db, sql);
+                Run(db, sql);
             return db;
         }
 
-        static void ImportRows(string connection, string sql)
-        {
-            using (SqlConnection cn = new SqlConnection(connection))
-            {
-                cn.Open();
-                new SqlCommand(sql, cn).ExecuteNonQuery();
-            }
-        }
 
         static ImportData ImportAt(string location, string stone, bool odbc = false)
         {
@@ -79,7 +70,7 @@ namespace ALRELIA.GP.Tests
             const string row = @"INSERT INTO FENDEVOSVIEW ([Stock Number], Shape, Weight, [Report Number], [Lab Report], Length, Width, Depth)
                 VALUES ('E1', 'Round Brilliant', 1.5, 'R1', 'HRD', 7.4, 7.38, 4.5)";
             StockRows(row);
-            ImportRows(Database("Easysoft"), row);
+            Run(Database("Easysoft"), row);
             foreach (string location in new[] { "BEL1", "XLD1", "BDL1", "KGK1" })
                 AssertStone(ImportAt(location, "E1"), "Round Brilliant", 1.5m, "R1", "HRD", 7.4m, 7.38m, 4.5m);
         }
@@ -152,9 +143,9 @@ namespace ALRELIA.GP.Tests
         public void NyLocationsAskTheLabFirst()
         {
             StockRows("INSERT INTO ImportedData (StoneNumber, Shape, Weight, ReportNumber, ReportLab, Dimension1, Dimension2, Depth) VALUES ('B2', 'Oval', 1, 'R8', 'IGI', 8, 6, 4)");
-            ImportRows(Database("GCALDB"), @"INSERT INTO g_diamond (barcode, service, certnumber, BN_Report_Number) VALUES
+            Run(Database("GCALDB"), @"INSERT INTO g_diamond (barcode, service, certnumber, BN_Report_Number) VALUES
                 ('B1', 'Alreza grading', 555, 'OLD'), ('A0', 'Alreza', 555, '2141'), ('B2', 'Lab Grown report', 556, NULL)");
-            ImportRows(Database("ALRELIAGrading"), @"INSERT INTO lv_sta_GIAinfo VALUES ('2141', 'GIA', 'Princess', 5.2, 5.1, 3.6, 0.9)");
+            Run(Database("ALRELIAGrading"), @"INSERT INTO lv_sta_GIAinfo VALUES ('2141', 'GIA', 'Princess', 5.2, 5.1, 3.6, 0.9)");
             Assert.Equal("2141", ImportManager.GetHistoryReportNumber("555"));
             foreach (string location in new[] { "NY02", "NY04" })
             {
@@ -217,7 +208,7 @@ namespace ALRELIA.GP.Tests
             // the country lookup copies the opened connection's string: a SQL login's must keep its password
             string customers = Database("ALRELIACustomer") + ";Persist Security Info=True";
             Use("ALRELIACustomerConnectionString", customers);
-            ImportRows(customers, @"INSERT INTO Customer ([No.], Name, Address, City, [Country Code], [Phone No.], [E-Mail]) VALUES
+            Run(customers, @"INSERT INTO Customer ([No.], Name, Address, City, [Country Code], [Phone No.], [E-Mail]) VALUES
                 ('N1', 'Ana Maria Costa', 'Hauptstr. 1', 'Berlin', 'DE', '+49 1', 'ana@example.com'), ('N2', 'Al Smith', '2 Oak', 'Reno', 'US', '1', 'al@example.com');
                 INSERT INTO Countries VALUES ('DE', 'GERMANY')");
             string[] c7 = { "C7", "Anna", "Lee", "1 Main St", "Apt 2", "Denver", "CO", "80202", "USA", "303-555", "anna@example.com" };

@@ -33,11 +33,6 @@ namespace ALRELIA.GP.Tests
             return scan;
         }
 
-        // the first column of a query on one of the stand-in's databases
-        List<string> Rows(string database, string sql)
-        {
-            return WSManagerTests.Rows(Path.Combine(_data, database + ".db"), sql);
-        }
 
         // At NY02 SynGPLP writes the scan's grades and totals into its row (a grade missing: a warning, nothing written);
         // the scan reaches the Fendevo server, whose record grades as the local one (CalCulateLPDataFromGlobla);
@@ -52,12 +47,12 @@ namespace ALRELIA.GP.Tests
                 + "LP_TotalLightReturn || ',' || LP_TotalScintillationScore || ',' || LP_TotalSymScore FROM LightPerformance";
             string[] written = { "Excellent,Fair,Excellent," + scan.getTotalNumSpots() + "," + scan.getTotalBrightness() + "," + scan.getRotationalSymScore().ToString("0.00000") };
             Assert.Equal(new[] { "EXCELLENT", "FAIR", "EXCELLENT" }, new[] { scan.LightReturnScale, scan.OpticalSymmetryScale, scan.ScintillationScale });
-            Assert.Equal(written, Rows("Fendevo", grades));
+            Assert.Equal(written, In("Fendevo", grades));
             List<string> shown = new List<string>();
             using (DeviceTests.Answer("MessageBoxForm", "OK", shown))
                 DataManager.SynGPLP("NY-1", "", "GOOD", "GOOD", "1", "2", "0.5");
             Assert.Equal(new[] { "Warning !" }, shown);
-            Assert.Equal(written, Rows("Fendevo", grades));
+            Assert.Equal(written, In("Fendevo", grades));
 
             List<string> sent = null;
             for (int i = 0; i < 100 && (sent = WSManagerTests.Rows(ServerStore, "SELECT DiamondCode FROM GlobalLightPerformance")).Count == 0; i++, Thread.Sleep(100))
@@ -70,10 +65,10 @@ namespace ALRELIA.GP.Tests
             DataManager.SinkLPData(code, "Round Brilliant", "Round", "NY-1", 1.02m);
             int spots = 0, light = 0;
             LPManager.CalculateScores_BLOB(scan.getRawImage(0), ref spots, ref light);
-            Assert.Equal(new[] { "NY-1,1.02," + spots + "," + light }, Rows("Fendevo", "SELECT StoneNumber || ',' || Weight || ',' || TotalNumSpots || ',' || TotalBrightness FROM LightPerformance WHERE RecordID = 2"));
-            Assert.Equal(new[] { "1,1" }, Rows("Fendevo", "SELECT COUNT(DISTINCT ImgCENTER) || ',' || COUNT(DISTINCT ImgTC) FROM LightPerformance"));
+            Assert.Equal(new[] { "NY-1,1.02," + spots + "," + light }, In("Fendevo", "SELECT StoneNumber || ',' || Weight || ',' || TotalNumSpots || ',' || TotalBrightness FROM LightPerformance WHERE RecordID = 2"));
+            Assert.Equal(new[] { "1,1" }, In("Fendevo", "SELECT COUNT(DISTINCT ImgCENTER) || ',' || COUNT(DISTINCT ImgTC) FROM LightPerformance"));
             DataManager.updateLP_Printed(code);
-            Assert.Equal(new[] { "True", "True" }, Rows("Fendevo", "SELECT Printed FROM LightPerformance"));
+            Assert.Equal(new[] { "True", "True" }, In("Fendevo", "SELECT Printed FROM LightPerformance"));
         }
 
         // The global database holds the location's scan: getLPData_Local reads it back graded, SynLPProcesseddata writes
@@ -99,7 +94,7 @@ namespace ALRELIA.GP.Tests
             Assert.Equal(new object[] { scan.getTotalNumSpots(), scan.getTotalBrightness(), scan.LightReturnScale, scan.OpticalSymmetryScale, scan.ScintillationScale },
                 new object[] { stored.getTotalNumSpots(), stored.getTotalBrightness(), stored.LightReturnScale, stored.OpticalSymmetryScale, stored.ScintillationScale });
             DataManager.SynLPProcesseddata(code);
-            Assert.Equal(new[] { scan.getTotalNumSpots() + "," + scan.getTotalBrightness() }, Rows("GlobalFendevo", "SELECT TotalNumberSpot || ',' || TotalBrightness FROM GlobalLightPerformance"));
+            Assert.Equal(new[] { scan.getTotalNumSpots() + "," + scan.getTotalBrightness() }, In("GlobalFendevo", "SELECT TotalNumberSpot || ',' || TotalBrightness FROM GlobalLightPerformance"));
 
             using (SqlConnection lab = new SqlConnection(Database("GCALDB")))
             {

@@ -13,14 +13,6 @@ namespace ALRELIA.GP.Tests
     // Stones downloaded from the server saved here, the reads of stored stones, and the lookups that only SQL Server takes
     public partial class SqlServerJobsTests
     {
-        void Run(string connection, string sql)
-        {
-            using (SqlConnection cn = new SqlConnection(connection))
-            {
-                cn.Open();
-                new SqlCommand(sql, cn).ExecuteNonQuery();
-            }
-        }
 
         [Fact]
         public void DownloadedStonesAreSavedOnceAndReadBack()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -35,20 +34,6 @@ namespace ALRELIA.GP.Tests
             }
         }
 
-        /// <summary>The first column of a query on one of the stand-in's databases (its SQLite file).</summary>
-        List<string> In(string database, string sql)
-        {
-            return WSManagerTests.Rows(Path.Combine(_data, database + ".db"), sql);
-        }
-
-        static void Run(string connection, string sql)
-        {
-            using (SqlConnection cn = new SqlConnection(connection))
-            {
-                cn.Open();
-                new SqlCommand(sql, cn).ExecuteNonQuery();
-            }
-        }
 
         /// <summary>The server up, anna logged in, two stones of TST5 on the server.</summary>
         void TST5SentTwoStones()

@@ -128,6 +128,22 @@ namespace ALRELIA.GP.Tests
 
         string ServerStore { get { return Path.Combine(_data, "server", "GlobalFendevo.db"); } }
 
+        /// <summary>Runs sql on one of the stand-in's databases.</summary>
+        static void Run(string connection, string sql)
+        {
+            using (SqlConnection cn = new SqlConnection(connection))
+            {
+                cn.Open();
+                new SqlCommand(sql, cn).ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>The first column of a query on one of the stand-in's databases (its SQLite file).</summary>
+        List<string> In(string database, string sql)
+        {
+            return WSManagerTests.Rows(Path.Combine(_data, database + ".db"), sql);
+        }
+
         static string RepoRoot()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
