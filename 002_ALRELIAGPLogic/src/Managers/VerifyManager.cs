@@ -49,7 +49,7 @@ namespace ALRELIA.GP.Logic.Managers
             IDbConnection conn = MyDB.GetSqlConnection();
             conn.Open();
 
-            IDbCommand command = new SqlCommand();
+            IDbCommand command = MyDB.GetSqlCommand();
 
             #region local gp
             try
