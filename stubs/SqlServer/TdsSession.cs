@@ -234,7 +234,7 @@ namespace SqlServerStub
             {
                 string name = Encoding.Unicode.GetString(msg, pos + 1, msg[pos] * 2);
                 pos += 1 + msg[pos] * 2 + 1;           // name, status flags
-                parameters.Add(new SqliteParameter(name, ReadValue(msg, ref pos) ?? DBNull.Value));
+                parameters.Add(new SqliteParameter(name.Trim(), ReadValue(msg, ref pos) ?? DBNull.Value));
             }
 
             string sql;
