@@ -23,19 +23,14 @@ namespace ALRELIA.GP.Tests
             using (SqlConnection cn = new SqlConnection(Database("EuroGRS")))
             {
                 cn.Open();
-                SqlCommand insert = new SqlCommand(@"INSERT INTO Components (ComponentId, RegistrationId, OutletCode, IsiComponentNumber, Shape,
-                    Weight, Dimension1, Dimension2, Depth, FendevoedOn, FendevoImage, ScannerSerialNumber) VALUES
-                    (@id, @code, @outlet, @id + 10, 'Round Brilliant', 1.5, 7.1, 7.2, 4.3, '2015-03-04', @image, 'GP-OLD')", cn);
-                foreach (object[] component in new[] { new object[] { 1, "BNY1-1", "BNY1", Stored(bny) }, new object[] { 2, "BNY1-2", "BNY1", new byte[60] },
-                    new object[] { 3, "CSA1-52", "CSA1", Stored(csa) } })
-                {
-                    insert.Parameters.Clear();
-                    insert.Parameters.AddWithValue("@id", component[0]);
-                    insert.Parameters.AddWithValue("@code", component[1]);
-                    insert.Parameters.AddWithValue("@outlet", component[2]);
-                    insert.Parameters.AddWithValue("@image", component[3]);
-                    insert.ExecuteNonQuery();
-                }
+                SqlCommand insert = new SqlCommand(@"INSERT INTO Components (ComponentId, RegistrationId, OutletCode, IsiComponentNumber, Shape, Weight,
+                    Dimension1, Dimension2, Depth, FendevoedOn, FendevoImage) VALUES (1, 'BNY1-1', 'BNY1', 11, 'Round Brilliant', 1.5, 7.1, 7.2, 4.3,
+                    '2015-03-04', @bny), (2, 'BNY1-2', 'BNY1', 12, 'Round Brilliant', 1.5, 7.1, 7.2, 4.3, '2015-03-04', @none),
+                    (3, 'CSA1-52', 'CSA1', 13, 'Round Brilliant', 1.5, 7.1, 7.2, 4.3, '2015-03-04', @csa)", cn);
+                insert.Parameters.AddWithValue("@bny", Stored(bny));
+                insert.Parameters.AddWithValue("@none", new byte[60]);
+                insert.Parameters.AddWithValue("@csa", Stored(csa));
+                insert.ExecuteNonQuery();
             }
 
             Migration.Migrate();
