@@ -47,7 +47,7 @@ namespace ALRELIA.GP.Tests
             return stoneNumber;
         }
 
-        static byte[] Bmp(Image image)
+        internal static byte[] Bmp(Image image)
         {
             MemoryStream ms = new MemoryStream();
             image.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);

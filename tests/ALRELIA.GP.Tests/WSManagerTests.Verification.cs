@@ -54,11 +54,11 @@ namespace ALRELIA.GP.Tests
             Assert.True(VerifyManager.RecordExists(stone, location));
             VerifyRecord last = VerifyManager.GetVerifyRecord(stone, location);
             Assert.Equal(new object[] { 95, "MATCH", "again", user }, new object[] { last.VerifyPerc, last.VerifyResult, last.Comments, last.VerifiedBy });
-            Assert.Equal(Bmp(front), Bmp(last.VerifyImage));
+            Assert.Equal(StandardEditionTests.Bmp(front), StandardEditionTests.Bmp(last.VerifyImage));
             Assert.Null(last.VerifyImage180);
             Assert.Equal(last.VerifiedOn, VerifyManager.GetLastVerifyRecordDate(stone, location));
             VerifyRecord atTime = VerifyManager.GetVerifyRecord(stone, location, last.VerifiedOn.ToString());
-            Assert.Equal(Bmp(back), Bmp(atTime.VerifyImage180));
+            Assert.Equal(StandardEditionTests.Bmp(back), StandardEditionTests.Bmp(atTime.VerifyImage180));
 
             var recent = VerifyManager.GetRecentRecords(5, user);
             Assert.Equal(new[] { stone + " Round Brilliant Round 1.25", stone + " Round Brilliant Round 1.25" },
@@ -69,13 +69,6 @@ namespace ALRELIA.GP.Tests
             Assert.False(VerifyManager.RecordExists(stone, "NONE"));
             Assert.Null(VerifyManager.GetVerifyRecord(location + "X", location));
             Assert.Equal(default(DateTime), VerifyManager.GetLastVerifyRecordDate(location + "X", location));
-        }
-
-        static byte[] Bmp(Image image)
-        {
-            System.IO.MemoryStream ms = new System.IO.MemoryStream();
-            image.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
-            return ms.ToArray();
         }
     }
 }
