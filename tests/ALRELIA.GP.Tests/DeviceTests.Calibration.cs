@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Threading;
 using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.gpIsiDevice;
 using ALRELIA.GP.Logic;
@@ -50,12 +49,7 @@ namespace ALRELIA.GP.Tests
                     Settings.ScannerSerialNumber, "26", "PC1", "", false, "", "", power, 495);
                 DataManager.SendCalibration();
 
-                List<string> sent = null;
-                for (int i = 0; i < 100 && (sent = WSManagerTests.Rows(store, "SELECT DiamondCode || ' ' || GPSerialNumber || ' ' || VerifyPerc FROM GlobalVerification WHERE IsCalibration = 1")).Count == 0; i++)
-                {
-                    Thread.Sleep(100);
-                    GPDeserializer.GoEvent.Set();
-                }
+                List<string> sent = WSManagerTests.Arrived(store, "SELECT DiamondCode || ' ' || GPSerialNumber || ' ' || VerifyPerc FROM GlobalVerification WHERE IsCalibration = 1");
                 string[] row = Assert.Single(sent).Split(' ');
                 Assert.Equal(new[] { location + "-1000", Settings.ScannerSerialNumber }, new[] { row[0], row[1] });
                 Assert.InRange(int.Parse(row[2]), 90, 100);

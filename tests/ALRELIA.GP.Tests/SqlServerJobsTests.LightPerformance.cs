@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Threading;
 using ALRELIA.GP.gpIsiDevice;
 using ALRELIA.GP.Logic;
 using ALRELIA.GP.Logic.Entities;
@@ -54,10 +53,7 @@ namespace ALRELIA.GP.Tests
             Assert.Equal(new[] { "Warning !" }, shown);
             Assert.Equal(written, In("Fendevo", grades));
 
-            List<string> sent = null;
-            for (int i = 0; i < 100 && (sent = WSManagerTests.Rows(ServerStore, "SELECT DiamondCode FROM GlobalLightPerformance")).Count == 0; i++, Thread.Sleep(100))
-                GPDeserializer.GoEvent.Set();
-            Assert.Equal(new[] { code }, sent);
+            Assert.Equal(new[] { code }, WSManagerTests.Arrived(ServerStore, "SELECT DiamondCode FROM GlobalLightPerformance"));
             LPData global = DataManager.CalCulateLPDataFromGlobla(WSManager.GetLPRecord(code), "Round");
             Assert.Equal(new object[] { scan.getTotalNumSpots(), scan.getTotalBrightness(), scan.LightReturnScale, scan.OpticalSymmetryScale, scan.ScintillationScale },
                 new object[] { global.getTotalNumSpots(), global.getTotalBrightness(), global.LightReturnScale, global.OpticalSymmetryScale, global.ScintillationScale });

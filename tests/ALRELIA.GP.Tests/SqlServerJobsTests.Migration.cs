@@ -3,10 +3,8 @@ using System.Data.SqlClient;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Threading;
 using ALRELIA.GP.GPMATCH.GPMATCH;
 using ALRELIA.GP.Logic.Managers;
-using ALRELIA.GP.Logic.Managers.WS;
 using Xunit;
 
 namespace ALRELIA.GP.Tests
@@ -48,12 +46,7 @@ namespace ALRELIA.GP.Tests
             item.CreateAllShadows(0);
             Assert.Equal(item.raysList.ToArray(), DataManager.GetGPRecord_by_diamondID("CSA1-52").DistinctRays);
             string sent = "SELECT LocationCode || ' ' || StockNumber || ' ' || NbNeurons FROM GlobalFendevo WHERE DiamondCode = 'CSA1-52'";
-            for (int i = 0; i < 100 && WSManagerTests.Rows(ServerStore, sent).Count == 0; i++)
-            {
-                Thread.Sleep(100);
-                GPDeserializer.GoEvent.Set();
-            }
-            Assert.Equal(new[] { "NY02 3 " + item.blobMap.blobs.Length }, WSManagerTests.Rows(ServerStore, sent));
+            Assert.Equal(new[] { "NY02 3 " + item.blobMap.blobs.Length }, WSManagerTests.Arrived(ServerStore, sent));
         }
 
         // a fingerprint's bytes as the registration databases keep them: ConfigManager.BitmapExtraBytes before a BMP

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.Logic.Managers;
 using ALRELIA.GP.Logic.Managers.WS;
 using ALRELIA.GP.Web.FendevoServer;
@@ -27,11 +25,7 @@ namespace ALRELIA.GP.Tests
             front.GpImage = ConfigManager.BitmapExtraBytes.Concat(front.GpImage).ToArray();
             back.GpImage = ConfigManager.BitmapExtraBytes.Concat(back.GpImage).ToArray();
             WSManager.SaveFendevo_New(front, back);
-            for (int i = 0; i < 200 && Directory.GetFiles(Settings.Get("GPTransactionsFolder"), "*.xml").Length > 0; i++)
-            {
-                Thread.Sleep(100);
-                GPDeserializer.GoEvent.Set();
-            }
+            WSManagerTests.AllSent();
         }
 
 

@@ -26,7 +26,7 @@ namespace ALRELIA.GP.Tests
     public partial class WSManagerTests : IDisposable
     {
         readonly string _data = Path.Combine(Path.GetTempPath(), "WSManagerTests-" + Guid.NewGuid().ToString("N"));
-        readonly string _queue = ConfigurationManager.AppSettings["GPTransactionsFolder"];
+        static readonly string _queue = ConfigurationManager.AppSettings["GPTransactionsFolder"];
 
         public WSManagerTests()
         {
@@ -44,13 +44,13 @@ namespace ALRELIA.GP.Tests
             Directory.Delete(_data, true);
         }
 
-        int Queued()
+        static int Queued()
         {
             return Directory.GetFiles(_queue, "*.xml").Length;
         }
 
         // waits for the sender to empty the queue; an item that failed for want of an earlier one is tried again
-        bool AllSent()
+        internal static bool AllSent()
         {
             for (int i = 0; i < 200 && Queued() > 0; i++)
             {
@@ -58,6 +58,19 @@ namespace ALRELIA.GP.Tests
                 GPDeserializer.GoEvent.Set();
             }
             return Queued() == 0;
+        }
+
+        // the rows of a query on a stand-in's store once the queue's sender delivered them (woken meanwhile)
+        internal static List<string> Arrived(string file, string sql)
+        {
+            List<string> rows = Rows(file, sql);
+            for (int i = 0; i < 100 && rows.Count == 0; i++)
+            {
+                Thread.Sleep(100);
+                GPDeserializer.GoEvent.Set();
+                rows = Rows(file, sql);
+            }
+            return rows;
         }
 
         // the first column of the rows of a query on the server's store
