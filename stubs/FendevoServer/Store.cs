@@ -43,7 +43,8 @@ namespace FendevoServerStub
 
         internal static SqliteConnection Connect(string connectionString)
         {
-            SqliteConnection cn = new SqliteConnection(connectionString);
+            // the file keeps its journal mode (the SQL CE stand-in keeps the client's Fendevo.sdf in WAL)
+            SqliteConnection cn = new SqliteConnection(connectionString + ";Journal Mode=Default");
             cn.Open();
             return cn;
         }

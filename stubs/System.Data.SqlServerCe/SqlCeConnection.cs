@@ -114,7 +114,9 @@ namespace System.Data.SqlServerCe
         {
             SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder();
             builder.DataSource = path;
-            return builder.ConnectionString;
+            // as in SQL Server Compact, a reader left open does not hold off another connection's writes (Mono's
+            // builder knows no Wal, its connection string hands it on to PRAGMA journal_mode)
+            return builder.ConnectionString + ";Journal Mode=Wal";
         }
 
         // made under another name first, so that no one opens a half-made database

@@ -83,7 +83,7 @@ namespace ALRELIA.GP.Tests
         internal static List<string> Rows(string file, string sql)
         {
             List<string> values = new List<string>();
-            using (SqliteConnection cn = new SqliteConnection("Data Source=" + file))
+            using (SqliteConnection cn = new SqliteConnection("Data Source=" + file + ";Journal Mode=Default"))
             {
                 cn.Open();
                 using (SqliteCommand cmd = new SqliteCommand(sql, cn))
