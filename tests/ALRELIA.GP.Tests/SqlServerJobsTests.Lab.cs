@@ -43,8 +43,7 @@ namespace ALRELIA.GP.Tests
             Assert.Equal(new[] { "4711 POL1 PR-77 Round 0.75 3.6 anna 2015-03-04" }, In("Fendevo", "SELECT StoneID || ' ' || LocationCode || ' ' || "
                 + "StoneNumber || ' ' || ShapeCategoryName || ' ' || Weight || ' ' || Depth || ' ' || CreatedBy || ' ' || date(DateCreated) "
                 + "FROM Fendevos WHERE DiamondCode = 'PR-77' AND NbNeurons > 20 AND NbBlocks8 > 0 AND length(DistinctAngles) > 0"));
-            for (int i = 0; i < 100 && WSManagerTests.Rows(ServerStore, "SELECT 1 FROM GlobalFendevo").Count == 0; i++)
-                System.Threading.Thread.Sleep(100);
+            WSManagerTests.Arrived(ServerStore, "SELECT 1 FROM GlobalFendevo");
             Assert.Equal(new[] { "PR-77 TST1 4711" }, WSManagerTests.Rows(ServerStore,
                 "SELECT DiamondCode || ' ' || LocationCode || ' ' || StoneID FROM GlobalFendevo WHERE length(RawImageCorrected) > 0"));
         }
