@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.Common;
 

@@ -1,3 +1,5 @@
+using System;
+using System.Data.SqlClient;
 
 namespace ALRELIA.GP.Logic
 {

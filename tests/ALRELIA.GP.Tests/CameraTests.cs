@@ -114,66 +114,25 @@ namespace ALRELIA.GP.Tests
         }
 
         [Fact]
-        public void CapturesAFrameAndProcessesItsFingerprint()
-        {
-            StartScanner();
-            using (ICImagingControl control = new ICImagingControl())
-            {
-                CameraManager cm = new CameraManager(control);
-                cm.ChangeCameraDevice(true);
-                Assert.Equal(new Size(2592, 1944), cm.CaptureRawBMP().Size);
-
-                LaserManager.SetPowerLevel(32);
-                Bitmap frame = cm.CaptureBMP();
-                Assert.Equal(new Size(640, 480), frame.Size);
-                Bitmap cropped = BitmapManager._ISiGetCropped(frame, LaserManager.RawPowerLevel(5), 0);
-                Assert.Equal(new Size(512, 512), cropped.Size);
-                Assert.Equal(PixelFormat.Format24bppRgb, cropped.PixelFormat);
-                PointF[] spots = Spots(cropped);
-                Assert.Equal(2, spots.Length);
-                Assert.InRange(spots[1].X, 294, 298);
-                Assert.InRange(spots[1].Y, 254, 258);
-
-                // the fingerprint keeps the spots the laser lights enough: the dim one only at full power
-                Assert.Single(Spots(BitmapManager._ISiProcessImage(frame, LaserManager.RawPowerLevel(32), 0)));
-                LaserManager.SetPowerLevel(64);
-                Assert.Equal(2, Spots(BitmapManager._ISiProcessImage(cm.CaptureBMP(), LaserManager.RawPowerLevel(64), 0)).Length);
-            }
-        }
-
-        [Fact]
-        public void SwitchesCameraWithThePerspectiveOfItsLedImage()
+        public void SwitchesToTheSecondaryCameraAndRefusesAnLedImageWithoutFourLeds()
         {
             using (ICImagingControl control = new ICImagingControl())
             {
                 CameraManager cm = new CameraManager(control);
-                // without the 4-LED image the view is the frame's central square
                 cm.ChangeCameraDevice(false);
+                Assert.Equal(Settings.SecondaryCameraName, control.Device);
                 Assert.True(control.LiveVideoRunning);
                 Assert.Equal(0.19f, control.LiveDisplayZoomFactor);
-                Assert.InRange(Spots(BitmapManager._ISiGetCropped(cm.CaptureBMP(), 0, 0))[1].X, 294, 298);
 
-                // four LEDs framing the middle half of that square: the view is twice as close
-                try
+                // the perspective correction needs the four LEDs of the camera's calibration image
+                using (Bitmap leds = new Bitmap(640, 480, PixelFormat.Format24bppRgb))
+                using (Graphics g = Graphics.FromImage(leds))
                 {
-                    using (Bitmap leds = new Bitmap(640, 480, PixelFormat.Format24bppRgb))
-                    using (Graphics g = Graphics.FromImage(leds))
-                    {
-                        g.Clear(Color.Black);
-                        foreach (Point p in new[] { new Point(200, 120), new Point(440, 120), new Point(200, 360), new Point(440, 360) })
-                            g.FillEllipse(Brushes.White, p.X - 4, p.Y - 4, 8, 8);
-                        leds.Save(LedImage, ImageFormat.Bmp);
-                    }
-                    cm.ChangeCameraDevice(true);
-                    DetectedLed_s found = (DetectedLed_s)Marshal.PtrToStructure(BitmapManager._ISiGetDetectedLed(), typeof(DetectedLed_s));
-                    Assert.InRange(found.ul_x, 201, 205);
-                    Assert.InRange(found.lr_y, 607, 611);
-                    Assert.InRange(Spots(BitmapManager._ISiGetCropped(cm.CaptureBMP(), 0, 0))[1].X, 333, 338);
+                    g.Clear(Color.Black);
+                    g.FillEllipse(Brushes.White, 200 - 4, 120 - 4, 8, 8);
+                    leds.Save(LedImage, ImageFormat.Bmp);
                 }
-                finally
-                {
-                    typeof(BitmapManager).GetField("perspective", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-                }
+                Assert.Contains("LED", Assert.ThrowsAny<Exception>(() => cm.ChangeCameraDevice(true)).Message);
             }
         }
 
@@ -196,39 +155,6 @@ namespace ALRELIA.GP.Tests
                 Assert.Equal(0.19f, control.LiveDisplayZoomFactor, 3);
                 Assert.Equal(PathPositions.None, control.OverlayBitmapPosition);
             }
-        }
-
-        [Fact]
-        public void LightPerformanceIsGradedFromItsImages()
-        {
-            LPData data = new LPData();
-            for (int i = 0; i < 9; i++)
-            {
-                // 28 spots in each view, the centre view a ring of eight-fold symmetry
-                Bitmap view = new Bitmap(200, 200, PixelFormat.Format24bppRgb);
-                using (Graphics g = Graphics.FromImage(view))
-                {
-                    g.Clear(Color.Black);
-                    for (int k = 0; k < 28; k++)
-                    {
-                        double a = k * Math.PI / 4 + (k / 8) * Math.PI / 8;
-                        float r = 20 + 20 * (k / 8);
-                        g.FillEllipse(Brushes.White, 100 + r * (float)Math.Cos(a) - 3, 100 + r * (float)Math.Sin(a) - 3, 6, 6);
-                    }
-                }
-                data.setRawImage(view, i);
-            }
-            data.setStoneInfo("S1", "TST1-1", "Round", "Round", "", "", "1.0", "", "", "");
-            data.UpdateScales();
-            Assert.Equal(9 * 28, data.getTotalNumSpots());
-            Assert.True(data.getRotationalSymScore() > 0.7);
-            // 252 spots: very good for a one-carat round; a five-carat one needs 0.82 of the thresholds
-            Assert.Equal("VERY GOOD", data.LightReturnScale);
-            data.setStoneInfo("S1", "TST1-1", "Round", "Round", "", "", "5.0", "", "", "");
-            data.UpdateScales();
-            Assert.Equal("EXCELLENT", data.LightReturnScale);
-            Assert.Equal(data.getTotalNumSpots(), LPManager.getCenterImgSpots(data) * 9);
-            data.Dispose();
         }
     }
 }

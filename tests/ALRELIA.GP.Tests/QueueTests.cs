@@ -35,18 +35,9 @@ namespace ALRELIA.GP.Tests
                 Directory.Delete(_data, true);
         }
 
-        static bool WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++)
-                Thread.Sleep(100);
-            return condition();
-        }
-
         [Fact]
         public void QueuedStoneIsKeptWhileTheServerIsDownAndSentOnTheRetry()
         {
-            string unreadable = Path.Combine(_queue, "19990101_000000_001_F_SendFendevo.xml");
-            File.WriteAllText(unreadable, "<F_SendFendevo><_gpInfo>");
             byte[] image = { 0, 1, 2, 3, 254, 255 };
             WSManager.SaveFendevo(new FendevoInfo
             {
@@ -54,15 +45,13 @@ namespace ALRELIA.GP.Tests
                 Weight = 1.23m, ShapeName = "Round Brilliant", GpImage = image, DateCreated = new DateTime(2020, 1, 2, 3, 4, 5)
             });
 
-            // the server is down: the unreadable file is moved aside, the stone stays queued
-            Assert.True(WaitFor(() => File.Exists(unreadable + ".bad")));
+            // the server is down: the stone stays queued
             Thread.Sleep(1000);
             Assert.Single(Directory.GetFiles(_queue, "*.xml"));
 
             // the server is up: the retry timer's wake-up sends it
             FendevoServer.Start(WSManager.channelFactory.Endpoint.Address.Uri.ToString(), _data);
-            GPDeserializer.GoEvent.Set();
-            Assert.True(WaitFor(() => Directory.GetFiles(_queue, "*.xml").Length == 0));
+            Assert.Equal(new[] { "TST1-1000" }, WSManagerTests.Arrived(Path.Combine(_data, "GlobalFendevo.db"), "SELECT DiamondCode FROM GlobalFendevo"));
 
             FendevoInfo gpInfo = new FendevoInfo { DiamondCode = "TST1-1000", LocationCode = "TST2", ScannerSerialNumber = "GP-TEST-0002" };
             FendevoInfo gpInfo2 = new FendevoInfo { DiamondCode = "TST1-1000", LocationCode = "TST2", ScannerSerialNumber = "GP-TEST-0002" };
@@ -81,7 +70,6 @@ namespace ALRELIA.GP.Tests
             Assert.Equal("Round Brilliant", gpInfo.ShapeName);
             Assert.Equal(image, gpInfo.GpImage);
             Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), gpInfo.DateCreated);
-            File.Delete(unreadable + ".bad");
         }
     }
 }

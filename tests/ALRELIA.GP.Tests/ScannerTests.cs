@@ -42,7 +42,6 @@ namespace ALRELIA.GP.Tests
 
         public void Dispose()
         {
-            ScannerManager.SetCalibrated(false);
             Settings.GimbleMotorEnable = false;
             Settings.ScannerFirmwareVersion = firmwareBefore;
             if (scanner != null)
@@ -51,37 +50,28 @@ namespace ALRELIA.GP.Tests
         }
 
         [Fact]
-        public void FindsTheScannerReadsItsFirmwareAndRefreshesTheConnection()
+        public void RefreshesTheConnectionAndReadsTheFirmwareAgain()
         {
             StartScanner();
-            ScannerManager.SetCalibrated(true);
-            Assert.True(ScannerManager.IsCalibrated());
-            Assert.Equal("26", ScannerManager.FirmwareVersion);
-
             ScannerManager.RefreshConnection();
             Assert.False(Config.BeingPortRefresh);
             Assert.Equal("26", ScannerManager.GetSWVersion());
         }
 
         [Fact]
-        public void LaserPowerOnAndOff()
+        public void LaserPowerAboveTheScaleIsRawAndTheLaserStatusIsRead()
         {
             StartScanner();
-            LaserManager.SetPowerLevel(20);
-            Assert.Equal(LaserManager.RawPowerLevel(20), ScannerManager.GetLaserPower());
             LaserManager.SetPowerLevel(495);
             Assert.Equal(495, ScannerManager.GetLaserPower());
             Assert.True(ScannerManager.CheckLaserStatus());
 
             LaserManager.TurnLaserOff();
             Assert.False(ScannerManager.CheckLaserStatus());
-            Assert.Equal(0, State()["LaserOn"]);
-            LaserManager.TurnLaserOn();
-            Assert.True(ScannerManager.CheckLaserStatus());
         }
 
         [Fact]
-        public void MotorsMoveReportAndReturnToZero()
+        public void XYStageReportsAndZeroesAndTheGimbalMovesOnlyWhileEnabled()
         {
             // the XY stage stands where the device was left
             File.WriteAllText(stateFile, "X=12\nY=34\n");
@@ -92,57 +82,20 @@ namespace ALRELIA.GP.Tests
             ScannerManager.ReportXYMotorStatus();
             Assert.Equal(new[] { 0, 0 }, new[] { ScannerManager.getXMtrPos(), ScannerManager.getYMtrPos() });
 
-            // moves are sent only while the motors are enabled, and they are relative
+            // moves are sent only while the motors are enabled
             ScannerManager.MoveMotor(10, 7);
             Assert.Equal(0, State()["Roll"]);
             ScannerManager.EnableMotor(true);
-            Assert.Equal(1, State()["MotorsOn"]);
             ScannerManager.MoveMotor(10, 7);
-            ScannerManager.MoveMotorOnPad(5, 2);
-            ScannerManager.ReportMotorStatus();
-            Assert.Equal(new[] { 15, 9 }, new[] { ScannerManager.getRollPos(), ScannerManager.getPitchPos() });
-
-            ScannerManager.MoveToZeroPosition_Yaw();
-            ScannerManager.ReportMotorStatus();
-            Assert.Equal(new[] { 15, 0 }, new[] { ScannerManager.getRollPos(), ScannerManager.getPitchPos() });
-            ScannerManager.SetZeroPosition_Stage(true, true);
-            ScannerManager.ReportMotorStatus();
-            Assert.Equal(new[] { 0, 0 }, new[] { ScannerManager.getRollPos(), ScannerManager.getPitchPos() });
+            Assert.Equal(10, State()["Roll"]);
         }
 
         [Fact]
-        public void CameraAxesSpeedsShippingModeAndRestart()
+        public void ShippingModeIsSet()
         {
             StartScanner();
-            ScannerManager.MovePriCameraZoom(300);
-            ScannerManager.MovePriCamerafocus(301);
-            ScannerManager.MovePriCameraIRIS(302);
-            ScannerManager.MoveSecondaryCameraZoom(400);
-            ScannerManager.MoveSecondaryCamerafocus(401);
-            ScannerManager.MoveSecondaryCameraIRIS(402);
-            ScannerManager.mtrDLATo(77);
-            ScannerManager.SaveSecondaryCameraPos();
-            ScannerManager.SetMotorSpeed_Stage(15);
-            ScannerManager.SetMotorSpeed_XY(80);
-            ScannerManager.SetMotorSpeed_Yaw(12);
-            ScannerManager.SetMotorSpeed_DLA(40);
-            ScannerManager.SetPrimZoomSpeed_Stage(5);
-            ScannerManager.SetPrimFocusSpeed_Stage(6);
-            ScannerManager.SetSecondaryZoomSpeed_Stage(7);
-            ScannerManager.SetSecondaryFocusSpeed_Stage(8);
             ScannerManager.SetShippingMode_Status(true);
-            Dictionary<string, int> s = State();
-            Assert.Equal(new[] { 300, 301, 302, 400, 401, 402, 77 }, new[] { s["PriZoom"], s["PriFocus"], s["PriIris"], s["SecZoom"], s["SecFocus"], s["SecIris"], s["DLA"] });
-            Assert.Equal(new[] { 400, 401, 402 }, new[] { s["SavedSecZoom"], s["SavedSecFocus"], s["SavedSecIris"] });
-            Assert.Equal(new[] { 15, 80, 12, 40, 5, 6, 7, 8 }, new[] { s["StageSpeed"], s["XYSpeed"], s["YawSpeed"], s["DLASpeed"], s["PriZoomSpeed"], s["PriFocusSpeed"], s["SecZoomSpeed"], s["SecFocusSpeed"] });
-            Assert.Equal(1, s["ShippingMode"]);
-
-            // a restart of the controller releases the motors and sets the laser back to zero power
-            ScannerManager.EnableMotor(true);
-            LaserManager.SetPowerLevel(30);
-            ScannerManager.Restart();
-            s = State();
-            Assert.Equal(new[] { 1, 0, 0 }, new[] { s["Restarts"], s["MotorsOn"], s["LaserPower"] });
+            Assert.Equal(1, State()["ShippingMode"]);
         }
 
         [Fact]

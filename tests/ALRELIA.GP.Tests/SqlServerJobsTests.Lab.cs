@@ -21,7 +21,7 @@ namespace ALRELIA.GP.Tests
             ContextManager.CurrentUser = SecurityManager.LogIn("anna", "secret", false);
             MemoryStream image = new MemoryStream();
             image.Write(ConfigManager.BitmapExtraBytes, 0, ConfigManager.BitmapExtraBytes.Length);
-            GpMatchTests.Draw(81, 0, 0, 1.0).Save(image, ImageFormat.Bmp);
+            Fingerprints.Draw(81, 0, 0, 1.0).Save(image, ImageFormat.Bmp);
             using (SqlConnection cn = new SqlConnection(Database("PolaroidGRS")))
             {
                 cn.Open();
@@ -72,7 +72,7 @@ namespace ALRELIA.GP.Tests
             Assert.Equal("1234567801", DataManager.GetPreviousStoneNumber("1234567890"));
 
             // NY02 finds a re-submitted stone under its previous barcode
-            Bitmap fingerprint = GpMatchTests.Draw(83, 0, 0, 1.0);
+            Bitmap fingerprint = Fingerprints.Draw(83, 0, 0, 1.0);
             DataManager.SaveRecord(SecurityManager.LogIn("anna", "secret", false), "1234567801", fingerprint, null, new ShapeObject("Pear", "Fancy"),
                 fingerprint, "", 0m, "", 0.9m, 7m, 5m, 3m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "", false, "", "", 32, 495);
             Use("LocationCode", "NY02");

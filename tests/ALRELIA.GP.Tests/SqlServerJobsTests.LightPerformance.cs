@@ -19,13 +19,13 @@ namespace ALRELIA.GP.Tests
         // views of a stone with spots (drawn as the camera sees them, moved a little for each direction), graded first
         LPData Scanned(string stoneNumber, string location, int seed)
         {
-            Bitmap center = GpMatchTests.Draw(seed, 0, 0, 1.0);
+            Bitmap center = Fingerprints.Draw(seed, 0, 0, 1.0);
             ContextManager.CurrentUser = SecurityManager.LogIn("anna", "secret", false);
             DataManager.SaveRecord(ContextManager.CurrentUser, stoneNumber, center, null, new ShapeObject("Round Brilliant", "Round"), center,
                 "", 0m, "", 1.02m, 6.4m, 6.45m, 3.9m, location, "GP-TEST-0001", "1.0", "BENCH", "", false, "", "", 32, 495);
             LPData scan = new LPData();
             for (int d = 0; d < 9; d++)
-                scan.setRawImage(GpMatchTests.Draw(seed, 2 * d, -d, 1.0), d);
+                scan.setRawImage(Fingerprints.Draw(seed, 2 * d, -d, 1.0), d);
             scan.setStoneInfo(stoneNumber, DataManager.GetGPID(stoneNumber), "Round Brilliant", "Round", "", "", "1.02", "6.4", "6.45", "3.9");
             scan.UpdateScales();
             DataManager.saveLPData(scan);

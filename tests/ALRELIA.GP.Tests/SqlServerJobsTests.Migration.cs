@@ -17,7 +17,7 @@ namespace ALRELIA.GP.Tests
         public void EuroGRSComponentsBecomeFendevosWithTheirFeatures()
         {
             Database("data_dumping");
-            Bitmap bny = GpMatchTests.Draw(7, 0, 0, 1.0), csa = GpMatchTests.Draw(8, 0, 0, 1.0);
+            Bitmap bny = Fingerprints.Draw(7, 0, 0, 1.0), csa = Fingerprints.Draw(8, 0, 0, 1.0);
             using (SqlConnection cn = new SqlConnection(Database("EuroGRS")))
             {
                 cn.Open();

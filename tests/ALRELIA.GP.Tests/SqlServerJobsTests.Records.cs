@@ -17,7 +17,7 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void DownloadedStonesAreSavedOnceAndReadBack()
         {
-            Bitmap fingerprint = GpMatchTests.Draw(91, 0, 0, 1.0), other = GpMatchTests.Draw(92, 0, 0, 1.0);
+            Bitmap fingerprint = Fingerprints.Draw(91, 0, 0, 1.0), other = Fingerprints.Draw(92, 0, 0, 1.0);
             ShapeObject round = new ShapeObject("Round Brilliant", "Round");
             try
             {
@@ -54,8 +54,8 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void LookupsOnlySqlServerTakesReadTheirDatabases()
         {
-            DataManager.SaveRecord(new User { LoginName = "anna" }, "B-700", GpMatchTests.Draw(93, 0, 0, 1.0), null, new ShapeObject("Emerald", "Other"),
-                GpMatchTests.Draw(93, 0, 0, 1.0), "", 0m, "", 1m, 7m, 5m, 3m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "", false, "", "", 32, 495);
+            DataManager.SaveRecord(new User { LoginName = "anna" }, "B-700", Fingerprints.Draw(93, 0, 0, 1.0), null, new ShapeObject("Emerald", "Other"),
+                Fingerprints.Draw(93, 0, 0, 1.0), "", 0m, "", 1m, 7m, 5m, 3m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "", false, "", "", 32, 495);
             Assert.Equal("Emerald", DataManager.GetShapeObject_by_StoneNo("700").ShapeName);
             // a jewellery item's certificate, the certificate's first barcode, the stone of that number
             Run(Database("ImportDB"), "INSERT INTO g_diamond (barcode, certnumber, JewelryItem, date_modified) VALUES "

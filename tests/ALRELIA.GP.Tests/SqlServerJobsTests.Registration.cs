@@ -15,7 +15,7 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void RegisteredStonesAreCountedExportedAndTransferredInAPackage()
         {
-            Bitmap fingerprint = GpMatchTests.Draw(6, 0, 0, 1.0);
+            Bitmap fingerprint = Fingerprints.Draw(6, 0, 0, 1.0);
             foreach (string stoneNumber in new[] { "SQL-6", "SQL-7" })
                 DataManager.SaveRecord(new User { LoginName = "anna" }, stoneNumber, fingerprint, null, new ShapeObject("Round Brilliant", "Round"),
                     fingerprint, "", 0m, "", 1.234m, 6.51m, 6.48m, 3.98m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "", false, "", "", 32, 495);

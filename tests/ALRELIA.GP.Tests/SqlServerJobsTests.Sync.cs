@@ -16,8 +16,8 @@ namespace ALRELIA.GP.Tests
         /// diamond code's first part.</summary>
         void SentByAnotherLocation(string diamondCode, string stockNumber, int seed)
         {
-            FendevoInfo front = WSManagerTests.Stone(diamondCode, GpMatchTests.Draw(seed, 0, 0, 1.0));
-            FendevoInfo back = WSManagerTests.Stone(diamondCode, GpMatchTests.Draw(seed + 1, 0, 0, 1.0));
+            FendevoInfo front = WSManagerTests.Stone(diamondCode, Fingerprints.Draw(seed, 0, 0, 1.0));
+            FendevoInfo back = WSManagerTests.Stone(diamondCode, Fingerprints.Draw(seed + 1, 0, 0, 1.0));
             front.StoneNumber = stockNumber;
             front.LocationCode = diamondCode.Split('-')[0];
             front.DateCreated = DateTime.Now.AddDays(-3);

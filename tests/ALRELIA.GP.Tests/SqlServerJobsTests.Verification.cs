@@ -15,7 +15,7 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void VerificationAtNY02TakesTheLabsShapeAndShowsInTheHistory()
         {
-            Bitmap fingerprint = GpMatchTests.Draw(5, 0, 0, 1.0);
+            Bitmap fingerprint = Fingerprints.Draw(5, 0, 0, 1.0);
             DataManager.SaveRecord(new User { LoginName = "anna" }, "SQL-5", fingerprint, null, new ShapeObject("Round Brilliant", "Round"),
                 fingerprint, "", 0m, "", 1m, 1m, 1m, 1m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "", false, "", "", 32, 495);
             Run(Database("GCALDB"), "INSERT INTO g_diamond (barcode, shapecut) VALUES ('SQL-5', ' Pear ')");

@@ -210,7 +210,7 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void CapturedStoneSavedThroughMyDBReadsBack()
         {
-            Bitmap fingerprint = GpMatchTests.Draw(3, 0, 0, 1.0);
+            Bitmap fingerprint = Fingerprints.Draw(3, 0, 0, 1.0);
             User anna = SecurityManager.LogIn("anna", "secret", false);
             DataManager.SaveRecord(anna, "SQL-1", fingerprint, null, new ShapeObject("Round Brilliant", "Round"), fingerprint,
                 "LOT7", 2.5m, "R-9", 1.234m, 6.51m, 6.48m, 3.97m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "first", false, "", "", 32, 495);
@@ -247,7 +247,7 @@ namespace ALRELIA.GP.Tests
             SqlServer.Stop();
             SqlConnection.ClearAllPools();
             MyDBConnection.SetValue(null, _connection + ";Connect Timeout=2");
-            Bitmap fingerprint = GpMatchTests.Draw(4, 0, 0, 1.0);
+            Bitmap fingerprint = Fingerprints.Draw(4, 0, 0, 1.0);
             Assert.Throws<SqlException>(() => DataManager.SaveRecord(new User { LoginName = "anna" }, "SQL-4", fingerprint, null, null,
                 fingerprint, "", 0m, "", 1m, 1m, 1m, 1m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "", false, "", "", 32, 495));
             Assert.Equal(_queued, QueueFiles());

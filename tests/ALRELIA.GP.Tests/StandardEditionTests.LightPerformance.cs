@@ -9,7 +9,7 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void StoneWithNoLightPerformanceScanHasNoneToReadOrGrade()
         {
-            string code = DataManager.GetGPID(Save(GpMatchTests.Draw(1, 0, 0, 1.0), 1.1m));
+            string code = DataManager.GetGPID(Save(Fingerprints.Draw(1, 0, 0, 1.0), 1.1m));
             Assert.Null(DataManager.getLPData(code));
             Assert.Null(DataManager.getLPDataParita(code));
             Assert.Equal(",,,", DataManager.get_LP_dataForReport(code));

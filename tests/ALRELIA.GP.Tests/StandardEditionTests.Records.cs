@@ -24,7 +24,7 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void PhotosColourAndCaptureDetailsOfAStoneReadBack()
         {
-            string stone = Save(GpMatchTests.Draw(81, 0, 0, 1.0), 0.8m);
+            string stone = Save(Fingerprints.Draw(81, 0, 0, 1.0), 0.8m);
             string code = DataManager.GetGPID(stone);
             Bitmap top = Photo(Color.SteelBlue), brilliance = Photo(Color.Gold);
             try
@@ -68,7 +68,7 @@ namespace ALRELIA.GP.Tests
             Assert.Equal(new[] { "Cushion", "Other", "Princess", "Round", "Square" }, DataManager.ReadAllShapesCatergory());
             Assert.Equal("SE", DataManager.GetFSDLabelShapeMapping("SQ. EMERALD"));
             // the shapes of the saved stones
-            Save(GpMatchTests.Draw(83, 0, 0, 1.0), 0.5m);
+            Save(Fingerprints.Draw(83, 0, 0, 1.0), 0.5m);
             Assert.Contains("Round Brilliant", DataManager.ReadActiveShapesName());
             Assert.Contains("Round", DataManager.ReadActiveShapesCatergory());
             Assert.Equal("DB: Fendevo", DataManager.GetProviderTitle());

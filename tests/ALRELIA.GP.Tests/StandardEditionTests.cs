@@ -69,7 +69,7 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void CapturedStoneIsSavedAndReadBackWithItsFeatures()
         {
-            Bitmap fingerprint = GpMatchTests.Draw(1, 0, 0, 1.0);
+            Bitmap fingerprint = Fingerprints.Draw(1, 0, 0, 1.0);
             string stoneNumber = Save(fingerprint, 1.25m);
 
             GPRecord record = DataManager.GetGPRecord(stoneNumber);
@@ -101,10 +101,10 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void LocalSearchFindsTheSavedStone()
         {
-            string stone = Save(GpMatchTests.Draw(1, 0, 0, 1.0), 1.25m);
-            string other = Save(GpMatchTests.Draw(2, 0, 0, 1.0), 1.26m);
+            string stone = Save(Fingerprints.Draw(1, 0, 0, 1.0), 1.25m);
+            string other = Save(Fingerprints.Draw(2, 0, 0, 1.0), 1.26m);
 
-            List<Result>[] results = SearchManager.Search(GpMatchTests.Draw(1, 3, -2, 1.0), "Round", 1.25m, 0, 0, 0,
+            List<Result>[] results = SearchManager.Search(Fingerprints.Draw(1, 3, -2, 1.0), "Round", 1.25m, 0, 0, 0,
                 new List<string> { _location }, null);
             Func<string, int> score = s => Enumerable.Range(0, 101).Single(i => results[i] != null && results[i].Any(r => r.stoneNumber == s));
             Assert.InRange(score(stone), 90, 100);

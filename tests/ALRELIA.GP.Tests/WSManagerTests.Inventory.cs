@@ -25,8 +25,8 @@ namespace ALRELIA.GP.Tests
             for (int i = 0; i < 2; i++)
                 DataManager.SaveRegistration(recordA, "tester", "Ann", "Lee", "", "", "Antwerp", "", "", "", "", "", "", "", "", "PC1", "", new byte[0]);
             WSManager.SaveRegistration(new RegistrationInfo { DiamondCode = a, LocationCode = location, FirstName = "Ann", LastName = "Lee" });
-            VerifyManager.SaveVerification(stoneA, a, location, "tester", 90, 32, "MATCH", "PC1", "", GpMatchTests.Draw(83, 0, 0, 1.0), null);
-            DataManager.SaveSecPhoto(a, GpMatchTests.Draw(84, 0, 0, 1.0));
+            VerifyManager.SaveVerification(stoneA, a, location, "tester", 90, 32, "MATCH", "PC1", "", Fingerprints.Draw(83, 0, 0, 1.0), null);
+            DataManager.SaveSecPhoto(a, Fingerprints.Draw(84, 0, 0, 1.0));
             File.Delete(@"C:\Fendevo\" + stoneA + ".bmp");
             DataManager.SaveColorClarity(a, "G", "VS1");
             ContextManager.CurrentUser = new User { LoginName = "tester" };

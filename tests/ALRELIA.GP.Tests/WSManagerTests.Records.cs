@@ -42,7 +42,7 @@ namespace ALRELIA.GP.Tests
         public void RepairRecordIsSavedWithItsJobAndReachesTheServer()
         {
             string location = NewLocation(), code = null;
-            Bitmap front = GpMatchTests.Draw(71, 0, 0, 1.0), raw = GpMatchTests.Draw(71, 0, 0, 0.5);
+            Bitmap front = Fingerprints.Draw(71, 0, 0, 1.0), raw = Fingerprints.Draw(71, 0, 0, 0.5);
             DataManager.SaveRepairRecord(_tester, location + "J", front, Turned(front), new ShapeObject("Oval", "Other"), raw,
                 "LOT2", 1.5m, "R2", 0.9m, 7.1m, 5.2m, 3.3m, location, "GP-TEST-0001", "1.0", "PC1", "repair", false, ref code, 32, 495);
             Assert.Equal(location + "-1000", code);
@@ -64,7 +64,7 @@ namespace ALRELIA.GP.Tests
         public void RecapturedStoneReplacesItsFingerprintHereAndOnTheServer()
         {
             string location = NewLocation();
-            Bitmap first = GpMatchTests.Draw(73, 0, 0, 1.0), again = GpMatchTests.Draw(74, 0, 0, 1.0);
+            Bitmap first = Fingerprints.Draw(73, 0, 0, 1.0), again = Fingerprints.Draw(74, 0, 0, 1.0);
             DataManager.SaveRecord(_tester, location + "U", first, null, new ShapeObject("Pear", "Other"), first,
                 "", 0m, "", 0.7m, 6m, 4m, 2.5m, location, "GP-TEST-0001", "1.0", "PC1", "", false, "", "", 32, 495);
             string code = location + "-1000";
@@ -87,7 +87,7 @@ namespace ALRELIA.GP.Tests
         public void LabGrownFlagIsKeptHereAndReachesTheServer()
         {
             string location = NewLocation();
-            Bitmap fingerprint = GpMatchTests.Draw(75, 0, 0, 1.0);
+            Bitmap fingerprint = Fingerprints.Draw(75, 0, 0, 1.0);
             DataManager.SaveRecord(_tester, location + "L", fingerprint, null, null, fingerprint,
                 "", 0m, "", 0.3m, 4m, 4m, 2.5m, location, "GP-TEST-0001", "1.0", "PC1", "", false, "", "", 32, 495);
             Assert.False(DataManager.CheckLabGrownFlag(location + "L"));
@@ -105,7 +105,7 @@ namespace ALRELIA.GP.Tests
         public void OldRecordKeepsItsNumberAndDatesAndReachesTheServer()
         {
             string location = NewLocation();
-            Bitmap fingerprint = GpMatchTests.Draw(76, 0, 0, 1.0);
+            Bitmap fingerprint = Fingerprints.Draw(76, 0, 0, 1.0);
             DateTime taken = new DateTime(2015, 3, 4, 10, 20, 0);
             DataManager.SaveOldFendevoRecord(_tester, "REG76", fingerprint, "Heart", "Other", fingerprint, "", 0m, "", 1.1m, 6.6m, 6.7m, 4.1m,
                 location, "", "", "PC1", "", false, location + "-76", "", -1, -1, location + "-76", 76, taken, taken);

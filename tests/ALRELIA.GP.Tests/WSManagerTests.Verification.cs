@@ -14,7 +14,7 @@ namespace ALRELIA.GP.Tests
         // a stone of a location of its own saved as the capture screen saves it (Standard edition); its stone number
         static string SaveStone(string location, string suffix, ShapeObject shape, decimal weight)
         {
-            Bitmap fingerprint = GpMatchTests.Draw(70 + suffix.Length, 0, 0, 1.0);
+            Bitmap fingerprint = Fingerprints.Draw(70 + suffix.Length, 0, 0, 1.0);
             DataManager.SaveRecord(new User { LoginName = "tester" }, location + suffix, fingerprint, null, shape, fingerprint, "LOT1", 2.5m,
                 "R1", weight, 6.41m, 6.45m, 3.98m, location, "GP-TEST-0001", "1.0", "PC1", "", false, "", "", 32, 495);
             return location + suffix;
@@ -43,7 +43,7 @@ namespace ALRELIA.GP.Tests
             string stone = SaveStone(location, "S", DataManager.GetShapeObject("Round Brilliant"), 1.25m);
             ContextManager.CurrentUser = new User { LoginName = user };
             SaveLP(stone, location + "-1000", 120);
-            Bitmap front = GpMatchTests.Draw(81, 0, 0, 1.0), back = GpMatchTests.Draw(82, 0, 0, 1.0);
+            Bitmap front = Fingerprints.Draw(81, 0, 0, 1.0), back = Fingerprints.Draw(82, 0, 0, 1.0);
             VerifyManager.SaveVerification(stone, location + "-1000", location, user, 87, 32, "MATCH", "PC1", "ok", front, null);
             System.Threading.Thread.Sleep(2100); // the read at a time takes the one within a second of it
             VerifyManager.SaveVerification(stone, location + "-1000", location, user, 95, 32, "MATCH", "PC1", "again", front, back);

@@ -165,7 +165,7 @@ namespace ALRELIA.GP.Tests
         public void StoneSavedLocallyReachesTheServerThroughTheQueue()
         {
             string location = "T" + Guid.NewGuid().ToString("N").Substring(0, 7).ToUpper();
-            Bitmap front = GpMatchTests.Draw(51, 0, 0, 1.0), back = GpMatchTests.Draw(52, 0, 0, 1.0);
+            Bitmap front = Fingerprints.Draw(51, 0, 0, 1.0), back = Fingerprints.Draw(52, 0, 0, 1.0);
             DataManager.SaveRecord(new User { LoginName = "tester" }, location + "S", front, back, new ShapeObject("Round Brilliant", "Round"),
                 front, "LOT1", 2.5m, "R1", 1.01m, 6.41m, 6.45m, 3.98m, location, "GP-TEST-0001", "1.0", "PC1", "saved", false, "", "", 32, 495);
             Assert.True(AllSent());
@@ -263,8 +263,8 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void SearchesFindTheSentStone()
         {
-            Send(Stone("TST1-5000", GpMatchTests.Draw(61, 0, 0, 1.0)), Stone("TST1-5001", GpMatchTests.Draw(62, 0, 0, 1.0)));
-            Bitmap seen = GpMatchTests.Draw(61, 3, -2, 0.9);
+            Send(Stone("TST1-5000", Fingerprints.Draw(61, 0, 0, 1.0)), Stone("TST1-5001", Fingerprints.Draw(62, 0, 0, 1.0)));
+            Bitmap seen = Fingerprints.Draw(61, 3, -2, 0.9);
             Assert.InRange(DataManager.WSComparOneToOne("TST1-5000", seen), 90, 100);
             Assert.Equal("NotFound", Assert.Throws<Exception>(() => DataManager.WSComparOneToOne("TST1-5002", seen)).Message);
 

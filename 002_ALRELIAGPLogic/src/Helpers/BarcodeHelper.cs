@@ -1,3 +1,4 @@
+using System;
 
 namespace ALRELIA.GP.Logic.Helpers
 {

@@ -1,4 +1,5 @@
 using System;
+using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.Logic.Entities;
 
 namespace ALRELIA.GP.Logic.Managers

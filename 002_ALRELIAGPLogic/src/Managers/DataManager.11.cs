@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text;
 using ALRELIA.GP.Logic.Helpers;
 using ALRELIA.GP.Logic.Entities;
 using System.Data.SqlClient;

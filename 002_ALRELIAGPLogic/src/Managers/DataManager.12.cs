@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 using ALRELIA.GP.Logic.Entities;
 using System.Data;
 using System.Data.SqlClient;
@@ -368,7 +369,7 @@ namespace ALRELIA.GP.Logic.Managers
             
             try
             {
-                SqlConnection SqlCon = new SqlConnection(gpConfig.Settings.Get("GlobalFendevoConnectionString"));
+                SqlConnection SqlCon = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["GlobalFendevoConnectionString"]);
                 SqlCon.Open();
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = SqlCon;

@@ -12,6 +12,7 @@ using ALRELIA.GP.Common;
 using System.Configuration;
 using ALRELIA.GP.Logic.Managers.WS;
 using ALRELIA.GP.gpConfig;
+using System.Data.SqlTypes;
 
 namespace ALRELIA.GP.Logic.Managers
 {

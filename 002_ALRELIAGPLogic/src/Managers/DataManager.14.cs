@@ -4,6 +4,8 @@ using System;
 using System.Data;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Net.Mail;
+using System.ServiceModel;
 using ALRELIA.GP.GPMATCH.GPMATCH;
 using ALRELIA.GP.Logic.Entities;
 using ALRELIA.GP.Logic.Helpers;

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Data;
 using System.Data.SqlClient;
 using System.Drawing;
+using ALRELIA.GP.Common;
 using ALRELIA.GP.Logic;
 using ALRELIA.GP.Logic.Entities;
 
@@ -12,6 +14,7 @@ using ALRELIA.GP.Logic.Managers.WS;
 using ALRELIA.GP.GPMATCH.GPMATCH;
 using ALRELIA.GP.Logic.Managers;
 using System.Windows.Forms;
+using System.IO.Ports;
 namespace ALRELIA.GP.Logic.Managers
 {
     public partial class DataManager

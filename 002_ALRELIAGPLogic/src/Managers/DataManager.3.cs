@@ -5,6 +5,8 @@ using System.Configuration;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Data.OleDb;
+using System.Windows.Forms;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.GPMATCH.GPMATCH;

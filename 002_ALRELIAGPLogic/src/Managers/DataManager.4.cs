@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text;
 using ALRELIA.GP.Web.FendevoServer;
 using ALRELIA.GP.GPMATCH.GPMATCH;
 using System.Data;

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Drawing;
+using System.Linq;
+using System.Text;
 using ALRELIA.GP.Logic.Entities;
 using System.Drawing.Imaging;
 using ALRELIA.GP.GPMATCH.GPMATCH;

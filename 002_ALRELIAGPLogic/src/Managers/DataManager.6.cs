@@ -2,6 +2,7 @@
 
 using System;
 using System.Data;
+using System.Drawing;
 using System.Windows.Forms;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.gpConfig;

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.OleDb;
+using System.Windows.Forms;
 using System.Configuration;
+using Microsoft.Win32;
 using System.Data.SqlClient;
+using System.Security.Cryptography;
                      
 using ALRELIA.GP.Logic;
 using ALRELIA.GP.GPMATCH;                                   
@@ -11,6 +15,7 @@ using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.gpFile;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.Logic.Entities;
+using System.Drawing;
 
 namespace ALRELIA.GP.Logic.Managers
 {

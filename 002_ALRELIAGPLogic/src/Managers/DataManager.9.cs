@@ -1,11 +1,14 @@
 using System;
 using System.Data;
+using System.Linq;
 using System.IO;
+using System.Windows.Forms;
 using System.Drawing;
 using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.Web.FendevoServer;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.gpIsiDevice;
+using ALRELIA.GP.GPMATCH.GPMATCH;
 using ALRELIA.GP.Logic.Managers.WS;
 
 namespace ALRELIA.GP.Logic.Managers

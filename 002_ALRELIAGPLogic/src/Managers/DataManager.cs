@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Drawing;
 using System.IO;
 using System.Configuration;
+using System.Drawing.Imaging;
 using System.Windows.Forms;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.gpConfig;

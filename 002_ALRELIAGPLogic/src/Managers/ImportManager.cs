@@ -8,6 +8,7 @@ using System.Data.OleDb;
 using System.Windows.Forms;
 using System.Configuration;
 using System.Xml;
+using System.Linq;
 using ALRELIA.GP.Common;
 
 namespace ALRELIA.GP.Logic.Managers

@@ -7,6 +7,8 @@ using ALRELIA.GP.gpConfig;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
+using System.ServiceModel;
 
 namespace ALRELIA.GP.Logic.Managers
 {

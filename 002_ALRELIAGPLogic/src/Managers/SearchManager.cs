@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 using System.Drawing;
 using System.Threading;
 using ALRELIA.GP.GPMATCH.GPMATCH;
 using System.Data;
+using System.Data.SqlClient;
 using ALRELIA.GP.Logic.Helpers;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.Logic.Entities;

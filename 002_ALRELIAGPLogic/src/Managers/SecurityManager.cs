@@ -3,6 +3,7 @@ using System.Data;
 using ALRELIA.GP.Logic.Entities;
 using System.Data.SqlClient;
 using ALRELIA.GP.Common;
+using System.Security.Principal;
 
 namespace ALRELIA.GP.Logic.Managers
 {

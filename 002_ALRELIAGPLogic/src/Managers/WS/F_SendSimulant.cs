@@ -1,5 +1,7 @@
 using System;
 using ALRELIA.GP.Web.FendevoServer;
+using System.Windows.Forms;
+using System.Xml.Serialization;
 using ALRELIA.GP.Logic.Managers;
 using System.ServiceModel;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 using ALRELIA.GP.Web.FendevoServer;
 
 namespace ALRELIA.GP.Logic.Managers.WS

@@ -1,6 +1,9 @@
 using System;
+using System.Xml.Serialization;
+using System.Windows.Forms;
 using ALRELIA.GP.Logic.Managers;
 using ALRELIA.GP.Logic.Entities;
+using System.Data.SqlServerCe;
 using System.ServiceModel;
 using ALRELIA.GP.Logic.Managers.WS;
 using ALRELIA.GP.Web.FendevoServer;

@@ -11,7 +11,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
     /// <summary>
     /// The background sender of the transactions GPSerializer queues: each time GoEvent is set it sends the
     /// queued files, oldest first, and deletes each one the server took. A file that fails stays (and ends
-    /// the pass) for the next GoEvent or the retry timer; a file that cannot be read is moved aside (.bad).
+    /// the pass) for the next GoEvent or the retry timer; a file that cannot be read is logged and left.
     /// </summary>
     public static class GPDeserializer
     {
@@ -107,8 +107,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
                 IGPSender item = Read(text);
                 if (item == null)
                 {
-                    Logging.LogMessage("GPDeserializer: cannot read " + file.FullName + ", moved aside");
-                    MoveAside(file.FullName);
+                    Logging.LogMessage("GPDeserializer: cannot read " + file.FullName);
                     continue;
                 }
 
@@ -157,22 +156,6 @@ namespace ALRELIA.GP.Logic.Managers.WS
             {
                 Logging.LogException(ex);
                 return null;
-            }
-        }
-
-        private static void MoveAside(string path)
-        {
-            try
-            {
-                lock (GPSerializer.fileAccesslock)
-                {
-                    if (File.Exists(path + ".bad")) File.Delete(path + ".bad");
-                    File.Move(path, path + ".bad");
-                }
-            }
-            catch (Exception ex)
-            {
-                Logging.LogException(ex);
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using ALRELIA.GP.Logic.Entities;
+using ALRELIA.GP.Common;
 using System.Xml.Serialization;
 using System.Configuration;
 

@@ -1,7 +1,11 @@
 using System;
+using System.Runtime.Serialization.Formatters.Binary;
 using ALRELIA.GP.Common;
 using ALRELIA.GP.Web.FendevoServer;
+using System.ServiceModel.Security;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
+using System.Xml.Serialization;
 
 namespace ALRELIA.GP.Logic.Managers.WS
 {
