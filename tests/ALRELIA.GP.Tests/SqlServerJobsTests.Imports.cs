@@ -131,11 +131,14 @@ namespace ALRELIA.GP.Tests
         [Fact]
         public void ImportByOdbcRunsTheProcedure()
         {
-            StockRows(@"INSERT INTO ImportedData (StoneNumber, Shape, Weight, ReportNumber, ReportLab, Dimension1, Dimension2, Depth)
-                VALUES ('O1', 'Princess', 0.81, 'R2', 'IGI', 5.1, 5, 3.7)");
-            Use("ImportConnectionString", "Driver=/usr/lib/x86_64-linux-gnu/odbc/libtdsodbc.so;Server=127.0.0.1;Port="
+            StockRows(@"INSERT INTO ImportedData (StoneNumber, Shape, Weight, ReportNumber, ReportLab, Dimension1, Dimension2, Depth, LotNumber, RoughID, RoughWeight)
+                VALUES ('O1', 'Princess', 0.81, 'R2', 'IGI', 5.1, 5, 3.7, 'LOT2', 'RGH2', 2.5)");
+            Use("ImportConnectionString", "Driver=FreeTDS;Server=127.0.0.1;Port="
                 + Regex.Match(_server, @",(\d+);").Groups[1].Value + ";TDS_Version=7.4;Database=ImportDB;UID=gp;PWD=gp");
-            AssertStone(ImportAt("TST1", "O1", true), "Princess", 0.81m, "R2", "IGI", 5.1m, 5m, 3.7m);
+            ImportData d = ImportAt("TST1", "O1", true);
+            AssertStone(d, "Princess", 0.81m, "R2", "IGI", 5.1m, 5m, 3.7m);
+            Assert.Equal("LOT2 RGH2", d.LotNumber + " " + d.RoughID);
+            Assert.Equal(2.5m, d.RoughWeight);
         }
 
         // NY02/NY04: GCALDB; service "alreza": the GIA info of the history report number, else ImportSP

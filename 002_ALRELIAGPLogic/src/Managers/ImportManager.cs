@@ -840,9 +840,38 @@ namespace ALRELIA.GP.Logic.Managers
 
             if (_adr.Read())
             {
-                _data = new ImportData { shapeObject = DataManager.GetShapeObject((string)_adr["shape"]), weight = decimal.Parse(_adr["weight"].ToString()),
-                    CertNo = _adr["CertNumber"].ToString(), dim1 = decimal.Parse(_adr["Dim1"].ToString()), dim2 = decimal.Parse(_adr["Dim2"].ToString()),
-                    depth = decimal.Parse(_adr["Dim3"].ToString()), ReportLab = _adr["ReportLab"].ToString() };
+                _data = new ImportData();
+                _data.shapeObject = DataManager.GetShapeObject((string)_adr["shape"]);
+                _data.weight = decimal.Parse(_adr["weight"].ToString());
+                _data.CertNo = _adr["CertNumber"].ToString();
+                _data.dim1 = decimal.Parse(_adr["Dim1"].ToString());
+                _data.dim2 = decimal.Parse(_adr["Dim2"].ToString());
+                _data.depth = decimal.Parse(_adr["Dim3"].ToString());
+                _data.ReportLab = _adr["ReportLab"].ToString();
+                try
+                {
+                    _data.LotNumber = _adr["LotNumber"].ToString();
+                }
+                catch
+                {
+                    _data.LotNumber = "";
+                }
+                try
+                {
+                    _data.RoughID = _adr["RoughID"].ToString();
+                }
+                catch
+                {
+                    _data.RoughID = "";
+                }
+                try
+                {
+                    _data.RoughWeight = Convert.ToDecimal(_adr["RoughWeight"]);
+                }
+                catch
+                {
+                    _data.RoughWeight = 0;
+                }
             }
 
             _adr.Close();
