@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using ALRELIA.GP.gpConfig;
 using ALRELIA.GP.gpIsiDevice;
