@@ -155,6 +155,8 @@ namespace ALRELIA.GP.Tests
                 AssertStone(ImportAt(location, "B1"), "Princess", 0.9m, "2141", "GIA", 5.2m, 5.1m, 3.6m);
                 AssertStone(ImportAt(location, "B2"), "Oval", 1m, "R8", "IGI", 8m, 6m, 4m);
             }
+            // a pool of one connection: each lookup must give its connection back
+            Use("GCALDBConnectionString", Database("GCALDB") + ";Max Pool Size=1;Connect Timeout=2");
             Assert.True(ImportManager.CheckLGStatus("B2"));
             Assert.False(ImportManager.CheckLGStatus("B1"));
         }
@@ -207,7 +209,8 @@ namespace ALRELIA.GP.Tests
                 INSERT INTO PHONE_NUMBERS VALUES ('u-1', '512-1', 'Work'), ('u-1', '512-2', 'Mobile'), ('u-1', '512-3', 'Home');
                 INSERT INTO EMAILS VALUES ('u-1', 'bob@example.com');
                 INSERT INTO Customer (CustomerId, First, Last, City, state, Country, cPhone1) VALUES (42, 'Cy', 'Doe', 'Reno', 'NV ', 'USA', '775-1');
-                INSERT INTO CustomerEmailAddress VALUES (42, 'old@example.com', 0), (42, 'cy@example.com', 1)");
+                INSERT INTO Customer (CustomerId, First, Last) VALUES (43, 'Di', 'Fox');
+                INSERT INTO CustomerEmailAddress VALUES (42, 'old@example.com', 0), (42, 'cy@example.com', 1), (43, 'old43@example.com', 0)");
             // the country lookup copies the opened connection's string: a SQL login's must keep its password
             string customers = Database("ALRELIACustomer") + ";Persist Security Info=True";
             Use("ALRELIACustomerConnectionString", customers);
@@ -221,6 +224,8 @@ namespace ALRELIA.GP.Tests
                 Fields(ImportManager.GetClientDataforWCA1("Bob Ray")));
             Assert.Equal(new[] { "42", "Cy", "Doe", "", "", "Reno", "NV", "", "USA", "775-1", "cy@example.com" }, Fields(ImportManager.GetClientDataforAGA3("42")));
             Assert.Null(ImportManager.GetClientDataforAGA3("C42"));
+            // a customer without a default email address is still found
+            Assert.Equal(new[] { "43", "Di", "Fox", "", "", "", "", "", "", "", "" }, Fields(ImportManager.GetClientDataforAGA3("43")));
             Assert.Equal(new[] { "N1", "Ana Maria", "Costa", "Hauptstr. 1", "", "Berlin", "", "", "Germany", "+49 1", "ana@example.com" },
                 Fields(ImportManager.GetClientDataforALRELIA("N1")));
             ImportClientInfo n2 = ImportManager.GetClientDataforALRELIA("N2");
@@ -239,19 +244,24 @@ namespace ALRELIA.GP.Tests
             foreach (string folder in new[] { import, studs, processed })
                 Directory.CreateDirectory(folder);
             File.WriteAllLines(Path.Combine(import, "loose.csv"), new[] { "No.,CT,Shape,Length,Width,Height,Cert,Cert #,Sarine Page,Color", "G 1,1.02,Oval,7.1,5.2,3.3,GIA,2141,http://sarine/g1,F" });
+            // a loose file without the report's columns
+            File.WriteAllLines(Path.Combine(import, "nocert.csv"), new[] { "No.,CT,Shape", "G2,0.5,Pear" });
             File.WriteAllLines(Path.Combine(studs, "studs.csv"), new[] { "Item No.,Total Carat Weight,Shape,Length,Width,Height", "E5,1.01,Round,5,5,3" });
+            // a pool of one connection, as above
+            Use("ImportConnectionString", Database("ImportDB") + ";Max Pool Size=1;Connect Timeout=2");
             try
             {
                 ImportManager.LoadImportDataforGN01();
                 AssertStone(ImportAt("GN01", "G1"), "Oval", 1.02m, "2141", "GIA", 7.1m, 5.2m, 3.3m);
                 Assert.Equal("http://sarine/g1", ImportManager.GetGN01SarinURL("G1"));
+                AssertStone(ImportAt("GN01", "G2"), "Pear", 0.5m, "", "", 0m, 0m, 0m);
                 Assert.Equal(new[] { 0.5m, 0.51m }, new[] { ImportAt("GN01", "E5").weight, ImportAt("GN01", "E5-1").weight });
 
                 File.WriteAllLines(Path.Combine(import, "ddt.csv"), new[] { "CITEMNO,NONHAND,CSHAPE,NMEASUREL,NMEASUREW,NMEASURED,CCERT,CCERTNO", "D1,0.9,PS,8,5,3,IGI,777", "G1,5,HS,1,1,1,X,Y" });
                 ImportManager.LoadImportDataforDDT1();
                 AssertStone(ImportAt("DDT1", "D1"), "Pear", 0.9m, "777", "IGI", 8m, 5m, 3m);
                 Assert.Equal(1.02m, ImportAt("GN01", "G1").weight);
-                Assert.Equal(new[] { "ddt.csv", "loose.csv", "studs.csv" }, Directory.GetFiles(processed).Select(Path.GetFileName).OrderBy(f => f));
+                Assert.Equal(new[] { "ddt.csv", "loose.csv", "nocert.csv", "studs.csv" }, Directory.GetFiles(processed).Select(Path.GetFileName).OrderBy(f => f));
             }
             finally
             {

@@ -820,6 +820,7 @@ namespace ALRELIA.GP.Logic.Managers
                     result = true;
                 }
             }
+            dr.Close();
 
             return result;
         }
@@ -2803,8 +2804,8 @@ namespace ALRELIA.GP.Logic.Managers
                     ,isnull(c.[cPhone1],'') as Phone
                     ,isnull(e.[Email],'') as emailAddress
                     FROM [dbo].[Customer] c
-                    LEFT JOIN [dbo].[CustomerEmailAddress] e ON e.[CustomerId] = c.[CustomerId]
-                    where c.[CustomerId] = @ClientID ANd e.[isDefault] = 1
+                    LEFT JOIN [dbo].[CustomerEmailAddress] e ON e.[CustomerId] = c.[CustomerId] ANd e.[isDefault] = 1
+                    where c.[CustomerId] = @ClientID
                     ";
             cmd.Parameters.AddWithValue("@ClientID", ID);
             db.Open();
@@ -3326,6 +3327,7 @@ namespace ALRELIA.GP.Logic.Managers
             {
                 rlink = (dr["ExtraLink"] == System.DBNull.Value) ? "" : dr["ExtraLink"].ToString();
             }
+            dr.Close();
 
             return rlink;
         }
@@ -3891,8 +3893,14 @@ namespace ALRELIA.GP.Logic.Managers
                         dim3 = (tmp != "") ? decimal.Parse(tmp) : 0;
                     }
                     //Get Report if provided
-                    rlab = columns[ReportLab].ToString().Trim().Replace(" ", "");
-                    rnumber = columns[ReportNumber].ToString().Trim().Replace(" ", "");
+                    if (ReportLab != -1)
+                    {
+                        rlab = columns[ReportLab].ToString().Trim().Replace(" ", "");
+                    }
+                    if (ReportNumber != -1)
+                    {
+                        rnumber = columns[ReportNumber].ToString().Trim().Replace(" ", "");
+                    }
                     if (ColorIndex != -1)
                     {
                         color = columns[ColorIndex].ToString().Trim().Replace(" ", "");
@@ -4012,6 +4020,7 @@ namespace ALRELIA.GP.Logic.Managers
             catch (Exception ex)
             {
                 gpConfig.Logging.LogException(ex);
+                throw;
             }
         }
         private static void getItemsValuesGN01EarStuds(string[] lines
@@ -4065,16 +4074,19 @@ namespace ALRELIA.GP.Logic.Managers
                 shape = columns[ShapeIndex].ToString().Trim().Replace(" ", "");
 
                 //Get Dimensions if provided
+                tmp = "";
                 if (Dimension1Index != -1)
                 {
                     tmp = columns[Dimension1Index].ToString().Trim().Replace(" ", "");
                 }
                 dim1 = (tmp != "") ? decimal.Parse(tmp) : 0;
+                tmp = "";
                 if (Dimension2Index != -1)
                 {
                     tmp = columns[Dimension2Index].ToString().Trim().Replace(" ", "");
                 }
                 dim2 = (tmp != "") ? decimal.Parse(tmp) : 0;
+                tmp = "";
                 if (DepthIndex != -1)
                 {
                     tmp = columns[DepthIndex].ToString().Trim().Replace(" ", "");
