@@ -26,7 +26,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
                 if (result.Code != CodeType.OK) { throw new Exception(result.Code.ToString()); }
             }
             catch (Exception ex) { throw ex; }
-            finally { ((System.ServiceModel.ICommunicationObject)gm).Close(); }
+            finally { WSHelper.CloseChannel(gm); }
         }
     }
 }

@@ -34,7 +34,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
             }
             finally
             {
-                ((ICommunicationObject)channel).Close();
+                WSHelper.CloseChannel(channel);
             }
         }
     }

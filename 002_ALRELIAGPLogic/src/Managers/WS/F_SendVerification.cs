@@ -32,7 +32,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
             }
             finally
             {
-                ((System.ServiceModel.IClientChannel)sc).Close();
+                WSHelper.CloseChannel(sc);
             }
         }
     }

@@ -46,7 +46,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
             }
             finally
             {
-                ((ICommunicationObject)proxy).Close();
+                WSHelper.CloseChannel(proxy);
             }
 
         }

@@ -68,7 +68,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
             }
             finally
             {
-                ((IClientChannel)gpServer).Close();
+                WSHelper.CloseChannel(gpServer);
             }
         }
 
@@ -123,7 +123,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
             }
             finally
             {
-                ((IClientChannel)gpServer).Close();
+                WSHelper.CloseChannel(gpServer);
             }
         }
 

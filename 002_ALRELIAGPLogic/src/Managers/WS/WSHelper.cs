@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.ServiceModel;
 using System.Text;
 
 namespace ALRELIA.GP.Logic.Managers.WS
@@ -18,6 +19,18 @@ namespace ALRELIA.GP.Logic.Managers.WS
                     sb.Append(b.ToString("x2"));
                 return sb.ToString();
             }
+        }
+
+        /// <summary>
+        /// Ends a channel after its call: a faulted channel is aborted (Close would throw and hide the call's error), any other closed.
+        /// </summary>
+        public static void CloseChannel(object channel)
+        {
+            ICommunicationObject communication = (ICommunicationObject)channel;
+            if (communication.State == CommunicationState.Faulted)
+                communication.Abort();
+            else
+                communication.Close();
         }
     }
 }

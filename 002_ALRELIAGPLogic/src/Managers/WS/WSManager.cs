@@ -122,7 +122,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
             }
             finally
             {
-                ((ICommunicationObject)client).Close();
+                WSHelper.CloseChannel(client);
             }
         }
 
@@ -144,7 +144,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
             }
             finally
             {
-                ((ICommunicationObject)client).Close();
+                WSHelper.CloseChannel(client);
             }
         }
 
@@ -215,7 +215,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
             }
             finally
             {
-                ((ICommunicationObject)client).Close();
+                WSHelper.CloseChannel(client);
             }
 
         }
@@ -238,7 +238,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
             }
             finally
             {
-                ((ICommunicationObject)client).Close();
+                WSHelper.CloseChannel(client);
             }
         }
 
@@ -309,10 +309,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
                     gpRecord.DistinctAngles2 = gpInfo2.DistinctAngles;
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { Logging.LogException(ex); }
             finally
             {
-                ((ICommunicationObject)client).Close();
+                WSHelper.CloseChannel(client);
             }
 
             return gpRecord;
@@ -364,10 +364,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
 
             }
             catch (Exception e)
-            {    }
+            { Logging.LogException(e); }
             finally
             {
-                ((ICommunicationObject)client).Close();
+                WSHelper.CloseChannel(client);
             }
 
             return gpReg;
@@ -429,6 +429,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
                 Logging.LogException(ex);
                 return null;
             }
+            finally
+            {
+                WSHelper.CloseChannel(client);
+            }
         }
         #endregion
 
@@ -460,6 +464,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
             {
                 Logging.LogException(ex);
             }
+            finally
+            {
+                WSHelper.CloseChannel(client);
+            }
         }
 
         //send calibration record
@@ -489,6 +497,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
             {
                 Logging.LogException(ex);
             }
+            finally
+            {
+                WSHelper.CloseChannel(client);
+            }
         }
 
         //light performance
@@ -507,10 +519,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
                     throw new Exception(result.Code.ToString());
             }
             catch (Exception e)
-            { }
+            { Logging.LogException(e); }
             finally
             {
-                ((ICommunicationObject)client).Close();
+                WSHelper.CloseChannel(client);
             }
 
             return lpInfo;
@@ -549,6 +561,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
                 Logging.LogException(e);
                 return null;
             }
+            finally
+            {
+                WSHelper.CloseChannel(client);
+            }
         }
 
         //update polished date
@@ -577,6 +593,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
             catch (Exception e)
             {
                 Logging.LogException(e);
+            }
+            finally
+            {
+                WSHelper.CloseChannel(client);
             }
         }
 
@@ -611,6 +631,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
             {
                 Logging.LogException(e);
                 return "";
+            }
+            finally
+            {
+                WSHelper.CloseChannel(client);
             }
         }
 
@@ -651,6 +675,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
                 Logging.LogException(e);
                 return false;
             }
+            finally
+            {
+                WSHelper.CloseChannel(client);
+            }
         }
 
         //get LocationCodes
@@ -683,6 +711,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
             {
                 Logging.LogException(ex);
                 return null;
+            }
+            finally
+            {
+                WSHelper.CloseChannel(client);
             }
         }
 
@@ -717,6 +749,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
                 Logging.LogException(ex);
                 return null;
             }
+            finally
+            {
+                WSHelper.CloseChannel(client);
+            }
         }
 
         //get shapes
@@ -749,6 +785,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
             {
                 Logging.LogException(ex);
                 return null;
+            }
+            finally
+            {
+                WSHelper.CloseChannel(client);
             }
         }
 
@@ -784,6 +824,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
                 Logging.LogException(ex);
                 return null;
             }
+            finally
+            {
+                WSHelper.CloseChannel(client);
+            }
         }
 
         public static bool isConnected()
@@ -805,7 +849,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
             }
             finally
             {
-                ((ICommunicationObject)client).Close();
+                WSHelper.CloseChannel(client);
             }
         }
 
@@ -874,6 +918,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
                 Logging.LogException(ex);
                 return null;
             }
+            finally
+            {
+                WSHelper.CloseChannel(client);
+            }
         }
 
         public static VerificationInfo GetVerificationInfo(string DiamondCode)
@@ -906,6 +954,10 @@ namespace ALRELIA.GP.Logic.Managers.WS
             {
                 Logging.LogException(ex);
                 return null;
+            }
+            finally
+            {
+                WSHelper.CloseChannel(client);
             }
         }
 
@@ -968,7 +1020,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
             }
             finally
             {
-                ((ICommunicationObject)client).Close();
+                WSHelper.CloseChannel(client);
             }
 
         }
