@@ -187,8 +187,9 @@ namespace ALRELIA.GP.Tests
             Assert.Equal("Anna Operator", anna.FullName);
             Assert.Equal("Operator", anna.UserLevel.levelName);
             Assert.True(anna.UserLevel.CanCapture);
-            // a Windows login is not asked for the password
+            // a Windows login of a Windows account is not asked for the password; of another account it is
             Assert.False(SecurityManager.LogIn("LAB\\bob", "anything", true).UserLevel.CanCapture);
+            Assert.Throws<UserNotFoundException>(() => SecurityManager.LogIn("anna", "", true));
 
             Assert.Throws<UserNotFoundException>(() => SecurityManager.LogIn("anna", "wrong", false));
             Assert.Throws<UserNotFoundException>(() => SecurityManager.LogIn("carl", "secret", false));

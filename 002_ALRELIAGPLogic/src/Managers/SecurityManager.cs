@@ -37,7 +37,7 @@ namespace ALRELIA.GP.Logic.Managers
                 if (user == null || !user.IsActive)
                     throw new UserNotFoundException();
 
-                if (!isWindows)
+                if (!isWindows || !user.IsWindows)
                 {
                     if (user.Password != password)
                         throw new UserNotFoundException();
