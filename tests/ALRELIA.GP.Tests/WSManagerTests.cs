@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -92,6 +93,15 @@ namespace ALRELIA.GP.Tests
                         values.Add(Convert.ToString(reader.GetValue(0), System.Globalization.CultureInfo.InvariantCulture));
             }
             return values;
+        }
+
+        // what a call gives on a machine of another culture (dates and decimals written otherwise)
+        internal static T InCulture<T>(string name, Func<T> call)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+            try { return call(); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         // image bytes as the program sends them: ConfigManager.BitmapExtraBytes before a BMP
@@ -302,6 +312,10 @@ namespace ALRELIA.GP.Tests
             Assert.Equal(new[] { "TST2-6000 NO", "TST3-6000 YES" }, all.Select(i => i.DiamondCode + " " + i.Registered).OrderBy(s => s));
             var registered = InventoryManager.GetGobalInventory(DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1), 0.1f, 1f, locations, null, null, "Starts with", "STST3", 0, "", "");
             Assert.Equal("TST3-6000 Ann Lee 0.5", string.Join(";", registered.Select(i => i.DiamondCode + " " + i.FirstName + " " + i.LastName + " " + i.Weight)));
+            // a day ends at its next midnight: today's stones, and today's registrations where dates and decimals read otherwise
+            Assert.Equal(2, InventoryManager.GetGobalInventory(DateTime.Today, DateTime.Today, 0.1f, 1f, locations, null, null, "", "", -1, "", "").Count);
+            registered = InCulture("de-DE", () => InventoryManager.GetGobalInventory(DateTime.Today, DateTime.Today, 0.1f, 1f, locations, null, null, "", "", 0, "", ""));
+            Assert.Equal("TST3-6000", registered.Single().DiamondCode);
         }
     }
 }

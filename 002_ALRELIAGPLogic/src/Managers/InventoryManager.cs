@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.ServiceModel;
 
 namespace ALRELIA.GP.Logic.Managers
@@ -191,64 +192,70 @@ namespace ALRELIA.GP.Logic.Managers
             int counter = 1;
 
             Dictionary<string, int> dupKonrol = new Dictionary<string, int>();
-            while (reader.Read())
+            try
             {
-
-                string firstname_ = "";
-                string lastname_ = "";
-
-
-                string d_code = reader["DiamondCode"].ToString();
-                if (dupKonrol.ContainsKey(d_code)) 
-                    continue;
-                dupKonrol.Add(d_code, 1);
-
-                if (!VerifyDateFilter)
+                while (reader.Read())
                 {
-                    firstname_ = reader["FirstName"].Equals(System.DBNull.Value) ? "" : (string)reader["FirstName"];
-                    lastname_ = reader["LastName"].Equals(System.DBNull.Value) ? "" : (string)reader["LastName"];
+
+                    string firstname_ = "";
+                    string lastname_ = "";
+
+
+                    string d_code = reader["DiamondCode"].ToString();
+                    if (dupKonrol.ContainsKey(d_code)) 
+                        continue;
+                    dupKonrol.Add(d_code, 1);
+
+                    if (!VerifyDateFilter)
+                    {
+                        firstname_ = reader["FirstName"].Equals(System.DBNull.Value) ? "" : (string)reader["FirstName"];
+                        lastname_ = reader["LastName"].Equals(System.DBNull.Value) ? "" : (string)reader["LastName"];
+                    }
+
+                    string b_ = "NO";
+                    if (VerifyManager.RecordExists((string)reader["StoneNumber"], (string)reader["LocationCode"]))
+                    {
+                        b_ = "YES";
+                    }
+                    string b__ = "NO";
+                    if (DataManager.GetSecPhoto(reader["DiamondCode"].ToString()) != null)
+                    {
+                        b__ = "YES";
+                    }
+                    string repOnline = "NO";
+                    GPRegisterInfo regInfo = null;
+                    if (Common.Config.LocationCode != "FBI1")
+                        regInfo = ALRELIA.GP.Logic.Managers.WS.WSManager.GetRegInfo((string)reader["DiamondCode"].ToString());
+                    if (regInfo != null)
+                    {
+                        repOnline = "YES";
+                    }
+
+                    InventoryDisplayItem item = new InventoryDisplayItem(counter, (string)reader["StoneNumber"],
+                        (string)reader["DiamondCode"], (DateTime)reader["DateCreated"], (string)reader["ShapeName"], (string)reader["ShapeCategoryName"], (string)reader["LocationCode"],
+                        (decimal)reader["Weight"], (decimal)reader["Dimension1"], (decimal)reader["Dimension2"], (decimal)reader["Depth"], b_, (bool)reader["LostOrStolen"], repOnline, firstname_, lastname_, b__);
+
+                    string c = DataManager.get_LP_dataForReport(reader["DiamondCode"].ToString());
+                    string[] tabDataLP = c.Split(',');
+                    item.SetLightreturn(tabDataLP[1]);
+                    item.SetOpticalSymmetry(tabDataLP[2]);
+                    item.SetScintillation(tabDataLP[3]);
+
+
+                    string data1 = DataManager.get_Color_Clarity(reader["DiamondCode"].ToString());
+                    string[] tabData1 = data1.Split(';');
+                    item.SetColor(tabData1[0]);
+                        item.SetClarity(tabData1[1]);
+
+                    counter++;
+
+                    items.Add(item);
                 }
-
-                string b_ = "NO";
-                if (VerifyManager.RecordExists((string)reader["StoneNumber"], (string)reader["LocationCode"]))
-                {
-                    b_ = "YES";
-                }
-                string b__ = "NO";
-                if (DataManager.GetSecPhoto(reader["DiamondCode"].ToString()) != null)
-                {
-                    b__ = "YES";
-                }
-                string repOnline = "NO";
-                GPRegisterInfo regInfo = null;
-                if (Common.Config.LocationCode != "FBI1")
-                    regInfo = ALRELIA.GP.Logic.Managers.WS.WSManager.GetRegInfo((string)reader["DiamondCode"].ToString());
-                if (regInfo != null)
-                {
-                    repOnline = "YES";
-                }
-
-                InventoryDisplayItem item = new InventoryDisplayItem(counter, (string)reader["StoneNumber"],
-                    (string)reader["DiamondCode"], (DateTime)reader["DateCreated"], (string)reader["ShapeName"], (string)reader["ShapeCategoryName"], (string)reader["LocationCode"],
-                    (decimal)reader["Weight"], (decimal)reader["Dimension1"], (decimal)reader["Dimension2"], (decimal)reader["Depth"], b_, (bool)reader["LostOrStolen"], repOnline, firstname_, lastname_, b__);
-
-                string c = DataManager.get_LP_dataForReport(reader["DiamondCode"].ToString());
-                string[] tabDataLP = c.Split(',');
-                item.SetLightreturn(tabDataLP[1]);
-                item.SetOpticalSymmetry(tabDataLP[2]);
-                item.SetScintillation(tabDataLP[3]);
-
-
-                string data1 = DataManager.get_Color_Clarity(reader["DiamondCode"].ToString());
-                string[] tabData1 = data1.Split(';');
-                item.SetColor(tabData1[0]);
-                    item.SetClarity(tabData1[1]);
-
-                counter++;
-
-                items.Add(item);
             }
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
             return items;
         }
 
@@ -285,42 +292,48 @@ namespace ALRELIA.GP.Logic.Managers
             IDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
             int counter = 1;
 
-            while (reader.Read())
+            try
             {
-
-                string firstname_ = "";
-                string lastname_ = "";
-                firstname_ = reader["FirstName"].Equals(System.DBNull.Value) ? "" : (string)reader["FirstName"];
-                lastname_ = reader["LastName"].Equals(System.DBNull.Value) ? "" : (string)reader["LastName"];
-
-
-                string b_ = "NO";
-                if (VerifyManager.RecordExists((string)reader["StoneNumber"], (string)reader["LocationCode"]))
+                while (reader.Read())
                 {
-                    b_ = "YES";
+
+                    string firstname_ = "";
+                    string lastname_ = "";
+                    firstname_ = reader["FirstName"].Equals(System.DBNull.Value) ? "" : (string)reader["FirstName"];
+                    lastname_ = reader["LastName"].Equals(System.DBNull.Value) ? "" : (string)reader["LastName"];
+
+
+                    string b_ = "NO";
+                    if (VerifyManager.RecordExists((string)reader["StoneNumber"], (string)reader["LocationCode"]))
+                    {
+                        b_ = "YES";
+                    }
+                    string b__ = "NO";
+                    if (DataManager.GetSecPhoto(reader["DiamondCode"].ToString()) != null)
+                    {
+                        b__ = "YES";
+                    }
+
+
+                    InventoryDisplayItem item = new InventoryDisplayItem(counter, (string)reader["StoneNumber"],
+                        (string)reader["DiamondCode"], (DateTime)reader["DateCreated"], (string)reader["ShapeName"], (string)reader["ShapeCategoryName"], (string)reader["LocationCode"],
+                        (decimal)reader["Weight"], (decimal)reader["Dimension1"], (decimal)reader["Dimension2"], (decimal)reader["Depth"], b_, (bool)reader["LostOrStolen"], (string)reader["Registered"], firstname_, lastname_, b__);
+
+                    string c = DataManager.get_LP_dataForReport(reader["DiamondCode"].ToString());
+                    string[] tabDataLP = c.Split(',');
+                    item.SetLightreturn(tabDataLP[1]);
+                    item.SetOpticalSymmetry(tabDataLP[2]);
+                    item.SetScintillation(tabDataLP[3]);
+
+                    counter++;
+
+                    items.Add(item);
                 }
-                string b__ = "NO";
-                if (DataManager.GetSecPhoto(reader["DiamondCode"].ToString()) != null)
-                {
-                    b__ = "YES";
-                }
-
-
-                InventoryDisplayItem item = new InventoryDisplayItem(counter, (string)reader["StoneNumber"],
-                    (string)reader["DiamondCode"], (DateTime)reader["DateCreated"], (string)reader["ShapeName"], (string)reader["ShapeCategoryName"], (string)reader["LocationCode"],
-                    (decimal)reader["Weight"], (decimal)reader["Dimension1"], (decimal)reader["Dimension2"], (decimal)reader["Depth"], b_, (bool)reader["LostOrStolen"], (string)reader["Registered"], firstname_, lastname_, b__);
-
-                string c = DataManager.get_LP_dataForReport(reader["DiamondCode"].ToString());
-                string[] tabDataLP = c.Split(',');
-                item.SetLightreturn(tabDataLP[1]);
-                item.SetOpticalSymmetry(tabDataLP[2]);
-                item.SetScintillation(tabDataLP[3]);
-
-                counter++;
-
-                items.Add(item);
             }
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
             return items;
 
 
@@ -336,7 +349,7 @@ namespace ALRELIA.GP.Logic.Managers
     )
         {
 
-            string sqlDate = "g.[DateCreated] >= '" + dateFrom.Year.ToString() + "-" + dateFrom.Month.ToString() + "-" + dateFrom.Day.ToString() + "' and g.[DateCreated]  <= '" + dateTo.Year.ToString() + "-" + dateTo.Month.ToString() + "-" + dateTo.Day.ToString() + "' and ";
+            string sqlDate = "g.[DateCreated] >= '" + dateFrom.Year.ToString() + "-" + dateFrom.Month.ToString() + "-" + dateFrom.Day.ToString() + "' and g.[DateCreated]  < '" + dateTo.AddDays(1).ToString("yyyy-M-d", CultureInfo.InvariantCulture) + "' and ";
             string locationCodesPart = "";
 
             if (locationCodes != null)
@@ -394,7 +407,7 @@ namespace ALRELIA.GP.Logic.Managers
                         locationCodesPart += ") ";
                     }
                     showRegistered = "and r.[regID] is not null";
-                    sqlDate =  "r.[DateAdded] >= '" + dateFrom.ToString() + "' and r.[DateAdded]  <= '" +dateTo.ToString() + "' and ";
+                    sqlDate =  "r.[DateAdded] >= '" + dateFrom.ToString("yyyy-M-d", CultureInfo.InvariantCulture) + "' and r.[DateAdded]  < '" + dateTo.AddDays(1).ToString("yyyy-M-d", CultureInfo.InvariantCulture) + "' and ";
                 }
                 else
                 {
@@ -434,7 +447,7 @@ namespace ALRELIA.GP.Logic.Managers
                 ,case when r.[regID] is null then 'NO' else 'YES' end as [Registered]
               FROM [GlobalFendevo] g
             left join [GlobalRegistration] r on g.[DiamondCode] = r.[DiamondCode]         
-                where " + sqlDate + "g.[Weight] >= " + weight_from.ToString() + " and g.[Weight] <= " + weight_to.ToString() + " " + locationCodesPart + shapeCodesPart + shapeCatergoriesPart + id_filterization + showFilterdRegName + showRegistered + " \r\n            order by IsLostOrStolen desc, g.[DateCreated] desc\r\n            ";
+                where " + sqlDate + "g.[Weight] >= " + weight_from.ToString(CultureInfo.InvariantCulture) + " and g.[Weight] <= " + weight_to.ToString(CultureInfo.InvariantCulture) + " " + locationCodesPart + shapeCodesPart + shapeCatergoriesPart + id_filterization + showFilterdRegName + showRegistered + " \r\n            order by IsLostOrStolen desc, g.[DateCreated] desc\r\n            ";
 
             gpConfig.Logging.LogMessage(cmd);
             List<GPGlobalInventorySearchResult> reader = ALRELIA.GP.Logic.Managers.WS.WSManager.GetGobalInventory(cmd);
