@@ -110,6 +110,10 @@ namespace ALRELIA.GP.Tests
             Assert.InRange(score(stone), 90, 100);
             Assert.InRange(score(other), 0, 10);
             Assert.Equal(2, results.Where(r => r != null).Sum(r => r.Count));
+            // the weight's range in the query reads the same where decimals are written with a comma
+            results = WSManagerTests.InCulture("de-DE", () => SearchManager.Search(Fingerprints.Draw(1, 3, -2, 1.0), "Round", 1.25m, 0, 0, 0,
+                new List<string> { _location }, null));
+            Assert.Equal(2, results.Where(r => r != null).Sum(r => r.Count));
         }
 
         [Fact]

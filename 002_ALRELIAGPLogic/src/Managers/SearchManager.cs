@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Globalization;
 using System.Drawing;
 using System.Threading;
 using ALRELIA.GP.GPMATCH.GPMATCH;
@@ -40,7 +41,7 @@ namespace ALRELIA.GP.Logic.Managers
                     break;
             }
 
-            string range = " AND ("+field+"=0 or ("+field+" >= " + (val - Tolerance) + " and " + field + " <= " + (val + Tolerance) + ")) ";
+            string range = " AND ("+field+"=0 or ("+field+" >= " + (val - Tolerance).ToString(CultureInfo.InvariantCulture) + " and " + field + " <= " + (val + Tolerance).ToString(CultureInfo.InvariantCulture) + ")) ";
 
             return range;
         }
@@ -116,75 +117,85 @@ namespace ALRELIA.GP.Logic.Managers
 
             startTime = DateTime.Now;
             conn.Open();
-
-            cmd.CommandText = @"SELECT count(*) FROM FendevosView " + selectString;
-
-            int cnt = (int)cmd.ExecuteScalar();
-            if (callback != null) callback(-cnt);
-
-            cmd.CommandText = @"
-            SELECT [StoneNumber]
-                ,[ShapeCategoryName]
-                ,[LocationCode]
-                ,[Weight]
-                ,[Dimension1]
-                ,[Dimension2]
-                ,[Depth]
-                ,[NbNeurons]
-                ,[LostOrStolen]
-                ,[NbDistinct]
-                ,[DistinctRays]
-                ,[DistinctShadows]
-                ,[NbBlocks8]
-                ,[DateCreated]
-            FROM FendevosView " + selectString + " Order by LostOrStolen desc";
-
-            IDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
-            
-            ThreadPoolWait tpw = new ThreadPoolWait();
-            
-            SearchCancelled = false;
-            int cnt1 = 1;
-            while (reader.Read())
+            IDataReader reader = null;
+            try
             {
 
-                if (callback !=null && !callback(cnt1++))
+                cmd.CommandText = @"SELECT count(*) FROM FendevosView " + selectString;
+
+                int cnt = (int)cmd.ExecuteScalar();
+                if (callback != null) callback(-cnt);
+
+                cmd.CommandText = @"
+                SELECT [StoneNumber]
+                    ,[ShapeCategoryName]
+                    ,[LocationCode]
+                    ,[Weight]
+                    ,[Dimension1]
+                    ,[Dimension2]
+                    ,[Depth]
+                    ,[NbNeurons]
+                    ,[LostOrStolen]
+                    ,[NbDistinct]
+                    ,[DistinctRays]
+                    ,[DistinctShadows]
+                    ,[NbBlocks8]
+                    ,[DateCreated]
+                FROM FendevosView " + selectString + " Order by LostOrStolen desc";
+
+                reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+            
+                ThreadPoolWait tpw = new ThreadPoolWait();
+            
+                SearchCancelled = false;
+                int cnt1 = 1;
+                while (reader.Read())
                 {
-                    SearchCancelled = true;
-                    break;
-                }
+
+                    if (callback !=null && !callback(cnt1++))
+                    {
+                        SearchCancelled = true;
+                        break;
+                    }
 
 
-                int NbNeurons = (int)reader["NbNeurons"];
-                int NbBlocks8 = (int)reader["NbBlocks8"];
-                int NbDistinct = (int)reader["NbDistinct"];
+                    int NbNeurons = (int)reader["NbNeurons"];
+                    int NbBlocks8 = (int)reader["NbBlocks8"];
+                    int NbDistinct = (int)reader["NbDistinct"];
 
-                byte[] DistinctRays = (byte[])reader["DistinctRays"];
+                    byte[] DistinctRays = (byte[])reader["DistinctRays"];
 
-                byte[] DistinctShadows = (byte[])reader["DistinctShadows"];
+                    byte[] DistinctShadows = (byte[])reader["DistinctShadows"];
 
-                string StoneNumber = (string)reader["StoneNumber"];
-                bool LostOrStolen = (bool)reader["LostOrStolen"];
+                    string StoneNumber = (string)reader["StoneNumber"];
+                    bool LostOrStolen = (bool)reader["LostOrStolen"];
 
-                DateTime DateCreated = (DateTime)reader["DateCreated"];
+                    DateTime DateCreated = (DateTime)reader["DateCreated"];
                 
-                ThreadParams tp = new ThreadParams(_resultsList
-                                   , NbNeurons, NbBlocks8, NbDistinct, DistinctRays, DistinctShadows
-                                   , StoneNumber, LostOrStolen, DateCreated
-                                   , NbNeurons_Src, NbDistinct_Src, NbBlocks8_Src
-                                    , DistinctRays_Src, DistinctShadows_Src
-                                       ,(string)reader["ShapeCategoryName"]
-                                        ,(string)reader["LocationCode"]
-                                        ,(decimal)reader["Weight"]
-                                        ,(decimal)reader["Dimension1"]
-                                        ,(decimal)reader["Dimension2"]
-                                        ,(decimal)reader["Depth"]
-                                   );
+                    ThreadParams tp = new ThreadParams(_resultsList
+                                       , NbNeurons, NbBlocks8, NbDistinct, DistinctRays, DistinctShadows
+                                       , StoneNumber, LostOrStolen, DateCreated
+                                       , NbNeurons_Src, NbDistinct_Src, NbBlocks8_Src
+                                        , DistinctRays_Src, DistinctShadows_Src
+                                           ,(string)reader["ShapeCategoryName"]
+                                            ,(string)reader["LocationCode"]
+                                            ,(decimal)reader["Weight"]
+                                            ,(decimal)reader["Dimension1"]
+                                            ,(decimal)reader["Dimension2"]
+                                            ,(decimal)reader["Depth"]
+                                       );
 
-                tpw.QueueUserWorkItem(new WaitCallback(SearchItemMethod), tp);
+                    tpw.QueueUserWorkItem(new WaitCallback(SearchItemMethod), tp);
+                }
+                reader.Close();
+                tpw.WaitOne();
             }
-            reader.Close();
-            tpw.WaitOne();
+            finally
+            {
+                if (reader != null) reader.Close();
+                cmd.Dispose();
+                conn.Close();
+            }
 
             ContextManager.SearchTime = DateTime.Now - startTime;
 
