@@ -112,7 +112,8 @@ namespace ALRELIA.GP.Logic.Managers
                   [Transferred] = 1
                   ,[TransferredOn] = getdate()                     
                 where [DiamondCode] in (" + string.Join(",", codeParameters) + ")";
-            cm.ExecuteNonQuery();
+            if (codeParameters.Count > 0)
+                cm.ExecuteNonQuery();
 
             cn.Close();
             return packageId;
