@@ -65,6 +65,14 @@ namespace ALRELIA.GP.Tests
             Assert.Equal(new[] { "1,1" }, In("Fendevo", "SELECT COUNT(DISTINCT ImgCENTER) || ',' || COUNT(DISTINCT ImgTC) FROM LightPerformance"));
             DataManager.updateLP_Printed(code);
             Assert.Equal(new[] { "True", "True" }, In("Fendevo", "SELECT Printed FROM LightPerformance"));
+
+            // the server's copy with a side view taken smaller than the centre view: each view is read from its own bytes
+            MemoryStream side = new MemoryStream();
+            side.Write(ConfigManager.BitmapExtraBytes, 0, ConfigManager.BitmapExtraBytes.Length);
+            new Bitmap(scan.getRawImage(1), 256, 256).Save(side, ImageFormat.Bmp);
+            WSManagerTests.Rows(ServerStore, "UPDATE GlobalLightPerformance SET ImgTR = X'" + BitConverter.ToString(side.ToArray()).Replace("-", "") + "'");
+            DataManager.SinkLPData(code, "Round Brilliant", "Round", "NY-1", 1.02m);
+            Assert.Equal(new[] { side.Length.ToString() }, In("Fendevo", "SELECT length(ImgTR) FROM LightPerformance WHERE RecordID = 3"));
         }
 
         // The global database holds the location's scan: getLPData_Local reads it back graded, SynLPProcesseddata writes
@@ -104,7 +112,9 @@ namespace ALRELIA.GP.Tests
                     mined.ALRELIAOpticalSymmetry, mined.ALRELIABrillianceGradeText, mined.ALRELIABrillianceImageFilepath, mined.ALRELIASymmetryImageFilepath });
 
             DataManager.LP_data_convertion();
-            Assert.Equal(PixelFormat.Format1bppIndexed, DataManager.getLPData(code).getRawImage(0).PixelFormat);
+            LPData converted = DataManager.getLPData(code);
+            Assert.Equal(new[] { PixelFormat.Format1bppIndexed, PixelFormat.Format1bppIndexed },
+                new[] { converted.getRawImage(0).PixelFormat, converted.getRawImage((int)ScannerManager.Direction.TC).PixelFormat });
         }
 
         // The GN01 reports: a stone whose stock number starts with a letter is a row of the loose file with its light-return

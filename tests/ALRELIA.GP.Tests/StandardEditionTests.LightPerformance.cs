@@ -5,7 +5,7 @@ namespace ALRELIA.GP.Tests
 {
     public partial class StandardEditionTests
     {
-        // a stone with no light-performance scan: none to read, and the report's three grades are left empty
+        // a stone with no light-performance scan: none to read, and the report's grades (three, the GN report's one) are left empty
         [Fact]
         public void StoneWithNoLightPerformanceScanHasNoneToReadOrGrade()
         {
@@ -13,7 +13,7 @@ namespace ALRELIA.GP.Tests
             Assert.Null(DataManager.getLPData(code));
             Assert.Null(DataManager.getLPDataParita(code));
             Assert.Equal(",,,", DataManager.get_LP_dataForReport(code));
-            Assert.Equal(",,,", DataManager.get_LP_dataForReportforGN(code));
+            Assert.Equal(",", DataManager.get_LP_dataForReportforGN(code));
         }
     }
 }

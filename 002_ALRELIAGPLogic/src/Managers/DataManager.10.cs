@@ -184,8 +184,14 @@ namespace ALRELIA.GP.Logic.Managers
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgTC", imgTC));
 
                 dataconnection.Open();
-                dbcommand.ExecuteNonQuery();
-                dataconnection.Close();
+                try
+                {
+                    dbcommand.ExecuteNonQuery();
+                }
+                finally
+                {
+                    dataconnection.Close();
+                }
 
                 ////insert scan to web service
                 Web.FendevoServer.LightPerformanceInfo lpInfoWS = new ALRELIA.GP.Web.FendevoServer.LightPerformanceInfo();
@@ -574,7 +580,7 @@ namespace ALRELIA.GP.Logic.Managers
 
                 byte[] imgTC = null;
                 MemoryStream glassMS2 = new MemoryStream();
-                dataBest.getRawImage((Int32)ScannerManager.Direction.TC).Save(glassMS2, ImageFormat.Bmp);
+                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.TC)).Save(glassMS2, ImageFormat.Bmp);
                 imgTC = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS2.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgTC, 0);
                 glassMS2.ToArray().CopyTo(imgTC, ConfigManager.BitmapExtraBytes.Length);

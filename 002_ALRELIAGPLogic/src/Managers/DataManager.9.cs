@@ -489,7 +489,7 @@ namespace ALRELIA.GP.Logic.Managers
                 }
                 else
                 {
-                    LP_flag = ",,";
+                    LP_flag = "";
                     Logging.LogMessage("Debuge: LP not found: " + DiamondCode);
                 }
                 LP_reader.Close();
@@ -497,7 +497,7 @@ namespace ALRELIA.GP.Logic.Managers
             }
             catch (Exception ex)
             {
-                LP_flag = ",,";
+                LP_flag = "";
                 gpConfig.Logging.LogException(ex);
             }
             LP_conn.Close();
@@ -547,21 +547,21 @@ namespace ALRELIA.GP.Logic.Managers
 
                 MemoryStream ms = new MemoryStream(lpInfo.ImgCenter, 54, lpInfo.ImgCenter.Length - 54);
                 bitmaps[0] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgTR, 54, lpInfo.ImgCenter.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgTR, 54, lpInfo.ImgTR.Length - 54);
                 bitmaps[1] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgMR, 54, lpInfo.ImgCenter.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgMR, 54, lpInfo.ImgMR.Length - 54);
                 bitmaps[2] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgBR, 54, lpInfo.ImgCenter.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgBR, 54, lpInfo.ImgBR.Length - 54);
                 bitmaps[3] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgBC, 54, lpInfo.ImgCenter.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgBC, 54, lpInfo.ImgBC.Length - 54);
                 bitmaps[4] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgBL, 54, lpInfo.ImgCenter.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgBL, 54, lpInfo.ImgBL.Length - 54);
                 bitmaps[5] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgML, 54, lpInfo.ImgCenter.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgML, 54, lpInfo.ImgML.Length - 54);
                 bitmaps[6] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgTL, 54, lpInfo.ImgCenter.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgTL, 54, lpInfo.ImgTL.Length - 54);
                 bitmaps[7] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgTC, 54, lpInfo.ImgCenter.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgTC, 54, lpInfo.ImgTC.Length - 54);
                 bitmaps[8] = new Bitmap(ms);
 
                 //Calculate Total Num Spots & total brightness
@@ -584,6 +584,8 @@ namespace ALRELIA.GP.Logic.Managers
 
                 //Calculate the Rotational simetria
                 double RotationalSymmetry = LPManager.calculateRotationalSymetry(bitmaps[0], shapecat);
+                foreach (Bitmap bitmap in bitmaps)
+                    bitmap.Dispose();
                 LP_cmd.Parameters.Add(MyDB.GetSqlParameter("@RotationalSymScore", RotationalSymmetry));
 
                 LP_cmd.Parameters.Add(MyDB.GetSqlParameter("@Mounted", lpInfo.Mounted));
@@ -600,8 +602,14 @@ namespace ALRELIA.GP.Logic.Managers
                 LP_cmd.Parameters.Add(MyDB.GetSqlParameter("@ImgTC", lpInfo.ImgTC));
 
                 LP_conn.Open();
-                LP_cmd.ExecuteNonQuery();
-                LP_conn.Close();
+                try
+                {
+                    LP_cmd.ExecuteNonQuery();
+                }
+                finally
+                {
+                    LP_conn.Close();
+                }
 
                 #endregion
             }
