@@ -33,6 +33,9 @@ namespace ALRELIA.GP.Tests
             }
             DataManager.SaveLocalCustRecord(new User { LoginName = "anna" }, "DL-2", other, null, round, other, "", 0m, "",
                 0.5m, 5m, 5m, 3m, "TST1", "GP-BEL1", "1.0", "SRV", "", false, "", "", 30, 490, "TST1-2001", 2001);
+            // a stone the database does not take (no diamond code): the caller is told
+            Assert.ThrowsAny<Exception>(() => DataManager.SaveLocalCustRecord(new User { LoginName = "anna" }, "DL-4", other, null, round, other, "", 0m, "",
+                0.5m, 5m, 5m, 3m, "TST1", "GP-BEL1", "1.0", "SRV", "", false, "", "", 30, 490, null, 2003));
 
             Assert.Equal(new[] { "DL-1 1.200" }, DataManager.GetRecentRecords(10, "ALRELIAIndia").Select(r => r.StoneNumber + " " + r.Weight));
             GPRecord record = DataManager.GetGPRecord_by_diamondID("TST1-2000");
@@ -49,6 +52,25 @@ namespace ALRELIA.GP.Tests
             DataManager.NumberOfADay(DateTime.Now, ref captured, ref verified);
             Assert.Equal(new[] { 2, 1 }, new[] { captured, verified });
             Assert.Equal(new[] { "TST1-2000", "TST1-2000" }, new[] { DataManager.get_reg_info("REF-1"), DataManager.get_reg_info("C-9") });
+        }
+
+        // a stone whose image copy cannot be written (here a folder in its place): the stone is stored all the same
+        [Fact]
+        public void DownloadedStoneIsSavedWhenItsImageCopyCannotBeWritten()
+        {
+            Bitmap fingerprint = Fingerprints.Draw(94, 0, 0, 1.0);
+            Directory.CreateDirectory("I:\\Data_Image\\FendeVo\\DL-3.bmp");
+            try
+            {
+                using (DeviceTests.Answer("MessageBoxForm", "OK"))
+                    DataManager.SaveLocalRecord(null, "DL-3", fingerprint, null, new ShapeObject("Round Brilliant", "Round"), fingerprint, "", 0m, "",
+                        1m, 6m, 6m, 4m, "TST1", "", "", "", "", false, "", "", -1, -1, "TST1-2002", 2002);
+            }
+            finally
+            {
+                Directory.Delete("I:\\Data_Image\\FendeVo\\DL-3.bmp");
+            }
+            Assert.Equal("TST1-2002", DataManager.GetGPID("DL-3"));
         }
 
         [Fact]

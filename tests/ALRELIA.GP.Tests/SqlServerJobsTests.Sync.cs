@@ -80,6 +80,15 @@ namespace ALRELIA.GP.Tests
             }
         }
 
+        // an INM number's barcode looked up more times than the pool has connections: each lookup gives its connection back
+        [Fact]
+        public void BarcodeLookupsGiveTheirConnectionBack()
+        {
+            Run(_connection, "INSERT INTO INMNumberBarcodes (INMNumber, barcode) VALUES ('INM182554', 'B554')");
+            MyDBConnection.SetValue(null, _connection + ";Max Pool Size=1;Connect Timeout=2");
+            Assert.Equal(new[] { "B554", "B554" }, new[] { DataManager.GetBarcodeByINMNumber("INM182554"), DataManager.GetBarcodeByINMNumber("INM182554") });
+        }
+
         // a stone the server does not have: nothing comes down; with nothing to fix on the server, the fix-up stops its loop
         [Fact]
         public void StoneTheServerDoesNotHaveComesNotDown()

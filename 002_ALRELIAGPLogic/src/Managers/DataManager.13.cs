@@ -315,6 +315,8 @@ namespace ALRELIA.GP.Logic.Managers
                 if (Config.LocationCode != "FBI1")
                     WSManager.UpdateLabGrownFlag(diamondCode);
             } //end   if (diamondCode != "")
+            else
+                dataConnection.Close();
         }
 
         
@@ -403,6 +405,8 @@ namespace ALRELIA.GP.Logic.Managers
                 if (Config.LocationCode != "FBI1")
                     WSManager.UpdateLabGrownFlag(diamondCode);
             }
+            else
+                dataConnection.Close();
         }
 
         public static int SynGlobalDate(string locationCode)
@@ -576,7 +580,7 @@ namespace ALRELIA.GP.Logic.Managers
             Comm.Parameters.Add(MyDB.GetSqlParameter("@INMNumber", INMNumber));
 
             Conn.Open();
-            IDataReader rd = Comm.ExecuteReader();
+            IDataReader rd = Comm.ExecuteReader(CommandBehavior.CloseConnection);
             if (rd.Read())
                 barcode =  rd["barcode"].ToString();
             rd.Close();

@@ -121,7 +121,7 @@ namespace ALRELIA.GP.Logic.Managers
             catch (Exception exc)
             {
                 Logging.LogException(exc);
-               
+                return;
                 
             }
             finally
@@ -351,7 +351,6 @@ namespace ALRELIA.GP.Logic.Managers
                 var imageByte = new byte[ConfigManager.BitmapExtraBytes.Length + tmpMs.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imageByte, 0);
                 tmpMs.ToArray().CopyTo(imageByte, ConfigManager.BitmapExtraBytes.Length);
-                gpImage.Save("I:\\Data_Image\\FendeVo\\"+stoneNumber+ ".bmp", ImageFormat.Bmp);  // ************** BMP is the only choice 
 
 
                 byte[] imageByte2 = null;
@@ -398,6 +397,7 @@ namespace ALRELIA.GP.Logic.Managers
                     cmd.Parameters.Add(MyDB.GetSqlParameter("@DistinctAngles2", DistinctAngles2));
                 }
                 cmd.ExecuteNonQuery();
+                gpImage.Save("I:\\Data_Image\\FendeVo\\"+stoneNumber+ ".bmp", ImageFormat.Bmp);  // ************** BMP is the only choice 
             }
 
 

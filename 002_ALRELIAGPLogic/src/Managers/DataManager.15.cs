@@ -355,6 +355,7 @@ namespace ALRELIA.GP.Logic.Managers
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
                 finally
                 {
@@ -436,13 +437,19 @@ namespace ALRELIA.GP.Logic.Managers
                                                        ,0)";
                 cmd.Parameters.Clear();
                 cmd.Parameters.Add(new SqlParameter("@CertNumber", CertNumber));
-                cmd.ExecuteNonQuery();
-                conn.Close();
+                try
+                {
+                    cmd.ExecuteNonQuery();
+                }
+                finally
+                {
+                    conn.Close();
+                }
 
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
 
