@@ -42,12 +42,18 @@ namespace ALRELIA.GP.Logic.Managers
             cmd.Parameters.Add(stoneParam);
             conn.Open();
             IDataReader reader0 = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
-            if (reader0.Read())
+            try
             {
-                lpDataMining.SpotsTotal = int.Parse(reader0["TotalNumSpots"].ToString());
-                lpDataMining.BrightnessTotal = int.Parse(reader0["TotalBrightness"].ToString());
+                if (reader0.Read())
+                {
+                    lpDataMining.SpotsTotal = int.Parse(reader0["TotalNumSpots"].ToString());
+                    lpDataMining.BrightnessTotal = int.Parse(reader0["TotalBrightness"].ToString());
+                }
             }
-            reader0.Close();
+            finally
+            {
+                reader0.Close();
+            }
 
             conn = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             cmd = MyDB.GetSqlCommand();
@@ -61,44 +67,50 @@ namespace ALRELIA.GP.Logic.Managers
             cmd.Parameters.Add(barcodeParam);
             conn.Open();
             reader0 = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
-            if (reader0.Read())
+            try
             {
-                lpDataMining.CalcWeight = string.IsNullOrEmpty(reader0["CalcWeight"].ToString()) ? 0 : decimal.Parse(reader0["CalcWeight"].ToString());
-                lpDataMining.Actualweight = string.IsNullOrEmpty(reader0["Actualweight"].ToString()) ? 0 : decimal.Parse(reader0["Actualweight"].ToString());
-                lpDataMining.Diameter = string.IsNullOrEmpty(reader0["Diameter"].ToString()) ? 0 : decimal.Parse(reader0["Diameter"].ToString());
-                lpDataMining.Length = string.IsNullOrEmpty(reader0["Length"].ToString()) ? 0 : decimal.Parse(reader0["Length"].ToString());
-                lpDataMining.Width = string.IsNullOrEmpty(reader0["Width"].ToString()) ? 0 : decimal.Parse(reader0["Width"].ToString());
-                lpDataMining.dmsign = string.IsNullOrEmpty(reader0["dmsign"].ToString()) ? "" : reader0["dmsign"].ToString();
-                lpDataMining.LWRatio = string.IsNullOrEmpty(reader0["LWratio"].ToString()) ? 0 : decimal.Parse(reader0["LWratio"].ToString());
-                lpDataMining.TotalDepth = string.IsNullOrEmpty(reader0["TotalDepth"].ToString()) ? 0 : decimal.Parse(reader0["TotalDepth"].ToString());
-                lpDataMining.TotalDepthPC = string.IsNullOrEmpty(reader0["TotalDepthPC"].ToString()) ? 0 : decimal.Parse(reader0["TotalDepthPC"].ToString());
-                lpDataMining.AvgDepthPC = string.IsNullOrEmpty(reader0["AvgDepthPC"].ToString()) ? 0 : decimal.Parse(reader0["AvgDepthPC"].ToString());
-                lpDataMining.PavilionDepth = string.IsNullOrEmpty(reader0["PavilionDepth"].ToString()) ? 0 : decimal.Parse(reader0["PavilionDepth"].ToString());
-                lpDataMining.PavilionDepthPC = string.IsNullOrEmpty(reader0["PavilionDepthPC"].ToString()) ? 0 : decimal.Parse(reader0["PavilionDepthPC"].ToString());
-                lpDataMining.PavilionAngle = string.IsNullOrEmpty(reader0["PavilionAngle"].ToString()) ? 0 : decimal.Parse(reader0["PavilionAngle"].ToString());
-                lpDataMining.PavilionAngleMin = string.IsNullOrEmpty(reader0["PavilionAngleMin"].ToString()) ? 0 : decimal.Parse(reader0["PavilionAngleMin"].ToString());
-                lpDataMining.PavilionAnglemax = string.IsNullOrEmpty(reader0["PavilionAnglemax"].ToString()) ? 0 : decimal.Parse(reader0["PavilionAnglemax"].ToString());
-                lpDataMining.CrownHeight = string.IsNullOrEmpty(reader0["CrownHeight"].ToString()) ? 0 : decimal.Parse(reader0["CrownHeight"].ToString());
-                lpDataMining.CrownHeightPC = string.IsNullOrEmpty(reader0["CrownHeightPC"].ToString()) ? 0 : decimal.Parse(reader0["CrownHeightPC"].ToString());
-                lpDataMining.CrownAngle = string.IsNullOrEmpty(reader0["CrownAngle"].ToString()) ? 0 : decimal.Parse(reader0["CrownAngle"].ToString());
-                lpDataMining.CrownAngleMin = string.IsNullOrEmpty(reader0["CrownAngleMin"].ToString()) ? 0 : decimal.Parse(reader0["CrownAngleMin"].ToString());
-                lpDataMining.CrownAngleMax = string.IsNullOrEmpty(reader0["CrownAngleMax"].ToString()) ? 0 : decimal.Parse(reader0["CrownAngleMax"].ToString());
-                lpDataMining.TableSize = string.IsNullOrEmpty(reader0["TableSize"].ToString()) ? 0 : decimal.Parse(reader0["TableSize"].ToString());
-                lpDataMining.TableSizePC = string.IsNullOrEmpty(reader0["TableSizePC"].ToString()) ? 0 : decimal.Parse(reader0["TableSizePC"].ToString());
-                lpDataMining.CuletPC = string.IsNullOrEmpty(reader0["CuletPC"].ToString()) ? 0 : decimal.Parse(reader0["CuletPC"].ToString());
-                lpDataMining.CuletDesc = string.IsNullOrEmpty(reader0["CuletDesc"].ToString()) ? "" : reader0["CuletDesc"].ToString();
-                lpDataMining.GirdleMinPC = string.IsNullOrEmpty(reader0["GirdleMinPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleMinPC"].ToString());
-                lpDataMining.GirdleMaxPC = string.IsNullOrEmpty(reader0["GirdleMaxPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleMaxPC"].ToString());
-                lpDataMining.GirdleMinDesc = string.IsNullOrEmpty(reader0["GirdleMinDesc"].ToString()) ? "" : reader0["GirdleMinDesc"].ToString();
-                lpDataMining.GirdleMaxDesc = string.IsNullOrEmpty(reader0["GirdleMaxDesc"].ToString()) ? "" : reader0["GirdleMaxDesc"].ToString();
-                lpDataMining.GirdleAvgPC = string.IsNullOrEmpty(reader0["GirdleAvgPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleAvgPC"].ToString());
-                lpDataMining.GirdleAvgDesc = string.IsNullOrEmpty(reader0["GirdleAvgDesc"].ToString()) ? "" : reader0["GirdleAvgDesc"].ToString();
-                lpDataMining.GirdleThickness = string.IsNullOrEmpty(reader0["GirdleThickness"].ToString()) ? 0 : decimal.Parse(reader0["GirdleThickness"].ToString());
-                lpDataMining.GirdleThicknessPC = string.IsNullOrEmpty(reader0["GirdleThicknessPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleThicknessPC"].ToString());
-                lpDataMining.CuletOffCenter = string.IsNullOrEmpty(reader0["CuletOffCenter"].ToString()) ? 0 : decimal.Parse(reader0["CuletOffCenter"].ToString());
-                lpDataMining.TableOffCenter = string.IsNullOrEmpty(reader0["TableOffCenter"].ToString()) ? 0 : decimal.Parse(reader0["TableOffCenter"].ToString());
+                if (reader0.Read())
+                {
+                    lpDataMining.CalcWeight = string.IsNullOrEmpty(reader0["CalcWeight"].ToString()) ? 0 : decimal.Parse(reader0["CalcWeight"].ToString());
+                    lpDataMining.Actualweight = string.IsNullOrEmpty(reader0["Actualweight"].ToString()) ? 0 : decimal.Parse(reader0["Actualweight"].ToString());
+                    lpDataMining.Diameter = string.IsNullOrEmpty(reader0["Diameter"].ToString()) ? 0 : decimal.Parse(reader0["Diameter"].ToString());
+                    lpDataMining.Length = string.IsNullOrEmpty(reader0["Length"].ToString()) ? 0 : decimal.Parse(reader0["Length"].ToString());
+                    lpDataMining.Width = string.IsNullOrEmpty(reader0["Width"].ToString()) ? 0 : decimal.Parse(reader0["Width"].ToString());
+                    lpDataMining.dmsign = string.IsNullOrEmpty(reader0["dmsign"].ToString()) ? "" : reader0["dmsign"].ToString();
+                    lpDataMining.LWRatio = string.IsNullOrEmpty(reader0["LWratio"].ToString()) ? 0 : decimal.Parse(reader0["LWratio"].ToString());
+                    lpDataMining.TotalDepth = string.IsNullOrEmpty(reader0["TotalDepth"].ToString()) ? 0 : decimal.Parse(reader0["TotalDepth"].ToString());
+                    lpDataMining.TotalDepthPC = string.IsNullOrEmpty(reader0["TotalDepthPC"].ToString()) ? 0 : decimal.Parse(reader0["TotalDepthPC"].ToString());
+                    lpDataMining.AvgDepthPC = string.IsNullOrEmpty(reader0["AvgDepthPC"].ToString()) ? 0 : decimal.Parse(reader0["AvgDepthPC"].ToString());
+                    lpDataMining.PavilionDepth = string.IsNullOrEmpty(reader0["PavilionDepth"].ToString()) ? 0 : decimal.Parse(reader0["PavilionDepth"].ToString());
+                    lpDataMining.PavilionDepthPC = string.IsNullOrEmpty(reader0["PavilionDepthPC"].ToString()) ? 0 : decimal.Parse(reader0["PavilionDepthPC"].ToString());
+                    lpDataMining.PavilionAngle = string.IsNullOrEmpty(reader0["PavilionAngle"].ToString()) ? 0 : decimal.Parse(reader0["PavilionAngle"].ToString());
+                    lpDataMining.PavilionAngleMin = string.IsNullOrEmpty(reader0["PavilionAngleMin"].ToString()) ? 0 : decimal.Parse(reader0["PavilionAngleMin"].ToString());
+                    lpDataMining.PavilionAnglemax = string.IsNullOrEmpty(reader0["PavilionAnglemax"].ToString()) ? 0 : decimal.Parse(reader0["PavilionAnglemax"].ToString());
+                    lpDataMining.CrownHeight = string.IsNullOrEmpty(reader0["CrownHeight"].ToString()) ? 0 : decimal.Parse(reader0["CrownHeight"].ToString());
+                    lpDataMining.CrownHeightPC = string.IsNullOrEmpty(reader0["CrownHeightPC"].ToString()) ? 0 : decimal.Parse(reader0["CrownHeightPC"].ToString());
+                    lpDataMining.CrownAngle = string.IsNullOrEmpty(reader0["CrownAngle"].ToString()) ? 0 : decimal.Parse(reader0["CrownAngle"].ToString());
+                    lpDataMining.CrownAngleMin = string.IsNullOrEmpty(reader0["CrownAngleMin"].ToString()) ? 0 : decimal.Parse(reader0["CrownAngleMin"].ToString());
+                    lpDataMining.CrownAngleMax = string.IsNullOrEmpty(reader0["CrownAngleMax"].ToString()) ? 0 : decimal.Parse(reader0["CrownAngleMax"].ToString());
+                    lpDataMining.TableSize = string.IsNullOrEmpty(reader0["TableSize"].ToString()) ? 0 : decimal.Parse(reader0["TableSize"].ToString());
+                    lpDataMining.TableSizePC = string.IsNullOrEmpty(reader0["TableSizePC"].ToString()) ? 0 : decimal.Parse(reader0["TableSizePC"].ToString());
+                    lpDataMining.CuletPC = string.IsNullOrEmpty(reader0["CuletPC"].ToString()) ? 0 : decimal.Parse(reader0["CuletPC"].ToString());
+                    lpDataMining.CuletDesc = string.IsNullOrEmpty(reader0["CuletDesc"].ToString()) ? "" : reader0["CuletDesc"].ToString();
+                    lpDataMining.GirdleMinPC = string.IsNullOrEmpty(reader0["GirdleMinPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleMinPC"].ToString());
+                    lpDataMining.GirdleMaxPC = string.IsNullOrEmpty(reader0["GirdleMaxPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleMaxPC"].ToString());
+                    lpDataMining.GirdleMinDesc = string.IsNullOrEmpty(reader0["GirdleMinDesc"].ToString()) ? "" : reader0["GirdleMinDesc"].ToString();
+                    lpDataMining.GirdleMaxDesc = string.IsNullOrEmpty(reader0["GirdleMaxDesc"].ToString()) ? "" : reader0["GirdleMaxDesc"].ToString();
+                    lpDataMining.GirdleAvgPC = string.IsNullOrEmpty(reader0["GirdleAvgPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleAvgPC"].ToString());
+                    lpDataMining.GirdleAvgDesc = string.IsNullOrEmpty(reader0["GirdleAvgDesc"].ToString()) ? "" : reader0["GirdleAvgDesc"].ToString();
+                    lpDataMining.GirdleThickness = string.IsNullOrEmpty(reader0["GirdleThickness"].ToString()) ? 0 : decimal.Parse(reader0["GirdleThickness"].ToString());
+                    lpDataMining.GirdleThicknessPC = string.IsNullOrEmpty(reader0["GirdleThicknessPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleThicknessPC"].ToString());
+                    lpDataMining.CuletOffCenter = string.IsNullOrEmpty(reader0["CuletOffCenter"].ToString()) ? 0 : decimal.Parse(reader0["CuletOffCenter"].ToString());
+                    lpDataMining.TableOffCenter = string.IsNullOrEmpty(reader0["TableOffCenter"].ToString()) ? 0 : decimal.Parse(reader0["TableOffCenter"].ToString());
+                }
             }
-            reader0.Close();
+            finally
+            {
+                reader0.Close();
+            }
 
             conn = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             cmd = MyDB.GetSqlCommand();
@@ -168,35 +180,41 @@ namespace ALRELIA.GP.Logic.Managers
             cmd.Parameters.Add(idParam);
             conn.Open();
             IDataReader reader = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
-            if (reader.Read())
+            try
             {
-                data = new PolaroidData();
-
-                byte[] imagebytes = (byte[])reader["FendevoImage"];
-                Bitmap bmp = BitmapHelper.convertToBitmap(imagebytes);
-                data.PolaroidGPImg = BitmapManager.Create1bppBMP(bmp);
-                data.OutletCode = reader["OutletCode"].ToString();
-                data.Shape = reader["Shape"].ToString();
-                
-                //shape mapping stuff
-                so = GetShapeObject(data.Shape);
-                if(so==null){
-                    data.ShapeCat = "Other";
-                }
-                else
+                if (reader.Read())
                 {
-                    data.ShapeCat = so.ShapeCatName;
-                }
+                    data = new PolaroidData();
 
-                data.RegistrationId = id;
-                data.Weight = decimal.Parse(reader["Weight"].ToString());
-                data.Dim1 = decimal.Parse(reader["Dimension1"].ToString());
-                data.Dim2 = decimal.Parse(reader["Dimension2"].ToString());
-                data.Depth = decimal.Parse(reader["Depth"].ToString());
-                data.FendevoedOn = DateTime.Parse(reader["FendevoedOn"].ToString());
-                data.StoneID = int.Parse(reader["IsiComponentNumber"].ToString());
+                    byte[] imagebytes = (byte[])reader["FendevoImage"];
+                    Bitmap bmp = BitmapHelper.convertToBitmap(imagebytes);
+                    data.PolaroidGPImg = BitmapManager.Create1bppBMP(bmp);
+                    data.OutletCode = reader["OutletCode"].ToString();
+                    data.Shape = reader["Shape"].ToString();
+                
+                    //shape mapping stuff
+                    so = GetShapeObject(data.Shape);
+                    if(so==null){
+                        data.ShapeCat = "Other";
+                    }
+                    else
+                    {
+                        data.ShapeCat = so.ShapeCatName;
+                    }
+
+                    data.RegistrationId = id;
+                    data.Weight = decimal.Parse(reader["Weight"].ToString());
+                    data.Dim1 = decimal.Parse(reader["Dimension1"].ToString());
+                    data.Dim2 = decimal.Parse(reader["Dimension2"].ToString());
+                    data.Depth = decimal.Parse(reader["Depth"].ToString());
+                    data.FendevoedOn = DateTime.Parse(reader["FendevoedOn"].ToString());
+                    data.StoneID = int.Parse(reader["IsiComponentNumber"].ToString());
+                }
             }
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
             return data;
         }
 

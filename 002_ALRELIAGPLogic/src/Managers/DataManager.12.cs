@@ -393,15 +393,19 @@ namespace ALRELIA.GP.Logic.Managers
                 int LpTotalNumSpots = 0;
                 int LPTotalBrightness = 0;
                 double LpRotationalSymScore = 0f;
+                bool found = false;
                 dbCmd.Parameters.Add(new SqlParameter("@DiamondCode", DiamondCode));
                 IDataReader dr = dbCmd.ExecuteReader();
                 if (dr.Read())
                 {
+                    found = true;
                     LpTotalNumSpots = int.Parse(dr["TotalNumSpots"].ToString());
                     LPTotalBrightness = int.Parse(dr["TotalBrightness"].ToString());
                     LpRotationalSymScore = double.Parse(dr["RotationalSymScore"].ToString());
                 }
                 dr.Close();
+                if (!found)
+                    return;
                 cmd.Parameters.Add(new SqlParameter("@TotalNumberSpot", LpTotalNumSpots));
                 cmd.Parameters.Add(new SqlParameter("@TotalBrightness", LPTotalBrightness));
                 cmd.Parameters.Add(new SqlParameter("@SymScore", LpRotationalSymScore));
@@ -410,7 +414,7 @@ namespace ALRELIA.GP.Logic.Managers
             }
             catch (Exception)
             {
-                
+                throw;
             }
         }
         #endregion
@@ -785,7 +789,7 @@ namespace ALRELIA.GP.Logic.Managers
             }
             catch (Exception ex)
             {
-                if (tran != null)
+                if (tran != null && tran.Connection != null)
                     tran.Rollback();
                 throw ex;
             }
