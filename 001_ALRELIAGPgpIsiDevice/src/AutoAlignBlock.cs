@@ -297,6 +297,8 @@ namespace ALRELIA.GP.gpIsiDevice
 
 
                                                                 trim.UnlockBits(bmData);
+                                                                trim.Dispose();
+                                                                raw.Dispose();
 
                                                                 Logging.LogMessage(blockList[currIndex].Name + ": MaxSubarrray results: " +
                                                                                    blockList[currIndex]._SpotLocation.X + "x" +
@@ -360,9 +362,9 @@ namespace ALRELIA.GP.gpIsiDevice
 
                     for (_y = 1; _y <= _y2; _y++)
                     {
-                        int _pos = (tly + _y)*bmData.Width + (tlx + _x);
+                        int _pos = (tly + _y)*bmData.Stride + (tlx + _x)*3;
 
-                        var _currentPixel = _Image + _pos*3;
+                        var _currentPixel = _Image + _pos;
                         _partSums[_x, _y] = _partSums[_x - 1, _y] + *_currentPixel - _threshold;
 
                         _toty = _toty + _partSums[_x, _y];

@@ -716,11 +716,15 @@ namespace ALRELIA.GP.gpIsiDevice
                     
                     /*The distance diff between the calibrated and the current BL/BL1 spots should be less than AA_DistanceMatchMargin, 
                      * The area diff of the two spots should be more than AA_SizeMatchMarginPerc, 
-                     * Angle diff of the two spots should be generally 0.*/
-                    blockOne_R = blockList[5].CalBlock.RealSpotLocation;
-                    blockTwo_R = blockList[6].CalBlock.RealSpotLocation;
-                    blockOne_I = blockList[5].RealSpotLocation;
-                    blockTwo_I = blockList[6].RealSpotLocation;
+                     * Angle diff of the two spots should be generally 0.
+                     * Without the 7-block stage there are no BL/BL1 spots, and no winner's weight for the size to match.*/
+                    if (AAsettings.doAlignStage)
+                    {
+                        blockOne_R = blockList[5].CalBlock.RealSpotLocation;
+                        blockTwo_R = blockList[6].CalBlock.RealSpotLocation;
+                        blockOne_I = blockList[5].RealSpotLocation;
+                        blockTwo_I = blockList[6].RealSpotLocation;
+                    }
                     distance_of_blockOne_R_blockTwo_R = Math.Sqrt(Math.Pow((double)(blockOne_R.X - blockTwo_R.X), 2) + Math.Pow((double)(blockOne_R.Y - blockTwo_R.Y), 2));
                     distance_of_blockOne_I_blockTwo_I = Math.Sqrt(Math.Pow((double)(blockOne_I.X - blockTwo_I.X), 2) + Math.Pow((double)(blockOne_I.Y - blockTwo_I.Y), 2));
                     calc_dist_diff_var = Math.Abs(distance_of_blockOne_R_blockTwo_R - distance_of_blockOne_I_blockTwo_I);
@@ -1807,7 +1811,7 @@ namespace ALRELIA.GP.gpIsiDevice
 
         public static unsafe Point[] GetSpotLocations(BitmapData bmData, int tlx, int tly, int bSize)
         {
-            Point[] pointArray = new Point[200];
+            List<Point> pointArray = new List<Point>();
             int ptPtr = 0;
             int x, y, p1, p2, iBlobX, iBlobY, iMax, jMax, i, j1, j2, j3, maxiLeft, maxiRight, maxjTop, maxjBottom, best, jBlobY;
             int offset;
@@ -1833,8 +1837,8 @@ namespace ALRELIA.GP.gpIsiDevice
 
                     for (; x <= iMax; x++)
                     {
-                        offset = bmData.Width * (tly + x) + tlx + j2; // width of each row, multiplied by the number of row offset from the point (0,0)
-                        pixptr = ptr + offset * 3; //Skip pixels horizontally 
+                        offset = bmData.Stride * (tly + x) + (tlx + j2) * 3; // bytes of each row, multiplied by the number of row offset from the point (0,0)
+                        pixptr = ptr + offset; //Skip pixels horizontally 
 
                         matrix[j2, x] = matrix[j2 - 1, x] + *pixptr - 128;
                         p1 = p1 + matrix[j2, x];
@@ -1864,13 +1868,13 @@ namespace ALRELIA.GP.gpIsiDevice
                                     //if point are in close two each other, consider the fisrt one only
                                     if (Math.Abs(tlx + (maxiLeft + maxiRight) / 2 - pointArray[ptPtr - 1].X) > 1 && Math.Abs(tly + (maxjTop + maxjBottom) / 2 - pointArray[ptPtr - 1].Y) > 1)
                                     {
-                                        pointArray[ptPtr] = new Point(tlx + (maxiLeft + maxiRight) / 2, tly + (maxjTop + maxjBottom) / 2);
+                                        pointArray.Add(new Point(tlx + (maxiLeft + maxiRight) / 2, tly + (maxjTop + maxjBottom) / 2));
                                         ptPtr++;
                                     }
                                 }
                                 else
                                 {
-                                    pointArray[ptPtr] = new Point(tlx + (maxiLeft + maxiRight) / 2, tly + (maxjTop + maxjBottom) / 2);
+                                    pointArray.Add(new Point(tlx + (maxiLeft + maxiRight) / 2, tly + (maxjTop + maxjBottom) / 2));
                                     ptPtr++;
                                 }
                             }
@@ -1893,13 +1897,13 @@ namespace ALRELIA.GP.gpIsiDevice
                                     //if point are in close two each other, consider the fisrt one only
                                     if (Math.Abs(tlx + (j1 + j2) / 2 - pointArray[ptPtr - 1].X) > 1 && Math.Abs(tly + (iBlobY + iBlobX) / 2 - pointArray[ptPtr - 1].Y) > 1)
                                     {
-                                        pointArray[ptPtr] = new Point(tlx + (j1 + j2) / 2, tly + (iBlobY + iBlobX) / 2);
+                                        pointArray.Add(new Point(tlx + (j1 + j2) / 2, tly + (iBlobY + iBlobX) / 2));
                                         ptPtr++;
                                     }
                                 }
                                 else
                                 {
-                                    pointArray[ptPtr] = new Point(tlx + (j1 + j2) / 2, tly + (iBlobY + iBlobX) / 2);
+                                    pointArray.Add(new Point(tlx + (j1 + j2) / 2, tly + (iBlobY + iBlobX) / 2));
                                     ptPtr++;
                                 }
                             }
@@ -1914,7 +1918,7 @@ namespace ALRELIA.GP.gpIsiDevice
                 {
                     if (Math.Abs(tlx + (maxiLeft + maxiRight) / 2 - pointArray[ptPtr - 1].X) > 1 && Math.Abs(tly + (maxjTop + maxjBottom) / 2 - pointArray[ptPtr - 1].Y) > 1)
                     {
-                        pointArray[ptPtr] = new Point(tlx + (maxiLeft + maxiRight) / 2, tly + (maxjTop + maxjBottom) / 2);
+                        pointArray.Add(new Point(tlx + (maxiLeft + maxiRight) / 2, tly + (maxjTop + maxjBottom) / 2));
                     }
                 }
             }
@@ -1922,11 +1926,11 @@ namespace ALRELIA.GP.gpIsiDevice
             {
                 if (best > 0)
                 {
-                    pointArray[ptPtr] = new Point(tlx + (maxiLeft + maxiRight) / 2, tly + (maxjTop + maxjBottom) / 2);
+                    pointArray.Add(new Point(tlx + (maxiLeft + maxiRight) / 2, tly + (maxjTop + maxjBottom) / 2));
                 }
             }
 
-            return pointArray;
+            return pointArray.ToArray();
         }
 
         public static unsafe double GetWeight(BitmapData bmData, int tlx, int tly, int bSize, ref Point _SpotLocation, ref Point RealSpotLocation)
@@ -1977,8 +1981,8 @@ namespace ALRELIA.GP.gpIsiDevice
                     x = 1;
                     for (; x <= iMax; x++)
                     {
-                        offset = bmData.Width * (tly + x) + tlx + j2;
-                        pixptr = ptr + offset * 3;
+                        offset = bmData.Stride * (tly + x) + (tlx + j2) * 3;
+                        pixptr = ptr + offset;
 
                         matrix[j2, x] = matrix[j2 - 1, x] + *pixptr - 128;
                         p1 = p1 + matrix[j2, x];
@@ -2359,8 +2363,8 @@ namespace ALRELIA.GP.gpIsiDevice
                     {
                         for (x = 0; x < w; x++)
                         {
-                            int offset = bmData.Width * (lb_cutoff_y + y) + lb_cutoff_x + x;
-                            byte* pixptr = p + offset * 3;
+                            int offset = bmData.Stride * (lb_cutoff_y + y) + (lb_cutoff_x + x) * 3;
+                            byte* pixptr = p + offset;
                             total_intensity += *pixptr;
                         }
                     }

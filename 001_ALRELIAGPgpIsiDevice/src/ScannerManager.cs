@@ -414,7 +414,7 @@ namespace ALRELIA.GP.gpIsiDevice
             if (!_SetRollAxis && _SetPitchAxis) _output = 2;
             if (_SetRollAxis && _SetPitchAxis) _output = 3;
             if (_output == 0) return;
-            PortManager.ExecuteCommand("5" + Convert.ToChar(0) + Convert.ToChar(0), 7, 5, "80", new System.Action(() =>
+            PortManager.ExecuteCommand("5" + Convert.ToChar(_output) + Convert.ToChar(0), 7, 5, "80", new System.Action(() =>
             {
                 throw new IsiException("Could reset stage zero position ");
             }));
@@ -450,7 +450,7 @@ namespace ALRELIA.GP.gpIsiDevice
             if (!_SetXAxis && _SetYAxis) _output = 2;
             if (_SetXAxis && _SetYAxis) _output = 3;
             if (_output == 0) return;
-            PortManager.ExecuteCommand("@" + Convert.ToChar(0) + Convert.ToChar(0), 7, 5, "80", new System.Action(() =>
+            PortManager.ExecuteCommand("@" + Convert.ToChar(_output) + Convert.ToChar(0), 7, 5, "80", new System.Action(() =>
             {
                 throw new IsiException("Could reset XY zero position ");
             }));

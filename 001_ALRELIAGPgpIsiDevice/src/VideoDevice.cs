@@ -46,11 +46,13 @@ namespace ALRELIA.GP.Video
             panel.Invalidate();
         }
 
-        /// <summary>The camera's current frame, a copy the caller owns.</summary>
+        /// <summary>The camera's current frame, a copy the caller owns; null once the video is stopped.</summary>
         public Bitmap GrabBmp()
         {
             lock (camera)
             {
+                if (disposed)
+                    return null;
                 camera.MemorySnapImage();
                 return new Bitmap(camera.ImageActiveBuffer.Bitmap);
             }
@@ -87,12 +89,12 @@ namespace ALRELIA.GP.Video
                 if (disposed)
                     return;
                 disposed = true;
+                refreshTimer.Dispose();
+                panel.Paint -= PaintFrame;
+                mainForm.FormClosed -= MainFormClosed;
+                camera.LiveStop();
+                camera.Dispose();
             }
-            refreshTimer.Dispose();
-            panel.Paint -= PaintFrame;
-            mainForm.FormClosed -= MainFormClosed;
-            camera.LiveStop();
-            camera.Dispose();
             Logging.LogMessage("Live video stopped");
         }
     }

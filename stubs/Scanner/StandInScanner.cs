@@ -5,8 +5,9 @@
 //
 // The gimbal: Roll and Pitch are the positions it reports, counted from its zero; GimbalRoll and GimbalPitch are
 // where it physically stands (what the camera sees). A relative move ("d") moves both; setting the zero ("5")
-// zeroes the counters only; "C" brings the yaw (the pitch axis) back to its zero; enabling the motors homes the
-// gimbal to its zero (CenterStage turns them off and on for that).
+// zeroes the counters only, of the axes its first byte names (1 roll, 2 pitch, 3 both; "@" likewise X and Y);
+// "C" brings the yaw (the pitch axis) back to its zero; enabling the motors homes the gimbal to its zero
+// (CenterStage turns them off and on for that).
 //
 // The laser's commands (LaserManager; ScannerManager does not use these bytes):
 //   'P' (50) L H     set the raw laser power, uint16 little-endian, 0..1024
@@ -209,9 +210,9 @@ namespace ALRELIA.GP.Stubs
                 case 'd': MoveGimbal((short)(c[3] | c[4] << 8), (short)(c[1] | c[2] << 8)); break;
                 case '1': state["X"] += (short)(c[1] | c[2] << 8); break;
                 case '2': state["Y"] += (short)(c[1] | c[2] << 8); break;
-                // zero positions: the gimbal's and the XY stage's here; the yaw (pitch) moved back to its zero
-                case '5': state["Roll"] = 0; state["Pitch"] = 0; break;
-                case '@': state["X"] = 0; state["Y"] = 0; break;
+                // zero positions, of the axes the first byte names: the gimbal's and the XY stage's here; the yaw (pitch) moved back to its zero
+                case '5': if ((c[1] & 1) != 0) state["Roll"] = 0; if ((c[1] & 2) != 0) state["Pitch"] = 0; break;
+                case '@': if ((c[1] & 1) != 0) state["X"] = 0; if ((c[1] & 2) != 0) state["Y"] = 0; break;
                 case 'C': MoveGimbal(0, -state["Pitch"]); break;
                 case 'N': state["SavedSecZoom"] = state["SecZoom"]; state["SavedSecFocus"] = state["SecFocus"]; state["SavedSecIris"] = state["SecIris"]; break;
                 case '\'': state["Restarts"]++; PowerOn(); break;

@@ -91,8 +91,9 @@ namespace ALRELIA.GP.Tests
                 CameraManager.RefreshVideoDevice();
                 Assert.True(CameraManager.IsCameraValid());
                 CameraManager.ShutDownVideo();
-                // closing the main window stops the live video
+                // closing the main window stops the live video: no more frames from its camera
                 form.Close();
+                Assert.Null(video.GrabBmp());
             }
         }
 

@@ -415,6 +415,27 @@ namespace ALRELIA.GP.Tests
         }
 
         [Fact]
+        public void AutoAlignWithTheRefinementAloneRunsWithoutTheSevenBlocks()
+        {
+            string center = Settings.Get("AASettings_Center");
+            try
+            {
+                // bit 3 alone: the out-of-hole refinement, no 7-block stage
+                Settings.Set("AASettings_Center", "8");
+                AutoAlignManager.updateAutoAlignSettings(AutoAlignMode.Center, null);
+                rig.Show(rig.StoneA);
+                IsiDeviceManager.EnableMotor(true);
+                rig.Aligner.AutoAlign(false, false);
+                Assert.Equal(LaserManager.RawPowerLevel(Settings.PowerLevel), IsiDeviceManager.GetLaserPower());
+            }
+            finally
+            {
+                Settings.Set("AASettings_Center", center);
+                AutoAlignManager.updateAutoAlignSettings(AutoAlignMode.Center, null);
+            }
+        }
+
+        [Fact]
         public void XYMoveAndGetXYScoreCountTheSpotsWeighedByTheirSymmetry()
         {
             rig.Show(rig.StoneA);
@@ -447,12 +468,61 @@ namespace ALRELIA.GP.Tests
         {
             IsiDeviceManager.SetLaserPower(Settings.PowerLevel);
             rig.Show(rig.StoneA);
-            double stone = SimulantManager.GetScore(BitmapManager._ISiGetCropped(rig.Camera.CaptureBMP(), LaserManager.RawPowerLevel(Settings.PowerLevel), 0));
+            Bitmap view = BitmapManager._ISiGetCropped(rig.Camera.CaptureBMP(), LaserManager.RawPowerLevel(Settings.PowerLevel), 0);
+            double stone = SimulantManager.GetScore(view);
             rig.Show(rig.Simulant);
             double simulant = SimulantManager.GetScore(BitmapManager._ISiGetCropped(rig.Camera.CaptureBMP(), LaserManager.RawPowerLevel(Settings.PowerLevel), 0));
             Assert.True(stone < simulant - 30, stone + " vs " + simulant);
+            // the view less a dark column at each side, 510 pixels wide (its 8bpp rows padded to 512): the same score
+            using (Bitmap narrow = view.Clone(new Rectangle(1, 0, 510, 512), PixelFormat.Format24bppRgb))
+                Assert.Equal(stone, SimulantManager.GetScore(narrow), 6);
             // error path: no image
             Assert.Equal(-1, SimulantManager.GetScore(null));
+        }
+
+        [Fact]
+        public void Create8bppKeepsEachRowOfAnImageOfAnyWidth()
+        {
+            IsiDeviceManager.SetLaserPower(Settings.PowerLevel);
+            rig.Show(rig.StoneA);
+            using (Bitmap view = BitmapManager._ISiGetCropped(rig.Camera.CaptureBMP(), LaserManager.RawPowerLevel(Settings.PowerLevel), 0))
+            using (Bitmap narrow = view.Clone(new Rectangle(1, 0, 509, 512), PixelFormat.Format24bppRgb))
+            using (Bitmap grey = SimulantManager.Create8bpp(narrow))
+            {
+                // the collector runs, and other arrays are made, while the 8bpp image is in use
+                GC.Collect();
+                List<byte[]> others = Enumerable.Range(0, 20).Select(i => Enumerable.Repeat((byte)7, 512 * 512).ToArray()).ToList();
+                Assert.Equal(PixelFormat.Format8bppIndexed, grey.PixelFormat);
+                // what is brighter than 50 kept, the rest dark
+                Assert.Equal(Enumerable.Range(0, 509 * 512).Select(i => narrow.GetPixel(i % 509, i / 509).B).Select(b => b > 50 ? b : 0),
+                    Enumerable.Range(0, 509 * 512).Select(i => (int)grey.GetPixel(i % 509, i / 509).R));
+                GC.KeepAlive(others);
+            }
+        }
+
+        [Fact]
+        public void SpotLocationsOfTheWholeViewAreAllKept()
+        {
+            // a stone that lights many spots: 22 by 22 on a grid
+            string many = Path.Combine(rig.Folder, "many.bmp");
+            using (Bitmap pattern = new Bitmap(512, 512, PixelFormat.Format24bppRgb))
+            using (Graphics g = Graphics.FromImage(pattern))
+            {
+                g.Clear(Color.Black);
+                for (int i = 0; i < 22 * 22; i++)
+                    g.FillEllipse(Brushes.White, 40 + i % 22 * 20 - 3.5f, 40 + i / 22 * 20 - 3.5f, 7, 7);
+                pattern.Save(many, ImageFormat.Bmp);
+            }
+            IsiDeviceManager.SetLaserPower(Settings.PowerLevel);
+            rig.Show(many);
+            using (Bitmap view = BitmapManager._ISiGetCropped(rig.Camera.CaptureBMP(), LaserManager.RawPowerLevel(5), 0))
+            {
+                // the table centre search's block, 490 pixels from (10,10)
+                BitmapData data = view.LockBits(new Rectangle(0, 0, 512, 512), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                Point[] found = AutoAlignManager.GetSpotLocations(data, 10, 10, 490);
+                view.UnlockBits(data);
+                Assert.True(found.Length > 200, found.Length.ToString());
+            }
         }
 
         [Fact]

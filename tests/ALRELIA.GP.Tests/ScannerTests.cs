@@ -78,6 +78,10 @@ namespace ALRELIA.GP.Tests
             StartScanner();
             ScannerManager.ReportXYMotorStatus();
             Assert.Equal(new[] { 12, 34 }, new[] { ScannerManager.getXMtrPos(), ScannerManager.getYMtrPos() });
+            // the X axis alone
+            ScannerManager.SetZeroPosition_XY(true, false);
+            ScannerManager.ReportXYMotorStatus();
+            Assert.Equal(new[] { 0, 34 }, new[] { ScannerManager.getXMtrPos(), ScannerManager.getYMtrPos() });
             ScannerManager.SetZeroPosition_XY(true, true);
             ScannerManager.ReportXYMotorStatus();
             Assert.Equal(new[] { 0, 0 }, new[] { ScannerManager.getXMtrPos(), ScannerManager.getYMtrPos() });
@@ -88,6 +92,9 @@ namespace ALRELIA.GP.Tests
             ScannerManager.EnableMotor(true);
             ScannerManager.MoveMotor(10, 7);
             Assert.Equal(10, State()["Roll"]);
+            // the stage's zero, of the pitch alone
+            ScannerManager.SetZeroPosition_Stage(false, true);
+            Assert.Equal(new[] { 10, 0 }, new[] { State()["Roll"], State()["Pitch"] });
         }
 
         [Fact]
