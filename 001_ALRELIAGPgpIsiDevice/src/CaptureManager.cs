@@ -101,12 +101,14 @@ namespace ALRELIA.GP.gpIsiDevice
                 Bitmap white = null ;
                     white = BitmapManager._ISiGetCropped(bmp, LaserManager.RawPowerLevel(Settings.PowerLevel), 0);
                 SimulantScore = SimulantManager.GetScore(white);
+                white.Dispose();
 
                 Logging.LogMessage("Image capture successful...");
                 
                 Logging.LogMessage("Starting GP Image capture... time: " + DateTime.Now.ToString());
 
                 ret = BitmapManager._ISiProcessImage(bmp, LaserManager.RawPowerLevel(powerLevel), 0);
+                bmp.Dispose();
 
                 Logging.LogMessage("Updating capture power");   //Update the power level temp variable for high yield/blocker from capture
                 CaptureLaserPower = powerLevel;

@@ -37,8 +37,8 @@ namespace ALRELIA.GP.gpIsiDevice
         public void ShowCalibration(bool firstRun)
         {
             m_Pricontrol.LiveCaptureContinuous = false;
-            Calibrating calibrating = new Calibrating(firstRun, m_captureManager,m_AutoAlignManager, m_theManager, m_Pricontrol,m_Seccontrol);
-            calibrating.ShowDialog();
+            using (Calibrating calibrating = new Calibrating(firstRun, m_captureManager,m_AutoAlignManager, m_theManager, m_Pricontrol,m_Seccontrol))
+                calibrating.ShowDialog();
             
             // Now set the power level
             // Don't replace this with this.set_PowerLevel. For some reason, that seems to be slower, and it screws up

@@ -56,6 +56,7 @@ namespace ALRELIA.GP.gpIsiDevice
             {
                 currentBmp = BitmapManager._ISiProcessImage(bmp, LaserManager.RawPowerLevel(Settings.PowerLevel), 0);
             }
+            bmp.Dispose();
 
             xyMovePath = logPath + "\\" + xyMovePath + ".bmp";
             
@@ -68,66 +69,75 @@ namespace ALRELIA.GP.gpIsiDevice
                 CalculateScores_BLOB(currentBmp);
             else
                 CalculateScores(currentBmp);                                
+            currentBmp.Dispose();
         }
         
         public void CalculateScores_BLOB(Bitmap currentBmp)
         {
             byte[] srcarr = new byte[512 * 512];
             GCHandle handle = GCHandle.Alloc(srcarr, GCHandleType.Pinned);
-            Bitmap bm = Create8bpp(currentBmp, ref handle, srcarr);
-
-            XYBlobCounter counter = new XYBlobCounter();
-
-            var xyBlobs = counter.GetXYBlobs(bm);
-
-            List<XYBlob> resultBlobs = new List<XYBlob>();
-
-            int xLeft = 256;
-            int yLeft = 256;
-            int leftTotalXSize = 0;
-            int rightTotalXSize = 0;
-            int leftTotalYSize = 0;
-            int rightTotalYSize = 0;
-
-            foreach (var item in xyBlobs)
+            Bitmap bm = null;
+            try
             {
-                XYBlob b = item;
-                if (b.Rect.Width > 1 && b.Rect.Height > 1)
+                bm = Create8bpp(currentBmp, ref handle, srcarr);
+
+                XYBlobCounter counter = new XYBlobCounter();
+
+                var xyBlobs = counter.GetXYBlobs(bm);
+
+                List<XYBlob> resultBlobs = new List<XYBlob>();
+
+                int xLeft = 256;
+                int yLeft = 256;
+                int leftTotalXSize = 0;
+                int rightTotalXSize = 0;
+                int leftTotalYSize = 0;
+                int rightTotalYSize = 0;
+
+                foreach (var item in xyBlobs)
                 {
-                    resultBlobs.Add(b);
+                    XYBlob b = item;
+                    if (b.Rect.Width > 1 && b.Rect.Height > 1)
+                    {
+                        resultBlobs.Add(b);
 
-                    if (b.Rect.X < xLeft)
-                        leftTotalXSize += b.Rect.Width;
-                    else
-                        rightTotalXSize += b.Rect.Width;
+                        if (b.Rect.X < xLeft)
+                            leftTotalXSize += b.Rect.Width;
+                        else
+                            rightTotalXSize += b.Rect.Width;
 
-                    if (b.Rect.Y < yLeft)
-                        leftTotalYSize += b.Rect.Height;
-                    else
-                        rightTotalYSize += b.Rect.Height;
+                        if (b.Rect.Y < yLeft)
+                            leftTotalYSize += b.Rect.Height;
+                        else
+                            rightTotalYSize += b.Rect.Height;
+                    }
                 }
+
+                var xsymmetry = leftTotalXSize < rightTotalXSize ? (double)leftTotalXSize / rightTotalXSize : (double)rightTotalXSize / leftTotalXSize;
+                var ysymmetry = leftTotalYSize < rightTotalYSize ? (double)leftTotalYSize / rightTotalYSize : (double)rightTotalYSize / leftTotalYSize;
+
+                if (UseSymmetry == false)
+                {
+                    Logging.LogMessage("----- NO SYMMETRY ");
+                    xsymmetry = 1;
+                    ysymmetry = 1;
+                }
+
+                NbSpots = counter.ObjectsCount;
+                ScoreX = NbSpots * xsymmetry;
+                ScoreY = NbSpots * ysymmetry;
+
+                Logging.LogMessage(String.Format("-----X={0} Y={1} NbSpots={2} XSym={3} YSym={4} ScoreX={5} ScoreY={6}----------",
+                    X, Y, NbSpots, xsymmetry.ToString("0.00"), ysymmetry.ToString("0.00"), ScoreX.ToString("##0"), ScoreY.ToString("##0")));
+                Logging.LogMessage(String.Format("\t{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}",
+                    X, Y, NbSpots, xsymmetry.ToString("0.00"), ysymmetry.ToString("0.00"), ScoreX.ToString("##0"), ScoreY.ToString("##0")));
             }
-
-            var xsymmetry = leftTotalXSize < rightTotalXSize ? (double)leftTotalXSize / rightTotalXSize : (double)rightTotalXSize / leftTotalXSize;
-            var ysymmetry = leftTotalYSize < rightTotalYSize ? (double)leftTotalYSize / rightTotalYSize : (double)rightTotalYSize / leftTotalYSize;
-
-            if (UseSymmetry == false)
+            finally
             {
-                Logging.LogMessage("----- NO SYMMETRY ");
-                xsymmetry = 1;
-                ysymmetry = 1;
+                if (bm != null)
+                    bm.Dispose();
+                handle.Free();
             }
-
-            NbSpots = counter.ObjectsCount;
-            ScoreX = NbSpots * xsymmetry;
-            ScoreY = NbSpots * ysymmetry;
-            
-            handle.Free();
-
-            Logging.LogMessage(String.Format("-----X={0} Y={1} NbSpots={2} XSym={3} YSym={4} ScoreX={5} ScoreY={6}----------",
-                X, Y, NbSpots, xsymmetry.ToString("0.00"), ysymmetry.ToString("0.00"), ScoreX.ToString("##0"), ScoreY.ToString("##0")));
-            Logging.LogMessage(String.Format("\t{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}",
-                X, Y, NbSpots, xsymmetry.ToString("0.00"), ysymmetry.ToString("0.00"), ScoreX.ToString("##0"), ScoreY.ToString("##0")));
         }
 
         public unsafe void CalculateScores(Bitmap bm)
