@@ -146,5 +146,17 @@ namespace ALRELIA.GP.Tests
                     File.Delete(file);
             }
         }
+
+        // a scan whose stone's row is no longer here is read all the same, without the stone's details
+        [Fact]
+        public void LightPerformanceScanWithoutItsStoneIsRead()
+        {
+            LPData scan = Scanned("LP-1", "TST1", 10);
+            string code = scan.getStoneInfoText("DiamondCode");
+            Run(_connection, "DELETE FROM Fendevos");
+            Assert.Equal(new[] { scan.getTotalNumSpots(), scan.getTotalNumSpots() },
+                new[] { DataManager.getLPData(code).getTotalNumSpots(), DataManager.getLPDataParita1(code).getTotalNumSpots() });
+            Assert.NotNull(DataManager.getLPDataParita(code).getRawImage(0));
+        }
     }
 }

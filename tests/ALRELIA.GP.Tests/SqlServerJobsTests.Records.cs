@@ -61,6 +61,7 @@ namespace ALRELIA.GP.Tests
             Run(Database("ImportDB"), "INSERT INTO g_diamond (barcode, certnumber, JewelryItem, date_modified) VALUES "
                 + "('B-701', 77, 'JW-1', '2021-02-01'), ('B-700', 77, NULL, '2020-01-01')");
             Assert.Equal("Other", DataManager.GetShapeObject_by_JWNo("JW-1").ShapeCatName);
+            Assert.Null(DataManager.GetShapeObject_by_JWNo("JW-2"));
             Run(Database("GradingDiamonds"), "INSERT INTO DiamondOrderLineItemDetail VALUES ('G9-1', 'Cushion Modified')");
             Assert.Equal("Cushion Modified", DataManager.GetG9ShapeName("G9-1"));
 

@@ -27,11 +27,14 @@ namespace ALRELIA.GP.Tests
             Assert.Equal(new object[] { "TST1", "anna", "Round Brilliant", 1.23m, 3.98m, "SQL-6", "Ann Lee", "Antwerp", "cert.pdf" },
                 new object[] { reg.LocationCode, reg.RegisteredBy, reg.ShapeName, reg.Weight, reg.Depth, reg.RefNumber, reg.FirstName + " " + reg.LastName, reg.City, reg.PDFFileName });
             Assert.Equal(new byte[] { 1, 2, 3 }, reg.PDFFileContent);
+            // another stone registered at the same time keeps its registration
+            Run(_connection, "INSERT INTO registrations (DiamondCode, City, DateAdded) SELECT 'TST2-1000', 'Bruges', DateAdded FROM registrations");
             DataManager.UpdateRegistration(stone, "bob", "Ann", "Lee", "1 Main St", "", "Ghent", "", "9000", "Belgium", "555", "ann@example.com",
                 "Shop", "InsCo", "1000", reg.DateAdded, "BENCH", "", new byte[0]);
             reg = DataManager.GetRegistrationRecord("TST1-1000");
             Assert.Equal("bob Ghent 9000 ", reg.RegisteredBy + " " + reg.City + " " + reg.ZIPcode + " " + reg.PDFFileName);
             Assert.Empty(reg.PDFFileContent);
+            Assert.Equal(new[] { "Bruges" }, In("Fendevo", "SELECT City FROM registrations WHERE DiamondCode = 'TST2-1000'"));
             Assert.Null(DataManager.GetRegistrationRecord("TST1-1001"));
 
             Assert.Equal(0, RegistrationManager.GetRegistrationCount("TST1"));

@@ -252,5 +252,27 @@ namespace ALRELIA.GP.Tests
                 fingerprint, "", 0m, "", 1m, 1m, 1m, 1m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "", false, "", "", 32, 495));
             Assert.Equal(_queued, QueueFiles());
         }
+
+        // a save, a repair save and the lab-grown check each give their connection back: with one of the pool's two
+        // held, the other is free after each
+        [Fact]
+        public void SavesAndLabGrownCheckGiveTheirConnectionBack()
+        {
+            string pooled = _connection + ";Max Pool Size=2;Connect Timeout=1", code = null;
+            MyDBConnection.SetValue(null, pooled);
+            Bitmap fingerprint = Fingerprints.Draw(5, 0, 0, 1.0);
+            DataManager.SaveRecord(new User { LoginName = "anna" }, "SQL-5", fingerprint, null, null, fingerprint,
+                "", 0m, "", 1m, 1m, 1m, 1m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "", false, "", "", 32, 495);
+            using (SqlConnection held = new SqlConnection(pooled))
+            {
+                held.Open();
+                Assert.False(DataManager.CheckLabGrownFlag("SQL-5"));
+                Assert.False(DataManager.CheckLabGrownFlag("SQL-5"));
+                DataManager.SaveRepairRecord(new User { LoginName = "anna" }, "SQL-6", fingerprint, null, null, fingerprint,
+                    "", 0m, "", 1m, 1m, 1m, 1m, "TST1", "GP-TEST-0001", "1.0", "BENCH", "", false, ref code, 32, 495);
+                Assert.False(DataManager.CheckLabGrownFlag("SQL-6"));
+            }
+            Assert.Equal("TST1-1001", code);
+        }
     }
 }

@@ -81,6 +81,9 @@ namespace ALRELIA.GP.Tests
             Assert.Equal(new object[] { "Round Brilliant", "Round", 1.25m, 6.4m, 6.45m, 3.9m, "LOT7", "R7", "first scan", 32 },
                 new object[] { record.ShapeName, record.ShapeCatName, record.Weight, record.Dimension1,
                     record.Dimension2, record.Depth, record.LotNumber, record.RoughID, record.Comments, record.powerlevel });
+            // the rough's weight, by stone number and by diamond code; no polished date yet
+            Assert.Equal(new object[] { 2.5m, 2.5m, 2.5m, "" }, new object[] { record.RoughWeight, DataManager.GetGPRecord_by_diamondID(record.DiamondCode).RoughWeight,
+                DataManager.GetGlobalGPRecord_by_diamondID(record.DiamondCode).RoughWeight, record.polishedDate });
             // the shape joined by name: one of its stock codes (Shapes has a row per code)
             Assert.Equal("Round Brilliant", DataManager.getShapeFromMapping(record.ShapeMapping).ShapeName);
             Assert.InRange(record.DateCreated, DateTime.Now.AddMinutes(-5), DateTime.Now);

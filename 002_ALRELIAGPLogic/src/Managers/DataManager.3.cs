@@ -37,43 +37,56 @@ namespace ALRELIA.GP.Logic.Managers
             command.Parameters.Add(MyDB.GetSqlParameter("@LotNumber", KSLStoneNumber));
 
             connection.Open();
-            IDataReader reader = command.ExecuteReader();
-            if(reader.Read())
+            try
             {
-                barcode = reader["barcode"].ToString();
-            }
-            reader.Close();
+                IDataReader reader = command.ExecuteReader();
+                if(reader.Read())
+                {
+                    barcode = reader["barcode"].ToString();
+                }
+                reader.Close();
 
-            if(barcode.Length > 0)
-            {
-                command.CommandText = @"UPDATE [g_diamond]
+                if(barcode.Length > 0)
+                {
+                    command.CommandText = @"UPDATE [g_diamond]
                 SET [FendevoImage] = @FendevoImage
                 WHERE [barcode] = @barcode";
-                String localFilePath = "I:\\DATA_IMAGE\\FendeVo\\" + barcode + ".bmp";
+                    String localFilePath = "I:\\DATA_IMAGE\\FendeVo\\" + barcode + ".bmp";
                 
-                command.Parameters.Clear();
-                command.Parameters.Add(MyDB.GetSqlParameter("@barcode", barcode));
-                command.Parameters.Add(MyDB.GetSqlParameter("@FendevoImage", localFilePath));
-                command.ExecuteNonQuery();
-                connection.Close();
+                    command.Parameters.Clear();
+                    command.Parameters.Add(MyDB.GetSqlParameter("@barcode", barcode));
+                    command.Parameters.Add(MyDB.GetSqlParameter("@FendevoImage", localFilePath));
+                    command.ExecuteNonQuery();
+                    connection.Close();
               
                 
-                SqlConnection connection_grading = new SqlConnection(ConfigurationManager.AppSettings["ALRELIAGradingConnectionString"]);
-                SqlCommand command_grading = new SqlCommand();
-                command_grading.Connection = connection_grading;
-                command_grading.CommandType = CommandType.Text;
-                command_grading.CommandText = @"UPDATE [lv_sta_LabItemState]
+                    SqlConnection connection_grading = new SqlConnection(ConfigurationManager.AppSettings["ALRELIAGradingConnectionString"]);
+                    SqlCommand command_grading = new SqlCommand();
+                    command_grading.Connection = connection_grading;
+                    command_grading.CommandType = CommandType.Text;
+                    command_grading.CommandText = @"UPDATE [lv_sta_LabItemState]
                 SET [FendevoFileURL] = @FendevoImage
                 WHERE [ControlNumber] = @barcode";
-                connection_grading.Open();
-                command_grading.Parameters.Clear();
-                command_grading.Parameters.Add(MyDB.GetSqlParameter("@barcode", barcode));
-                command_grading.Parameters.Add(MyDB.GetSqlParameter("@FendevoImage", localFilePath));
-                command_grading.ExecuteNonQuery();
-                connection_grading.Close();
+                    connection_grading.Open();
+                    try
+                    {
+                        command_grading.Parameters.Clear();
+                        command_grading.Parameters.Add(MyDB.GetSqlParameter("@barcode", barcode));
+                        command_grading.Parameters.Add(MyDB.GetSqlParameter("@FendevoImage", localFilePath));
+                        command_grading.ExecuteNonQuery();
+                    }
+                    finally
+                    {
+                        connection_grading.Close();
+                    }
     
+                }
+                else
+                {
+                    connection.Close();
+                }
             }
-            else
+            finally
             {
                 connection.Close();
             }
@@ -200,7 +213,7 @@ namespace ALRELIA.GP.Logic.Managers
 
             }
 
-            return GetShapeObject_by_StoneNo(barcode);
+            return barcode.Length > 0 ? GetShapeObject_by_StoneNo(barcode) : null;
         }
 
         public static List<ShapeObject> GetShapeObjects()
@@ -253,7 +266,7 @@ namespace ALRELIA.GP.Logic.Managers
             }
             catch (Exception)
             {
-
+                throw;
             }
         }
 

@@ -139,6 +139,7 @@ namespace ALRELIA.GP.Logic.Managers
            #endregion
 
             IDbTransaction transaction = null;
+            IDbConnection connection = null;
 
             try
             {
@@ -209,7 +210,7 @@ namespace ALRELIA.GP.Logic.Managers
                     }
                 }
 
-                IDbConnection connection = MyDB.GetSqlConnection();
+                connection = MyDB.GetSqlConnection();
 
                 connection.Open();
 
@@ -475,6 +476,7 @@ namespace ALRELIA.GP.Logic.Managers
                 command.ExecuteNonQuery();
 
                 transaction.Commit();
+                transaction = null;
 
                 //Save Capture Mode
                 string strArm ="";
@@ -608,6 +610,10 @@ namespace ALRELIA.GP.Logic.Managers
             {
                 if (transaction != null) transaction.Rollback();
                 throw ex;
+            }
+            finally
+            {
+                if (connection != null) connection.Close();
             }
         }
     }

@@ -22,6 +22,7 @@ namespace ALRELIA.GP.Logic.Managers
         public static void SaveRepairRecord(User owner, string stoneNumber, Image gpImage,Image gpImg180, ShapeObject shapeObject, Bitmap RawImageCorrected, string LotNumber, decimal RoughWeight, string RoughID, decimal weight, decimal dim1, decimal dim2, decimal depth, string locationCode, string scannerSerialNumber, string firmwareVersion, string machineName, string comments, bool registerOnSave, ref string DiamondCode, int CaptureLaserLevel, int CaptureLaserPower)
         {
             IDbTransaction tran = null;
+            IDbConnection conn = null;
 
             try
             {
@@ -102,7 +103,7 @@ namespace ALRELIA.GP.Logic.Managers
                     }
                 }
 
-                IDbConnection conn = MyDB.GetSqlConnection();
+                conn = MyDB.GetSqlConnection();
                 conn.Open();
                 IDbCommand cmd = MyDB.GetSqlCommand();
                 cmd.Connection = conn;
@@ -369,6 +370,7 @@ namespace ALRELIA.GP.Logic.Managers
 
                 //commit transaction
                 tran.Commit();
+                tran = null;
 
                 string cm = "";
                 if (Settings.Original_auto_mode == AutoAlignMode.Special)
@@ -483,6 +485,10 @@ namespace ALRELIA.GP.Logic.Managers
                 // Roll back this transaction if error
                 if (tran != null) tran.Rollback();
                 throw e;
+            }
+            finally
+            {
+                if (conn != null) conn.Close();
             }
         }
         public static List<RecentRecord> GetRecentRecords(int nbRecords, string userName)

@@ -26,6 +26,7 @@ namespace ALRELIA.GP.Logic.Managers
 		public static GPRecord GetGPRecord(string stoneNumber)
 		{
 			GPRecord result = null;
+			IDataReader results = null;
 			try
 			{
 				IDbConnection cnn = MyDB.GetSqlConnection();
@@ -73,6 +74,7 @@ namespace ALRELIA.GP.Logic.Managers
                     ,g.[RoughWeight]
                     ,g.LotNumber
                     ,g.[DateCreated]
+                    ,g.PolishedDate
                  FROM [Fendevos] g
                 left join [Verifications] v on v.[StoneNumber] = g.[StoneNumber]
                 left join Shapes as S on S.ShapeName = G.ShapeName
@@ -97,7 +99,7 @@ namespace ALRELIA.GP.Logic.Managers
 				cmd.Parameters.Add(MyDB.GetSqlParameter("@StoneNumber", stoneNumber));
 
 				cnn.Open();
-				IDataReader results = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+				results = cmd.ExecuteReader(CommandBehavior.CloseConnection);
 
 				if (results.Read())
 				{
@@ -112,6 +114,7 @@ namespace ALRELIA.GP.Logic.Managers
 					if (result.CertNo == "0") result.CertNo = "";
 					result.LotNumber = results["LotNumber"].Equals(DBNull.Value) ? null : (string)results["LotNumber"];
 					result.RoughID = results["RoughID"].Equals(DBNull.Value) ? null : (string)results["RoughID"];
+					result.RoughWeight = results["RoughWeight"].Equals(DBNull.Value) ? (decimal)0.0 : (decimal)results["RoughWeight"];
 					result.LocationCode = (string)results["LocationCode"];
 					result.ShapeName = (string)results["ShapeName"];
 					result.ShapeCatName = (string)results["ShapeCategoryName"];
@@ -144,6 +147,7 @@ namespace ALRELIA.GP.Logic.Managers
 					result.NbBlocks8 = results["NbBlocks8"].Equals(DBNull.Value) ? 0 : (int)results["NbBlocks8"];
 					result.NbDistinct = results["NbDistinct"].Equals(DBNull.Value) ? 0 : (int)results["NbDistinct"];
 					result.DistinctAngles = results["DistinctAngles"].Equals(DBNull.Value) ? null : (byte[])results["DistinctAngles"];
+					result.polishedDate = results["PolishedDate"].Equals(DBNull.Value) ? ("") : DateTime.Parse(results["PolishedDate"].ToString()).ToShortDateString();
 					if ((results["Image2"] != null) && (results["Image2"].ToString() != ""))
 					{
 						byte[] imageBytes = (byte[])results["Image2"];
@@ -241,6 +245,10 @@ namespace ALRELIA.GP.Logic.Managers
 					"The record could not be loaded. This may be due to a temporary network issue. Please try again. \n" +
 					ex.Message + "\n" + ex.StackTrace, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			}
+			finally
+			{
+				if (results != null) results.Close();
+			}
 			return result;
 		}
 
@@ -266,13 +274,20 @@ namespace ALRELIA.GP.Logic.Managers
 			cmd.Parameters.Add(MyDB.GetSqlParameter("@StoneNumber", stoneNumber));
 
 			cnn.Open();
-			IDataReader results = cmd.ExecuteReader(CommandBehavior.CloseConnection);
-
-			if (results.Read())
+			try
 			{
-				result = results["DiamondCode"].ToString();
+				IDataReader results = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+
+				if (results.Read())
+				{
+					result = results["DiamondCode"].ToString();
+				}
+				results.Close();
 			}
-			results.Close();
+			finally
+			{
+				cnn.Close();
+			}
 			return result;
 		}
 
@@ -336,59 +351,67 @@ namespace ALRELIA.GP.Logic.Managers
 			cmd.Parameters.Add(MyDB.GetSqlParameter("@DiamondCode", DiamondCode));
 
 			cnn.Open();
-			IDataReader results = cmd.ExecuteReader(CommandBehavior.CloseConnection);
-
-			//create a new GPRecord object to hold the result
-			if (results.Read())
+			try
 			{
-				result = new GPRecord();
-				result.powerlevel = results["LaserLevel"].Equals(DBNull.Value) ? 0 : (int)results["LaserLevel"];
-				//bind to the GPRecord object
-				result.StoneNumber = (string)results["StoneNumber"];
-				result.DiamondCode = (string)results["DiamondCode"];
-				result.ReportLab = string.IsNullOrEmpty(results["ReportLab"].ToString()) ? "" : results["ReportLab"].ToString();
-				result.CertNo = string.IsNullOrEmpty(results["CertNumber"].ToString()) ? "" : results["CertNumber"].ToString();
-				if (result.CertNo == "0") result.CertNo = "";
-				result.LotNumber = results["LotNumber"].Equals(DBNull.Value) ? null : (string)results["LotNumber"];
-				result.RoughID = results["RoughID"].Equals(DBNull.Value) ? null : (string)results["RoughID"];
-				result.LocationCode = (string)results["LocationCode"];
-				result.ShapeName = (string)results["ShapeName"];
-				result.ShapeCatName = (string)results["ShapeCategoryName"];
-				result.Weight = (decimal)results["Weight"];
-				result.Dimension1 = (decimal)results["Dimension1"];
-				result.Dimension2 = (decimal)results["Dimension2"];
-				result.Depth = (decimal)results["Depth"];
-				result.DateRegistered = (DateTime)results["DateRegistered"];
-				result.DateModified = (DateTime)results["DateModified"];
-				result.Comments = results["Comments"].Equals(DBNull.Value) ? "" : (string)results["Comments"];
-				result.LostStolen = (bool)results["LostOrStolen"];
-				result.DateCreated = (DateTime)results["DateCreated"];
-				if (results["Image"] != null && results["Image"].ToString() != "")
-				{
-					byte[] imageBytes = (byte[])results["Image"];
-					result.GpImage = BitmapHelper.convertToBitmap(imageBytes);
-				}
-				result.DistinctRays = results["DistinctRays"].Equals(DBNull.Value) ? null : (byte[])results["DistinctRays"];
-				result.DistinctShadows = results["DistinctShadows"].Equals(DBNull.Value) ? null : (byte[])results["DistinctShadows"];
-				result.NbNeurons = results["NbNeurons"].Equals(DBNull.Value) ? 0 : (int)results["NbNeurons"];
-				result.NbBlocks8 = results["NbBlocks8"].Equals(DBNull.Value) ? 0 : (int)results["NbBlocks8"];
-				result.NbDistinct = results["NbDistinct"].Equals(DBNull.Value) ? 0 : (int)results["NbDistinct"];
-				result.DistinctAngles = results["DistinctAngles"].Equals(DBNull.Value) ? null : (byte[])results["DistinctAngles"];
-				if ((results["Image2"] != null) && (results["Image2"].ToString() != ""))
-				{
-					byte[] imageBytes = (byte[])results["Image2"];
-					result.GpImage2 = BitmapHelper.convertToBitmap(imageBytes);
-					result.DistinctRays2 = results["DistinctRays2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctRays2"];
-					result.DistinctShadows2 = results["DistinctShadows2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctShadows2"];
-					result.NbNeurons2 = results["NbNeurons2"].Equals(DBNull.Value) ? 0 : (int)results["NbNeurons2"];
-					result.NbBlocks82 = results["NbBlocks82"].Equals(DBNull.Value) ? 0 : (int)results["NbBlocks82"];
-					result.NbDistinct2 = results["NbDistinct2"].Equals(DBNull.Value) ? 0 : (int)results["NbDistinct2"];
-					result.DistinctAngles2 = results["DistinctAngles2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctAngles2"];
-				}
+				IDataReader results = cmd.ExecuteReader(CommandBehavior.CloseConnection);
 
-				result.VerifyResult = (results["VerifyResult"].Equals(DBNull.Value) ? null : (string)results["VerifyResult"]);
+				//create a new GPRecord object to hold the result
+				if (results.Read())
+				{
+					result = new GPRecord();
+					result.powerlevel = results["LaserLevel"].Equals(DBNull.Value) ? 0 : (int)results["LaserLevel"];
+					//bind to the GPRecord object
+					result.StoneNumber = (string)results["StoneNumber"];
+					result.DiamondCode = (string)results["DiamondCode"];
+					result.ReportLab = string.IsNullOrEmpty(results["ReportLab"].ToString()) ? "" : results["ReportLab"].ToString();
+					result.CertNo = string.IsNullOrEmpty(results["CertNumber"].ToString()) ? "" : results["CertNumber"].ToString();
+					if (result.CertNo == "0") result.CertNo = "";
+					result.LotNumber = results["LotNumber"].Equals(DBNull.Value) ? null : (string)results["LotNumber"];
+					result.RoughID = results["RoughID"].Equals(DBNull.Value) ? null : (string)results["RoughID"];
+					result.RoughWeight = results["RoughWeight"].Equals(DBNull.Value) ? (decimal)0.0 : (decimal)results["RoughWeight"];
+					result.LocationCode = (string)results["LocationCode"];
+					result.ShapeName = (string)results["ShapeName"];
+					result.ShapeCatName = (string)results["ShapeCategoryName"];
+					result.Weight = (decimal)results["Weight"];
+					result.Dimension1 = (decimal)results["Dimension1"];
+					result.Dimension2 = (decimal)results["Dimension2"];
+					result.Depth = (decimal)results["Depth"];
+					result.DateRegistered = (DateTime)results["DateRegistered"];
+					result.DateModified = (DateTime)results["DateModified"];
+					result.Comments = results["Comments"].Equals(DBNull.Value) ? "" : (string)results["Comments"];
+					result.LostStolen = (bool)results["LostOrStolen"];
+					result.DateCreated = (DateTime)results["DateCreated"];
+					if (results["Image"] != null && results["Image"].ToString() != "")
+					{
+						byte[] imageBytes = (byte[])results["Image"];
+						result.GpImage = BitmapHelper.convertToBitmap(imageBytes);
+					}
+					result.DistinctRays = results["DistinctRays"].Equals(DBNull.Value) ? null : (byte[])results["DistinctRays"];
+					result.DistinctShadows = results["DistinctShadows"].Equals(DBNull.Value) ? null : (byte[])results["DistinctShadows"];
+					result.NbNeurons = results["NbNeurons"].Equals(DBNull.Value) ? 0 : (int)results["NbNeurons"];
+					result.NbBlocks8 = results["NbBlocks8"].Equals(DBNull.Value) ? 0 : (int)results["NbBlocks8"];
+					result.NbDistinct = results["NbDistinct"].Equals(DBNull.Value) ? 0 : (int)results["NbDistinct"];
+					result.DistinctAngles = results["DistinctAngles"].Equals(DBNull.Value) ? null : (byte[])results["DistinctAngles"];
+					if ((results["Image2"] != null) && (results["Image2"].ToString() != ""))
+					{
+						byte[] imageBytes = (byte[])results["Image2"];
+						result.GpImage2 = BitmapHelper.convertToBitmap(imageBytes);
+						result.DistinctRays2 = results["DistinctRays2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctRays2"];
+						result.DistinctShadows2 = results["DistinctShadows2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctShadows2"];
+						result.NbNeurons2 = results["NbNeurons2"].Equals(DBNull.Value) ? 0 : (int)results["NbNeurons2"];
+						result.NbBlocks82 = results["NbBlocks82"].Equals(DBNull.Value) ? 0 : (int)results["NbBlocks82"];
+						result.NbDistinct2 = results["NbDistinct2"].Equals(DBNull.Value) ? 0 : (int)results["NbDistinct2"];
+						result.DistinctAngles2 = results["DistinctAngles2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctAngles2"];
+					}
+
+					result.VerifyResult = (results["VerifyResult"].Equals(DBNull.Value) ? null : (string)results["VerifyResult"]);
+				}
+				results.Close();
 			}
-			results.Close();
+			finally
+			{
+				cnn.Close();
+			}
 			return result;
 		}
 

@@ -86,6 +86,7 @@ namespace ALRELIA.GP.Logic.Managers
                 if (gpr.CertNo == "0") gpr.CertNo = "";
                 gpr.LotNumber = dr["LotNumber"].Equals(DBNull.Value) ? null : (string)dr["LotNumber"];
                 gpr.RoughID = dr["RoughID"].Equals(DBNull.Value) ? null : (string)dr["RoughID"];
+                gpr.RoughWeight = dr["RoughWeight"].Equals(DBNull.Value) ? (decimal)0.0 : (decimal)dr["RoughWeight"];
                 gpr.LocationCode = (string)dr["LocationCode"];
                 gpr.ShapeName = (string)dr["ShapeName"];
                 gpr.ShapeCatName = (string)dr["ShapeCategoryName"];
@@ -408,7 +409,7 @@ namespace ALRELIA.GP.Logic.Managers
                                    ,[Workstation] = @Workstation
                                    ,[PDFFileContent] = @PDFFileContent
                                    ,[PDFFileName] = @PDFFileName
-                                 WHERE [DateAdded] = (SELECT TOP 1 [DateAdded] FROM [registrations] WHERE [DiamondCode] = @DiamondCode ORDER BY [DateAdded] desc) ";
+                                 WHERE [DiamondCode] = @DiamondCode AND [DateAdded] = (SELECT TOP 1 [DateAdded] FROM [registrations] WHERE [DiamondCode] = @DiamondCode ORDER BY [DateAdded] desc) ";
             cmd.Parameters.Add(MyDB.GetSqlParameter("@LocationCode", Config.LocationCode));
             cmd.Parameters.Add(MyDB.GetSqlParameter("@RegisteredBy", RegisteredBy));
             cmd.Parameters.Add(MyDB.GetSqlParameter("@DiamondCode", gpr.DiamondCode));
@@ -577,8 +578,14 @@ namespace ALRELIA.GP.Logic.Managers
                     comGPR.Parameters.AddWithValue("@ItemCD", StoneNumber);                    
                 }
                 conGPR.Open();
-                comGPR.ExecuteNonQuery();
-                conGPR.Close();
+                try
+                {
+                    comGPR.ExecuteNonQuery();
+                }
+                finally
+                {
+                    conGPR.Close();
+                }
             }
             catch (Exception)
             {

@@ -127,6 +127,7 @@ namespace ALRELIA.GP.Logic.Managers
                 int newTotalBrightness = (int)dr["TotalBrightness"];
                 decimal newRotationalSymScore = (decimal)dr["RotationalSymScore"];
                 bool mounted = dr["Mounted"] != System.DBNull.Value && bool.Parse(dr["Mounted"].ToString());                                
+                if (lpdata == null) lpdata = new LPData();
 
                 lpdata.setRecordId(recordId);
                 lpdata.setTotalNumSpots(newTotalNumSpots);
@@ -261,6 +262,7 @@ namespace ALRELIA.GP.Logic.Managers
                 int newTotalBrightness = (int)dr["TotalBrightness"];
                 decimal newRotationalSymScore = (decimal)dr["RotationalSymScore"];
                 bool mounted = dr["Mounted"] != System.DBNull.Value && bool.Parse(dr["Mounted"].ToString());
+                if (lpdata == null) lpdata = new LPData();
 
                 lpdata.setRecordId(recordId);
                 lpdata.setTotalNumSpots(newTotalNumSpots);
@@ -396,6 +398,7 @@ namespace ALRELIA.GP.Logic.Managers
                 int newTotalBrightness = (int)dr["TotalBrightness"];
                 decimal newRotationalSymScore = (decimal)dr["RotationalSymScore"];
                 bool mounted = dr["Mounted"] != System.DBNull.Value && bool.Parse(dr["Mounted"].ToString());
+                if (lpdata == null) lpdata = new LPData();
 
                 lpdata.setRecordId(recordId);
                 lpdata.setMounted(mounted);

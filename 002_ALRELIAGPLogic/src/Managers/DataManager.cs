@@ -95,6 +95,7 @@ namespace ALRELIA.GP.Logic.Managers
                             if (gpr.RoughID == null) gpr.RoughID = "";
                             SaveLocalRecord(ContextManager.CurrentUser, gpr.StoneNumber, gpr.GpImage, gpr.GpImage2, GetShapeObject(gpr.ShapeName), gpr.GpImage, gpr.LotNumber, gpr.RoughWeight, gpr.RoughID, gpr.Weight, gpr.Dimension1, gpr.Dimension2, gpr.Depth, "SYS1", "", "", "", "", gpr.Registered, gpr.CertNo, gpr.ReportLab, -1, -1, gpr.DiamondCode,cutid);
                             Logging.LogMessage("Download Stone:" + gpr.StoneNumber);
+                            result++;
 
                         }
                         catch (Exception ex)
@@ -102,7 +103,6 @@ namespace ALRELIA.GP.Logic.Managers
                             Logging.LogMessage("Internal Error occured." + ex.Message);
                             Logging.LogMessage("Skip: " + barcode);
                         }
-                        result++;
                     }
                     else
                         Logging.LogMessage("Not Found:" + barcode);
@@ -322,6 +322,7 @@ namespace ALRELIA.GP.Logic.Managers
             {
                 result = (!reader["LabGrown"].Equals(DBNull.Value) && bool.Parse(reader["LabGrown"].ToString()));
             }
+            reader.Close();
             return result;
         }
 
