@@ -4,7 +4,8 @@
 // -> SELECT CASE WHEN ..., getdate() -> datetime('now','localtime'), ISNULL -> IFNULL, LEN -> LENGTH,
 // @@identity -> last_insert_rowid(), [db].[dbo]. / dbo. prefixes dropped, N'..' -> '..', '+' next to a string literal
 // -> '||', statements run together without ';' are separated, UPDATE t SET ... FROM t -> UPDATE t SET ...,
-// CROSS APPLY f(args) m -> dropped, f(args, 'col') in place of each m.col (the stand-in registers f);
+// CROSS APPLY f(args) m -> dropped, f(args, 'col') in place of each m.col (the stand-in registers f), table hints
+// WITH (UPDLOCK, HOLDLOCK) dropped (the stand-ins' transactions take SQLite's write lock of the file at their start);
 // in CREATE TABLE: (max) dropped, int IDENTITY(s,i) [PRIMARY KEY] -> INTEGER PRIMARY KEY AUTOINCREMENT, character
 // columns get COLLATE NOCASE (SQL Server compares text without case), CLUSTERED/NONCLUSTERED dropped, and a table's
 // decimal(p,s) columns are rounded to their scale after each insert and update (triggers), as SQL Server stores them.
@@ -207,6 +208,8 @@ namespace System.Data.SqlServerCe
                     k.Text = "last_insert_rowid()";
                 else if (Is(t, i, "clustered") || Is(t, i, "nonclustered"))
                     k.Text = "";
+                else if (Is(t, i, "with") && Is(t, n, "("))
+                    Blank(t, i, Closing(t, n));
                 else if (IsName(t, i, "dbo") && Is(t, i + 1, "."))
                 {
                     // [db].[dbo].[table] and [dbo].[table] -> [table]

@@ -220,7 +220,7 @@ namespace ALRELIA.GP.Logic.Managers
                 transaction = connection.BeginTransaction(IsolationLevel.RepeatableRead);
                 command.Transaction = transaction;
 
-                command.CommandText = "if exists (Select StoneID from Fendevos where locationcode =@LocationCode)\r\n\t                    Select  max(StoneID)+1 from Fendevos where locationcode =@LocationCode\r\n                    else\r\n\t                    Select 1000";
+                command.CommandText = "if exists (Select StoneID from Fendevos WITH (UPDLOCK, HOLDLOCK) where locationcode =@LocationCode)\r\n\t                    Select  max(StoneID)+1 from Fendevos WITH (UPDLOCK, HOLDLOCK) where locationcode =@LocationCode\r\n                    else\r\n\t                    Select 1000";
                 command.Parameters.Add(MyDB.GetSqlParameter("@locationCode", locationCode));
                 int newStoneID = (int)command.ExecuteScalar();
                 command.Parameters.Clear();

@@ -113,7 +113,7 @@ namespace ALRELIA.GP.Logic.Managers
                 tran = conn.BeginTransaction(IsolationLevel.RepeatableRead);
                 cmd.Transaction = tran;
 
-                cmd.CommandText = "if exists (Select StoneID from Fendevos where locationcode =@LocationCode)\r\n\t                    Select  max(StoneID)+1 from Fendevos where locationcode =@LocationCode\r\n                    else\r\n\t                    Select 1000";
+                cmd.CommandText = "if exists (Select StoneID from Fendevos WITH (UPDLOCK, HOLDLOCK) where locationcode =@LocationCode)\r\n\t                    Select  max(StoneID)+1 from Fendevos WITH (UPDLOCK, HOLDLOCK) where locationcode =@LocationCode\r\n                    else\r\n\t                    Select 1000";
                 cmd.Parameters.Add(MyDB.GetSqlParameter("@locationCode", locationCode));
 
                 int stoneID = (int)cmd.ExecuteScalar();
