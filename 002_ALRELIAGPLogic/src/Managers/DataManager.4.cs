@@ -139,6 +139,7 @@ namespace ALRELIA.GP.Logic.Managers
            #endregion
 
             IDbTransaction transaction = null;
+            IDbConnection connection = null;
 
             try
             {
@@ -209,7 +210,7 @@ namespace ALRELIA.GP.Logic.Managers
                     }
                 }
 
-                IDbConnection connection = MyDB.GetSqlConnection();
+                connection = MyDB.GetSqlConnection();
 
                 connection.Open();
 
@@ -219,7 +220,7 @@ namespace ALRELIA.GP.Logic.Managers
                 transaction = connection.BeginTransaction(IsolationLevel.RepeatableRead);
                 command.Transaction = transaction;
 
-                command.CommandText = "if exists (Select StoneID from Fendevos where locationcode =@LocationCode)\r\n\t                    Select  max(StoneID)+1 from Fendevos where locationcode =@LocationCode\r\n                    else\r\n\t                    Select 1000";
+                command.CommandText = "if exists (Select StoneID from Fendevos WITH (UPDLOCK, HOLDLOCK) where locationcode =@LocationCode)\r\n\t                    Select  max(StoneID)+1 from Fendevos WITH (UPDLOCK, HOLDLOCK) where locationcode =@LocationCode\r\n                    else\r\n\t                    Select 1000";
                 command.Parameters.Add(MyDB.GetSqlParameter("@locationCode", locationCode));
                 int newStoneID = (int)command.ExecuteScalar();
                 command.Parameters.Clear();
@@ -475,6 +476,7 @@ namespace ALRELIA.GP.Logic.Managers
                 command.ExecuteNonQuery();
 
                 transaction.Commit();
+                transaction = null;
 
                 //Save Capture Mode
                 string strArm ="";
@@ -608,6 +610,10 @@ namespace ALRELIA.GP.Logic.Managers
             {
                 if (transaction != null) transaction.Rollback();
                 throw ex;
+            }
+            finally
+            {
+                if (connection != null) connection.Close();
             }
         }
     }
