@@ -546,6 +546,7 @@ namespace ALRELIA.GP.Logic.Managers
                                     , record.ReportLab
                                     , -1, -1, record.DiamondCode, lotSeqNum);
                             ALRELIA.GP.gpConfig.Logging.LogMessage("Download Stone:" + record.StoneNumber);
+                            count++;
                         }
                         catch (Exception exc)
                         {
@@ -553,7 +554,6 @@ namespace ALRELIA.GP.Logic.Managers
                             ALRELIA.GP.gpConfig.Logging.LogMessage("Skip: " +INMNumber);
                             
                         }
-                        count++;
                     }
                     else
                         ALRELIA.GP.gpConfig.Logging.LogMessage("Not Found:" + INMNumber);
@@ -671,6 +671,7 @@ namespace ALRELIA.GP.Logic.Managers
                                     , record.ReportLab
                                     , -1, -1, record.DiamondCode, lotSeqNum);
                             ALRELIA.GP.gpConfig.Logging.LogMessage("Download Stone:" + record.StoneNumber);
+                            count++;
                         }
                         catch (Exception exc)
                         {
@@ -678,7 +679,6 @@ namespace ALRELIA.GP.Logic.Managers
                             ALRELIA.GP.gpConfig.Logging.LogMessage("Skip: " +DiamondCode);
 
                         }
-                        count++;
                     }
                     else
                         ALRELIA.GP.gpConfig.Logging.LogMessage("Not Found:" + DiamondCode);
