@@ -1,4 +1,4 @@
--- Stand-in for SQL Server: the lab's ALRELIAGrading database (run after Procedures.sql), with only what DataManager.3/.13 and
+-- Stand-in for SQL Server: the lab's ALRELIAGrading database (run after Procedures.sql), with only what DataManager.ShapesAndStates/.GlobalDownload and
 -- ImportManager use; lv_sta_GIAinfo is a view there, a table here. g8_lv_om_AddItemComments stores a comment in lv_om_ItemComments.
 CREATE TABLE lv_sta_LabItemState (ControlNumber nvarchar(50) NOT NULL, FendevoFileURL nvarchar(260) NULL)
 GO

@@ -1,5 +1,5 @@
 -- Stand-in for SQL Server: the lab's GCALDB database, with only the tables and columns the code uses
--- (DataManager, DataManager.3/.11/.15, ImportManager, VerifyManager).
+-- (DataManager, DataManager.ShapesAndStates/.GlobalRecordUpdate/.LocalCustRecord, ImportManager, VerifyManager).
 CREATE TABLE EightXBlueSCGenerationQueue (CertNumber nvarchar(50) NOT NULL, CreationDate datetime NULL, Processed bit NOT NULL DEFAULT 0)
 GO
 CREATE TABLE DownloadFendevo (DimaondCode nvarchar(50) NOT NULL, Downloaded bit NOT NULL DEFAULT 0)

@@ -43,7 +43,7 @@ namespace ALRELIA.GP.Tests
             string root = RepoRoot();
             string stubs = Path.Combine(root, "stubs", "SqlServer");
             SqlServer.AddLogin(_data, "gp", "gp");
-            SqlServer.CreateDatabase(_data, "Fendevo", Path.Combine(root, "002_ALRELIAGPLogic", "Database", "Fendevo.sql"),
+            SqlServer.CreateDatabase(_data, "Fendevo", Path.Combine(root, "ALRELIA.GP.Logic", "Database", "Fendevo.sql"),
                 Path.Combine(stubs, "Procedures.sql"), Path.Combine(stubs, "Fendevo.sql"));
             _server = Start(_data);
             _connection = _server + "Fendevo";
@@ -81,7 +81,7 @@ namespace ALRELIA.GP.Tests
         // The databases of README's start command, made when a test first needs one; the settings that name one point at it
         static readonly Dictionary<string, string[]> Databases = new Dictionary<string, string[]>
         {
-            { "data_dumping", new[] { "DataDumping", "../../002_ALRELIAGPLogic/Database/Fendevo.sql" } },
+            { "data_dumping", new[] { "DataDumping", "../../ALRELIA.GP.Logic/Database/Fendevo.sql" } },
             { "GCALDB", new[] { "GCALDB", "GCALDB.sql" } },
             { "GradingDiamonds", new[] { "GradingDiamonds", "GradingDiamonds.sql" } },
             { "ALRELIAGrading", new[] { "ALRELIAGrading", "Procedures.sql", "ALRELIAGrading.sql" } },

@@ -37,7 +37,7 @@ namespace ALRELIA.GP.Tests
             return (int)ms.Length;
         }
 
-        // both fingerprints reach the server with the raw image (DataManager.5's gemp2 got none before)
+        // both fingerprints reach the server with the raw image (DataManager.RepairAndLostStones's gemp2 got none before)
         [Fact]
         public void RepairRecordIsSavedWithItsJobAndReachesTheServer()
         {
