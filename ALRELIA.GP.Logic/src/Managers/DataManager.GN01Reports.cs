@@ -18,8 +18,8 @@ namespace ALRELIA.GP.Logic.Managers
             try
             {
                 Dictionary<string, int> GemDict = new Dictionary<string, int>();
-                string strReport = "";
-                string strLooseReport = "";
+                string looseReport = "";
+                string studsReport = "";
 
 
                 IDbConnection cn = MyDB.GetSqlConnection();
@@ -39,8 +39,8 @@ namespace ALRELIA.GP.Logic.Managers
                 string strGPID = "";
 
 
-                strReport = "stock#,GP ID,LightRetScale,optSymScale,ScinllationScale" + Environment.NewLine;
-                strReport = "stock#,GP ID,LightReturnScale" + Environment.NewLine;
+                looseReport = "stock#,GP ID,LightRetScale,optSymScale,ScinllationScale" + Environment.NewLine;
+                looseReport = "stock#,GP ID,LightReturnScale" + Environment.NewLine;
                 while (reader.Read())
                 {
                     try
@@ -53,17 +53,17 @@ namespace ALRELIA.GP.Logic.Managers
                         ALRELIA.GP.gpIsiDevice.LPData data = getLPData(strGPID);
                         string strDataLine = "," + data.LightReturnScale;
                         string StoneAlphabet = System.Text.RegularExpressions.Regex.Match(strSN.ToUpper(), @"^[A-Z]").Value;
-                        int loc190 = -1;
-                        int loc280 = -1;
-                        loc190 = strSN.IndexOf("280-");
-                        loc280 = strSN.IndexOf("L");
-                        if (loc190 == -1)
-                            loc190 = strSN.IndexOf("190-");
-                        if (loc280 == 0)
+                        int prefixIndex = -1;
+                        int lIndex = -1;
+                        prefixIndex = strSN.IndexOf("280-");
+                        lIndex = strSN.IndexOf("L");
+                        if (prefixIndex == -1)
+                            prefixIndex = strSN.IndexOf("190-");
+                        if (lIndex == 0)
                             strDataLine = ",,";
-                        if (StoneAlphabet.Length > 0 || loc190 == 0)
+                        if (StoneAlphabet.Length > 0 || prefixIndex == 0)
                         {
-                            strReport += strSN + "," + strGPID
+                            looseReport += strSN + "," + strGPID
                                 + strDataLine + Environment.NewLine;
                         }
                         else
@@ -85,10 +85,10 @@ namespace ALRELIA.GP.Logic.Managers
                                 continue;
                             GemDict.Add(alternativeGPID, 0);
                             string avgDataScale = get_average_LR(strGPID, alternativeGPID);
-                            if (loc280 == 0)
+                            if (lIndex == 0)
                                 avgDataScale = ",,";
 
-                            strLooseReport +=
+                            studsReport +=
                                    strSN + "," + strGPID + "," + avgDataScale + "," + alternativeGPID + "," + avgDataScale
                                     + Environment.NewLine;
 
@@ -102,14 +102,14 @@ namespace ALRELIA.GP.Logic.Managers
                     }
                 }
                 reader.Close();
-                string studReportPath = @"C:\\Temp\\FendevoIDLoose" + DateTime.Now.ToShortDateString().Replace('/', '-') + ".csv";
-                string LooseReportPath = @"C:\\Temp\\FendevoIDStuds" + DateTime.Now.ToShortDateString().Replace('/', '-') + ".csv";
-                if (File.Exists(studReportPath))
-                    File.Delete(studReportPath);
-                if (File.Exists(LooseReportPath))
-                    File.Delete(LooseReportPath);
-                File.WriteAllText(studReportPath, strReport);
-                File.WriteAllText(LooseReportPath, strLooseReport);
+                string looseReportPath = @"C:\\Temp\\FendevoIDLoose" + DateTime.Now.ToShortDateString().Replace('/', '-') + ".csv";
+                string studsReportPath = @"C:\\Temp\\FendevoIDStuds" + DateTime.Now.ToShortDateString().Replace('/', '-') + ".csv";
+                if (File.Exists(looseReportPath))
+                    File.Delete(looseReportPath);
+                if (File.Exists(studsReportPath))
+                    File.Delete(studsReportPath);
+                File.WriteAllText(looseReportPath, looseReport);
+                File.WriteAllText(studsReportPath, studsReport);
             }
             catch (Exception ex)
             {
@@ -124,8 +124,8 @@ namespace ALRELIA.GP.Logic.Managers
             try
             {
                 Dictionary<string, int> GemDict = new Dictionary<string, int>();
-                string strReport = "";
-                string strLooseReport = "";
+                string looseReport = "";
+                string studsReport = "";
 
 
                 IDbConnection cn = MyDB.GetSqlConnection();
@@ -152,7 +152,7 @@ namespace ALRELIA.GP.Logic.Managers
                 string strGPID = "";
 
 
-                strReport = "stock#,GP ID,LightReturnScale" + Environment.NewLine;
+                looseReport = "stock#,GP ID,LightReturnScale" + Environment.NewLine;
                 while (reader.Read())
                 {
                     try
@@ -166,25 +166,25 @@ namespace ALRELIA.GP.Logic.Managers
                         decimal Weight = reader["Weight"] == DBNull.Value ? 0 : decimal.Parse(reader["Weight"].ToString());
                         bool Mounted = reader["Mounted"] == DBNull.Value ? false: bool.Parse(reader["Mounted"].ToString());
                         byte[] imageBytes = (byte[])reader["ImgCENTER"];
-                        MemoryStream ms = new MemoryStream(imageBytes, 54, imageBytes.Length- 54);
+                        MemoryStream ms = new MemoryStream(imageBytes, ConfigManager.BitmapExtraBytes.Length, imageBytes.Length- ConfigManager.BitmapExtraBytes.Length);
                         Bitmap bitmap = new Bitmap(ms);            
-                        int score_LR_1 = 0;
-                        int scre_LR_2 = 0;
-                        ALRELIA.GP.gpIsiDevice.LPManager.CalculateScores_BLOB(bitmap, ref score_LR_1, ref scre_LR_2);
+                        int totalNumSpots = 0;
+                        int totalBrightness = 0;
+                        ALRELIA.GP.gpIsiDevice.LPManager.CalculateScores_BLOB(bitmap, ref totalNumSpots, ref totalBrightness);
 
-                        string strDataLine = "," + GetGNLightReturnScore(score_LR_1, ShapeCatName, Mounted, Weight);
+                        string strDataLine = "," + GetGNLightReturnScore(totalNumSpots, ShapeCatName, Mounted, Weight);
                         string StoneAlphabet = System.Text.RegularExpressions.Regex.Match(strSN.ToUpper(), @"^[A-Z]").Value;
-                        int loc190 = -1;
-                        int loc280 = -1;
-                        loc190 = strSN.IndexOf("280-");
-                        loc280 = strSN.IndexOf("L");
-                        if (loc190 == -1)
-                            loc190 = strSN.IndexOf("190-");
-                        if (loc280 == 0)
+                        int prefixIndex = -1;
+                        int lIndex = -1;
+                        prefixIndex = strSN.IndexOf("280-");
+                        lIndex = strSN.IndexOf("L");
+                        if (prefixIndex == -1)
+                            prefixIndex = strSN.IndexOf("190-");
+                        if (lIndex == 0)
                             strDataLine = ",,";
-                        if (StoneAlphabet.Length > 0 || loc190 == 0)
+                        if (StoneAlphabet.Length > 0 || prefixIndex == 0)
                         {
-                            strReport += strSN + "," + strGPID
+                            looseReport += strSN + "," + strGPID
                                 + strDataLine + Environment.NewLine;
                         }
                         else
@@ -206,10 +206,10 @@ namespace ALRELIA.GP.Logic.Managers
                                 continue;
                             GemDict.Add(alternativeGPID, 0);
                             string avgDataScale = get_average_LR(strGPID, alternativeGPID);
-                            if (loc280 == 0)
+                            if (lIndex == 0)
                                 avgDataScale = ",,";
 
-                            strLooseReport +=
+                            studsReport +=
                                    strSN + "," + strGPID + "," + avgDataScale + "," + alternativeGPID + "," + avgDataScale
                                     + Environment.NewLine;
 
@@ -225,14 +225,14 @@ namespace ALRELIA.GP.Logic.Managers
                     }
                 }
                 reader.Close();
-                string studReportPath = @"C:\\Temp\\FendevoIDLoose_Year" + year + ".csv";
-                string LooseReportPath = @"C:\\Temp\\FendevoIDStuds_Year" + year + ".csv";
-                if (File.Exists(studReportPath))
-                    File.Delete(studReportPath);
-                if (File.Exists(LooseReportPath))
-                    File.Delete(LooseReportPath);
-                File.WriteAllText(studReportPath, strReport);
-                File.WriteAllText(LooseReportPath, strLooseReport);
+                string looseReportPath = @"C:\\Temp\\FendevoIDLoose_Year" + year + ".csv";
+                string studsReportPath = @"C:\\Temp\\FendevoIDStuds_Year" + year + ".csv";
+                if (File.Exists(looseReportPath))
+                    File.Delete(looseReportPath);
+                if (File.Exists(studsReportPath))
+                    File.Delete(studsReportPath);
+                File.WriteAllText(looseReportPath, looseReport);
+                File.WriteAllText(studsReportPath, studsReport);
             }
             catch (Exception ex)
             {
@@ -245,8 +245,8 @@ namespace ALRELIA.GP.Logic.Managers
             try
             {
                 Dictionary<string, int> GemDict = new Dictionary<string, int>();
-                string strReport = "";
-                string strLooseReport = "";
+                string looseReport = "";
+                string studsReport = "";
 
 
                 IDbConnection cn = MyDB.GetSqlConnection();
@@ -272,14 +272,14 @@ namespace ALRELIA.GP.Logic.Managers
                     GemDict.Add(strGPID, 0);
                     string strDataLine = get_LP_dataForReport(strGPID);
                     string StoneAlphabet = System.Text.RegularExpressions.Regex.Match(strSN.ToUpper(), @"^[A-Z]").Value;
-                    int loc190 = strSN.IndexOf("280-");
-                    if (loc190 == -1)
+                    int prefixIndex = strSN.IndexOf("280-");
+                    if (prefixIndex == -1)
                     {
-                        loc190 = strSN.IndexOf("190-");
+                        prefixIndex = strSN.IndexOf("190-");
                     }
-                    if (StoneAlphabet.Length > 0 || loc190 == 0)
+                    if (StoneAlphabet.Length > 0 || prefixIndex == 0)
                     {
-                        strReport += strSN + "," + strGPID
+                        looseReport += strSN + "," + strGPID
                             + strDataLine + Environment.NewLine;
                     }
                     else
@@ -309,25 +309,25 @@ namespace ALRELIA.GP.Logic.Managers
                             continue;
                         GemDict.Add(alternativeGPID, 0);
                         string avgDataScale = get_average_LR(strGPID, alternativeGPID);
-                        strLooseReport +=
+                        studsReport +=
                                strSN + "," + strGPID + "," + avgDataScale + "," + alternativeGPID + "," + avgDataScale
                                 + Environment.NewLine;
 
                     }
                 }
                 reader.Close();
-                string studReportPath = @"C:\\Temp\\FendevoIDLoose" + DateTime.Now.ToShortDateString().Replace('/', '-') + ".csv";
-                string LooseReportPath = @"C:\\Temp\\FendevoIDStuds" + DateTime.Now.ToShortDateString().Replace('/', '-') + ".csv";
-                if (File.Exists(studReportPath))
+                string looseReportPath = @"C:\\Temp\\FendevoIDLoose" + DateTime.Now.ToShortDateString().Replace('/', '-') + ".csv";
+                string studsReportPath = @"C:\\Temp\\FendevoIDStuds" + DateTime.Now.ToShortDateString().Replace('/', '-') + ".csv";
+                if (File.Exists(looseReportPath))
                 {
-                    File.Delete(studReportPath);
+                    File.Delete(looseReportPath);
                 }
-                if (File.Exists(LooseReportPath))
+                if (File.Exists(studsReportPath))
                 {
-                    File.Delete(LooseReportPath);
+                    File.Delete(studsReportPath);
                 }
-                File.WriteAllText(studReportPath, strReport);
-                File.WriteAllText(LooseReportPath, strLooseReport);
+                File.WriteAllText(looseReportPath, looseReport);
+                File.WriteAllText(studsReportPath, studsReport);
             }
             catch (Exception ex)
             {
@@ -432,7 +432,6 @@ namespace ALRELIA.GP.Logic.Managers
             IDbCommand command = MyDB.GetSqlCommand();
             try
             {
-                command = MyDB.GetSqlCommand();
                 command.Connection = cn;
                 command.CommandType = CommandType.Text;
                 command.CommandText = @"SELECT l.[ShapeName]
