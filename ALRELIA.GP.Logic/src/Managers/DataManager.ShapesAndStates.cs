@@ -488,8 +488,7 @@ namespace ALRELIA.GP.Logic.Managers
             int k = 0;
             foreach (double angle in fp.anglesList)
             {
-                double d = angle;
-                Byte[] a = BitConverter.GetBytes(d);
+                Byte[] a = BitConverter.GetBytes(angle);
                 a.CopyTo(DistinctAngles, k);
                 k += 8;
             }
@@ -516,8 +515,7 @@ namespace ALRELIA.GP.Logic.Managers
                 k = 0;
                 foreach (double angle in fp180.anglesList)
                 {
-                    double d = angle;
-                    Byte[] a = BitConverter.GetBytes(d);
+                    Byte[] a = BitConverter.GetBytes(angle);
                     a.CopyTo(DistinctAngles180, k);
                     k += 8;
                 }
