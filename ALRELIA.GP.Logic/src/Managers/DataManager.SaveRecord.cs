@@ -77,25 +77,25 @@ namespace ALRELIA.GP.Logic.Managers
                     Comments = Comments
                 };
 
-                System.IO.MemoryStream ms2 = new System.IO.MemoryStream();
-                gpImage.Save(ms2, System.Drawing.Imaging.ImageFormat.Bmp);
-                byte[] b = new byte[ConfigManager.BitmapExtraBytes.Length + ms2.Length];
-                ConfigManager.BitmapExtraBytes.CopyTo(b, 0);
-                ms2.ToArray().CopyTo(b, ConfigManager.BitmapExtraBytes.Length);
-                searchInfo.GpImage = b;
+                System.IO.MemoryStream gpImageStream = new System.IO.MemoryStream();
+                gpImage.Save(gpImageStream, System.Drawing.Imaging.ImageFormat.Bmp);
+                byte[] gpImageBytes = new byte[ConfigManager.BitmapExtraBytes.Length + gpImageStream.Length];
+                ConfigManager.BitmapExtraBytes.CopyTo(gpImageBytes, 0);
+                gpImageStream.ToArray().CopyTo(gpImageBytes, ConfigManager.BitmapExtraBytes.Length);
+                searchInfo.GpImage = gpImageBytes;
 
-                System.IO.MemoryStream ms = new System.IO.MemoryStream();
-                if (RawImageCorrected != null) RawImageCorrected.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
-                searchInfo.RawImageCorrected = ms.ToArray();
+                System.IO.MemoryStream rawImageStream = new System.IO.MemoryStream();
+                if (RawImageCorrected != null) RawImageCorrected.Save(rawImageStream, System.Drawing.Imaging.ImageFormat.Bmp);
+                searchInfo.RawImageCorrected = rawImageStream.ToArray();
                 
-                SourceItem items = new SourceItem((System.Drawing.Bitmap)gpImage);
-                items.CalculateRects();
-                items.CreateAllShadows(0);
-                searchInfo.NbBlocks8  =  items.AvgNbBlocks8;
-                searchInfo.NbNeurons   = items.blobMap.blobs.Length;
-                searchInfo.DistinctRays = items.raysList.ToArray();
-                searchInfo.NbDistinct = items.shadowsList.Count;
-                searchInfo.DistinctShadows = Helper.GetBytes(items.shadowsList.ToArray());
+                SourceItem sourceItem = new SourceItem((System.Drawing.Bitmap)gpImage);
+                sourceItem.CalculateRects();
+                sourceItem.CreateAllShadows(0);
+                searchInfo.NbBlocks8  =  sourceItem.AvgNbBlocks8;
+                searchInfo.NbNeurons   = sourceItem.blobMap.blobs.Length;
+                searchInfo.DistinctRays = sourceItem.raysList.ToArray();
+                searchInfo.NbDistinct = sourceItem.shadowsList.Count;
+                searchInfo.DistinctShadows = Helper.GetBytes(sourceItem.shadowsList.ToArray());
 
                 
 
@@ -167,44 +167,42 @@ namespace ALRELIA.GP.Logic.Managers
                 object distinctshadows2 = null;
                 byte[] angles2 = null;
 
-                SourceItem items = new SourceItem((System.Drawing.Bitmap)gpImage);
-                totalpix = items.LGpointsCount;
-                items.CalculateRects();
-                items.CreateAllShadows(0);
-                nbneurons = items.blobMap.blobs.Length;
-                nbdistinct = items.shadowsList.Count;
-                nbblocks8 = items.AvgNbBlocks8;
-                distinctrays = items.raysList.ToArray();
-                distinctshadows = Helper.GetBytes(items.shadowsList.ToArray());
+                SourceItem sourceItem = new SourceItem((System.Drawing.Bitmap)gpImage);
+                totalpix = sourceItem.LGpointsCount;
+                sourceItem.CalculateRects();
+                sourceItem.CreateAllShadows(0);
+                nbneurons = sourceItem.blobMap.blobs.Length;
+                nbdistinct = sourceItem.shadowsList.Count;
+                nbblocks8 = sourceItem.AvgNbBlocks8;
+                distinctrays = sourceItem.raysList.ToArray();
+                distinctshadows = Helper.GetBytes(sourceItem.shadowsList.ToArray());
 
                 int index = 0;
-                angles = new byte[items.anglesList.Count * 8];
-                foreach (double a in items.anglesList)
+                angles = new byte[sourceItem.anglesList.Count * 8];
+                foreach (double a in sourceItem.anglesList)
                 {
-                    double x = (double)a;
-                    byte[] abyte = BitConverter.GetBytes(x);
+                    byte[] abyte = BitConverter.GetBytes(a);
                     abyte.CopyTo(angles, index);
                     index += 8;
                 }
 
                 if (gpImage180 != null)
                 {
-                    SourceItem items2 = new SourceItem((System.Drawing.Bitmap)gpImage180);
-                    totalpix2 = items2.LGpointsCount;
-                    items2.CalculateRects();
-                    items2.CreateAllShadows(0);
-                    nbneurons2 = items2.blobMap.blobs.Length;
-                    nbdistinct2 = items2.shadowsList.Count;
-                    nbblocks82 = items2.AvgNbBlocks8;
-                    distinctrays2 = items2.raysList.ToArray();
-                    distinctshadows2 = Helper.GetBytes(items2.shadowsList.ToArray());
+                    SourceItem sourceItem180 = new SourceItem((System.Drawing.Bitmap)gpImage180);
+                    totalpix2 = sourceItem180.LGpointsCount;
+                    sourceItem180.CalculateRects();
+                    sourceItem180.CreateAllShadows(0);
+                    nbneurons2 = sourceItem180.blobMap.blobs.Length;
+                    nbdistinct2 = sourceItem180.shadowsList.Count;
+                    nbblocks82 = sourceItem180.AvgNbBlocks8;
+                    distinctrays2 = sourceItem180.raysList.ToArray();
+                    distinctshadows2 = Helper.GetBytes(sourceItem180.shadowsList.ToArray());
 
                     int index2 = 0;
-                    angles2 = new byte[items2.anglesList.Count * 8];
-                    foreach (double a in items2.anglesList)
+                    angles2 = new byte[sourceItem180.anglesList.Count * 8];
+                    foreach (double a in sourceItem180.anglesList)
                     {
-                        double x = (double)a;
-                        byte[] abyte = BitConverter.GetBytes(x);
+                        byte[] abyte = BitConverter.GetBytes(a);
                         abyte.CopyTo(angles2, index2);
                         index2 += 8;
                     }
@@ -425,23 +423,23 @@ namespace ALRELIA.GP.Logic.Managers
                 
 
                 //converted instead of packed... because java can not understand php packing
-                System.IO.MemoryStream ms2 = new System.IO.MemoryStream();
-                gpImage.Save(ms2, System.Drawing.Imaging.ImageFormat.Bmp);
-                byte[] b = new byte[ConfigManager.BitmapExtraBytes.Length + ms2.Length];
-                ConfigManager.BitmapExtraBytes.CopyTo(b, 0);
-                ms2.ToArray().CopyTo(b, ConfigManager.BitmapExtraBytes.Length);
+                System.IO.MemoryStream gpImageStream = new System.IO.MemoryStream();
+                gpImage.Save(gpImageStream, System.Drawing.Imaging.ImageFormat.Bmp);
+                byte[] gpImageBytes = new byte[ConfigManager.BitmapExtraBytes.Length + gpImageStream.Length];
+                ConfigManager.BitmapExtraBytes.CopyTo(gpImageBytes, 0);
+                gpImageStream.ToArray().CopyTo(gpImageBytes, ConfigManager.BitmapExtraBytes.Length);
 
-                byte[] b2 = null;
+                byte[] gpImage180Bytes = null;
                 if(gpImage180 != null)
                 {
-                    System.IO.MemoryStream ms2_2 = new System.IO.MemoryStream();
-                    gpImage180.Save(ms2_2, System.Drawing.Imaging.ImageFormat.Bmp);
-                    b2 = new byte[ConfigManager.BitmapExtraBytes.Length + ms2_2.Length];
-                    ConfigManager.BitmapExtraBytes.CopyTo(b2, 0);
-                    ms2_2.ToArray().CopyTo(b2, ConfigManager.BitmapExtraBytes.Length);
+                    System.IO.MemoryStream gpImage180Stream = new System.IO.MemoryStream();
+                    gpImage180.Save(gpImage180Stream, System.Drawing.Imaging.ImageFormat.Bmp);
+                    gpImage180Bytes = new byte[ConfigManager.BitmapExtraBytes.Length + gpImage180Stream.Length];
+                    ConfigManager.BitmapExtraBytes.CopyTo(gpImage180Bytes, 0);
+                    gpImage180Stream.ToArray().CopyTo(gpImage180Bytes, ConfigManager.BitmapExtraBytes.Length);
                 }
 
-                command.Parameters.Add(MyDB.GetSqlParameter("@Image", b));
+                command.Parameters.Add(MyDB.GetSqlParameter("@Image", gpImageBytes));
                 command.Parameters.Add(MyDB.GetSqlParameter("@FrimwareVersion", firmwareVersion));
                 command.Parameters.Add(MyDB.GetSqlParameter("@Registered", (registerOnSave ? 1 : 0)));
 
@@ -463,7 +461,7 @@ namespace ALRELIA.GP.Logic.Managers
 
                 if (gpImage180 != null)
                 {
-                    command.Parameters.Add(MyDB.GetSqlParameter("@Image2",b2));
+                    command.Parameters.Add(MyDB.GetSqlParameter("@Image2",gpImage180Bytes));
                     command.Parameters.Add(MyDB.GetSqlParameter("@TotalPix2", totalpix2));
                     command.Parameters.Add(MyDB.GetSqlParameter("@NbNeurons2", nbneurons2));
                     command.Parameters.Add(MyDB.GetSqlParameter("@NbDistinct2", nbdistinct2));
@@ -479,25 +477,25 @@ namespace ALRELIA.GP.Logic.Managers
                 transaction = null;
 
                 //Save Capture Mode
-                string strArm ="";
+                string captureMode ="";
                 if(gpConfig.Settings.Original_auto_mode == AutoAlignMode.Severity)
                 {
-                    strArm = "Auto";
+                    captureMode = "Auto";
                 }
                 else if (gpConfig.Settings.Original_auto_mode == AutoAlignMode.Manual)
                 {
-                    strArm = "Manual";
+                    captureMode = "Manual";
                 }
                 else if (gpConfig.Settings.Original_auto_mode == AutoAlignMode.Center)
                 {
-                    strArm = "Center";
+                    captureMode = "Center";
                 }
                 else
                 {
-                    strArm = "Offset";
+                    captureMode = "Offset";
                 }
 
-                SaveCaptureMode(stoneNumber, strArm);
+                SaveCaptureMode(stoneNumber, captureMode);
                 
 
                 FendevoInfo gimInfo = new FendevoInfo();
@@ -523,7 +521,7 @@ namespace ALRELIA.GP.Logic.Managers
                 gimInfo.DateModified = DateTime.Now;
                 gimInfo.ModifiedBy = owner.LoginName;
                 gimInfo.Comments = comments + "[PowerLevel]-" + CaptureLaserLevel;
-                gimInfo.GpImage = b;
+                gimInfo.GpImage = gpImageBytes;
                 gimInfo.FrimwareVersion = firmwareVersion;
                 gimInfo.Registered = false;
                 gimInfo.RegisteredOn = DateTime.Now;
@@ -541,9 +539,9 @@ namespace ALRELIA.GP.Logic.Managers
                 gimInfo.LocationCode = Config.LocationCode;
                 gimInfo.DistinctAngles = angles;
 
-                MemoryStream msB = new MemoryStream();
-                RawImageCorrected.Save(msB, System.Drawing.Imaging.ImageFormat.Bmp);
-                gimInfo.RawImageCorrected = msB.ToArray();
+                MemoryStream rawImageStream = new MemoryStream();
+                RawImageCorrected.Save(rawImageStream, System.Drawing.Imaging.ImageFormat.Bmp);
+                gimInfo.RawImageCorrected = rawImageStream.ToArray();
 
                 if(gpImage180 == null)
                 {
@@ -575,7 +573,7 @@ namespace ALRELIA.GP.Logic.Managers
                     gimInfo2.DateModified = DateTime.Now;
                     gimInfo2.ModifiedBy = owner.LoginName;
                     gimInfo2.Comments = comments;
-                    gimInfo2.GpImage = b2;
+                    gimInfo2.GpImage = gpImage180Bytes;
                     gimInfo2.FrimwareVersion = firmwareVersion;
                     gimInfo2.Registered = false;
                     gimInfo2.RegisteredOn = DateTime.Now;
@@ -591,9 +589,9 @@ namespace ALRELIA.GP.Logic.Managers
                     gimInfo2.LocationCode = Config.LocationCode;
                     gimInfo2.DistinctAngles = angles2;
 
-                    MemoryStream ms = new MemoryStream();
-                    RawImageCorrected.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
-                    gimInfo2.RawImageCorrected = ms.ToArray();
+                    MemoryStream rawImageStream2 = new MemoryStream();
+                    RawImageCorrected.Save(rawImageStream2, System.Drawing.Imaging.ImageFormat.Bmp);
+                    gimInfo2.RawImageCorrected = rawImageStream2.ToArray();
 
                     if (Config.LocationCode != "FBI1")
                         Managers.WS.WSManager.SaveFendevo_New(gimInfo, gimInfo2);
