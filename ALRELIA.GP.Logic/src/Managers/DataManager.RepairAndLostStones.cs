@@ -58,7 +58,7 @@ namespace ALRELIA.GP.Logic.Managers
                 object gempDistinctRaysArray2 = null;
                 object gempDistinctShadowsArray2 = null;
                 byte[] gempDistinctAnglesArray2 = null;
-                SourceItem siGp = new SourceItem((Bitmap)(Bitmap)gpImage);
+                SourceItem siGp = new SourceItem((Bitmap)gpImage);
                 int LGpointsCount = siGp.LGpointsCount;
                 siGp.CalculateRects();
                 siGp.CreateAllShadows(0);
@@ -73,15 +73,14 @@ namespace ALRELIA.GP.Logic.Managers
                 int pos = 0;
                 foreach (Double theAngle in siGp.anglesList)
                 {
-                    double theNewAngle = (double)theAngle;
-                    byte[] aa = BitConverter.GetBytes(theNewAngle);
+                    byte[] aa = BitConverter.GetBytes(theAngle);
                     aa.CopyTo(gempDistinctAnglesArray, pos);
                     pos += sizeof(Double);
                 }
                 
                 if (gpImg180 != null)
                 {
-                    SourceItem siGp2 = new SourceItem((Bitmap)(Bitmap)gpImg180);
+                    SourceItem siGp2 = new SourceItem((Bitmap)gpImg180);
                     int LGpointsCount2 = siGp2.LGpointsCount;
                     siGp2.CalculateRects();
                     siGp2.CreateAllShadows(0);
@@ -96,8 +95,7 @@ namespace ALRELIA.GP.Logic.Managers
                     int pos2 = 0;
                     foreach (Double theAngle in siGp2.anglesList)
                     {
-                        double theNewAngle = (double)theAngle;
-                        byte[] aa = BitConverter.GetBytes(theNewAngle);
+                        byte[] aa = BitConverter.GetBytes(theAngle);
                         aa.CopyTo(gempDistinctAnglesArray2, pos2);
                         pos2 += sizeof(Double);
                     }
@@ -324,20 +322,20 @@ namespace ALRELIA.GP.Logic.Managers
 
                 MemoryStream ms = new MemoryStream();
                 gpImage.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
-                byte[] RawImgeGpCorr = new byte[ConfigManager.BitmapExtraBytes.Length + ms.Length];
-                ConfigManager.BitmapExtraBytes.CopyTo(RawImgeGpCorr, 0);
-                ms.ToArray().CopyTo(RawImgeGpCorr, ConfigManager.BitmapExtraBytes.Length);
+                byte[] gpImageBytes = new byte[ConfigManager.BitmapExtraBytes.Length + ms.Length];
+                ConfigManager.BitmapExtraBytes.CopyTo(gpImageBytes, 0);
+                ms.ToArray().CopyTo(gpImageBytes, ConfigManager.BitmapExtraBytes.Length);
 
-                byte[] RawImgeGpCorr2 = null;
+                byte[] gpImage180Bytes = null;
                 if (gpImg180 != null)
                 {
                     MemoryStream ms2 = new MemoryStream();
                     gpImg180.Save(ms2, System.Drawing.Imaging.ImageFormat.Bmp);
-                    RawImgeGpCorr2 = new byte[ConfigManager.BitmapExtraBytes.Length + ms2.Length];
-                    ConfigManager.BitmapExtraBytes.CopyTo(RawImgeGpCorr2, 0);
-                    ms2.ToArray().CopyTo(RawImgeGpCorr2, ConfigManager.BitmapExtraBytes.Length);
+                    gpImage180Bytes = new byte[ConfigManager.BitmapExtraBytes.Length + ms2.Length];
+                    ConfigManager.BitmapExtraBytes.CopyTo(gpImage180Bytes, 0);
+                    ms2.ToArray().CopyTo(gpImage180Bytes, ConfigManager.BitmapExtraBytes.Length);
                 }
-                cmd.Parameters.Add(MyDB.GetSqlParameter("@Image", RawImgeGpCorr));
+                cmd.Parameters.Add(MyDB.GetSqlParameter("@Image", gpImageBytes));
                 cmd.Parameters.Add(MyDB.GetSqlParameter("@FrimwareVersion", firmwareVersion));
                 cmd.Parameters.Add(MyDB.GetSqlParameter("@Registered", registerOnSave ? 1 : 0));
 
@@ -356,7 +354,7 @@ namespace ALRELIA.GP.Logic.Managers
                 if (gpImg180 != null)
                 {
                     //GPCORRECTED 2
-                    cmd.Parameters.Add(MyDB.GetSqlParameter("@Image2", RawImgeGpCorr2));
+                    cmd.Parameters.Add(MyDB.GetSqlParameter("@Image2", gpImage180Bytes));
                     cmd.Parameters.Add(MyDB.GetSqlParameter("@TotalPix2", gempTotalPixCount2));
                     cmd.Parameters.Add(MyDB.GetSqlParameter("@NbNeurons2", gempNbNeuronsCount2));
                     cmd.Parameters.Add(MyDB.GetSqlParameter("@NbDistinct2", gempNbDistinctCount2));
@@ -372,24 +370,24 @@ namespace ALRELIA.GP.Logic.Managers
                 tran.Commit();
                 tran = null;
 
-                string cm = "";
+                string captureMode = "";
                 if (Settings.Original_auto_mode == AutoAlignMode.Special)
                 {
-                    cm = "Auto";
+                    captureMode = "Auto";
                 }
                 else if (Settings.Original_auto_mode == AutoAlignMode.Manual)
                 {
-                    cm = "Manual";
+                    captureMode = "Manual";
                 }
                 else if (Settings.Original_auto_mode == AutoAlignMode.Center)
                 {
-                    cm = "Center";
+                    captureMode = "Center";
                 }
                 else
                 {
-                    cm = "Offset";
+                    captureMode = "Offset";
                 }
-                SaveCaptureMode(stoneNumber, cm);
+                SaveCaptureMode(stoneNumber, captureMode);
                 
                 ALRELIA.GP.Web.FendevoServer.FendevoInfo gemp = new FendevoInfo();
                 gemp.StoneID = stoneID;
@@ -411,7 +409,7 @@ namespace ALRELIA.GP.Logic.Managers
                 gemp.DateModified = DateTime.Now;
                 gemp.ModifiedBy = owner.LoginName;
                 gemp.Comments = comments + "[PowerLevel]-" + CaptureLaserLevel.ToString();
-                gemp.GpImage = RawImgeGpCorr;
+                gemp.GpImage = gpImageBytes;
                 gemp.FrimwareVersion = firmwareVersion;
                 gemp.Registered = false;
                 gemp.RegisteredOn = System.DateTime.Now;
@@ -426,9 +424,9 @@ namespace ALRELIA.GP.Logic.Managers
                 gemp.NbBlocks8 = (int)gempNbBlocks8Count;
                 gemp.DistinctAngles = gempDistinctAnglesArray;
                 
-                MemoryStream ms4 = new MemoryStream();
-                RawImageCorrected.Save(ms4, System.Drawing.Imaging.ImageFormat.Bmp);
-                gemp.RawImageCorrected = ms4.ToArray();
+                MemoryStream rawImageStream = new MemoryStream();
+                RawImageCorrected.Save(rawImageStream, System.Drawing.Imaging.ImageFormat.Bmp);
+                gemp.RawImageCorrected = rawImageStream.ToArray();
                 if (gpImg180 == null)
                 {
                     if (Config.LocationCode != "FBI1")
@@ -456,7 +454,7 @@ namespace ALRELIA.GP.Logic.Managers
                     gemp2.DateModified = DateTime.Now;
                     gemp2.ModifiedBy = owner.LoginName;
                     gemp2.Comments = comments;
-                    gemp2.GpImage = RawImgeGpCorr2;
+                    gemp2.GpImage = gpImage180Bytes;
                     gemp2.FrimwareVersion = firmwareVersion;
                     gemp2.Registered = false;
                     gemp2.RegisteredOn = System.DateTime.Now;
@@ -472,9 +470,9 @@ namespace ALRELIA.GP.Logic.Managers
                     gemp2.DistinctAngles = gempDistinctAnglesArray2;
 
 
-                    MemoryStream ms5 = new MemoryStream();
-                    RawImageCorrected.Save(ms5, System.Drawing.Imaging.ImageFormat.Bmp);
-                    gemp2.RawImageCorrected = ms5.ToArray();
+                    MemoryStream rawImageStream2 = new MemoryStream();
+                    RawImageCorrected.Save(rawImageStream2, System.Drawing.Imaging.ImageFormat.Bmp);
+                    gemp2.RawImageCorrected = rawImageStream2.ToArray();
                     if (Config.LocationCode != "FBI1")
                         WSManager.SaveFendevo_New(gemp, gemp2);
                 }
