@@ -26,7 +26,7 @@ namespace ALRELIA.GP.Logic.Managers
 		public static GPRecord GetGPRecord(string stoneNumber)
 		{
 			GPRecord result = null;
-			IDataReader results = null;
+			IDataReader reader = null;
 			try
 			{
 				IDbConnection cnn = MyDB.GetSqlConnection();
@@ -99,40 +99,40 @@ namespace ALRELIA.GP.Logic.Managers
 				cmd.Parameters.Add(MyDB.GetSqlParameter("@StoneNumber", stoneNumber));
 
 				cnn.Open();
-				results = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+				reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
 
-				if (results.Read())
+				if (reader.Read())
 				{
 					//create a new GPRecord object to hold the result
 					result = new GPRecord();
-					result.powerlevel = results["LaserLevel"].Equals(DBNull.Value) ? 0 : (int)results["LaserLevel"];
+					result.powerlevel = reader["LaserLevel"].Equals(DBNull.Value) ? 0 : (int)reader["LaserLevel"];
 					//bind to the GPRecord object
 					result.StoneNumber = stoneNumber;
-					result.DiamondCode = (string)results["DiamondCode"];
-					result.ReportLab = string.IsNullOrEmpty(results["ReportLab"].ToString()) ? "" : results["ReportLab"].ToString();
-					result.CertNo = string.IsNullOrEmpty(results["CertNumber"].ToString()) ? "" : results["CertNumber"].ToString();
+					result.DiamondCode = (string)reader["DiamondCode"];
+					result.ReportLab = string.IsNullOrEmpty(reader["ReportLab"].ToString()) ? "" : reader["ReportLab"].ToString();
+					result.CertNo = string.IsNullOrEmpty(reader["CertNumber"].ToString()) ? "" : reader["CertNumber"].ToString();
 					if (result.CertNo == "0") result.CertNo = "";
-					result.LotNumber = results["LotNumber"].Equals(DBNull.Value) ? null : (string)results["LotNumber"];
-					result.RoughID = results["RoughID"].Equals(DBNull.Value) ? null : (string)results["RoughID"];
-					result.RoughWeight = results["RoughWeight"].Equals(DBNull.Value) ? (decimal)0.0 : (decimal)results["RoughWeight"];
-					result.LocationCode = (string)results["LocationCode"];
-					result.ShapeName = (string)results["ShapeName"];
-					result.ShapeCatName = (string)results["ShapeCategoryName"];
-					result.ShapeMapping = results["ShapeMapping"] == DBNull.Value ? "" : results["ShapeMapping"].ToString();
-					result.Weight = (decimal)results["Weight"];
-					result.Dimension1 = (decimal)results["Dimension1"];
-					result.Dimension2 = (decimal)results["Dimension2"];
-					result.Depth = (decimal)results["Depth"];
-					result.DateRegistered = (DateTime)results["DateRegistered"];
-					result.DateModified = (DateTime)results["DateModified"];
-					result.Comments = results["Comments"].Equals(DBNull.Value) ? "" : (string)results["Comments"];
-					result.LostStolen = (bool)results["LostOrStolen"];
-					result.DateCreated = DateTime.Parse(results["DateCreated"].ToString());
-					if (results["Image"] != null && results["Image"].ToString() != "")
+					result.LotNumber = reader["LotNumber"].Equals(DBNull.Value) ? null : (string)reader["LotNumber"];
+					result.RoughID = reader["RoughID"].Equals(DBNull.Value) ? null : (string)reader["RoughID"];
+					result.RoughWeight = reader["RoughWeight"].Equals(DBNull.Value) ? (decimal)0.0 : (decimal)reader["RoughWeight"];
+					result.LocationCode = (string)reader["LocationCode"];
+					result.ShapeName = (string)reader["ShapeName"];
+					result.ShapeCatName = (string)reader["ShapeCategoryName"];
+					result.ShapeMapping = reader["ShapeMapping"] == DBNull.Value ? "" : reader["ShapeMapping"].ToString();
+					result.Weight = (decimal)reader["Weight"];
+					result.Dimension1 = (decimal)reader["Dimension1"];
+					result.Dimension2 = (decimal)reader["Dimension2"];
+					result.Depth = (decimal)reader["Depth"];
+					result.DateRegistered = (DateTime)reader["DateRegistered"];
+					result.DateModified = (DateTime)reader["DateModified"];
+					result.Comments = reader["Comments"].Equals(DBNull.Value) ? "" : (string)reader["Comments"];
+					result.LostStolen = (bool)reader["LostOrStolen"];
+					result.DateCreated = DateTime.Parse(reader["DateCreated"].ToString());
+					if (reader["Image"] != null && reader["Image"].ToString() != "")
 					{
 						try
 						{
-							byte[] imageBytes = (byte[])results["Image"];
+							byte[] imageBytes = (byte[])reader["Image"];
 							result.GpImage = BitmapHelper.convertToBitmap(imageBytes);
 						}
 						catch (Exception ex)
@@ -141,32 +141,32 @@ namespace ALRELIA.GP.Logic.Managers
 						}
 					}
 
-					result.DistinctRays = results["DistinctRays"].Equals(DBNull.Value) ? null : (byte[])results["DistinctRays"];
-					result.DistinctShadows = results["DistinctShadows"].Equals(DBNull.Value) ? null : (byte[])results["DistinctShadows"];
-					result.NbNeurons = results["NbNeurons"].Equals(DBNull.Value) ? 0 : (int)results["NbNeurons"];
-					result.NbBlocks8 = results["NbBlocks8"].Equals(DBNull.Value) ? 0 : (int)results["NbBlocks8"];
-					result.NbDistinct = results["NbDistinct"].Equals(DBNull.Value) ? 0 : (int)results["NbDistinct"];
-					result.DistinctAngles = results["DistinctAngles"].Equals(DBNull.Value) ? null : (byte[])results["DistinctAngles"];
-					result.polishedDate = results["PolishedDate"].Equals(DBNull.Value) ? ("") : DateTime.Parse(results["PolishedDate"].ToString()).ToShortDateString();
-					if ((results["Image2"] != null) && (results["Image2"].ToString() != ""))
+					result.DistinctRays = reader["DistinctRays"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctRays"];
+					result.DistinctShadows = reader["DistinctShadows"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctShadows"];
+					result.NbNeurons = reader["NbNeurons"].Equals(DBNull.Value) ? 0 : (int)reader["NbNeurons"];
+					result.NbBlocks8 = reader["NbBlocks8"].Equals(DBNull.Value) ? 0 : (int)reader["NbBlocks8"];
+					result.NbDistinct = reader["NbDistinct"].Equals(DBNull.Value) ? 0 : (int)reader["NbDistinct"];
+					result.DistinctAngles = reader["DistinctAngles"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctAngles"];
+					result.polishedDate = reader["PolishedDate"].Equals(DBNull.Value) ? ("") : DateTime.Parse(reader["PolishedDate"].ToString()).ToShortDateString();
+					if ((reader["Image2"] != null) && (reader["Image2"].ToString() != ""))
 					{
-						byte[] imageBytes = (byte[])results["Image2"];
+						byte[] imageBytes = (byte[])reader["Image2"];
 						result.GpImage2 = BitmapHelper.convertToBitmap(imageBytes);
-						result.DistinctRays2 = results["DistinctRays2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctRays2"];
-						result.DistinctShadows2 = results["DistinctShadows2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctShadows2"];
-						result.NbNeurons2 = results["NbNeurons2"].Equals(DBNull.Value) ? 0 : (int)results["NbNeurons2"];
-						result.NbBlocks82 = results["NbBlocks82"].Equals(DBNull.Value) ? 0 : (int)results["NbBlocks82"];
-						result.NbDistinct2 = results["NbDistinct2"].Equals(DBNull.Value) ? 0 : (int)results["NbDistinct2"];
-						result.DistinctAngles2 = results["DistinctAngles2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctAngles2"];
+						result.DistinctRays2 = reader["DistinctRays2"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctRays2"];
+						result.DistinctShadows2 = reader["DistinctShadows2"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctShadows2"];
+						result.NbNeurons2 = reader["NbNeurons2"].Equals(DBNull.Value) ? 0 : (int)reader["NbNeurons2"];
+						result.NbBlocks82 = reader["NbBlocks82"].Equals(DBNull.Value) ? 0 : (int)reader["NbBlocks82"];
+						result.NbDistinct2 = reader["NbDistinct2"].Equals(DBNull.Value) ? 0 : (int)reader["NbDistinct2"];
+						result.DistinctAngles2 = reader["DistinctAngles2"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctAngles2"];
 					}
 
-					result.VerifyResult = (results["VerifyResult"].Equals(DBNull.Value) ? null : (string)results["VerifyResult"]);
-					result.VerifiedOn = results["VerifiedOn"].Equals(DBNull.Value) ? null : DateTime.Parse(results["VerifiedOn"].ToString()).ToShortDateString();
-					results.Close();
+					result.VerifyResult = (reader["VerifyResult"].Equals(DBNull.Value) ? null : (string)reader["VerifyResult"]);
+					result.VerifiedOn = reader["VerifiedOn"].Equals(DBNull.Value) ? null : DateTime.Parse(reader["VerifiedOn"].ToString()).ToShortDateString();
+					reader.Close();
 				}
 				else if (Config.LocationCode == "NY02")
 				{
-					results.Close();
+					reader.Close();
 					string prev_stone = GetPreviousStoneNumber(stoneNumber);
 					if (prev_stone.Length > 0)
 					{
@@ -174,68 +174,68 @@ namespace ALRELIA.GP.Logic.Managers
 						cmd.Parameters.Add(MyDB.GetSqlParameter("@StoneNumber", prev_stone));
 
 						cnn.Open();
-						results = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+						reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
 
-						if (results.Read())
+						if (reader.Read())
 						{
 							//create a new GPRecord object to hold the result
 							result = new GPRecord();
-							result.powerlevel = results["LaserLevel"].Equals(DBNull.Value) ? 0 : (int)results["LaserLevel"];
+							result.powerlevel = reader["LaserLevel"].Equals(DBNull.Value) ? 0 : (int)reader["LaserLevel"];
 							//bind to the GPRecord object
 							result.StoneNumber = prev_stone;
-							result.DiamondCode = (string)results["DiamondCode"];
-							result.ReportLab = string.IsNullOrEmpty(results["ReportLab"].ToString()) ? "" : results["ReportLab"].ToString();
-							result.CertNo = string.IsNullOrEmpty(results["CertNumber"].ToString()) ? "" : results["CertNumber"].ToString();
+							result.DiamondCode = (string)reader["DiamondCode"];
+							result.ReportLab = string.IsNullOrEmpty(reader["ReportLab"].ToString()) ? "" : reader["ReportLab"].ToString();
+							result.CertNo = string.IsNullOrEmpty(reader["CertNumber"].ToString()) ? "" : reader["CertNumber"].ToString();
 							if (result.CertNo == "0") result.CertNo = "";
-							result.LotNumber = results["LotNumber"].Equals(DBNull.Value) ? null : (string)results["LotNumber"];
-							result.RoughID = results["RoughID"].Equals(DBNull.Value) ? null : (string)results["RoughID"];
-							result.RoughWeight = results["RoughWeight"].Equals(DBNull.Value) ? (decimal)0.0 : (decimal)results["RoughWeight"];
-							result.LocationCode = (string)results["LocationCode"];
-							result.ShapeName = (string)results["ShapeName"];
-							result.ShapeCatName = (string)results["ShapeCategoryName"];
-							result.Weight = (decimal)results["Weight"];
-							result.Dimension1 = (decimal)results["Dimension1"];
-							result.Dimension2 = (decimal)results["Dimension2"];
-							result.Depth = (decimal)results["Depth"];
-							result.DateRegistered = (DateTime)results["DateRegistered"];
-							result.DateModified = (DateTime)results["DateModified"];
-							result.Comments = results["Comments"].Equals(DBNull.Value) ? "" : (string)results["Comments"];
-							result.LostStolen = (bool)results["LostOrStolen"];
-							result.DateCreated = DateTime.Parse(results["DateCreated"].ToString());
-							if (results["Image"] != null && results["Image"].ToString() != "")
+							result.LotNumber = reader["LotNumber"].Equals(DBNull.Value) ? null : (string)reader["LotNumber"];
+							result.RoughID = reader["RoughID"].Equals(DBNull.Value) ? null : (string)reader["RoughID"];
+							result.RoughWeight = reader["RoughWeight"].Equals(DBNull.Value) ? (decimal)0.0 : (decimal)reader["RoughWeight"];
+							result.LocationCode = (string)reader["LocationCode"];
+							result.ShapeName = (string)reader["ShapeName"];
+							result.ShapeCatName = (string)reader["ShapeCategoryName"];
+							result.Weight = (decimal)reader["Weight"];
+							result.Dimension1 = (decimal)reader["Dimension1"];
+							result.Dimension2 = (decimal)reader["Dimension2"];
+							result.Depth = (decimal)reader["Depth"];
+							result.DateRegistered = (DateTime)reader["DateRegistered"];
+							result.DateModified = (DateTime)reader["DateModified"];
+							result.Comments = reader["Comments"].Equals(DBNull.Value) ? "" : (string)reader["Comments"];
+							result.LostStolen = (bool)reader["LostOrStolen"];
+							result.DateCreated = DateTime.Parse(reader["DateCreated"].ToString());
+							if (reader["Image"] != null && reader["Image"].ToString() != "")
 							{
-								byte[] imageBytes = (byte[])results["Image"];
+								byte[] imageBytes = (byte[])reader["Image"];
 								result.GpImage = BitmapHelper.convertToBitmap(imageBytes);
 							}
 
-							result.DistinctRays = results["DistinctRays"].Equals(DBNull.Value) ? null : (byte[])results["DistinctRays"];
-							result.DistinctShadows = results["DistinctShadows"].Equals(DBNull.Value) ? null : (byte[])results["DistinctShadows"];
-							result.NbNeurons = results["NbNeurons"].Equals(DBNull.Value) ? 0 : (int)results["NbNeurons"];
-							result.NbBlocks8 = results["NbBlocks8"].Equals(DBNull.Value) ? 0 : (int)results["NbBlocks8"];
-							result.NbDistinct = results["NbDistinct"].Equals(DBNull.Value) ? 0 : (int)results["NbDistinct"];
-							result.DistinctAngles = results["DistinctAngles"].Equals(DBNull.Value) ? null : (byte[])results["DistinctAngles"];
-							result.polishedDate = results["PolishedDate"].Equals(DBNull.Value) ? ("") : DateTime.Parse(results["PolishedDate"].ToString()).ToShortDateString();
-							if ((results["Image2"] != null) && (results["Image2"].ToString() != ""))
+							result.DistinctRays = reader["DistinctRays"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctRays"];
+							result.DistinctShadows = reader["DistinctShadows"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctShadows"];
+							result.NbNeurons = reader["NbNeurons"].Equals(DBNull.Value) ? 0 : (int)reader["NbNeurons"];
+							result.NbBlocks8 = reader["NbBlocks8"].Equals(DBNull.Value) ? 0 : (int)reader["NbBlocks8"];
+							result.NbDistinct = reader["NbDistinct"].Equals(DBNull.Value) ? 0 : (int)reader["NbDistinct"];
+							result.DistinctAngles = reader["DistinctAngles"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctAngles"];
+							result.polishedDate = reader["PolishedDate"].Equals(DBNull.Value) ? ("") : DateTime.Parse(reader["PolishedDate"].ToString()).ToShortDateString();
+							if ((reader["Image2"] != null) && (reader["Image2"].ToString() != ""))
 							{
-								byte[] imageBytes = (byte[])results["Image2"];
+								byte[] imageBytes = (byte[])reader["Image2"];
 								result.GpImage2 = BitmapHelper.convertToBitmap(imageBytes);
-								result.DistinctRays2 = results["DistinctRays2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctRays2"];
-								result.DistinctShadows2 = results["DistinctShadows2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctShadows2"];
-								result.NbNeurons2 = results["NbNeurons2"].Equals(DBNull.Value) ? 0 : (int)results["NbNeurons2"];
-								result.NbBlocks82 = results["NbBlocks82"].Equals(DBNull.Value) ? 0 : (int)results["NbBlocks82"];
-								result.NbDistinct2 = results["NbDistinct2"].Equals(DBNull.Value) ? 0 : (int)results["NbDistinct2"];
-								result.DistinctAngles2 = results["DistinctAngles2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctAngles2"];
+								result.DistinctRays2 = reader["DistinctRays2"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctRays2"];
+								result.DistinctShadows2 = reader["DistinctShadows2"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctShadows2"];
+								result.NbNeurons2 = reader["NbNeurons2"].Equals(DBNull.Value) ? 0 : (int)reader["NbNeurons2"];
+								result.NbBlocks82 = reader["NbBlocks82"].Equals(DBNull.Value) ? 0 : (int)reader["NbBlocks82"];
+								result.NbDistinct2 = reader["NbDistinct2"].Equals(DBNull.Value) ? 0 : (int)reader["NbDistinct2"];
+								result.DistinctAngles2 = reader["DistinctAngles2"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctAngles2"];
 							}
 
-							result.VerifyResult = (results["VerifyResult"].Equals(DBNull.Value) ? null : (string)results["VerifyResult"]);
-							result.VerifiedOn = (results["VerifiedOn"].Equals(DBNull.Value) ? "" : DateTime.Parse(results["VerifiedOn"].ToString()).ToShortDateString());
+							result.VerifyResult = (reader["VerifyResult"].Equals(DBNull.Value) ? null : (string)reader["VerifyResult"]);
+							result.VerifiedOn = (reader["VerifiedOn"].Equals(DBNull.Value) ? "" : DateTime.Parse(reader["VerifiedOn"].ToString()).ToShortDateString());
 						}
-						results.Close();
+						reader.Close();
 					}
 				}
 				else
 				{
-					results.Close();
+					reader.Close();
 				}
 			}
 			catch (Exception ex)
@@ -247,7 +247,7 @@ namespace ALRELIA.GP.Logic.Managers
 			}
 			finally
 			{
-				if (results != null) results.Close();
+				if (reader != null) reader.Close();
 			}
 			return result;
 		}
@@ -276,13 +276,13 @@ namespace ALRELIA.GP.Logic.Managers
 			cnn.Open();
 			try
 			{
-				IDataReader results = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+				IDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
 
-				if (results.Read())
+				if (reader.Read())
 				{
-					result = results["DiamondCode"].ToString();
+					result = reader["DiamondCode"].ToString();
 				}
-				results.Close();
+				reader.Close();
 			}
 			finally
 			{
@@ -353,60 +353,60 @@ namespace ALRELIA.GP.Logic.Managers
 			cnn.Open();
 			try
 			{
-				IDataReader results = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+				IDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
 
 				//create a new GPRecord object to hold the result
-				if (results.Read())
+				if (reader.Read())
 				{
 					result = new GPRecord();
-					result.powerlevel = results["LaserLevel"].Equals(DBNull.Value) ? 0 : (int)results["LaserLevel"];
+					result.powerlevel = reader["LaserLevel"].Equals(DBNull.Value) ? 0 : (int)reader["LaserLevel"];
 					//bind to the GPRecord object
-					result.StoneNumber = (string)results["StoneNumber"];
-					result.DiamondCode = (string)results["DiamondCode"];
-					result.ReportLab = string.IsNullOrEmpty(results["ReportLab"].ToString()) ? "" : results["ReportLab"].ToString();
-					result.CertNo = string.IsNullOrEmpty(results["CertNumber"].ToString()) ? "" : results["CertNumber"].ToString();
+					result.StoneNumber = (string)reader["StoneNumber"];
+					result.DiamondCode = (string)reader["DiamondCode"];
+					result.ReportLab = string.IsNullOrEmpty(reader["ReportLab"].ToString()) ? "" : reader["ReportLab"].ToString();
+					result.CertNo = string.IsNullOrEmpty(reader["CertNumber"].ToString()) ? "" : reader["CertNumber"].ToString();
 					if (result.CertNo == "0") result.CertNo = "";
-					result.LotNumber = results["LotNumber"].Equals(DBNull.Value) ? null : (string)results["LotNumber"];
-					result.RoughID = results["RoughID"].Equals(DBNull.Value) ? null : (string)results["RoughID"];
-					result.RoughWeight = results["RoughWeight"].Equals(DBNull.Value) ? (decimal)0.0 : (decimal)results["RoughWeight"];
-					result.LocationCode = (string)results["LocationCode"];
-					result.ShapeName = (string)results["ShapeName"];
-					result.ShapeCatName = (string)results["ShapeCategoryName"];
-					result.Weight = (decimal)results["Weight"];
-					result.Dimension1 = (decimal)results["Dimension1"];
-					result.Dimension2 = (decimal)results["Dimension2"];
-					result.Depth = (decimal)results["Depth"];
-					result.DateRegistered = (DateTime)results["DateRegistered"];
-					result.DateModified = (DateTime)results["DateModified"];
-					result.Comments = results["Comments"].Equals(DBNull.Value) ? "" : (string)results["Comments"];
-					result.LostStolen = (bool)results["LostOrStolen"];
-					result.DateCreated = (DateTime)results["DateCreated"];
-					if (results["Image"] != null && results["Image"].ToString() != "")
+					result.LotNumber = reader["LotNumber"].Equals(DBNull.Value) ? null : (string)reader["LotNumber"];
+					result.RoughID = reader["RoughID"].Equals(DBNull.Value) ? null : (string)reader["RoughID"];
+					result.RoughWeight = reader["RoughWeight"].Equals(DBNull.Value) ? (decimal)0.0 : (decimal)reader["RoughWeight"];
+					result.LocationCode = (string)reader["LocationCode"];
+					result.ShapeName = (string)reader["ShapeName"];
+					result.ShapeCatName = (string)reader["ShapeCategoryName"];
+					result.Weight = (decimal)reader["Weight"];
+					result.Dimension1 = (decimal)reader["Dimension1"];
+					result.Dimension2 = (decimal)reader["Dimension2"];
+					result.Depth = (decimal)reader["Depth"];
+					result.DateRegistered = (DateTime)reader["DateRegistered"];
+					result.DateModified = (DateTime)reader["DateModified"];
+					result.Comments = reader["Comments"].Equals(DBNull.Value) ? "" : (string)reader["Comments"];
+					result.LostStolen = (bool)reader["LostOrStolen"];
+					result.DateCreated = (DateTime)reader["DateCreated"];
+					if (reader["Image"] != null && reader["Image"].ToString() != "")
 					{
-						byte[] imageBytes = (byte[])results["Image"];
+						byte[] imageBytes = (byte[])reader["Image"];
 						result.GpImage = BitmapHelper.convertToBitmap(imageBytes);
 					}
-					result.DistinctRays = results["DistinctRays"].Equals(DBNull.Value) ? null : (byte[])results["DistinctRays"];
-					result.DistinctShadows = results["DistinctShadows"].Equals(DBNull.Value) ? null : (byte[])results["DistinctShadows"];
-					result.NbNeurons = results["NbNeurons"].Equals(DBNull.Value) ? 0 : (int)results["NbNeurons"];
-					result.NbBlocks8 = results["NbBlocks8"].Equals(DBNull.Value) ? 0 : (int)results["NbBlocks8"];
-					result.NbDistinct = results["NbDistinct"].Equals(DBNull.Value) ? 0 : (int)results["NbDistinct"];
-					result.DistinctAngles = results["DistinctAngles"].Equals(DBNull.Value) ? null : (byte[])results["DistinctAngles"];
-					if ((results["Image2"] != null) && (results["Image2"].ToString() != ""))
+					result.DistinctRays = reader["DistinctRays"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctRays"];
+					result.DistinctShadows = reader["DistinctShadows"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctShadows"];
+					result.NbNeurons = reader["NbNeurons"].Equals(DBNull.Value) ? 0 : (int)reader["NbNeurons"];
+					result.NbBlocks8 = reader["NbBlocks8"].Equals(DBNull.Value) ? 0 : (int)reader["NbBlocks8"];
+					result.NbDistinct = reader["NbDistinct"].Equals(DBNull.Value) ? 0 : (int)reader["NbDistinct"];
+					result.DistinctAngles = reader["DistinctAngles"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctAngles"];
+					if ((reader["Image2"] != null) && (reader["Image2"].ToString() != ""))
 					{
-						byte[] imageBytes = (byte[])results["Image2"];
+						byte[] imageBytes = (byte[])reader["Image2"];
 						result.GpImage2 = BitmapHelper.convertToBitmap(imageBytes);
-						result.DistinctRays2 = results["DistinctRays2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctRays2"];
-						result.DistinctShadows2 = results["DistinctShadows2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctShadows2"];
-						result.NbNeurons2 = results["NbNeurons2"].Equals(DBNull.Value) ? 0 : (int)results["NbNeurons2"];
-						result.NbBlocks82 = results["NbBlocks82"].Equals(DBNull.Value) ? 0 : (int)results["NbBlocks82"];
-						result.NbDistinct2 = results["NbDistinct2"].Equals(DBNull.Value) ? 0 : (int)results["NbDistinct2"];
-						result.DistinctAngles2 = results["DistinctAngles2"].Equals(DBNull.Value) ? null : (byte[])results["DistinctAngles2"];
+						result.DistinctRays2 = reader["DistinctRays2"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctRays2"];
+						result.DistinctShadows2 = reader["DistinctShadows2"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctShadows2"];
+						result.NbNeurons2 = reader["NbNeurons2"].Equals(DBNull.Value) ? 0 : (int)reader["NbNeurons2"];
+						result.NbBlocks82 = reader["NbBlocks82"].Equals(DBNull.Value) ? 0 : (int)reader["NbBlocks82"];
+						result.NbDistinct2 = reader["NbDistinct2"].Equals(DBNull.Value) ? 0 : (int)reader["NbDistinct2"];
+						result.DistinctAngles2 = reader["DistinctAngles2"].Equals(DBNull.Value) ? null : (byte[])reader["DistinctAngles2"];
 					}
 
-					result.VerifyResult = (results["VerifyResult"].Equals(DBNull.Value) ? null : (string)results["VerifyResult"]);
+					result.VerifyResult = (reader["VerifyResult"].Equals(DBNull.Value) ? null : (string)reader["VerifyResult"]);
 				}
-				results.Close();
+				reader.Close();
 			}
 			finally
 			{
