@@ -104,8 +104,8 @@ namespace ALRELIA.GP.Logic.Managers
 
                 if (dr["Image"] != null && dr["Image"].ToString() != "")
                 {
-                    byte[] Bit = (byte[])dr["Image"];
-                    gpr.GpImage = BitmapHelper.convertToBitmap(Bit);
+                    byte[] imageBytes = (byte[])dr["Image"];
+                    gpr.GpImage = BitmapHelper.convertToBitmap(imageBytes);
                 }
 
                 gpr.DistinctRays = dr["DistinctRays"].Equals(DBNull.Value) ? null : (byte[])dr["DistinctRays"];
@@ -117,8 +117,8 @@ namespace ALRELIA.GP.Logic.Managers
 
                 if (dr["Image2"] != null && dr["Image2"].ToString() != "")
                 {
-                    byte[] Bit = (byte[])dr["Image2"];
-                    gpr.GpImage2 = BitmapHelper.convertToBitmap(Bit);
+                    byte[] imageBytes = (byte[])dr["Image2"];
+                    gpr.GpImage2 = BitmapHelper.convertToBitmap(imageBytes);
 
                     gpr.DistinctRays2 = dr["DistinctRays2"].Equals(DBNull.Value) ? null : (byte[])dr["DistinctRays2"];
                     gpr.DistinctShadows2 = dr["DistinctShadows2"].Equals(DBNull.Value) ? null : (byte[])dr["DistinctShadows2"];
@@ -137,7 +137,7 @@ namespace ALRELIA.GP.Logic.Managers
 
         public static GPRegisterInfo GetRegistrationRecord(string regID)
         {
-            GPRegisterInfo gpr = null;
+            GPRegisterInfo registration = null;
             System.Data.IDbConnection c = MyDB.GetSqlConnection();
             System.Data.IDbCommand cmd = MyDB.GetSqlCommand();
             cmd.Connection = c;
@@ -181,44 +181,44 @@ namespace ALRELIA.GP.Logic.Managers
 
             if (dr.Read())
             {
-                gpr = new GPRegisterInfo();
-                gpr.LocationCode = (string)dr["LocationCode"];
-                gpr.RegisteredBy = (string)dr["RegisteredBy"];
-                gpr.DiamondCode = (string)dr["DiamondCode"];
-                gpr.ShapeName = (string)dr["Shape"];
-                gpr.Weight = (decimal)dr["Weight"];
-                gpr.Dimension1 = (decimal)dr["Dim1"];
-                gpr.Dimension2 = (decimal)dr["Dim2"];
-                gpr.Depth = (decimal)dr["Depth"];
-                gpr.CertNumber = (string)dr["CertNumber"];
-                gpr.RefNumber = (string)dr["RefNumber"];
-                gpr.FirstName = (string)dr["FirstName"];
-                gpr.LastName = (string)dr["LastName"];
-                gpr.Address1 = (string)dr["Address1"];
-                gpr.Address2 = (string)dr["Address2"];
-                gpr.City = (string)dr["City"];
-                gpr.State = (string)dr["State"];
-                gpr.ZIPcode = (string)dr["ZIPcode"];
-                gpr.Country = (string)dr["Country"];
-                gpr.Phone = (string)dr["Phone"];
-                gpr.Email = (string)dr["Email"];
-                gpr.Store = (string)dr["Store"];
-                gpr.InsuranceCo = (string)dr["InsuranceCo"];
-                gpr.InsuredValue = (string)dr["InsuredValue"];
-                gpr.DateAdded = (DateTime)dr["DateAdded"];
-                gpr.Workstation = (string)dr["Workstation"];
+                registration = new GPRegisterInfo();
+                registration.LocationCode = (string)dr["LocationCode"];
+                registration.RegisteredBy = (string)dr["RegisteredBy"];
+                registration.DiamondCode = (string)dr["DiamondCode"];
+                registration.ShapeName = (string)dr["Shape"];
+                registration.Weight = (decimal)dr["Weight"];
+                registration.Dimension1 = (decimal)dr["Dim1"];
+                registration.Dimension2 = (decimal)dr["Dim2"];
+                registration.Depth = (decimal)dr["Depth"];
+                registration.CertNumber = (string)dr["CertNumber"];
+                registration.RefNumber = (string)dr["RefNumber"];
+                registration.FirstName = (string)dr["FirstName"];
+                registration.LastName = (string)dr["LastName"];
+                registration.Address1 = (string)dr["Address1"];
+                registration.Address2 = (string)dr["Address2"];
+                registration.City = (string)dr["City"];
+                registration.State = (string)dr["State"];
+                registration.ZIPcode = (string)dr["ZIPcode"];
+                registration.Country = (string)dr["Country"];
+                registration.Phone = (string)dr["Phone"];
+                registration.Email = (string)dr["Email"];
+                registration.Store = (string)dr["Store"];
+                registration.InsuranceCo = (string)dr["InsuranceCo"];
+                registration.InsuredValue = (string)dr["InsuredValue"];
+                registration.DateAdded = (DateTime)dr["DateAdded"];
+                registration.Workstation = (string)dr["Workstation"];
                 if (dr["PDFFileContent"] == DBNull.Value)
                 {
-                    gpr.PDFFileContent = null;
+                    registration.PDFFileContent = null;
                 }
                 else
                 {
-                    gpr.PDFFileContent = (byte[])dr["PDFFileContent"];
+                    registration.PDFFileContent = (byte[])dr["PDFFileContent"];
                 }
-                gpr.PDFFileName = (string)dr["PDFFileName"];
+                registration.PDFFileName = (string)dr["PDFFileName"];
             }
             dr.Close();
-            return gpr;
+            return registration;
         }
 
         public static void RegisterGP(string diamondCode)
@@ -502,7 +502,6 @@ namespace ALRELIA.GP.Logic.Managers
         public static int get_Thresholds(string shapecategory, MatchingType matchtype, bool IsEmerald, bool isKSL81)
         {
             int res = 1000;
-            List<String> PLline = new List<string>();
             System.Data.IDbConnection c = MyDB.GetSqlConnection();
             System.Data.IDbCommand cmd = MyDB.GetSqlCommand();
             cmd.Connection = c;
