@@ -69,7 +69,6 @@ namespace ALRELIA.GP.Logic.Managers
 
             IDbConnection conn = MyDB.GetSqlConnection();
             IDbCommand cmd = MyDB.GetSqlCommand();
-            cmd = MyDB.GetSqlCommand();
             cmd.Connection = conn;
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = "SELECT top 1 "
@@ -136,49 +135,49 @@ namespace ALRELIA.GP.Logic.Managers
                 lpdata.setMounted(mounted);       
 
                 byte[] imgByte = (byte[])dr["ImgCENTER"];
-                MemoryStream stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                MemoryStream stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 Bitmap img = new Bitmap(stream);
-                lpdata.setRawImage(img,0);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.CENTER);
 
                 imgByte = (byte[])dr["ImgTR"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 1);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.TR);
 
                 imgByte = (byte[])dr["ImgMR"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 2);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.MR);
 
                 imgByte = (byte[])dr["ImgBR"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 3);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.BR);
 
                 imgByte = (byte[])dr["ImgBC"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 4);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.BC);
 
                 imgByte = (byte[])dr["ImgBL"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 5);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.BL);
 
                 imgByte = (byte[])dr["ImgML"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 6);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.ML);
 
                 imgByte = (byte[])dr["ImgTL"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 7);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.TL);
 
                 imgByte = (byte[])dr["ImgTC"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 8);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.TC);
 
                 try
                 {
@@ -204,7 +203,6 @@ namespace ALRELIA.GP.Logic.Managers
             LPData lpdata = null;
             IDbConnection conn = MyDB.GetSqlConnection();
             IDbCommand cmd = MyDB.GetSqlCommand();
-            cmd = MyDB.GetSqlCommand();
             cmd.Connection = conn;
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = "SELECT top 1 "
@@ -271,49 +269,49 @@ namespace ALRELIA.GP.Logic.Managers
                 lpdata.setMounted(mounted);
 
                 byte[] imgByte = (byte[])dr["ImgCENTER"];
-                MemoryStream stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                MemoryStream stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 Bitmap img = new Bitmap(stream);
-                lpdata.setRawImage(img, 0);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.CENTER);
 
                 imgByte = (byte[])dr["ImgTR"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 1);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.TR);
 
                 imgByte = (byte[])dr["ImgMR"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 2);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.MR);
 
                 imgByte = (byte[])dr["ImgBR"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 3);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.BR);
 
                 imgByte = (byte[])dr["ImgBC"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 4);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.BC);
 
                 imgByte = (byte[])dr["ImgBL"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 5);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.BL);
 
                 imgByte = (byte[])dr["ImgML"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 6);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.ML);
 
                 imgByte = (byte[])dr["ImgTL"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 7);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.TL);
 
                 imgByte = (byte[])dr["ImgTC"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 8);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.TC);
 
                 try
                 {
@@ -340,7 +338,6 @@ namespace ALRELIA.GP.Logic.Managers
 
             IDbConnection conn = MyDB.GetSqlConnection();
             IDbCommand cmd = MyDB.GetSqlCommand();
-            cmd = MyDB.GetSqlCommand();
             cmd.Connection = conn;
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = "SELECT top 1 "
@@ -404,49 +401,49 @@ namespace ALRELIA.GP.Logic.Managers
                 lpdata.setMounted(mounted);
 
                 byte[] imgByte = (byte[])dr["ImgCENTER"];
-                MemoryStream stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                MemoryStream stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 Bitmap img = new Bitmap(stream);
-                lpdata.setRawImage(img, 0);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.CENTER);
 
                 imgByte = (byte[])dr["ImgTR"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 1);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.TR);
 
                 imgByte = (byte[])dr["ImgMR"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 2);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.MR);
 
                 imgByte = (byte[])dr["ImgBR"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 3);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.BR);
 
                 imgByte = (byte[])dr["ImgBC"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 4);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.BC);
 
                 imgByte = (byte[])dr["ImgBL"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 5);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.BL);
 
                 imgByte = (byte[])dr["ImgML"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 6);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.ML);
 
                 imgByte = (byte[])dr["ImgTL"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 7);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.TL);
 
                 imgByte = (byte[])dr["ImgTC"];
-                stream = new MemoryStream(imgByte, 54, imgByte.Length - 54);
+                stream = new MemoryStream(imgByte, ConfigManager.BitmapExtraBytes.Length, imgByte.Length - ConfigManager.BitmapExtraBytes.Length);
                 img = new Bitmap(stream);
-                lpdata.setRawImage(img, 8);
+                lpdata.setRawImage(img, (int)ScannerManager.Direction.TC);
                 
             }
             else
@@ -463,172 +460,172 @@ namespace ALRELIA.GP.Logic.Managers
         {
             bool mounted = false;
 
-            string newRotationalSymScoreScale = "";
-            string newnewTotalNumSpotsScale = "";
-            string newnewTotalBrightnessScale = "";
+            string opticalSymmetryScale = "";
+            string lightReturnScale = "";
+            string scintillationScale = "";
 
-            double newRotationalSymScoreEX = 0.0;
-            double newRotationalSymScoreVG = 0.0;
-            double newRotationalSymScoreG = 0.0;
+            double opticalSymmetry_EX = 0.0;
+            double opticalSymmetry_VG = 0.0;
+            double opticalSymmetry_G = 0.0;
 
-            double newTotalNumSpotsEX = 0.0;
-            double newTotalNumSpotsVG = 0.0;
-            double newTotalNumSpotsG = 0.0;
+            double lightReturn_EX = 0.0;
+            double lightReturn_VG = 0.0;
+            double lightReturn_G = 0.0;
 
-            double newTotalBrightnessEX = 0.0;
-            double newTotalBrightnessVG = 0.0;
-            double newTotalBrightnessG = 0.0;
+            double scintillation_EX = 0.0;
+            double scintillation_VG = 0.0;
+            double scintillation_G = 0.0;
 
 
             if (ShapeCatName.ToUpper() == "ROUND")
             {
-                newRotationalSymScoreEX = Settings.LP_Optical_Symmetry_Round_EX;
-                newRotationalSymScoreVG = Settings.LP_Optical_Symmetry_Round_VG;
-                newRotationalSymScoreG = Settings.LP_Optical_Symmetry_Round_G;
+                opticalSymmetry_EX = Settings.LP_Optical_Symmetry_Round_EX;
+                opticalSymmetry_VG = Settings.LP_Optical_Symmetry_Round_VG;
+                opticalSymmetry_G = Settings.LP_Optical_Symmetry_Round_G;
 
-                newTotalNumSpotsEX = Settings.LP_Light_Return_Round_EX;
-                newTotalNumSpotsVG = Settings.LP_Light_Return_Round_VG;
-                newTotalNumSpotsG = Settings.LP_Light_Return_Round_G;
+                lightReturn_EX = Settings.LP_Light_Return_Round_EX;
+                lightReturn_VG = Settings.LP_Light_Return_Round_VG;
+                lightReturn_G = Settings.LP_Light_Return_Round_G;
 
-                newTotalBrightnessEX = Settings.LP_Scintillation_Round_EX;
-                newTotalBrightnessVG = Settings.LP_Scintillation_Round_VG;
-                newTotalBrightnessG = Settings.LP_Scintillation_Round_G;
+                scintillation_EX = Settings.LP_Scintillation_Round_EX;
+                scintillation_VG = Settings.LP_Scintillation_Round_VG;
+                scintillation_G = Settings.LP_Scintillation_Round_G;
             }
             else if (ShapeCatName.ToUpper() == "PRINCESS")
             {
-                newRotationalSymScoreEX = Settings.LP_Optical_Symmetry_Fancy_EX;
-                newRotationalSymScoreVG = Settings.LP_Optical_Symmetry_Fancy_VG;
-                newRotationalSymScoreG = Settings.LP_Optical_Symmetry_Fancy_G;
+                opticalSymmetry_EX = Settings.LP_Optical_Symmetry_Fancy_EX;
+                opticalSymmetry_VG = Settings.LP_Optical_Symmetry_Fancy_VG;
+                opticalSymmetry_G = Settings.LP_Optical_Symmetry_Fancy_G;
 
-                newTotalNumSpotsEX = Settings.LP_Light_Return_Fancy_EX;
-                newTotalNumSpotsVG = Settings.LP_Light_Return_Fancy_VG;
-                newTotalNumSpotsG = Settings.LP_Light_Return_Fancy_G;
+                lightReturn_EX = Settings.LP_Light_Return_Fancy_EX;
+                lightReturn_VG = Settings.LP_Light_Return_Fancy_VG;
+                lightReturn_G = Settings.LP_Light_Return_Fancy_G;
 
-                newTotalBrightnessEX = Settings.LP_Scintillation_Fancy_EX;
-                newTotalBrightnessVG = Settings.LP_Scintillation_Fancy_VG;
-                newTotalBrightnessG = Settings.LP_Scintillation_Fancy_G;
+                scintillation_EX = Settings.LP_Scintillation_Fancy_EX;
+                scintillation_VG = Settings.LP_Scintillation_Fancy_VG;
+                scintillation_G = Settings.LP_Scintillation_Fancy_G;
             } 
             else if (ShapeCatName.ToUpper() == "CUSHION")
             {
-                newRotationalSymScoreEX = Settings.LP_Optical_Symmetry_Fancy2_EX;
-                newRotationalSymScoreVG = Settings.LP_Optical_Symmetry_Fancy2_VG;
-                newRotationalSymScoreG = Settings.LP_Optical_Symmetry_Fancy2_G;
+                opticalSymmetry_EX = Settings.LP_Optical_Symmetry_Fancy2_EX;
+                opticalSymmetry_VG = Settings.LP_Optical_Symmetry_Fancy2_VG;
+                opticalSymmetry_G = Settings.LP_Optical_Symmetry_Fancy2_G;
 
-                newTotalNumSpotsEX = Settings.LP_Light_Return_Fancy2_EX;
-                newTotalNumSpotsVG = Settings.LP_Light_Return_Fancy2_VG;
-                newTotalNumSpotsG = Settings.LP_Light_Return_Fancy2_G;
+                lightReturn_EX = Settings.LP_Light_Return_Fancy2_EX;
+                lightReturn_VG = Settings.LP_Light_Return_Fancy2_VG;
+                lightReturn_G = Settings.LP_Light_Return_Fancy2_G;
 
-                newTotalBrightnessEX = Settings.LP_Scintillation_Fancy2_EX;
-                newTotalBrightnessVG = Settings.LP_Scintillation_Fancy2_VG;
-                newTotalBrightnessG = Settings.LP_Scintillation_Fancy2_G;
+                scintillation_EX = Settings.LP_Scintillation_Fancy2_EX;
+                scintillation_VG = Settings.LP_Scintillation_Fancy2_VG;
+                scintillation_G = Settings.LP_Scintillation_Fancy2_G;
             } 
             else
             {
-                newRotationalSymScoreEX = Settings.LP_Optical_Symmetry_Fancy3_EX;
-                newRotationalSymScoreVG = Settings.LP_Optical_Symmetry_Fancy3_VG;
-                newRotationalSymScoreG = Settings.LP_Optical_Symmetry_Fancy3_G;
+                opticalSymmetry_EX = Settings.LP_Optical_Symmetry_Fancy3_EX;
+                opticalSymmetry_VG = Settings.LP_Optical_Symmetry_Fancy3_VG;
+                opticalSymmetry_G = Settings.LP_Optical_Symmetry_Fancy3_G;
 
-                newTotalNumSpotsEX = Settings.LP_Light_Return_Fancy3_EX;
-                newTotalNumSpotsVG = Settings.LP_Light_Return_Fancy3_VG;
-                newTotalNumSpotsG = Settings.LP_Light_Return_Fancy3_G;
+                lightReturn_EX = Settings.LP_Light_Return_Fancy3_EX;
+                lightReturn_VG = Settings.LP_Light_Return_Fancy3_VG;
+                lightReturn_G = Settings.LP_Light_Return_Fancy3_G;
 
-                newTotalBrightnessEX = Settings.LP_Scintillation_Fancy3_EX;
-                newTotalBrightnessVG = Settings.LP_Scintillation_Fancy3_VG;
-                newTotalBrightnessG = Settings.LP_Scintillation_Fancy3_G;
+                scintillation_EX = Settings.LP_Scintillation_Fancy3_EX;
+                scintillation_VG = Settings.LP_Scintillation_Fancy3_VG;
+                scintillation_G = Settings.LP_Scintillation_Fancy3_G;
             }
 
             
 
             if (mounted ||(Weight >= 2.00 && Weight < 4))
             {
-                newRotationalSymScoreEX *= Settings.MountedAdjustmentFactor;
-                newRotationalSymScoreVG *= Settings.MountedAdjustmentFactor;
-                newRotationalSymScoreG *= Settings.MountedAdjustmentFactor;
+                opticalSymmetry_EX *= Settings.MountedAdjustmentFactor;
+                opticalSymmetry_VG *= Settings.MountedAdjustmentFactor;
+                opticalSymmetry_G *= Settings.MountedAdjustmentFactor;
                 
-                newTotalNumSpotsEX *= Settings.MountedAdjustmentFactor;
-                newTotalNumSpotsVG *= Settings.MountedAdjustmentFactor;
-                newTotalNumSpotsG *= Settings.MountedAdjustmentFactor;
+                lightReturn_EX *= Settings.MountedAdjustmentFactor;
+                lightReturn_VG *= Settings.MountedAdjustmentFactor;
+                lightReturn_G *= Settings.MountedAdjustmentFactor;
 
-                newTotalBrightnessEX *= Settings.MountedAdjustmentFactor;
-                newTotalBrightnessVG *= Settings.MountedAdjustmentFactor;
-                newTotalBrightnessG *= Settings.MountedAdjustmentFactor;
+                scintillation_EX *= Settings.MountedAdjustmentFactor;
+                scintillation_VG *= Settings.MountedAdjustmentFactor;
+                scintillation_G *= Settings.MountedAdjustmentFactor;
             }
             else if (Weight >= 4 && Weight < 6)
             {
-                newRotationalSymScoreEX *= 0.82;
-                newRotationalSymScoreVG *= 0.82;
-                newRotationalSymScoreG *= 0.82;
+                opticalSymmetry_EX *= 0.82;
+                opticalSymmetry_VG *= 0.82;
+                opticalSymmetry_G *= 0.82;
 
-                newTotalNumSpotsEX *= 0.82;
-                newTotalNumSpotsVG *= 0.82;
-                newTotalNumSpotsG *= 0.82;
+                lightReturn_EX *= 0.82;
+                lightReturn_VG *= 0.82;
+                lightReturn_G *= 0.82;
 
-                newTotalBrightnessEX *= 0.82;
-                newTotalBrightnessVG *= 0.82;
-                newTotalBrightnessG *= 0.82;
+                scintillation_EX *= 0.82;
+                scintillation_VG *= 0.82;
+                scintillation_G *= 0.82;
             }
             else if (Weight >= 6 && Weight < 8)
             {
-                newRotationalSymScoreEX *= 0.74;
-                newRotationalSymScoreVG *= 0.74;
-                newRotationalSymScoreG *= 0.74;
+                opticalSymmetry_EX *= 0.74;
+                opticalSymmetry_VG *= 0.74;
+                opticalSymmetry_G *= 0.74;
 
-                newTotalNumSpotsEX *= 0.74;
-                newTotalNumSpotsVG *= 0.74;
-                newTotalNumSpotsG *= 0.74;
+                lightReturn_EX *= 0.74;
+                lightReturn_VG *= 0.74;
+                lightReturn_G *= 0.74;
 
-                newTotalBrightnessEX *= 0.74;
-                newTotalBrightnessVG *= 0.74;
-                newTotalBrightnessG *= 0.74;
+                scintillation_EX *= 0.74;
+                scintillation_VG *= 0.74;
+                scintillation_G *= 0.74;
             }
             else if (Weight >= 8 && Weight < 10)
             {
-                newRotationalSymScoreEX *= 0.66;
-                newRotationalSymScoreVG *= 0.66;
-                newRotationalSymScoreG *= 0.66;
+                opticalSymmetry_EX *= 0.66;
+                opticalSymmetry_VG *= 0.66;
+                opticalSymmetry_G *= 0.66;
 
-                newTotalNumSpotsEX *= 0.66;
-                newTotalNumSpotsVG *= 0.66;
-                newTotalNumSpotsG *= 0.66;
+                lightReturn_EX *= 0.66;
+                lightReturn_VG *= 0.66;
+                lightReturn_G *= 0.66;
 
-                newTotalBrightnessEX *= 0.66;
-                newTotalBrightnessVG *= 0.66;
-                newTotalBrightnessG *= 0.66;
+                scintillation_EX *= 0.66;
+                scintillation_VG *= 0.66;
+                scintillation_G *= 0.66;
             }
             else if (Weight >= 10 && Weight < 15)
             {
-                newRotationalSymScoreEX *= 0.58;
-                newRotationalSymScoreVG *= 0.58;
-                newRotationalSymScoreG *= 0.58;
+                opticalSymmetry_EX *= 0.58;
+                opticalSymmetry_VG *= 0.58;
+                opticalSymmetry_G *= 0.58;
 
-                newTotalNumSpotsEX *= 0.58;
-                newTotalNumSpotsVG *= 0.58;
-                newTotalNumSpotsG *= 0.58;
+                lightReturn_EX *= 0.58;
+                lightReturn_VG *= 0.58;
+                lightReturn_G *= 0.58;
 
-                newTotalBrightnessEX *= 0.58;
-                newTotalBrightnessVG *= 0.58;
-                newTotalBrightnessG *= 0.58;
+                scintillation_EX *= 0.58;
+                scintillation_VG *= 0.58;
+                scintillation_G *= 0.58;
             }
             else if (Weight >= 15)
             {
-                newRotationalSymScoreEX *= 0.50;
-                newRotationalSymScoreVG *= 0.50;
-                newRotationalSymScoreG *= 0.50;
+                opticalSymmetry_EX *= 0.50;
+                opticalSymmetry_VG *= 0.50;
+                opticalSymmetry_G *= 0.50;
 
-                newTotalNumSpotsEX *= 0.50;
-                newTotalNumSpotsVG *= 0.50;
-                newTotalNumSpotsG *= 0.50;
+                lightReturn_EX *= 0.50;
+                lightReturn_VG *= 0.50;
+                lightReturn_G *= 0.50;
 
-                newTotalBrightnessEX *= 0.50;
-                newTotalBrightnessVG *= 0.50;
-                newTotalBrightnessG *= 0.50;
+                scintillation_EX *= 0.50;
+                scintillation_VG *= 0.50;
+                scintillation_G *= 0.50;
             }
 
-            if (RotationalSymScore >= newRotationalSymScoreEX)newRotationalSymScoreScale = "EXCELLENT"; else if (RotationalSymScore >= newRotationalSymScoreVG)  newRotationalSymScoreScale = "VERY GOOD"; else if (RotationalSymScore >= newRotationalSymScoreG) newRotationalSymScoreScale = "GOOD"; else newRotationalSymScoreScale = "FAIR";
-            if (TotalNumSpots >= newTotalNumSpotsEX) newnewTotalNumSpotsScale = "EXCELLENT"; else if (TotalNumSpots >= newTotalNumSpotsVG) newnewTotalNumSpotsScale = "VERY GOOD"; else if (TotalNumSpots >= newTotalNumSpotsG) newnewTotalNumSpotsScale = "GOOD"; else newnewTotalNumSpotsScale = "FAIR";
-            if (TotalBrightness >= newTotalBrightnessEX) newnewTotalBrightnessScale = "EXCELLENT"; else if (TotalBrightness >= newTotalBrightnessVG) newnewTotalBrightnessScale = "VERY GOOD"; else if (TotalBrightness >= newTotalBrightnessG) newnewTotalBrightnessScale = "GOOD"; else newnewTotalBrightnessScale = "FAIR" ;
+            if (RotationalSymScore >= opticalSymmetry_EX)opticalSymmetryScale = "EXCELLENT"; else if (RotationalSymScore >= opticalSymmetry_VG)  opticalSymmetryScale = "VERY GOOD"; else if (RotationalSymScore >= opticalSymmetry_G) opticalSymmetryScale = "GOOD"; else opticalSymmetryScale = "FAIR";
+            if (TotalNumSpots >= lightReturn_EX) lightReturnScale = "EXCELLENT"; else if (TotalNumSpots >= lightReturn_VG) lightReturnScale = "VERY GOOD"; else if (TotalNumSpots >= lightReturn_G) lightReturnScale = "GOOD"; else lightReturnScale = "FAIR";
+            if (TotalBrightness >= scintillation_EX) scintillationScale = "EXCELLENT"; else if (TotalBrightness >= scintillation_VG) scintillationScale = "VERY GOOD"; else if (TotalBrightness >= scintillation_G) scintillationScale = "GOOD"; else scintillationScale = "FAIR" ;
 
-            return newRotationalSymScoreScale + "^" + newnewTotalNumSpotsScale + "^" + newnewTotalBrightnessScale;
+            return opticalSymmetryScale + "^" + lightReturnScale + "^" + scintillationScale;
         }
 
         public static string get_Color_Clarity(string DiamondCode)
@@ -638,7 +635,6 @@ namespace ALRELIA.GP.Logic.Managers
             IDbCommand cmd = MyDB.GetSqlCommand();
             try
             {
-                cmd = MyDB.GetSqlCommand();
                 cmd.Connection = conn;
                 cmd.CommandType = CommandType.Text;
                 cmd.CommandText = @"SELECT [Color]
