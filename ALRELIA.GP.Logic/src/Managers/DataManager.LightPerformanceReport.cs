@@ -17,12 +17,11 @@ namespace ALRELIA.GP.Logic.Managers
     {
         public static String get_LP_dataForReport(String DiamondCode) 
         {
-            string LP_flag = "";
+            string lpScales = "";
             System.Data.IDbConnection LP_conn = MyDB.GetSqlConnection();
             System.Data.IDbCommand LP_cmd = MyDB.GetSqlCommand();
             try
             {
-                LP_cmd = MyDB.GetSqlCommand();
                 LP_cmd.Connection = LP_conn;
                 LP_cmd.CommandType = System.Data.CommandType.Text;
                 LP_cmd.CommandText = @"SELECT l.[ShapeName]
@@ -240,11 +239,11 @@ namespace ALRELIA.GP.Logic.Managers
                     else
                         Scresult = "FAIR";
 
-                    LP_flag = LRresult + "," + OSresult + "," + Scresult;
+                    lpScales = LRresult + "," + OSresult + "," + Scresult;
                 }
                 else
                 {
-                    LP_flag = ",,";
+                    lpScales = ",,";
                     Logging.LogMessage("Debuge: LP not found: " + DiamondCode);
                 }
                 LP_reader.Close();
@@ -252,22 +251,21 @@ namespace ALRELIA.GP.Logic.Managers
             }
             catch (Exception ex)
             {
-                LP_flag = ",,";
+                lpScales = ",,";
                gpConfig.Logging.LogException(ex);
             }
             LP_conn.Close();
 
-            return "," + LP_flag;
+            return "," + lpScales;
         }
 
         public static String get_LP_dataForReportforGN(String DiamondCode)
         {
-            string LP_flag = "";
+            string lightReturnScale = "";
             System.Data.IDbConnection LP_conn = MyDB.GetSqlConnection();
             System.Data.IDbCommand LP_cmd = MyDB.GetSqlCommand();
             try
             {
-                LP_cmd = MyDB.GetSqlCommand();
                 LP_cmd.Connection = LP_conn;
                 LP_cmd.CommandType = System.Data.CommandType.Text;
                 LP_cmd.CommandText = @"SELECT l.[ShapeName]
@@ -485,11 +483,11 @@ namespace ALRELIA.GP.Logic.Managers
                     else
                         Scresult = "FAIR";
 
-                    LP_flag = LRresult;
+                    lightReturnScale = LRresult;
                 }
                 else
                 {
-                    LP_flag = "";
+                    lightReturnScale = "";
                     Logging.LogMessage("Debuge: LP not found: " + DiamondCode);
                 }
                 LP_reader.Close();
@@ -497,12 +495,12 @@ namespace ALRELIA.GP.Logic.Managers
             }
             catch (Exception ex)
             {
-                LP_flag = "";
+                lightReturnScale = "";
                 gpConfig.Logging.LogException(ex);
             }
             LP_conn.Close();
 
-            return "," + LP_flag;
+            return "," + lightReturnScale;
         }
 
         public static void SinkLPData(String DiamondCode, String shapeName, String shapecat, String StoneNumber, decimal Weight)
@@ -510,7 +508,6 @@ namespace ALRELIA.GP.Logic.Managers
             IDbConnection LP_conn = MyDB.GetSqlConnection();
             IDbCommand LP_cmd = MyDB.GetSqlCommand();
 
-            LP_cmd = MyDB.GetSqlCommand();
             LP_cmd.Connection = LP_conn;
             LP_cmd.CommandType = CommandType.Text;
             LP_cmd.CommandText = @"INSERT INTO [LightPerformance]
@@ -545,23 +542,23 @@ namespace ALRELIA.GP.Logic.Managers
                 //Read LP images
                 Bitmap[] bitmaps = new Bitmap[9];
 
-                MemoryStream ms = new MemoryStream(lpInfo.ImgCenter, 54, lpInfo.ImgCenter.Length - 54);
+                MemoryStream ms = new MemoryStream(lpInfo.ImgCenter, ConfigManager.BitmapExtraBytes.Length, lpInfo.ImgCenter.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmaps[0] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgTR, 54, lpInfo.ImgTR.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgTR, ConfigManager.BitmapExtraBytes.Length, lpInfo.ImgTR.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmaps[1] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgMR, 54, lpInfo.ImgMR.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgMR, ConfigManager.BitmapExtraBytes.Length, lpInfo.ImgMR.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmaps[2] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgBR, 54, lpInfo.ImgBR.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgBR, ConfigManager.BitmapExtraBytes.Length, lpInfo.ImgBR.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmaps[3] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgBC, 54, lpInfo.ImgBC.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgBC, ConfigManager.BitmapExtraBytes.Length, lpInfo.ImgBC.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmaps[4] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgBL, 54, lpInfo.ImgBL.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgBL, ConfigManager.BitmapExtraBytes.Length, lpInfo.ImgBL.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmaps[5] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgML, 54, lpInfo.ImgML.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgML, ConfigManager.BitmapExtraBytes.Length, lpInfo.ImgML.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmaps[6] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgTL, 54, lpInfo.ImgTL.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgTL, ConfigManager.BitmapExtraBytes.Length, lpInfo.ImgTL.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmaps[7] = new Bitmap(ms);
-                ms = new MemoryStream(lpInfo.ImgTC, 54, lpInfo.ImgTC.Length - 54);
+                ms = new MemoryStream(lpInfo.ImgTC, ConfigManager.BitmapExtraBytes.Length, lpInfo.ImgTC.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmaps[8] = new Bitmap(ms);
 
                 //Calculate Total Num Spots & total brightness
