@@ -48,7 +48,6 @@ namespace ALRELIA.GP.Logic.Managers
                 //Insert scan into local database
                 IDbConnection dataconnection = MyDB.GetSqlConnection();
                 IDbCommand dbcommand = MyDB.GetSqlCommand();
-                dbcommand = MyDB.GetSqlCommand();
                 dbcommand.Connection = dataconnection;
                 dbcommand.CommandType = CommandType.Text;
                 dbcommand.CommandText = @"INSERT INTO [LightPerformance]
@@ -112,75 +111,75 @@ namespace ALRELIA.GP.Logic.Managers
 
                 //Add the stored images for the 8 locations
                 byte[] imgCENTER = null;
-                MemoryStream glassMS4 = new MemoryStream();
-                data.getRawImage((Int32)ScannerManager.Direction.CENTER).Save(glassMS4, ImageFormat.Bmp);
-                imgCENTER = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS4.Length];
+                MemoryStream centerStream = new MemoryStream();
+                data.getRawImage((Int32)ScannerManager.Direction.CENTER).Save(centerStream, ImageFormat.Bmp);
+                imgCENTER = new byte[ConfigManager.BitmapExtraBytes.Length + (int)centerStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgCENTER, 0);
-                glassMS4.ToArray().CopyTo(imgCENTER, ConfigManager.BitmapExtraBytes.Length);
+                centerStream.ToArray().CopyTo(imgCENTER, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgCENTER", imgCENTER));
 
                 byte[] imgTR = null;
-                MemoryStream glassMS1 = new MemoryStream();
-                data.getRawImage((Int32)ScannerManager.Direction.TR).Save(glassMS1, ImageFormat.Bmp);
-                imgTR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS1.Length];
+                MemoryStream trStream = new MemoryStream();
+                data.getRawImage((Int32)ScannerManager.Direction.TR).Save(trStream, ImageFormat.Bmp);
+                imgTR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)trStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgTR, 0);
-                glassMS1.ToArray().CopyTo(imgTR, ConfigManager.BitmapExtraBytes.Length);
+                trStream.ToArray().CopyTo(imgTR, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgTR", imgTR));
 
                 byte[] imgMR = null;
-                MemoryStream glassMS0 = new MemoryStream();
-                data.getRawImage((Int32)ScannerManager.Direction.MR).Save(glassMS0, ImageFormat.Bmp);
-                imgMR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS0.Length];
+                MemoryStream mrStream = new MemoryStream();
+                data.getRawImage((Int32)ScannerManager.Direction.MR).Save(mrStream, ImageFormat.Bmp);
+                imgMR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)mrStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgMR, 0);
-                glassMS0.ToArray().CopyTo(imgMR, ConfigManager.BitmapExtraBytes.Length);
+                mrStream.ToArray().CopyTo(imgMR, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgMR", imgMR));
 
                 byte[] imgBR = null;
-                MemoryStream glassMS3 = new MemoryStream();
-                data.getRawImage((Int32)ScannerManager.Direction.BR).Save(glassMS3, ImageFormat.Bmp);
-                imgBR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS3.Length];
+                MemoryStream brStream = new MemoryStream();
+                data.getRawImage((Int32)ScannerManager.Direction.BR).Save(brStream, ImageFormat.Bmp);
+                imgBR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)brStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgBR, 0);
-                glassMS3.ToArray().CopyTo(imgBR, ConfigManager.BitmapExtraBytes.Length);
+                brStream.ToArray().CopyTo(imgBR, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgBR", imgBR));
 
                 byte[] imgBC = null;
-                MemoryStream glassMS = new MemoryStream();
-                data.getRawImage((Int32)ScannerManager.Direction.BC).Save(glassMS, ImageFormat.Bmp);
-                imgBC = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS.Length];
+                MemoryStream bcStream = new MemoryStream();
+                data.getRawImage((Int32)ScannerManager.Direction.BC).Save(bcStream, ImageFormat.Bmp);
+                imgBC = new byte[ConfigManager.BitmapExtraBytes.Length + (int)bcStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgBC, 0);
-                glassMS.ToArray().CopyTo(imgBC, ConfigManager.BitmapExtraBytes.Length);
+                bcStream.ToArray().CopyTo(imgBC, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgBC", imgBC));
 
                 byte[] imgBL = null;
-                MemoryStream glassMS7 = new MemoryStream();
-                data.getRawImage((Int32)ScannerManager.Direction.BL).Save(glassMS7, ImageFormat.Bmp);
-                imgBL = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS7.Length];
+                MemoryStream blStream = new MemoryStream();
+                data.getRawImage((Int32)ScannerManager.Direction.BL).Save(blStream, ImageFormat.Bmp);
+                imgBL = new byte[ConfigManager.BitmapExtraBytes.Length + (int)blStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgBL, 0);
-                glassMS7.ToArray().CopyTo(imgBL, ConfigManager.BitmapExtraBytes.Length);
+                blStream.ToArray().CopyTo(imgBL, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgBL", imgBL));
 
                 byte[] imgML = null;
-                MemoryStream glassMS6 = new MemoryStream();
-                data.getRawImage((Int32)ScannerManager.Direction.ML).Save(glassMS6, ImageFormat.Bmp);
-                imgML = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS6.Length];
+                MemoryStream mlStream = new MemoryStream();
+                data.getRawImage((Int32)ScannerManager.Direction.ML).Save(mlStream, ImageFormat.Bmp);
+                imgML = new byte[ConfigManager.BitmapExtraBytes.Length + (int)mlStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgML, 0);
-                glassMS6.ToArray().CopyTo(imgML, ConfigManager.BitmapExtraBytes.Length);
+                mlStream.ToArray().CopyTo(imgML, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgML", imgML));
 
                 byte[] imgTL = null;
-                MemoryStream glassMS5 = new MemoryStream();
-                data.getRawImage((Int32)ScannerManager.Direction.TL).Save(glassMS5, ImageFormat.Bmp);
-                imgTL = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS5.Length];
+                MemoryStream tlStream = new MemoryStream();
+                data.getRawImage((Int32)ScannerManager.Direction.TL).Save(tlStream, ImageFormat.Bmp);
+                imgTL = new byte[ConfigManager.BitmapExtraBytes.Length + (int)tlStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgTL, 0);
-                glassMS5.ToArray().CopyTo(imgTL, ConfigManager.BitmapExtraBytes.Length);
+                tlStream.ToArray().CopyTo(imgTL, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgTL", imgTL));
 
                 byte[] imgTC = null;
-                MemoryStream glassMS2 = new MemoryStream();
-                data.getRawImage((Int32)ScannerManager.Direction.TC).Save(glassMS2, ImageFormat.Bmp);
-                imgTC = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS2.Length];
+                MemoryStream tcStream = new MemoryStream();
+                data.getRawImage((Int32)ScannerManager.Direction.TC).Save(tcStream, ImageFormat.Bmp);
+                imgTC = new byte[ConfigManager.BitmapExtraBytes.Length + (int)tcStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgTC, 0);
-                glassMS2.ToArray().CopyTo(imgTC, ConfigManager.BitmapExtraBytes.Length);
+                tcStream.ToArray().CopyTo(imgTC, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgTC", imgTC));
 
                 dataconnection.Open();
@@ -340,7 +339,6 @@ namespace ALRELIA.GP.Logic.Managers
 
             IDbConnection dataconnection = MyDB.GetSqlConnection();
             IDbCommand dbcommand = MyDB.GetSqlCommand();
-            dbcommand = MyDB.GetSqlCommand();
             dbcommand.Connection = dataconnection;
             dbcommand.CommandType = CommandType.Text;
             dbcommand.CommandText =
@@ -419,7 +417,6 @@ namespace ALRELIA.GP.Logic.Managers
             LPData dataBest = new LPData();
             IDbConnection dataconnection1 = MyDB.GetSqlConnection();
             IDbCommand dbcommand1 = MyDB.GetSqlCommand();
-            dbcommand1 = MyDB.GetSqlCommand();
             dbcommand1.Connection = dataconnection1;
             dbcommand1.CommandType = CommandType.Text;
             dbcommand1.CommandText = "SELECT * FROM [LightPerformance]";
@@ -436,60 +433,59 @@ namespace ALRELIA.GP.Logic.Managers
 
                 //LOOP ALL 9 images
                 byte[] imgBytes = (byte[])reader["ImgCENTER"];
-                MemoryStream ms = new MemoryStream(imgBytes, 54, imgBytes.Length - 54);
+                MemoryStream ms = new MemoryStream(imgBytes, ConfigManager.BitmapExtraBytes.Length, imgBytes.Length - ConfigManager.BitmapExtraBytes.Length);
                 Bitmap image = new Bitmap(ms);
                 dataBest.setRawImage(image, (Int32)ScannerManager.Direction.CENTER);
 
                 imgBytes = (byte[])reader["ImgTR"];
-                ms = new MemoryStream(imgBytes, 54, imgBytes.Length - 54);
+                ms = new MemoryStream(imgBytes, ConfigManager.BitmapExtraBytes.Length, imgBytes.Length - ConfigManager.BitmapExtraBytes.Length);
                 image = new Bitmap(ms);
                 dataBest.setRawImage(image, (Int32)ScannerManager.Direction.TR);
 
 
                 imgBytes = (byte[])reader["ImgMR"];
-                ms = new MemoryStream(imgBytes, 54, imgBytes.Length - 54);
+                ms = new MemoryStream(imgBytes, ConfigManager.BitmapExtraBytes.Length, imgBytes.Length - ConfigManager.BitmapExtraBytes.Length);
                 image = new Bitmap(ms);
                 dataBest.setRawImage(image, (Int32)ScannerManager.Direction.MR);
 
 
                 imgBytes = (byte[])reader["ImgBR"];
-                ms = new MemoryStream(imgBytes, 54, imgBytes.Length - 54);
+                ms = new MemoryStream(imgBytes, ConfigManager.BitmapExtraBytes.Length, imgBytes.Length - ConfigManager.BitmapExtraBytes.Length);
                 image = new Bitmap(ms);
                 dataBest.setRawImage(image, (Int32)ScannerManager.Direction.BR);
 
 
                 imgBytes = (byte[])reader["ImgBC"];
-                ms = new MemoryStream(imgBytes, 54, imgBytes.Length - 54);
+                ms = new MemoryStream(imgBytes, ConfigManager.BitmapExtraBytes.Length, imgBytes.Length - ConfigManager.BitmapExtraBytes.Length);
                 image = new Bitmap(ms);
                 dataBest.setRawImage(image, (Int32)ScannerManager.Direction.BC);
 
 
                 imgBytes = (byte[])reader["ImgBL"];
-                ms = new MemoryStream(imgBytes, 54, imgBytes.Length - 54);
+                ms = new MemoryStream(imgBytes, ConfigManager.BitmapExtraBytes.Length, imgBytes.Length - ConfigManager.BitmapExtraBytes.Length);
                 image = new Bitmap(ms);
                 dataBest.setRawImage(image, (Int32)ScannerManager.Direction.BL);
 
 
                 imgBytes = (byte[])reader["ImgML"];
-                ms = new MemoryStream(imgBytes, 54, imgBytes.Length - 54);
+                ms = new MemoryStream(imgBytes, ConfigManager.BitmapExtraBytes.Length, imgBytes.Length - ConfigManager.BitmapExtraBytes.Length);
                 image = new Bitmap(ms);
                 dataBest.setRawImage(image, (Int32)ScannerManager.Direction.ML);
 
 
                 imgBytes = (byte[])reader["ImgTL"];
-                ms = new MemoryStream(imgBytes, 54, imgBytes.Length - 54);
+                ms = new MemoryStream(imgBytes, ConfigManager.BitmapExtraBytes.Length, imgBytes.Length - ConfigManager.BitmapExtraBytes.Length);
                 image = new Bitmap(ms);
                 dataBest.setRawImage(image, (Int32)ScannerManager.Direction.TL);
 
 
                 imgBytes = (byte[])reader["ImgTC"];
-                ms = new MemoryStream(imgBytes, 54, imgBytes.Length - 54);
+                ms = new MemoryStream(imgBytes, ConfigManager.BitmapExtraBytes.Length, imgBytes.Length - ConfigManager.BitmapExtraBytes.Length);
                 image = new Bitmap(ms);
                 dataBest.setRawImage(image, (Int32)ScannerManager.Direction.TC);
 
                 IDbConnection dataconnection = MyDB.GetSqlConnection();
                 IDbCommand dbcommand = MyDB.GetSqlCommand();
-                dbcommand = MyDB.GetSqlCommand();
                 dbcommand.Connection = dataconnection;
                 dbcommand.CommandType = CommandType.Text;
                 dbcommand.CommandText = @"UPDATE [LightPerformance]
@@ -515,75 +511,75 @@ namespace ALRELIA.GP.Logic.Managers
 
                 //Add the stored images for the 8 locations
                 byte[] imgCENTER = null;
-                MemoryStream glassMS4 = new MemoryStream();
-                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.CENTER)).Save(glassMS4, ImageFormat.Bmp);
-                imgCENTER = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS4.Length];
+                MemoryStream centerStream = new MemoryStream();
+                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.CENTER)).Save(centerStream, ImageFormat.Bmp);
+                imgCENTER = new byte[ConfigManager.BitmapExtraBytes.Length + (int)centerStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgCENTER, 0);
-                glassMS4.ToArray().CopyTo(imgCENTER, ConfigManager.BitmapExtraBytes.Length);
+                centerStream.ToArray().CopyTo(imgCENTER, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgCENTER", imgCENTER));
 
                 byte[] imgTR = null;
-                MemoryStream glassMS1 = new MemoryStream();
-                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.TR)).Save(glassMS1, ImageFormat.Bmp);
-                imgTR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS1.Length];
+                MemoryStream trStream = new MemoryStream();
+                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.TR)).Save(trStream, ImageFormat.Bmp);
+                imgTR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)trStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgTR, 0);
-                glassMS1.ToArray().CopyTo(imgTR, ConfigManager.BitmapExtraBytes.Length);
+                trStream.ToArray().CopyTo(imgTR, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgTR", imgTR));
 
                 byte[] imgMR = null;
-                MemoryStream glassMS0 = new MemoryStream();
-                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.MR)).Save(glassMS0, ImageFormat.Bmp);
-                imgMR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS0.Length];
+                MemoryStream mrStream = new MemoryStream();
+                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.MR)).Save(mrStream, ImageFormat.Bmp);
+                imgMR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)mrStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgMR, 0);
-                glassMS0.ToArray().CopyTo(imgMR, ConfigManager.BitmapExtraBytes.Length);
+                mrStream.ToArray().CopyTo(imgMR, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgMR", imgMR));
 
                 byte[] imgBR = null;
-                MemoryStream glassMS3 = new MemoryStream();
-                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.BR)).Save(glassMS3, ImageFormat.Bmp);
-                imgBR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS3.Length];
+                MemoryStream brStream = new MemoryStream();
+                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.BR)).Save(brStream, ImageFormat.Bmp);
+                imgBR = new byte[ConfigManager.BitmapExtraBytes.Length + (int)brStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgBR, 0);
-                glassMS3.ToArray().CopyTo(imgBR, ConfigManager.BitmapExtraBytes.Length);
+                brStream.ToArray().CopyTo(imgBR, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgBR", imgBR));
 
                 byte[] imgBC = null;
-                MemoryStream glassMS = new MemoryStream();
-                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.BC)).Save(glassMS, ImageFormat.Bmp);
-                imgBC = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS.Length];
+                MemoryStream bcStream = new MemoryStream();
+                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.BC)).Save(bcStream, ImageFormat.Bmp);
+                imgBC = new byte[ConfigManager.BitmapExtraBytes.Length + (int)bcStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgBC, 0);
-                glassMS.ToArray().CopyTo(imgBC, ConfigManager.BitmapExtraBytes.Length);
+                bcStream.ToArray().CopyTo(imgBC, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgBC", imgBC));
 
                 byte[] imgBL = null;
-                MemoryStream glassMS7 = new MemoryStream();
-                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.BL)).Save(glassMS7, ImageFormat.Bmp);
-                imgBL = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS7.Length];
+                MemoryStream blStream = new MemoryStream();
+                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.BL)).Save(blStream, ImageFormat.Bmp);
+                imgBL = new byte[ConfigManager.BitmapExtraBytes.Length + (int)blStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgBL, 0);
-                glassMS7.ToArray().CopyTo(imgBL, ConfigManager.BitmapExtraBytes.Length);
+                blStream.ToArray().CopyTo(imgBL, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgBL", imgBL));
 
                 byte[] imgML = null;
-                MemoryStream glassMS6 = new MemoryStream();
-                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.ML)).Save(glassMS6, ImageFormat.Bmp);
-                imgML = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS6.Length];
+                MemoryStream mlStream = new MemoryStream();
+                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.ML)).Save(mlStream, ImageFormat.Bmp);
+                imgML = new byte[ConfigManager.BitmapExtraBytes.Length + (int)mlStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgML, 0);
-                glassMS6.ToArray().CopyTo(imgML, ConfigManager.BitmapExtraBytes.Length);
+                mlStream.ToArray().CopyTo(imgML, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgML", imgML));
 
                 byte[] imgTL = null;
-                MemoryStream glassMS5 = new MemoryStream();
-                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.TL)).Save(glassMS5, ImageFormat.Bmp);
-                imgTL = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS5.Length];
+                MemoryStream tlStream = new MemoryStream();
+                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.TL)).Save(tlStream, ImageFormat.Bmp);
+                imgTL = new byte[ConfigManager.BitmapExtraBytes.Length + (int)tlStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgTL, 0);
-                glassMS5.ToArray().CopyTo(imgTL, ConfigManager.BitmapExtraBytes.Length);
+                tlStream.ToArray().CopyTo(imgTL, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgTL", imgTL));
 
                 byte[] imgTC = null;
-                MemoryStream glassMS2 = new MemoryStream();
-                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.TC)).Save(glassMS2, ImageFormat.Bmp);
-                imgTC = new byte[ConfigManager.BitmapExtraBytes.Length + (int)glassMS2.Length];
+                MemoryStream tcStream = new MemoryStream();
+                BitmapManager.Create1bppBMP(dataBest.getRawImage((Int32)ScannerManager.Direction.TC)).Save(tcStream, ImageFormat.Bmp);
+                imgTC = new byte[ConfigManager.BitmapExtraBytes.Length + (int)tcStream.Length];
                 ConfigManager.BitmapExtraBytes.CopyTo(imgTC, 0);
-                glassMS2.ToArray().CopyTo(imgTC, ConfigManager.BitmapExtraBytes.Length);
+                tcStream.ToArray().CopyTo(imgTC, ConfigManager.BitmapExtraBytes.Length);
                 dbcommand.Parameters.Add(MyDB.GetSqlParameter("@ImgTC", imgTC));
 
                 dataconnection.Open();
