@@ -28,7 +28,6 @@ namespace ALRELIA.GP.Logic.Managers
             IDbConnection conn = MyDB.GetSqlConnection();
             IDbCommand cmd = MyDB.GetSqlCommand();
 
-            cmd = MyDB.GetSqlCommand();
             cmd.Connection = conn;
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = @"SELECT TOP 1
@@ -41,18 +40,18 @@ namespace ALRELIA.GP.Logic.Managers
             stoneParam.Value = stoneNumber.Trim();
             cmd.Parameters.Add(stoneParam);
             conn.Open();
-            IDataReader reader0 = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
+            IDataReader reader = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
             try
             {
-                if (reader0.Read())
+                if (reader.Read())
                 {
-                    lpDataMining.SpotsTotal = int.Parse(reader0["TotalNumSpots"].ToString());
-                    lpDataMining.BrightnessTotal = int.Parse(reader0["TotalBrightness"].ToString());
+                    lpDataMining.SpotsTotal = int.Parse(reader["TotalNumSpots"].ToString());
+                    lpDataMining.BrightnessTotal = int.Parse(reader["TotalBrightness"].ToString());
                 }
             }
             finally
             {
-                reader0.Close();
+                reader.Close();
             }
 
             conn = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
@@ -66,50 +65,50 @@ namespace ALRELIA.GP.Logic.Managers
             barcodeParam.Value = stoneNumber;
             cmd.Parameters.Add(barcodeParam);
             conn.Open();
-            reader0 = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
+            reader = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
             try
             {
-                if (reader0.Read())
+                if (reader.Read())
                 {
-                    lpDataMining.CalcWeight = string.IsNullOrEmpty(reader0["CalcWeight"].ToString()) ? 0 : decimal.Parse(reader0["CalcWeight"].ToString());
-                    lpDataMining.Actualweight = string.IsNullOrEmpty(reader0["Actualweight"].ToString()) ? 0 : decimal.Parse(reader0["Actualweight"].ToString());
-                    lpDataMining.Diameter = string.IsNullOrEmpty(reader0["Diameter"].ToString()) ? 0 : decimal.Parse(reader0["Diameter"].ToString());
-                    lpDataMining.Length = string.IsNullOrEmpty(reader0["Length"].ToString()) ? 0 : decimal.Parse(reader0["Length"].ToString());
-                    lpDataMining.Width = string.IsNullOrEmpty(reader0["Width"].ToString()) ? 0 : decimal.Parse(reader0["Width"].ToString());
-                    lpDataMining.dmsign = string.IsNullOrEmpty(reader0["dmsign"].ToString()) ? "" : reader0["dmsign"].ToString();
-                    lpDataMining.LWRatio = string.IsNullOrEmpty(reader0["LWratio"].ToString()) ? 0 : decimal.Parse(reader0["LWratio"].ToString());
-                    lpDataMining.TotalDepth = string.IsNullOrEmpty(reader0["TotalDepth"].ToString()) ? 0 : decimal.Parse(reader0["TotalDepth"].ToString());
-                    lpDataMining.TotalDepthPC = string.IsNullOrEmpty(reader0["TotalDepthPC"].ToString()) ? 0 : decimal.Parse(reader0["TotalDepthPC"].ToString());
-                    lpDataMining.AvgDepthPC = string.IsNullOrEmpty(reader0["AvgDepthPC"].ToString()) ? 0 : decimal.Parse(reader0["AvgDepthPC"].ToString());
-                    lpDataMining.PavilionDepth = string.IsNullOrEmpty(reader0["PavilionDepth"].ToString()) ? 0 : decimal.Parse(reader0["PavilionDepth"].ToString());
-                    lpDataMining.PavilionDepthPC = string.IsNullOrEmpty(reader0["PavilionDepthPC"].ToString()) ? 0 : decimal.Parse(reader0["PavilionDepthPC"].ToString());
-                    lpDataMining.PavilionAngle = string.IsNullOrEmpty(reader0["PavilionAngle"].ToString()) ? 0 : decimal.Parse(reader0["PavilionAngle"].ToString());
-                    lpDataMining.PavilionAngleMin = string.IsNullOrEmpty(reader0["PavilionAngleMin"].ToString()) ? 0 : decimal.Parse(reader0["PavilionAngleMin"].ToString());
-                    lpDataMining.PavilionAnglemax = string.IsNullOrEmpty(reader0["PavilionAnglemax"].ToString()) ? 0 : decimal.Parse(reader0["PavilionAnglemax"].ToString());
-                    lpDataMining.CrownHeight = string.IsNullOrEmpty(reader0["CrownHeight"].ToString()) ? 0 : decimal.Parse(reader0["CrownHeight"].ToString());
-                    lpDataMining.CrownHeightPC = string.IsNullOrEmpty(reader0["CrownHeightPC"].ToString()) ? 0 : decimal.Parse(reader0["CrownHeightPC"].ToString());
-                    lpDataMining.CrownAngle = string.IsNullOrEmpty(reader0["CrownAngle"].ToString()) ? 0 : decimal.Parse(reader0["CrownAngle"].ToString());
-                    lpDataMining.CrownAngleMin = string.IsNullOrEmpty(reader0["CrownAngleMin"].ToString()) ? 0 : decimal.Parse(reader0["CrownAngleMin"].ToString());
-                    lpDataMining.CrownAngleMax = string.IsNullOrEmpty(reader0["CrownAngleMax"].ToString()) ? 0 : decimal.Parse(reader0["CrownAngleMax"].ToString());
-                    lpDataMining.TableSize = string.IsNullOrEmpty(reader0["TableSize"].ToString()) ? 0 : decimal.Parse(reader0["TableSize"].ToString());
-                    lpDataMining.TableSizePC = string.IsNullOrEmpty(reader0["TableSizePC"].ToString()) ? 0 : decimal.Parse(reader0["TableSizePC"].ToString());
-                    lpDataMining.CuletPC = string.IsNullOrEmpty(reader0["CuletPC"].ToString()) ? 0 : decimal.Parse(reader0["CuletPC"].ToString());
-                    lpDataMining.CuletDesc = string.IsNullOrEmpty(reader0["CuletDesc"].ToString()) ? "" : reader0["CuletDesc"].ToString();
-                    lpDataMining.GirdleMinPC = string.IsNullOrEmpty(reader0["GirdleMinPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleMinPC"].ToString());
-                    lpDataMining.GirdleMaxPC = string.IsNullOrEmpty(reader0["GirdleMaxPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleMaxPC"].ToString());
-                    lpDataMining.GirdleMinDesc = string.IsNullOrEmpty(reader0["GirdleMinDesc"].ToString()) ? "" : reader0["GirdleMinDesc"].ToString();
-                    lpDataMining.GirdleMaxDesc = string.IsNullOrEmpty(reader0["GirdleMaxDesc"].ToString()) ? "" : reader0["GirdleMaxDesc"].ToString();
-                    lpDataMining.GirdleAvgPC = string.IsNullOrEmpty(reader0["GirdleAvgPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleAvgPC"].ToString());
-                    lpDataMining.GirdleAvgDesc = string.IsNullOrEmpty(reader0["GirdleAvgDesc"].ToString()) ? "" : reader0["GirdleAvgDesc"].ToString();
-                    lpDataMining.GirdleThickness = string.IsNullOrEmpty(reader0["GirdleThickness"].ToString()) ? 0 : decimal.Parse(reader0["GirdleThickness"].ToString());
-                    lpDataMining.GirdleThicknessPC = string.IsNullOrEmpty(reader0["GirdleThicknessPC"].ToString()) ? 0 : decimal.Parse(reader0["GirdleThicknessPC"].ToString());
-                    lpDataMining.CuletOffCenter = string.IsNullOrEmpty(reader0["CuletOffCenter"].ToString()) ? 0 : decimal.Parse(reader0["CuletOffCenter"].ToString());
-                    lpDataMining.TableOffCenter = string.IsNullOrEmpty(reader0["TableOffCenter"].ToString()) ? 0 : decimal.Parse(reader0["TableOffCenter"].ToString());
+                    lpDataMining.CalcWeight = string.IsNullOrEmpty(reader["CalcWeight"].ToString()) ? 0 : decimal.Parse(reader["CalcWeight"].ToString());
+                    lpDataMining.Actualweight = string.IsNullOrEmpty(reader["Actualweight"].ToString()) ? 0 : decimal.Parse(reader["Actualweight"].ToString());
+                    lpDataMining.Diameter = string.IsNullOrEmpty(reader["Diameter"].ToString()) ? 0 : decimal.Parse(reader["Diameter"].ToString());
+                    lpDataMining.Length = string.IsNullOrEmpty(reader["Length"].ToString()) ? 0 : decimal.Parse(reader["Length"].ToString());
+                    lpDataMining.Width = string.IsNullOrEmpty(reader["Width"].ToString()) ? 0 : decimal.Parse(reader["Width"].ToString());
+                    lpDataMining.dmsign = string.IsNullOrEmpty(reader["dmsign"].ToString()) ? "" : reader["dmsign"].ToString();
+                    lpDataMining.LWRatio = string.IsNullOrEmpty(reader["LWratio"].ToString()) ? 0 : decimal.Parse(reader["LWratio"].ToString());
+                    lpDataMining.TotalDepth = string.IsNullOrEmpty(reader["TotalDepth"].ToString()) ? 0 : decimal.Parse(reader["TotalDepth"].ToString());
+                    lpDataMining.TotalDepthPC = string.IsNullOrEmpty(reader["TotalDepthPC"].ToString()) ? 0 : decimal.Parse(reader["TotalDepthPC"].ToString());
+                    lpDataMining.AvgDepthPC = string.IsNullOrEmpty(reader["AvgDepthPC"].ToString()) ? 0 : decimal.Parse(reader["AvgDepthPC"].ToString());
+                    lpDataMining.PavilionDepth = string.IsNullOrEmpty(reader["PavilionDepth"].ToString()) ? 0 : decimal.Parse(reader["PavilionDepth"].ToString());
+                    lpDataMining.PavilionDepthPC = string.IsNullOrEmpty(reader["PavilionDepthPC"].ToString()) ? 0 : decimal.Parse(reader["PavilionDepthPC"].ToString());
+                    lpDataMining.PavilionAngle = string.IsNullOrEmpty(reader["PavilionAngle"].ToString()) ? 0 : decimal.Parse(reader["PavilionAngle"].ToString());
+                    lpDataMining.PavilionAngleMin = string.IsNullOrEmpty(reader["PavilionAngleMin"].ToString()) ? 0 : decimal.Parse(reader["PavilionAngleMin"].ToString());
+                    lpDataMining.PavilionAnglemax = string.IsNullOrEmpty(reader["PavilionAnglemax"].ToString()) ? 0 : decimal.Parse(reader["PavilionAnglemax"].ToString());
+                    lpDataMining.CrownHeight = string.IsNullOrEmpty(reader["CrownHeight"].ToString()) ? 0 : decimal.Parse(reader["CrownHeight"].ToString());
+                    lpDataMining.CrownHeightPC = string.IsNullOrEmpty(reader["CrownHeightPC"].ToString()) ? 0 : decimal.Parse(reader["CrownHeightPC"].ToString());
+                    lpDataMining.CrownAngle = string.IsNullOrEmpty(reader["CrownAngle"].ToString()) ? 0 : decimal.Parse(reader["CrownAngle"].ToString());
+                    lpDataMining.CrownAngleMin = string.IsNullOrEmpty(reader["CrownAngleMin"].ToString()) ? 0 : decimal.Parse(reader["CrownAngleMin"].ToString());
+                    lpDataMining.CrownAngleMax = string.IsNullOrEmpty(reader["CrownAngleMax"].ToString()) ? 0 : decimal.Parse(reader["CrownAngleMax"].ToString());
+                    lpDataMining.TableSize = string.IsNullOrEmpty(reader["TableSize"].ToString()) ? 0 : decimal.Parse(reader["TableSize"].ToString());
+                    lpDataMining.TableSizePC = string.IsNullOrEmpty(reader["TableSizePC"].ToString()) ? 0 : decimal.Parse(reader["TableSizePC"].ToString());
+                    lpDataMining.CuletPC = string.IsNullOrEmpty(reader["CuletPC"].ToString()) ? 0 : decimal.Parse(reader["CuletPC"].ToString());
+                    lpDataMining.CuletDesc = string.IsNullOrEmpty(reader["CuletDesc"].ToString()) ? "" : reader["CuletDesc"].ToString();
+                    lpDataMining.GirdleMinPC = string.IsNullOrEmpty(reader["GirdleMinPC"].ToString()) ? 0 : decimal.Parse(reader["GirdleMinPC"].ToString());
+                    lpDataMining.GirdleMaxPC = string.IsNullOrEmpty(reader["GirdleMaxPC"].ToString()) ? 0 : decimal.Parse(reader["GirdleMaxPC"].ToString());
+                    lpDataMining.GirdleMinDesc = string.IsNullOrEmpty(reader["GirdleMinDesc"].ToString()) ? "" : reader["GirdleMinDesc"].ToString();
+                    lpDataMining.GirdleMaxDesc = string.IsNullOrEmpty(reader["GirdleMaxDesc"].ToString()) ? "" : reader["GirdleMaxDesc"].ToString();
+                    lpDataMining.GirdleAvgPC = string.IsNullOrEmpty(reader["GirdleAvgPC"].ToString()) ? 0 : decimal.Parse(reader["GirdleAvgPC"].ToString());
+                    lpDataMining.GirdleAvgDesc = string.IsNullOrEmpty(reader["GirdleAvgDesc"].ToString()) ? "" : reader["GirdleAvgDesc"].ToString();
+                    lpDataMining.GirdleThickness = string.IsNullOrEmpty(reader["GirdleThickness"].ToString()) ? 0 : decimal.Parse(reader["GirdleThickness"].ToString());
+                    lpDataMining.GirdleThicknessPC = string.IsNullOrEmpty(reader["GirdleThicknessPC"].ToString()) ? 0 : decimal.Parse(reader["GirdleThicknessPC"].ToString());
+                    lpDataMining.CuletOffCenter = string.IsNullOrEmpty(reader["CuletOffCenter"].ToString()) ? 0 : decimal.Parse(reader["CuletOffCenter"].ToString());
+                    lpDataMining.TableOffCenter = string.IsNullOrEmpty(reader["TableOffCenter"].ToString()) ? 0 : decimal.Parse(reader["TableOffCenter"].ToString());
                 }
             }
             finally
             {
-                reader0.Close();
+                reader.Close();
             }
 
             conn = new SqlConnection(ConfigurationManager.AppSettings["GCALDBConnectionString"]);
@@ -128,15 +127,15 @@ namespace ALRELIA.GP.Logic.Managers
             diamondBarcodeParam.Value = stoneNumber;
             cmd.Parameters.Add(diamondBarcodeParam);
             conn.Open();
-            reader0 = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
-            if (reader0.Read())
+            reader = cmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
+            if (reader.Read())
             {
-                lpDataMining.ALRELIAOpticalSymmetry = string.IsNullOrEmpty(reader0["opt_symmetry_text"].ToString()) ? "" : reader0["opt_symmetry_text"].ToString();
-                lpDataMining.ALRELIASymmetry = string.IsNullOrEmpty(reader0["Symmetry"].ToString()) ? "" : reader0["Symmetry"].ToString();
-                lpDataMining.ALRELIASymmetryImageFilepath = string.IsNullOrEmpty(reader0["OptSymImage"].ToString()) ? "" : reader0["OptSymImage"].ToString();
-                lpDataMining.ALRELIABrillianceGrade = string.IsNullOrEmpty(reader0["Br_Grade_value"].ToString()) ? "" : reader0["Br_Grade_value"].ToString();
-                lpDataMining.ALRELIABrillianceGradeText = string.IsNullOrEmpty(reader0["Br_Grade_Text"].ToString()) ? "" : reader0["Br_Grade_Text"].ToString();
-                lpDataMining.ALRELIABrillianceImageFilepath = string.IsNullOrEmpty(reader0["OptBriImage"].ToString()) ? "" : reader0["OptBriImage"].ToString();
+                lpDataMining.ALRELIAOpticalSymmetry = string.IsNullOrEmpty(reader["opt_symmetry_text"].ToString()) ? "" : reader["opt_symmetry_text"].ToString();
+                lpDataMining.ALRELIASymmetry = string.IsNullOrEmpty(reader["Symmetry"].ToString()) ? "" : reader["Symmetry"].ToString();
+                lpDataMining.ALRELIASymmetryImageFilepath = string.IsNullOrEmpty(reader["OptSymImage"].ToString()) ? "" : reader["OptSymImage"].ToString();
+                lpDataMining.ALRELIABrillianceGrade = string.IsNullOrEmpty(reader["Br_Grade_value"].ToString()) ? "" : reader["Br_Grade_value"].ToString();
+                lpDataMining.ALRELIABrillianceGradeText = string.IsNullOrEmpty(reader["Br_Grade_Text"].ToString()) ? "" : reader["Br_Grade_Text"].ToString();
+                lpDataMining.ALRELIABrillianceImageFilepath = string.IsNullOrEmpty(reader["OptBriImage"].ToString()) ? "" : reader["OptBriImage"].ToString();
             }
             else
             {
@@ -147,7 +146,7 @@ namespace ALRELIA.GP.Logic.Managers
                 lpDataMining.ALRELIABrillianceGradeText = "";
                 lpDataMining.ALRELIABrillianceImageFilepath = "";
             }
-            reader0.Close();
+            reader.Close();
 
             return lpDataMining;
         }
@@ -325,8 +324,7 @@ namespace ALRELIA.GP.Logic.Managers
                             int offset = 0;
                             foreach (var ang in sourceItem.anglesList)
                             {
-                                double ang2 = ang;
-                                var bytes = BitConverter.GetBytes(ang2);
+                                var bytes = BitConverter.GetBytes(ang);
                                 bytes.CopyTo(distinctAngles, offset);
                                 offset += 8;
                             }
@@ -347,8 +345,7 @@ namespace ALRELIA.GP.Logic.Managers
                                 offset = 0;
                                 foreach (var ang in sourceItem2.anglesList)
                                 {
-                                    double ang2 = ang;
-                                    var bytes = BitConverter.GetBytes(ang2);
+                                    var bytes = BitConverter.GetBytes(ang);
                                     bytes.CopyTo(distinctAngles2, offset);
                                     offset += 8;
                                 }
@@ -403,11 +400,11 @@ namespace ALRELIA.GP.Logic.Managers
                             fendevoInfo.ScannerSerialNumber = ALRELIA.GP.gpConfig.Settings.ScannerSerialNumber;
                             fendevoInfo.DistinctAngles = distinctAngles;
 
-                            MemoryStream ms2_;
-                            ms2_ = new MemoryStream();
+                            MemoryStream rawImageStream;
+                            rawImageStream = new MemoryStream();
                             if (rawImage != null) 
-                                rawImage.Save(ms2_, ImageFormat.Bmp);
-                            fendevoInfo.RawImageCorrected = ms2_.ToArray();
+                                rawImage.Save(rawImageStream, ImageFormat.Bmp);
+                            fendevoInfo.RawImageCorrected = rawImageStream.ToArray();
 
                             #region WCF TEST
                             IGPSender gp = null;
@@ -463,11 +460,11 @@ namespace ALRELIA.GP.Logic.Managers
                                 fendevoInfo2.ScannerSerialNumber = ALRELIA.GP.gpConfig.Settings.ScannerSerialNumber;
                                 fendevoInfo2.DistinctAngles = distinctAngles2;
 
-                                MemoryStream ms3_;
-                                ms3_ = new MemoryStream();
+                                MemoryStream rawImageStream2;
+                                rawImageStream2 = new MemoryStream();
                                 if (rawImage != null)
-                                    rawImage.Save(ms3_, ImageFormat.Bmp);
-                                fendevoInfo2.RawImageCorrected = ms3_.ToArray();
+                                    rawImage.Save(rawImageStream2, ImageFormat.Bmp);
+                                fendevoInfo2.RawImageCorrected = rawImageStream2.ToArray();
 
                                 gp = new F_UpdateFendevo_New
                                 {
@@ -542,9 +539,9 @@ namespace ALRELIA.GP.Logic.Managers
             string transactionDir = ConfigurationManager.AppSettings["GPTransactionsFolder"];
             if (!Directory.Exists(transactionDir))
                 Directory.CreateDirectory(transactionDir);
-            DirectoryInfo dr = new DirectoryInfo(transactionDir);
-            FileInfo[] fi = dr.GetFiles("*.xml");
-            return fi.Length;
+            DirectoryInfo transactionFolder = new DirectoryInfo(transactionDir);
+            FileInfo[] transactionFiles = transactionFolder.GetFiles("*.xml");
+            return transactionFiles.Length;
         }
     }
 }
