@@ -75,8 +75,7 @@ namespace ALRELIA.GP.Logic.Managers
                 int ptr = 0;
                 foreach (double ra in si.anglesList)
                 {
-                    double r = (double)ra;
-                    byte[] angleBytes = BitConverter.GetBytes(r);
+                    byte[] angleBytes = BitConverter.GetBytes(ra);
                     angleBytes.CopyTo(DistinctAngles, ptr);
                     ptr += 8;
                 }
@@ -108,8 +107,7 @@ namespace ALRELIA.GP.Logic.Managers
                     int ptr2 = 0;
                     foreach (double ra2 in si2.anglesList)
                     {
-                        double r = (double)ra2;
-                        byte[] angleBytes2 = BitConverter.GetBytes(r);
+                        byte[] angleBytes2 = BitConverter.GetBytes(ra2);
                         angleBytes2.CopyTo(DistinctAngles2, ptr2);
                         ptr2 += 8;
                     }
@@ -147,138 +145,138 @@ namespace ALRELIA.GP.Logic.Managers
 
                     
 
-                    FendevoServer.FendevoInfo g = new ALRELIA.GP.Web.FendevoServer.FendevoInfo();
-                    g.DiamondCode = gr.DiamondCode;
-                    g.StoneNumber = gr.StoneNumber;
-                    g.ShapeName = gr.ShapeName;
-                    g.ShapeCategoryName = gr.ShapeCatName;
-                    g.Weight = gr.Weight;
-                    g.ReportNumber = gr.CertNo;
-                    g.ReportLab = gr.ReportLab;
-                    g.Dimension1 = gr.Dimension1;
-                    g.Dimension2 = gr.Dimension2;
-                    g.Depth = gr.Depth;
-                    g.DateModified = gr.DateModified;
-                    g.ModifiedBy = "";
-                    g.Comments = gr.Comments + "[PowerLevel]-" +gr.powerlevel.ToString();
+                    FendevoServer.FendevoInfo fendevoInfo = new ALRELIA.GP.Web.FendevoServer.FendevoInfo();
+                    fendevoInfo.DiamondCode = gr.DiamondCode;
+                    fendevoInfo.StoneNumber = gr.StoneNumber;
+                    fendevoInfo.ShapeName = gr.ShapeName;
+                    fendevoInfo.ShapeCategoryName = gr.ShapeCatName;
+                    fendevoInfo.Weight = gr.Weight;
+                    fendevoInfo.ReportNumber = gr.CertNo;
+                    fendevoInfo.ReportLab = gr.ReportLab;
+                    fendevoInfo.Dimension1 = gr.Dimension1;
+                    fendevoInfo.Dimension2 = gr.Dimension2;
+                    fendevoInfo.Depth = gr.Depth;
+                    fendevoInfo.DateModified = gr.DateModified;
+                    fendevoInfo.ModifiedBy = "";
+                    fendevoInfo.Comments = gr.Comments + "[PowerLevel]-" +gr.powerlevel.ToString();
 
-                    g.GpImage = buffer;
-                    g.LotNumber = gr.LotNumber;
-                    g.RoughId = gr.RoughID;
-                    g.RoughWeight = gr.RoughWeight;
-                    g.TotalPix = (int)TotalPix;
-                    g.NbNeurons = (int)NbNeurons;
-                    g.NbDistinct = (int)NbDistinct;
-                    g.DistinctRays = (byte[])DistinctRays;
-                    g.DistinctShadows = (byte[])DistinctShadows;
-                    g.NbBlocks8 = (int)NbBlocks8;
-                    g.LocationCode = Config.LocationCode;
-                    g.ScannerSerialNumber = gpConfig.Settings.ScannerSerialNumber;
-                    g.DistinctAngles = DistinctAngles;
+                    fendevoInfo.GpImage = buffer;
+                    fendevoInfo.LotNumber = gr.LotNumber;
+                    fendevoInfo.RoughId = gr.RoughID;
+                    fendevoInfo.RoughWeight = gr.RoughWeight;
+                    fendevoInfo.TotalPix = (int)TotalPix;
+                    fendevoInfo.NbNeurons = (int)NbNeurons;
+                    fendevoInfo.NbDistinct = (int)NbDistinct;
+                    fendevoInfo.DistinctRays = (byte[])DistinctRays;
+                    fendevoInfo.DistinctShadows = (byte[])DistinctShadows;
+                    fendevoInfo.NbBlocks8 = (int)NbBlocks8;
+                    fendevoInfo.LocationCode = Config.LocationCode;
+                    fendevoInfo.ScannerSerialNumber = gpConfig.Settings.ScannerSerialNumber;
+                    fendevoInfo.DistinctAngles = DistinctAngles;
                     
                     
 
-                    MemoryStream m = new MemoryStream();
-                if (RawImageCorrected!=null) RawImageCorrected.Save(m, ImageFormat.Bmp);
-                    g.RawImageCorrected = m.ToArray();
+                    MemoryStream rawImageStream = new MemoryStream();
+                if (RawImageCorrected!=null) RawImageCorrected.Save(rawImageStream, ImageFormat.Bmp);
+                    fendevoInfo.RawImageCorrected = rawImageStream.ToArray();
 
 
  
-                    WS.IGPSender rs=null;
+                    WS.IGPSender sender=null;
 
                     if (gr.GpImage2 == null)
                     {
-                        rs = new WS.F_UpdateFendevo(){_gpInfo=g};
+                        sender = new WS.F_UpdateFendevo(){_gpInfo=fendevoInfo};
                         
                     }else
                     {
-                        FendevoServer.FendevoInfo g2 = new ALRELIA.GP.Web.FendevoServer.FendevoInfo();
-                        g2.DiamondCode = gr.DiamondCode;
-                        g2.StoneNumber = gr.StoneNumber;
-                        g2.ShapeName = gr.ShapeName;
-                        g2.ShapeCategoryName = gr.ShapeCatName;
-                        g2.Weight = gr.Weight;
-                        g2.ReportNumber = gr.CertNo;
-                        g2.ReportLab = gr.ReportLab;
-                        g2.Dimension1 = gr.Dimension1;
-                        g2.Dimension2 = gr.Dimension2;
-                        g2.Depth = gr.Depth;
-                        g2.DateModified = gr.DateModified;
-                        g2.ModifiedBy = "";
-                        g2.Comments = gr.Comments + "[PowerLevel]-" + gr.powerlevel.ToString();
+                        FendevoServer.FendevoInfo fendevoInfo2 = new ALRELIA.GP.Web.FendevoServer.FendevoInfo();
+                        fendevoInfo2.DiamondCode = gr.DiamondCode;
+                        fendevoInfo2.StoneNumber = gr.StoneNumber;
+                        fendevoInfo2.ShapeName = gr.ShapeName;
+                        fendevoInfo2.ShapeCategoryName = gr.ShapeCatName;
+                        fendevoInfo2.Weight = gr.Weight;
+                        fendevoInfo2.ReportNumber = gr.CertNo;
+                        fendevoInfo2.ReportLab = gr.ReportLab;
+                        fendevoInfo2.Dimension1 = gr.Dimension1;
+                        fendevoInfo2.Dimension2 = gr.Dimension2;
+                        fendevoInfo2.Depth = gr.Depth;
+                        fendevoInfo2.DateModified = gr.DateModified;
+                        fendevoInfo2.ModifiedBy = "";
+                        fendevoInfo2.Comments = gr.Comments + "[PowerLevel]-" + gr.powerlevel.ToString();
 
-                        g2.GpImage = buffer2;
-                        g2.LotNumber = gr.LotNumber;
-                        g2.RoughId = gr.RoughID;
-                        g2.RoughWeight = gr.RoughWeight;
-                        g2.TotalPix = (int)TotalPix2;
-                        g2.NbNeurons = (int)NbNeurons2;
-                        g2.NbDistinct = (int)NbDistinct2;
-                        g2.DistinctRays = (byte[])DistinctRays2;
-                        g2.DistinctShadows = (byte[])DistinctShadows2;
-                        g2.NbBlocks8 = (int)NbBlocks82;
-                        g2.LocationCode = Config.LocationCode;
-                        g2.ScannerSerialNumber = gpConfig.Settings.ScannerSerialNumber;
-                        g2.DistinctAngles = DistinctAngles2;
+                        fendevoInfo2.GpImage = buffer2;
+                        fendevoInfo2.LotNumber = gr.LotNumber;
+                        fendevoInfo2.RoughId = gr.RoughID;
+                        fendevoInfo2.RoughWeight = gr.RoughWeight;
+                        fendevoInfo2.TotalPix = (int)TotalPix2;
+                        fendevoInfo2.NbNeurons = (int)NbNeurons2;
+                        fendevoInfo2.NbDistinct = (int)NbDistinct2;
+                        fendevoInfo2.DistinctRays = (byte[])DistinctRays2;
+                        fendevoInfo2.DistinctShadows = (byte[])DistinctShadows2;
+                        fendevoInfo2.NbBlocks8 = (int)NbBlocks82;
+                        fendevoInfo2.LocationCode = Config.LocationCode;
+                        fendevoInfo2.ScannerSerialNumber = gpConfig.Settings.ScannerSerialNumber;
+                        fendevoInfo2.DistinctAngles = DistinctAngles2;
                         
                        
-                        MemoryStream m2 = new MemoryStream();
-                        if (RawImageCorrected != null) RawImageCorrected.Save(m2, ImageFormat.Bmp);
-                        g2.RawImageCorrected = m2.ToArray();
+                        MemoryStream rawImageStream2 = new MemoryStream();
+                        if (RawImageCorrected != null) RawImageCorrected.Save(rawImageStream2, ImageFormat.Bmp);
+                        fendevoInfo2.RawImageCorrected = rawImageStream2.ToArray();
 
-                        rs = new WS.F_UpdateFendevo_New() { _gpInfo = g,_gpInfo2=g2 };
+                        sender = new WS.F_UpdateFendevo_New() { _gpInfo = fendevoInfo,_gpInfo2=fendevoInfo2 };
                     }
                     #endregion
 
-                    if (rs != null) 
+                    if (sender != null) 
                     {
                         try
                         {
-                            rs.SendToGPServer();
+                            sender.SendToGPServer();
                         }
                         catch (Exception ex)
                         {
                             Logging.LogMessage("Couldn't Send: " + diamondCodes[i] + ". Trying WS Manager Way. Exception Message: " + ex.Message);
                             if (gr.GpImage2 == null)
                             {
-                                WS.WSManager.UpdateFendevo(g);
+                                WS.WSManager.UpdateFendevo(fendevoInfo);
                             }
                             else
                             {
-                                FendevoServer.FendevoInfo g2 = new ALRELIA.GP.Web.FendevoServer.FendevoInfo();
-                                g2.DiamondCode = gr.DiamondCode;
-                                g2.StoneNumber = gr.StoneNumber;
-                                g2.ShapeName = gr.ShapeName;
-                                g2.ShapeCategoryName = gr.ShapeCatName;
-                                g2.Weight = gr.Weight;
-                                g2.ReportNumber = gr.CertNo;
-                                g2.ReportLab = gr.ReportLab;
-                                g2.Dimension1 = gr.Dimension1;
-                                g2.Dimension2 = gr.Dimension2;
-                                g2.Depth = gr.Depth;
-                                g2.DateModified = gr.DateModified;
-                                g2.ModifiedBy = "";
-                                g2.Comments = gr.Comments + "[PowerLevel]-" + gr.powerlevel.ToString();
+                                FendevoServer.FendevoInfo fendevoInfo2 = new ALRELIA.GP.Web.FendevoServer.FendevoInfo();
+                                fendevoInfo2.DiamondCode = gr.DiamondCode;
+                                fendevoInfo2.StoneNumber = gr.StoneNumber;
+                                fendevoInfo2.ShapeName = gr.ShapeName;
+                                fendevoInfo2.ShapeCategoryName = gr.ShapeCatName;
+                                fendevoInfo2.Weight = gr.Weight;
+                                fendevoInfo2.ReportNumber = gr.CertNo;
+                                fendevoInfo2.ReportLab = gr.ReportLab;
+                                fendevoInfo2.Dimension1 = gr.Dimension1;
+                                fendevoInfo2.Dimension2 = gr.Dimension2;
+                                fendevoInfo2.Depth = gr.Depth;
+                                fendevoInfo2.DateModified = gr.DateModified;
+                                fendevoInfo2.ModifiedBy = "";
+                                fendevoInfo2.Comments = gr.Comments + "[PowerLevel]-" + gr.powerlevel.ToString();
 
-                                g2.GpImage = buffer2;
-                                g2.LotNumber = gr.LotNumber;
-                                g2.RoughId = gr.RoughID;
-                                g2.RoughWeight = gr.RoughWeight;
-                                g2.TotalPix = (int)TotalPix2;
-                                g2.NbNeurons = (int)NbNeurons2;
-                                g2.NbDistinct = (int)NbDistinct2;
-                                g2.DistinctRays = (byte[])DistinctRays2;
-                                g2.DistinctShadows = (byte[])DistinctShadows2;
-                                g2.NbBlocks8 = (int)NbBlocks82;
-                                g2.LocationCode = Config.LocationCode;
-                                g2.ScannerSerialNumber = gpConfig.Settings.ScannerSerialNumber;
-                                g2.DistinctAngles = DistinctAngles2;
+                                fendevoInfo2.GpImage = buffer2;
+                                fendevoInfo2.LotNumber = gr.LotNumber;
+                                fendevoInfo2.RoughId = gr.RoughID;
+                                fendevoInfo2.RoughWeight = gr.RoughWeight;
+                                fendevoInfo2.TotalPix = (int)TotalPix2;
+                                fendevoInfo2.NbNeurons = (int)NbNeurons2;
+                                fendevoInfo2.NbDistinct = (int)NbDistinct2;
+                                fendevoInfo2.DistinctRays = (byte[])DistinctRays2;
+                                fendevoInfo2.DistinctShadows = (byte[])DistinctShadows2;
+                                fendevoInfo2.NbBlocks8 = (int)NbBlocks82;
+                                fendevoInfo2.LocationCode = Config.LocationCode;
+                                fendevoInfo2.ScannerSerialNumber = gpConfig.Settings.ScannerSerialNumber;
+                                fendevoInfo2.DistinctAngles = DistinctAngles2;
 
 
-                                MemoryStream m2 = new MemoryStream();
-                                if (RawImageCorrected != null) RawImageCorrected.Save(m2, ImageFormat.Bmp);
-                                g2.RawImageCorrected = m2.ToArray();
-                                WS.WSManager.UpdateFendevo_New(g, g2);
+                                MemoryStream rawImageStream2 = new MemoryStream();
+                                if (RawImageCorrected != null) RawImageCorrected.Save(rawImageStream2, ImageFormat.Bmp);
+                                fendevoInfo2.RawImageCorrected = rawImageStream2.ToArray();
+                                WS.WSManager.UpdateFendevo_New(fendevoInfo, fendevoInfo2);
                             }
                         }
                     }
@@ -410,7 +408,7 @@ namespace ALRELIA.GP.Logic.Managers
                 cmd.Parameters.Add(new SqlParameter("@TotalBrightness", LPTotalBrightness));
                 cmd.Parameters.Add(new SqlParameter("@SymScore", LpRotationalSymScore));
                 cmd.Parameters.Add(new SqlParameter("@DiamondCode", DiamondCode));
-                int E = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
             catch (Exception)
             {
@@ -423,7 +421,6 @@ namespace ALRELIA.GP.Logic.Managers
         {
             IDbConnection dbConn = MyDB.GetSqlConnection();
             IDbCommand dbCmd = MyDB.GetSqlCommand();
-            dbCmd = MyDB.GetSqlCommand();
             dbCmd.Connection = dbConn;
             dbCmd.CommandType = CommandType.Text;
             dbCmd.CommandText = @"Update [LightPerformance] Set [Printed] = @Printed where [DiamondCode] = @DiamondCode";
@@ -431,7 +428,7 @@ namespace ALRELIA.GP.Logic.Managers
             dbCmd.Parameters.Add(MyDB.GetSqlParameter("@DiamondCode", DiamondCode));
             
             dbConn.Open();
-            int E = dbCmd.ExecuteNonQuery();
+            dbCmd.ExecuteNonQuery();
             dbConn.Close();
         }
 
@@ -465,7 +462,7 @@ namespace ALRELIA.GP.Logic.Managers
             GPRecord gpadded = new GPRecord();
             PolaroidData pdata = GetPolaroidInfo(id,url);
             Bitmap gp = pdata.PolaroidGPImg;
-            SourceItem si = new SourceItem((Bitmap)gp);
+            SourceItem si = new SourceItem(gp);
             si.CalculateRects();
             si.CreateAllShadows(ALRELIA.GP.Common.Config.getTolerance(pdata.ShapeCat));
             gpadded.GpImage = gp;
@@ -475,7 +472,6 @@ namespace ALRELIA.GP.Logic.Managers
             gpadded.NbNeurons = si.blobMap.blobs.Length;
             gpadded.NbDistinct = si.shadowsList.Count;
             gpadded.NbBlocks8 = si.AvgNbBlocks8;
-            int NbPix = si.LGpointsCount;
             gpadded.StoneNumber = pdata.RegistrationId;
             gpadded.Weight = pdata.Weight;
             gpadded.LotNumber = "";
@@ -575,8 +571,7 @@ namespace ALRELIA.GP.Logic.Managers
                 int ptr = 0;
                 foreach (double ra in si.anglesList)
                 {
-                    double r = (double)ra;
-                    byte[] angleBytes = BitConverter.GetBytes(r);
+                    byte[] angleBytes = BitConverter.GetBytes(ra);
                     angleBytes.CopyTo(DistinctAngles, ptr);
                     ptr += 8;
                 }
@@ -726,61 +721,61 @@ namespace ALRELIA.GP.Logic.Managers
 
                 #region Add to WS
 
-                FendevoServer.FendevoInfo g = new ALRELIA.GP.Web.FendevoServer.FendevoInfo();
-                g.StoneID = NewStoneID;
-                g.DiamondCode = DiamondCode;
+                FendevoServer.FendevoInfo fendevoInfo = new ALRELIA.GP.Web.FendevoServer.FendevoInfo();
+                fendevoInfo.StoneID = NewStoneID;
+                fendevoInfo.DiamondCode = DiamondCode;
 
-                g.LocationCode = locationCode;
-                g.StoneNumber = stoneNumber;
-                g.GemType = "Diamond";
-                g.IsActive = true;
-                g.ReportNumber = ReportNumber;
-                g.ReportLab = Reportlab;
-                g.ShapeName = shapeName;
-                g.ShapeCategoryName = shapeCatName;
-                g.Weight = weight;
-                g.Dimension1 = dim1;
-                g.Dimension2 = dim2;
-                g.Depth = depth;
-                g.DateCreated = DateCreated;
-                g.CreatedBy = owner.LoginName;
+                fendevoInfo.LocationCode = locationCode;
+                fendevoInfo.StoneNumber = stoneNumber;
+                fendevoInfo.GemType = "Diamond";
+                fendevoInfo.IsActive = true;
+                fendevoInfo.ReportNumber = ReportNumber;
+                fendevoInfo.ReportLab = Reportlab;
+                fendevoInfo.ShapeName = shapeName;
+                fendevoInfo.ShapeCategoryName = shapeCatName;
+                fendevoInfo.Weight = weight;
+                fendevoInfo.Dimension1 = dim1;
+                fendevoInfo.Dimension2 = dim2;
+                fendevoInfo.Depth = depth;
+                fendevoInfo.DateCreated = DateCreated;
+                fendevoInfo.CreatedBy = owner.LoginName;
 
-                g.MachineName = machineName;
-                g.ScannerSerialNumber = scannerSerialNumber;
-                g.DateModified = DateModified;
-                g.ModifiedBy = owner.LoginName;
-                g.Comments = comments + "[PowerLevel]-" + CaptureLaserLevel.ToString();
+                fendevoInfo.MachineName = machineName;
+                fendevoInfo.ScannerSerialNumber = scannerSerialNumber;
+                fendevoInfo.DateModified = DateModified;
+                fendevoInfo.ModifiedBy = owner.LoginName;
+                fendevoInfo.Comments = comments + "[PowerLevel]-" + CaptureLaserLevel.ToString();
 
-                g.GpImage = buffer;
-                g.FrimwareVersion = firmwareVersion;
-                g.Registered = false;
-                g.RegisteredOn = DateTime.Now;
+                fendevoInfo.GpImage = buffer;
+                fendevoInfo.FrimwareVersion = firmwareVersion;
+                fendevoInfo.Registered = false;
+                fendevoInfo.RegisteredOn = DateTime.Now;
 
 
 
                 #region temp data calc
-                g.LotNumber = LotNumber;
-                g.RoughId = RoughID;
-                g.RoughWeight = RoughWeight;
-                g.TotalPix = (int)TotalPix;
-                g.NbNeurons = (int)NbNeurons;
-                g.NbDistinct = (int)NbDistinct;
-                g.DistinctRays = (byte[])DistinctRays;
-                g.DistinctShadows = (byte[])DistinctShadows;
-                g.NbBlocks8 = (int)NbBlocks8;
-                g.LocationCode = Config.LocationCode;
-                g.DistinctAngles = DistinctAngles;
+                fendevoInfo.LotNumber = LotNumber;
+                fendevoInfo.RoughId = RoughID;
+                fendevoInfo.RoughWeight = RoughWeight;
+                fendevoInfo.TotalPix = (int)TotalPix;
+                fendevoInfo.NbNeurons = (int)NbNeurons;
+                fendevoInfo.NbDistinct = (int)NbDistinct;
+                fendevoInfo.DistinctRays = (byte[])DistinctRays;
+                fendevoInfo.DistinctShadows = (byte[])DistinctShadows;
+                fendevoInfo.NbBlocks8 = (int)NbBlocks8;
+                fendevoInfo.LocationCode = Config.LocationCode;
+                fendevoInfo.DistinctAngles = DistinctAngles;
 
 
                 #endregion
-                MemoryStream m = new MemoryStream();
+                MemoryStream rawImageStream = new MemoryStream();
 
 
-                RawImageCorrected.Save(m, ImageFormat.Bmp);
-                g.RawImageCorrected = m.ToArray();
+                RawImageCorrected.Save(rawImageStream, ImageFormat.Bmp);
+                fendevoInfo.RawImageCorrected = rawImageStream.ToArray();
 
                 if (Config.LocationCode != "FBI1")
-                    WS.WSManager.SaveFendevo(g);
+                    WS.WSManager.SaveFendevo(fendevoInfo);
                 #endregion
 
 
