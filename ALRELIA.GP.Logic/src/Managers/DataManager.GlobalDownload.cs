@@ -112,7 +112,6 @@ namespace ALRELIA.GP.Logic.Managers
             //get connection
             IDbConnection Conn = MyDB.GetSqlConnection();
             IDbCommand Comm = MyDB.GetSqlCommand();
-            Comm = MyDB.GetSqlCommand();
             Comm.Connection = Conn;
             Comm.CommandType = CommandType.Text;
             Comm.CommandText = @"UPDATE [Fendevos]
@@ -131,7 +130,6 @@ namespace ALRELIA.GP.Logic.Managers
         {
             IDbConnection Conn = MyDB.GetSqlConnection();
             IDbCommand Comm = MyDB.GetSqlCommand();
-            Comm = MyDB.GetSqlCommand();
             Comm.Connection = Conn;
             Comm.CommandType = CommandType.Text;
             Comm.CommandText = @"UPDATE [Fendevos]
@@ -153,7 +151,6 @@ namespace ALRELIA.GP.Logic.Managers
             Image ret = null;
             IDbConnection Conn = MyDB.GetSqlConnection();
             IDbCommand Comm = MyDB.GetSqlCommand();
-            Comm = MyDB.GetSqlCommand();
             Comm.Connection = Conn;
             Comm.CommandType = CommandType.Text;
             Comm.CommandText = @"SELECT [SecPhoto]
@@ -167,7 +164,7 @@ namespace ALRELIA.GP.Logic.Managers
                 if (rd["SecPhoto"] != System.DBNull.Value)
                 {
                     byte[] photoBytes = (byte[])rd["SecPhoto"];
-                    MemoryStream stream = new MemoryStream(photoBytes, 54, photoBytes.Length - 54);
+                    MemoryStream stream = new MemoryStream(photoBytes, ALRELIA.GP.Logic.Managers.ConfigManager.BitmapExtraBytes.Length, photoBytes.Length - ALRELIA.GP.Logic.Managers.ConfigManager.BitmapExtraBytes.Length);
                     ret = new Bitmap(stream);
                 }
             }
@@ -189,7 +186,6 @@ namespace ALRELIA.GP.Logic.Managers
             //get connection
             IDbConnection Conn = MyDB.GetSqlConnection();
             IDbCommand Comm = MyDB.GetSqlCommand();
-            Comm = MyDB.GetSqlCommand();
             Comm.Connection = Conn;
             Comm.CommandType = CommandType.Text;
             Comm.CommandText = @"UPDATE [Fendevos]
@@ -209,7 +205,6 @@ namespace ALRELIA.GP.Logic.Managers
             Image ret = null;
             IDbConnection Conn = MyDB.GetSqlConnection();
             IDbCommand Comm = MyDB.GetSqlCommand();
-            Comm = MyDB.GetSqlCommand();
             Comm.Connection = Conn;
             Comm.CommandType = CommandType.Text;
             Comm.CommandText = @"SELECT [BrillianceImage]
@@ -223,7 +218,7 @@ namespace ALRELIA.GP.Logic.Managers
                 if (rd["BrillianceImage"] != System.DBNull.Value)
                 {
                     byte[] photoBytes = (byte[])rd["BrillianceImage"];
-                    MemoryStream stream = new MemoryStream(photoBytes, 54, photoBytes.Length - 54);
+                    MemoryStream stream = new MemoryStream(photoBytes, ALRELIA.GP.Logic.Managers.ConfigManager.BitmapExtraBytes.Length, photoBytes.Length - ALRELIA.GP.Logic.Managers.ConfigManager.BitmapExtraBytes.Length);
                     ret = new Bitmap(stream);
                 }
             }
@@ -425,7 +420,7 @@ namespace ALRELIA.GP.Logic.Managers
                 localComm.CommandText = @"SELECT distinct [DiamondCode]
                                     FROM [Fendevos]               
                                     WHERE [DiamondCode] like '%' + @LocationCode + '%'";
-                localComm.Parameters.Add(new SqlParameter("@LocationCode", (object)locationCode ?? string.Empty));
+                localComm.Parameters.Add(new SqlParameter("@LocationCode", locationCode ?? string.Empty));
             
                 SqlDataReader rd = localComm.ExecuteReader();
                 while (rd.Read())
@@ -513,9 +508,9 @@ namespace ALRELIA.GP.Logic.Managers
 
                         try
                         {
-                            string bc = GetBarcodeByINMNumber(record.StoneNumber);
-                            if (bc.Length > 0)
-                                record.StoneNumber = bc;
+                            string barcode = GetBarcodeByINMNumber(record.StoneNumber);
+                            if (barcode.Length > 0)
+                                record.StoneNumber = barcode;
                             int lotSeqNum = int.Parse(record.DiamondCode.Split('-')[1]);
                             if (record.LotNumber == null)
                                 record.LotNumber = "";
@@ -603,7 +598,7 @@ namespace ALRELIA.GP.Logic.Managers
                 localComm.CommandText = @"SELECT distinct [DiamondCode]
                                     FROM [Fendevos]               
                                     WHERE [DiamondCode] like '%' + @LocationCode + '%'";
-                localComm.Parameters.Add(new SqlParameter("@LocationCode", (object)locationCode ?? string.Empty));
+                localComm.Parameters.Add(new SqlParameter("@LocationCode", locationCode ?? string.Empty));
 
                 SqlDataReader rd = localComm.ExecuteReader();
                 while (rd.Read())
