@@ -61,14 +61,14 @@ namespace ALRELIA.GP.Logic.Managers
             var DistinctShadows =
                 ALRELIA.GP.GPMATCH.GPMATCH.Helper.GetBytes(gpSourceItem.shadowsList.ToArray());
             var DistinctAngles = new byte[gpSourceItem.anglesList.Count * 8];
-            int tmpcounter = 0;
-            foreach (double myDouble in gpSourceItem.anglesList)
+            int offset = 0;
+            foreach (double angle in gpSourceItem.anglesList)
             {
-                var myByteArray = BitConverter.GetBytes(myDouble);
-                myByteArray.CopyTo(DistinctAngles, tmpcounter);
-                tmpcounter += 8;
+                var angleBytes = BitConverter.GetBytes(angle);
+                angleBytes.CopyTo(DistinctAngles, offset);
+                offset += 8;
             }
-            object NbBlocks182 = null;
+            object NbBlocks82 = null;
             object TotalPix2 = null;
             object NbNeurons2 = null;
             object NbDistinct2 = null;
@@ -85,17 +85,17 @@ namespace ALRELIA.GP.Logic.Managers
                 NbNeurons2 = gpSourceItem2.blobMap.blobs.Length;
                 NbDistinct2 = gpSourceItem2.shadowsList.Count;
 
-                NbBlocks182 = gpSourceItem2.AvgNbBlocks8;
+                NbBlocks82 = gpSourceItem2.AvgNbBlocks8;
                 DistinctRays2 = gpSourceItem2.raysList.ToArray();
                 DistinctShadows2 =
                     ALRELIA.GP.GPMATCH.GPMATCH.Helper.GetBytes(gpSourceItem2.shadowsList.ToArray());
                 DistinctAngles2 = new byte[gpSourceItem2.anglesList.Count * 8];
-                tmpcounter = 0;
-                foreach (double myDouble in gpSourceItem2.anglesList)
+                offset = 0;
+                foreach (double angle in gpSourceItem2.anglesList)
                 {
-                    var myByteArray = BitConverter.GetBytes(myDouble);
-                    myByteArray.CopyTo(DistinctAngles2, tmpcounter);
-                    tmpcounter += 8;
+                    var angleBytes = BitConverter.GetBytes(angle);
+                    angleBytes.CopyTo(DistinctAngles2, offset);
+                    offset += 8;
                 }
             }
             
@@ -105,14 +105,14 @@ namespace ALRELIA.GP.Logic.Managers
 
             try
             {
-                var cmdd = MyDB.GetSqlCommand();
-                cmdd.Connection = conn;
+                var countCommand = MyDB.GetSqlCommand();
+                countCommand.Connection = conn;
                 conn.Open();
-                cmdd.CommandType = CommandType.Text;
-                cmdd.CommandText = "SELECT COUNT(*) FROM [Fendevos] WHERE [DiamondCode] = @DiamondCode";
-                cmdd.Parameters.Add(MyDB.GetSqlParameter("@DiamondCode", DiamondCode));
-                int countt = Convert.ToInt32(cmdd.ExecuteScalar());
-                if (countt > 0)
+                countCommand.CommandType = CommandType.Text;
+                countCommand.CommandText = "SELECT COUNT(*) FROM [Fendevos] WHERE [DiamondCode] = @DiamondCode";
+                countCommand.Parameters.Add(MyDB.GetSqlParameter("@DiamondCode", DiamondCode));
+                int existingCount = Convert.ToInt32(countCommand.ExecuteScalar());
+                if (existingCount > 0)
                 {
                     return;
                 }
@@ -390,7 +390,7 @@ namespace ALRELIA.GP.Logic.Managers
                     cmd.Parameters.Add(MyDB.GetSqlParameter("@NbNeurons2", NbNeurons2));
                     cmd.Parameters.Add(MyDB.GetSqlParameter("@NbDistinct2", NbDistinct2));
 
-                    cmd.Parameters.Add(MyDB.GetSqlParameter("@NbBlocks82", NbBlocks182));
+                    cmd.Parameters.Add(MyDB.GetSqlParameter("@NbBlocks82", NbBlocks82));
 
                     cmd.Parameters.Add(MyDB.GetSqlParameter("@DistinctRays2", DistinctRays2));
                     cmd.Parameters.Add(MyDB.GetSqlParameter("@DistinctShadows2", DistinctShadows2));
