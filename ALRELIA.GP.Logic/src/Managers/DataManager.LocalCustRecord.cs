@@ -54,8 +54,7 @@ namespace ALRELIA.GP.Logic.Managers
             int counter = 0;
             foreach (var angle in si.anglesList)
             {
-                double dAngle = (double)angle;
-                     byte[] AngleBytes = BitConverter.GetBytes(dAngle);
+                     byte[] AngleBytes = BitConverter.GetBytes(angle);
                     AngleBytes.CopyTo(oDistinctAnglesArray, counter);
                     counter += 8;
             }
@@ -83,8 +82,7 @@ namespace ALRELIA.GP.Logic.Managers
                 foreach (var angle in si2.anglesList)
                 {
                     
-                    double dAngle = (double)angle;
-                    byte[] AngleBytes = BitConverter.GetBytes(dAngle);
+                    byte[] AngleBytes = BitConverter.GetBytes(angle);
                     AngleBytes.CopyTo(oDistinctAngles2Array, anglescount2);
                     anglescount2 += 8;
                 }
@@ -304,22 +302,22 @@ namespace ALRELIA.GP.Logic.Managers
                     MemoryStream ms = new MemoryStream();
                     gpImage.Save(ms, ImageFormat.Bmp);
 
-                    byte[] blImage = new byte[ConfigManager.BitmapExtraBytes.Length + ms.Length];
-                    ConfigManager.BitmapExtraBytes.CopyTo(blImage, 0);
-                    ms.ToArray().CopyTo(blImage, ConfigManager.BitmapExtraBytes.Length);
+                    byte[] gpImageBytes = new byte[ConfigManager.BitmapExtraBytes.Length + ms.Length];
+                    ConfigManager.BitmapExtraBytes.CopyTo(gpImageBytes, 0);
+                    ms.ToArray().CopyTo(gpImageBytes, ConfigManager.BitmapExtraBytes.Length);
 
                     //2
-                    byte[] blImage2 = null;
+                    byte[] gpImage180Bytes = null;
                     if (gpImage180 != null)
                     {
                         MemoryStream ms180 = new MemoryStream();
                         gpImage180.Save(ms180, ImageFormat.Bmp);
-                        blImage2 = new byte[ConfigManager.BitmapExtraBytes.Length + ms180.Length];
-                        ConfigManager.BitmapExtraBytes.CopyTo(blImage2, 0);
-                        ms180.ToArray().CopyTo(blImage2, ConfigManager.BitmapExtraBytes.Length);
+                        gpImage180Bytes = new byte[ConfigManager.BitmapExtraBytes.Length + ms180.Length];
+                        ConfigManager.BitmapExtraBytes.CopyTo(gpImage180Bytes, 0);
+                        ms180.ToArray().CopyTo(gpImage180Bytes, ConfigManager.BitmapExtraBytes.Length);
                     }
 
-                    cmd.Parameters.Add(MyDB.GetSqlParameter("@Image", blImage));
+                    cmd.Parameters.Add(MyDB.GetSqlParameter("@Image", gpImageBytes));
                     cmd.Parameters.Add(MyDB.GetSqlParameter("@FrimwareVersion", firmwareVersion));
                     cmd.Parameters.Add(MyDB.GetSqlParameter("@Registered", registerOnSave ? 1 : 0));
                     cmd.Parameters.Add(MyDB.GetSqlParameter("@TotalPix",oTotalPix));
@@ -340,7 +338,7 @@ namespace ALRELIA.GP.Logic.Managers
                     //2
                     if (gpImage180 != null)
                     {
-                        cmd.Parameters.Add(MyDB.GetSqlParameter("@Image2", blImage2));
+                        cmd.Parameters.Add(MyDB.GetSqlParameter("@Image2", gpImage180Bytes));
                         cmd.Parameters.Add(MyDB.GetSqlParameter("@TotalPix2", oTotalPix2));
                         cmd.Parameters.Add(MyDB.GetSqlParameter("@NbNeurons2", oNbNeurons2));
                         cmd.Parameters.Add(MyDB.GetSqlParameter("@NbDistinct2", oNbDistinct2));
@@ -369,23 +367,23 @@ namespace ALRELIA.GP.Logic.Managers
         {
             try
             {
-                System.Net.Mail.SmtpClient mail = new System.Net.Mail.SmtpClient();
-                mail.Port = 25;
-                mail.Host = System.Configuration.ConfigurationManager.AppSettings["MailServer"];
-                mail.EnableSsl = false;
-              mail.Timeout = 10000;
+                System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient();
+                smtpClient.Port = 25;
+                smtpClient.Host = System.Configuration.ConfigurationManager.AppSettings["MailServer"];
+                smtpClient.EnableSsl = false;
+              smtpClient.Timeout = 10000;
 
-                mail.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.Network;
-                mail.UseDefaultCredentials = false;
-                mail.Credentials = new System.Net.NetworkCredential();
+                smtpClient.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.Network;
+                smtpClient.UseDefaultCredentials = false;
+                smtpClient.Credentials = new System.Net.NetworkCredential();
 
                 //send me mail
-                System.Net.Mail.MailMessage mess = new System.Net.Mail.MailMessage("tech@company.example", "alerts@company.example");
-                mess.CC.Add("support@company.example");
-                mess.CC.Add("lab@partner.example");
-                mess.Subject = subject;
-                mess.Body = message;
-                mail.Send(mess);
+                System.Net.Mail.MailMessage mailMessage = new System.Net.Mail.MailMessage("tech@company.example", "alerts@company.example");
+                mailMessage.CC.Add("support@company.example");
+                mailMessage.CC.Add("lab@partner.example");
+                mailMessage.Subject = subject;
+                mailMessage.Body = message;
+                smtpClient.Send(mailMessage);
             }
             catch (Exception ex)
             {
@@ -455,7 +453,7 @@ namespace ALRELIA.GP.Logic.Managers
 
         private static string GetCertNoByBarcode(string barcode)
         {
-            string CertNo = "";
+            string service = "";
             SqlConnection conn = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["GCALDBConnectionString"]);
             conn.Open();
             SqlCommand cmd = new SqlCommand();
@@ -468,11 +466,11 @@ namespace ALRELIA.GP.Logic.Managers
             SqlDataReader reader = cmd.ExecuteReader();
             if (reader.Read())
             {
-                CertNo = reader["service"].ToString().Trim();
+                service = reader["service"].ToString().Trim();
             }
             reader.Close();
             conn.Close();
-            return CertNo;
+            return service;
         }
 
         private static string GetCustomerNoByBarcode(string barcode)
