@@ -383,49 +383,49 @@ namespace ALRELIA.GP.Logic.Managers
             
             lpdata.setShapeCatName(shapeCat);
             byte[] imgData = data.ImgCenter;
-            MemoryStream ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+            MemoryStream ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
             Bitmap bitmap = new Bitmap(ms);
-            lpdata.setRawImage(bitmap,0);
+            lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.CENTER);
 
             imgData = data.ImgTR;
-            ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+            ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
             bitmap = new Bitmap(ms);
-            lpdata.setRawImage(bitmap, 1);
+            lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.TR);
                 
             imgData = data.ImgMR;
-            ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+            ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
             bitmap = new Bitmap(ms);
-            lpdata.setRawImage(bitmap,2);
+            lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.MR);
 
             imgData = data.ImgBR;
-            ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+            ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
             bitmap = new Bitmap(ms);
-            lpdata.setRawImage(bitmap, 3);
+            lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.BR);
 
             imgData = data.ImgBC;
-            ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+            ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
             bitmap = new Bitmap(ms);
-            lpdata.setRawImage(bitmap, 4);
+            lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.BC);
                 
             imgData = data.ImgBL;
-            ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+            ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
             bitmap = new Bitmap(ms);
-            lpdata.setRawImage(bitmap, 5);
+            lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.BL);
 
             imgData = data.ImgML;
-            ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+            ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
             bitmap = new Bitmap(ms);
-            lpdata.setRawImage(bitmap, 6);
+            lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.ML);
 
             imgData = data.ImgTL;
-            ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+            ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
             bitmap = new Bitmap(ms);
-            lpdata.setRawImage(bitmap, 7);
+            lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.TL);
                 
             imgData = data.ImgTC;
-            ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+            ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
             bitmap = new Bitmap(ms);
-            lpdata.setRawImage(bitmap, 8);
+            lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.TC);
                 
             lpdata.UpdateScales();
 
@@ -440,7 +440,6 @@ namespace ALRELIA.GP.Logic.Managers
             LPData lpdata = null;
             IDbConnection _connection = new SqlConnection(ConfigurationManager.AppSettings["GlobalFendevoConnectionString"]);
             IDbCommand dbCommand = MyDB.GetSqlCommand();
-            dbCommand = MyDB.GetSqlCommand();
             dbCommand.Connection = _connection;
             dbCommand.CommandType = CommandType.Text;
             lpdata = new LPData();
@@ -456,49 +455,49 @@ namespace ALRELIA.GP.Logic.Managers
             if (reader.Read())
             {
                 byte[] imgData = (byte[])reader["ImgCENTER"];
-                MemoryStream ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+                MemoryStream ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
                 Bitmap bitmap = new Bitmap(ms);
-                lpdata.setRawImage(bitmap, 0);
+                lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.CENTER);
 
                 imgData = (byte[])reader["ImgTR"];
-                ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+                ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmap = new Bitmap(ms);
-                lpdata.setRawImage(bitmap, 1);
+                lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.TR);
 
                 imgData = (byte[])reader["ImgMR"];
-                ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+                ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmap = new Bitmap(ms);
-                lpdata.setRawImage(bitmap, 2);
+                lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.MR);
 
                 imgData = (byte[])reader["ImgBR"];
-                ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+                ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmap = new Bitmap(ms);
-                lpdata.setRawImage(bitmap, 3);
+                lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.BR);
 
                 imgData = (byte[])reader["ImgBC"];
-                ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+                ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmap = new Bitmap(ms);
-                lpdata.setRawImage(bitmap, 4);
+                lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.BC);
 
                 imgData = (byte[])reader["ImgBL"];
-                ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+                ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmap = new Bitmap(ms);
-                lpdata.setRawImage(bitmap, 5);
+                lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.BL);
 
                 imgData = (byte[])reader["ImgML"];
-                ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+                ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmap = new Bitmap(ms);
-                lpdata.setRawImage(bitmap, 6);
+                lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.ML);
 
                 imgData = (byte[])reader["ImgTL"];
-                ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+                ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmap = new Bitmap(ms);
-                lpdata.setRawImage(bitmap, 7);
+                lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.TL);
 
                 imgData = (byte[])reader["ImgTC"];
-                ms = new MemoryStream(imgData, 54, imgData.Length - 54);
+                ms = new MemoryStream(imgData, ConfigManager.BitmapExtraBytes.Length, imgData.Length - ConfigManager.BitmapExtraBytes.Length);
                 bitmap = new Bitmap(ms);
-                lpdata.setRawImage(bitmap, 8);
+                lpdata.setRawImage(bitmap, (int)ScannerManager.Direction.TC);
 
                 lpdata.UpdateScales();
             }
