@@ -69,20 +69,20 @@ namespace ALRELIA.GP.gpIsiDevice
             if (primary)
             {
                 this.m_control.Device = ALRELIA.GP.gpConfig.Settings.PrimaryCameraName;
-                int result = 0;
-                int result2 = 0;
-                int.TryParse(ALRELIA.GP.gpConfig.Settings.PrimaryCamXLocation, out result);
-                int.TryParse(ALRELIA.GP.gpConfig.Settings.PrimaryCamYLocation, out result2);
-                this.m_control.LiveDisplayPosition = new Point(result, result2);
+                int x = 0;
+                int y = 0;
+                int.TryParse(ALRELIA.GP.gpConfig.Settings.PrimaryCamXLocation, out x);
+                int.TryParse(ALRELIA.GP.gpConfig.Settings.PrimaryCamYLocation, out y);
+                this.m_control.LiveDisplayPosition = new Point(x, y);
             }
             else
             {
                 this.m_control.Device = ALRELIA.GP.gpConfig.Settings.SecondaryCameraName;
-                int result3 = 0;
-                int result4 = 0;
-                int.TryParse(ALRELIA.GP.gpConfig.Settings.SecondaryCamXLocation, out result3);
-                int.TryParse(ALRELIA.GP.gpConfig.Settings.SecondaryCamYLocation, out result4);
-                this.m_control.LiveDisplayPosition = new Point(result3, result4);
+                int x = 0;
+                int y = 0;
+                int.TryParse(ALRELIA.GP.gpConfig.Settings.SecondaryCamXLocation, out x);
+                int.TryParse(ALRELIA.GP.gpConfig.Settings.SecondaryCamYLocation, out y);
+                this.m_control.LiveDisplayPosition = new Point(x, y);
             }
             this.m_control.VideoFormat = "Y16 (2592x1944)";
             this.m_control.DeviceFrameRate = 16f;
@@ -119,9 +119,9 @@ namespace ALRELIA.GP.gpIsiDevice
                 {
                     return;
                 }
-                using (Bitmap bitmap2 = new Bitmap(filename))
+                using (Bitmap file = new Bitmap(filename))
                 {
-                    bitmap = new Bitmap(bitmap2);
+                    bitmap = new Bitmap(file);
                 }
                 if (primary)
                 {
@@ -131,8 +131,8 @@ namespace ALRELIA.GP.gpIsiDevice
                 {
                     BitmapManager.updateDistortionMatrix(ALRELIA.GP.gpConfig.Settings.DistortionCorrectionFactorK4, ALRELIA.GP.gpConfig.Settings.DistortionCorrectionFactorK5, ALRELIA.GP.gpConfig.Settings.DistortionCorrectionFactorK6);
                 }
-                Bitmap bitmap3 = BitmapManager.unBarrelBMP(bitmap, 0x32c, 0x32c);
-                Bitmap bmp = LPManager.whitenSpots_New(bitmap3);
+                Bitmap undistorted = BitmapManager.unBarrelBMP(bitmap, 812, 812);
+                Bitmap bmp = LPManager.whitenSpots_New(undistorted);
                 BitmapManager.updatePerspectiveCorrectionInfo(bmp, primary);
             }
             catch (Exception exception)
@@ -273,7 +273,7 @@ namespace ALRELIA.GP.gpIsiDevice
             this.m_control.LiveDisplayDefault = false;
             LaserManager.SetPowerLevel(500);
             this.ZoomFactor = ZoomInValue;
-            this.m_control.LiveDisplayZoomFactor = ((float)this.ZoomFactor) / 10f;
+            this.m_control.LiveDisplayZoomFactor = this.ZoomFactor / 10f;
             this.m_control.AutoScroll = true;
             this.m_control.AutoScrollPosition = new System.Drawing.Point(ALRELIA.GP.gpConfig.Settings.PriCameraScrollX, ALRELIA.GP.gpConfig.Settings.PriCameraScrollY);
             this.EnableOverlayBitmapAtPath(PathPositions.Device, true);
@@ -284,7 +284,7 @@ namespace ALRELIA.GP.gpIsiDevice
             this.m_control.LiveDisplayDefault = false;
             LaserManager.SetPowerLevel(ALRELIA.GP.gpConfig.Settings.PowerLevel);
             this.ZoomFactor = ZoomInValue;
-            this.m_control.LiveDisplayZoomFactor = ((float)this.ZoomFactor) / 10f;
+            this.m_control.LiveDisplayZoomFactor = this.ZoomFactor / 10f;
             this.m_control.ScrollbarsEnabled = false;
             this.m_control.LiveDisplayPosition = new System.Drawing.Point(-58, -40);
             this.EnableOverlayBitmapAtPath(PathPositions.Device, false);
