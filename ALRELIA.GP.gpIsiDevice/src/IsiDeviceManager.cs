@@ -17,14 +17,14 @@ namespace ALRELIA.GP.gpIsiDevice
 
         private CaptureManager m_captureManager;
         private AutoAlignManager m_AutoAlignManager;
-        private CameraManager m_theManager; // this should be the same as m_priControl.Tag. Some refactoring is needed to improve the abstraction
+        private CameraManager m_cameraManager; // this should be the same as m_priControl.Tag. Some refactoring is needed to improve the abstraction
         private TIS.Imaging.ICImagingControl m_Pricontrol;
         private TIS.Imaging.ICImagingControl m_Seccontrol;
         public IsiDeviceManager(CameraManager theManager, CaptureManager captureManager, AutoAlignManager a_AutoAlignManager, TIS.Imaging.ICImagingControl Pricontrol, TIS.Imaging.ICImagingControl Seccontrol)
         {
             this.m_captureManager = captureManager;
             this.m_AutoAlignManager = a_AutoAlignManager;
-            this.m_theManager = theManager;
+            this.m_cameraManager = theManager;
             this.m_Pricontrol = Pricontrol;
             this.m_Seccontrol = Seccontrol;
         }
@@ -37,7 +37,7 @@ namespace ALRELIA.GP.gpIsiDevice
         public void ShowCalibration(bool firstRun)
         {
             m_Pricontrol.LiveCaptureContinuous = false;
-            using (Calibrating calibrating = new Calibrating(firstRun, m_captureManager,m_AutoAlignManager, m_theManager, m_Pricontrol,m_Seccontrol))
+            using (Calibrating calibrating = new Calibrating(firstRun, m_captureManager,m_AutoAlignManager, m_cameraManager, m_Pricontrol,m_Seccontrol))
                 calibrating.ShowDialog();
             
             // Now set the power level
@@ -72,7 +72,7 @@ namespace ALRELIA.GP.gpIsiDevice
                 throw new ScannerNotCalibratedException();
             }
 
-            return m_captureManager.CaptureFendevo(Settings.PowerLevel, shapeName, shapeCatName, ref SimulantScore, ref SimulantMsg, ref CaptureLaserPower, weight); ;    
+            return m_captureManager.CaptureFendevo(Settings.PowerLevel, shapeName, shapeCatName, ref SimulantScore, ref SimulantMsg, ref CaptureLaserPower, weight);    
         }
 
         public static void SetLaserPower(int powerlevel)
