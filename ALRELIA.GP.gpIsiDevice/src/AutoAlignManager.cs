@@ -254,9 +254,9 @@ namespace ALRELIA.GP.gpIsiDevice
             }
             else
             {
-                for (int foo = 0; foo < blockList.Count; foo++)
+                for (int i = 0; i < blockList.Count; i++)
                 {
-                    blockList[foo].Process(subfolder);
+                    blockList[i].Process(subfolder);
                 }
             }
             IsiDeviceManager.EnableMotor(false);
@@ -305,15 +305,15 @@ namespace ALRELIA.GP.gpIsiDevice
 
             Bitmap sourceBmp = m_cameraManager.CaptureBMP();
 
-            Bitmap horizontalScore = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
-            BitmapData data = horizontalScore.LockBits(new Rectangle(0, 0, horizontalScore.Width, horizontalScore.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-            Point detectedSpotLocation = new Point();
-            Point detectedSpotLocation2 = new Point();
-            double horizontalScore1 = GetWeight(data, 257, 128, 256, ref detectedSpotLocation, ref detectedSpotLocation2);
+            Bitmap topRightBmp = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
+            BitmapData topRightData = topRightBmp.LockBits(new Rectangle(0, 0, topRightBmp.Width, topRightBmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            Point topRightOffset = new Point();
+            Point topRightSpot = new Point();
+            double topRightWeight = GetWeight(topRightData, 257, 128, 256, ref topRightOffset, ref topRightSpot);
 
 
 
-            Logging.LogMessage("Detect Spot at Top Right: " + detectedSpotLocation2.X + " Y : " + detectedSpotLocation2.Y);
+            Logging.LogMessage("Detect Spot at Top Right: " + topRightSpot.X + " Y : " + topRightSpot.Y);
 
             IsiDeviceManager.MoveMotor(10, 0);
             Thread.Sleep(500);
@@ -323,14 +323,14 @@ namespace ALRELIA.GP.gpIsiDevice
 
 
             sourceBmp = m_cameraManager.CaptureBMP();
-            Bitmap pitchscore = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
-            BitmapData data2 = pitchscore.LockBits(new Rectangle(0, 0, pitchscore.Width, pitchscore.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-            Point _cropDetectedSpotLocation = new Point();
-            Point detectedSpotLocation3 = new Point();
-            double pitchScore = GetWeight(data2, 128, 128, 256, ref _cropDetectedSpotLocation, ref detectedSpotLocation3);
-            Logging.LogMessage("Detect Right Spot at X: " + detectedSpotLocation3.X + " Y : " + detectedSpotLocation3.Y);
-            Settings.rightsampleX = detectedSpotLocation3.X;
-            Settings.rightsampleY = detectedSpotLocation3.Y;
+            Bitmap rightBmp = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
+            BitmapData rightData = rightBmp.LockBits(new Rectangle(0, 0, rightBmp.Width, rightBmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            Point rightOffset = new Point();
+            Point rightSpot = new Point();
+            double rightWeight = GetWeight(rightData, 128, 128, 256, ref rightOffset, ref rightSpot);
+            Logging.LogMessage("Detect Right Spot at X: " + rightSpot.X + " Y : " + rightSpot.Y);
+            Settings.rightsampleX = rightSpot.X;
+            Settings.rightsampleY = rightSpot.Y;
 
             IsiDeviceManager.MoveMotor(8, -11);
             Thread.Sleep(500);
@@ -339,13 +339,13 @@ namespace ALRELIA.GP.gpIsiDevice
             IsiDeviceManager.MoveMotor(0, 10);
             Thread.Sleep(500);
             sourceBmp = m_cameraManager.CaptureBMP();
-            Bitmap horizontalScore3 = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
-            BitmapData data4 = horizontalScore3.LockBits(new Rectangle(0, 0, horizontalScore3.Width, horizontalScore3.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-            Point detectedSpotLocation41 = new Point();
-            Point detectedSpotLocation42 = new Point();
-            double rawBottomRightScore1 = GetWeight(data4, 257, 128, 256, ref detectedSpotLocation41, ref detectedSpotLocation42);
+            Bitmap bottomRightBmp = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
+            BitmapData bottomRightData = bottomRightBmp.LockBits(new Rectangle(0, 0, bottomRightBmp.Width, bottomRightBmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            Point bottomRightOffset = new Point();
+            Point bottomRightSpot = new Point();
+            double bottomRightWeight = GetWeight(bottomRightData, 257, 128, 256, ref bottomRightOffset, ref bottomRightSpot);
 
-            Logging.LogMessage("Detect Spot at Bottom Right: " + detectedSpotLocation42.X + " Y : " + detectedSpotLocation42.Y);
+            Logging.LogMessage("Detect Spot at Bottom Right: " + bottomRightSpot.X + " Y : " + bottomRightSpot.Y);
 
             IsiDeviceManager.MoveMotor(0, -10);
             Thread.Sleep(500);
@@ -353,14 +353,14 @@ namespace ALRELIA.GP.gpIsiDevice
             IsiDeviceManager.MoveMotor(9, 9);
             Thread.Sleep(500);
             sourceBmp = m_cameraManager.CaptureBMP();
-            Bitmap maxBottom = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
-            BitmapData data6 = maxBottom.LockBits(new Rectangle(0, 0, maxBottom.Width, maxBottom.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-            Point _cropDetectedSpotLocation2 = new Point();
-            Point detectedSpotLocation5 = new Point();
-            double bottomscore = GetWeight(data6, 128, 128, 256, ref _cropDetectedSpotLocation2, ref detectedSpotLocation5);
-            Logging.LogMessage("Detect Bottom Spot at X: " + detectedSpotLocation5.X + " Y : " + detectedSpotLocation5.Y);
-            Settings.bottomsampleX = detectedSpotLocation5.X;
-            Settings.bottomsampleY = detectedSpotLocation5.Y;
+            Bitmap bottomBmp = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
+            BitmapData bottomData = bottomBmp.LockBits(new Rectangle(0, 0, bottomBmp.Width, bottomBmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            Point bottomOffset = new Point();
+            Point bottomSpot = new Point();
+            double bottomWeight = GetWeight(bottomData, 128, 128, 256, ref bottomOffset, ref bottomSpot);
+            Logging.LogMessage("Detect Bottom Spot at X: " + bottomSpot.X + " Y : " + bottomSpot.Y);
+            Settings.bottomsampleX = bottomSpot.X;
+            Settings.bottomsampleY = bottomSpot.Y;
 
 
             IsiDeviceManager.MoveMotor(-9, -9);
@@ -372,12 +372,12 @@ namespace ALRELIA.GP.gpIsiDevice
 
 
             sourceBmp = m_cameraManager.CaptureBMP();
-            Bitmap horizontalScore2 = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
-            BitmapData data3 = horizontalScore2.LockBits(new Rectangle(0, 0, horizontalScore2.Width, horizontalScore2.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-            Point detectedSpotLocation31 = new Point();
-            Point detectedSpotLocation32 = new Point();
-            double rawBottomLeftScore3 = GetWeight(data3, 128, 256, 127, ref detectedSpotLocation31, ref detectedSpotLocation32);
-            Logging.LogMessage("Detect Spot at Bottom Left: " + detectedSpotLocation32.X + " Y : " + detectedSpotLocation32.Y);
+            Bitmap bottomLeftBmp = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
+            BitmapData bottomLeftData = bottomLeftBmp.LockBits(new Rectangle(0, 0, bottomLeftBmp.Width, bottomLeftBmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            Point bottomLeftOffset = new Point();
+            Point bottomLeftSpot = new Point();
+            double bottomLeftWeight = GetWeight(bottomLeftData, 128, 256, 127, ref bottomLeftOffset, ref bottomLeftSpot);
+            Logging.LogMessage("Detect Spot at Bottom Left: " + bottomLeftSpot.X + " Y : " + bottomLeftSpot.Y);
 
             IsiDeviceManager.MoveMotor(-10, 0);
             Thread.Sleep(500);
@@ -387,14 +387,14 @@ namespace ALRELIA.GP.gpIsiDevice
 
 
             sourceBmp = m_cameraManager.CaptureBMP();
-            Bitmap pitchscore2 = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
-            BitmapData data8 = pitchscore2.LockBits(new Rectangle(0, 0, pitchscore2.Width, pitchscore2.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-            Point _cropDetectedSpotLocation3 = new Point();
-            Point detectedSpotLocation7 = new Point();
-            double pitchScore2 = GetWeight(data8, 128, 128, 256, ref _cropDetectedSpotLocation3, ref detectedSpotLocation7);
-            Logging.LogMessage("Detect Left Spot at X: " + detectedSpotLocation7.X + " Y : " + detectedSpotLocation7.Y);
-            Settings.leftsampleX = detectedSpotLocation7.X;
-            Settings.leftsampleY = detectedSpotLocation7.Y;
+            Bitmap leftBmp = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
+            BitmapData leftData = leftBmp.LockBits(new Rectangle(0, 0, leftBmp.Width, leftBmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            Point leftOffset = new Point();
+            Point leftSpot = new Point();
+            double leftWeight = GetWeight(leftData, 128, 128, 256, ref leftOffset, ref leftSpot);
+            Logging.LogMessage("Detect Left Spot at X: " + leftSpot.X + " Y : " + leftSpot.Y);
+            Settings.leftsampleX = leftSpot.X;
+            Settings.leftsampleY = leftSpot.Y;
 
 
             IsiDeviceManager.MoveMotor(-6, 12);
@@ -407,12 +407,12 @@ namespace ALRELIA.GP.gpIsiDevice
 
 
             sourceBmp = m_cameraManager.CaptureBMP();
-            Bitmap rightscore3 = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
-            BitmapData data12 = rightscore3.LockBits(new Rectangle(0, 0, horizontalScore3.Width, horizontalScore3.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-            Point detectedSpotLocation9 = new Point();
-            Point detectedSpotLocation10 = new Point();
-            double rightScore3 = GetWeight(data12, 128, 127, 127, ref detectedSpotLocation9, ref detectedSpotLocation10);
-            Logging.LogMessage("Detect Spot at Top Left: " + detectedSpotLocation10.X + " Y : " + detectedSpotLocation10.Y);
+            Bitmap topLeftBmp = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
+            BitmapData topLeftData = topLeftBmp.LockBits(new Rectangle(0, 0, bottomRightBmp.Width, bottomRightBmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            Point topLeftOffset = new Point();
+            Point topLeftSpot = new Point();
+            double topLeftWeight = GetWeight(topLeftData, 128, 127, 127, ref topLeftOffset, ref topLeftSpot);
+            Logging.LogMessage("Detect Spot at Top Left: " + topLeftSpot.X + " Y : " + topLeftSpot.Y);
             IsiDeviceManager.MoveMotor(0, 10);
             Thread.Sleep(500);
 
@@ -420,20 +420,20 @@ namespace ALRELIA.GP.gpIsiDevice
             Thread.Sleep(500);
 
             sourceBmp = m_cameraManager.CaptureBMP();
-            Bitmap topscore = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
-            BitmapData data11 = topscore.LockBits(new Rectangle(0, 0, topscore.Width, topscore.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-            Point _cropDetectedSpotLocation4 = new Point();
-            Point detectedSpotLocation11 = new Point();
-            double topscores = GetWeight(data11, 128, 128, 256, ref _cropDetectedSpotLocation4, ref detectedSpotLocation11);
-            Logging.LogMessage("Detect Top Spot at X: " + detectedSpotLocation11.X + " Y : " + detectedSpotLocation11.Y);
-            Settings.topsampleX = detectedSpotLocation11.X;
-            Settings.topsampleY = detectedSpotLocation11.Y;
+            Bitmap topBmp = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
+            BitmapData topData = topBmp.LockBits(new Rectangle(0, 0, topBmp.Width, topBmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            Point topOffset = new Point();
+            Point topSpot = new Point();
+            double topWeight = GetWeight(topData, 128, 128, 256, ref topOffset, ref topSpot);
+            Logging.LogMessage("Detect Top Spot at X: " + topSpot.X + " Y : " + topSpot.Y);
+            Settings.topsampleX = topSpot.X;
+            Settings.topsampleY = topSpot.Y;
             IsiDeviceManager.MoveMotor(10, 10);
             Thread.Sleep(500);
 
 
-            PitchPPM = GetPPM(detectedSpotLocation10, detectedSpotLocation42, 20);
-            RollPPM = GetPPM(detectedSpotLocation2, detectedSpotLocation32, 20);
+            PitchPPM = GetPPM(topLeftSpot, bottomRightSpot, 20);
+            RollPPM = GetPPM(topRightSpot, bottomLeftSpot, 20);
 
 
             Logging.LogMessage("Recording RollPPM and Pitch PPM old way");
@@ -443,7 +443,7 @@ namespace ALRELIA.GP.gpIsiDevice
             cal_PitchPPM = PitchPPM;
             Settings.SaveConfig("Calibration_RollPPM", cal_RollPPM.ToString());
             Settings.SaveConfig("Calibration_PitchPPM", cal_PitchPPM.ToString());
-            Settings.CalibrationSpotWeight = (horizontalScore1 + pitchScore + rawBottomRightScore1 + bottomscore + rawBottomLeftScore3 + pitchScore2 + rightScore3 + topscores) / 8;
+            Settings.CalibrationSpotWeight = (topRightWeight + rightWeight + bottomRightWeight + bottomWeight + bottomLeftWeight + leftWeight + topLeftWeight + topWeight) / 8;
             Logging.LogMessage("Jordan CalibrationSpotWeight: " + Settings.CalibrationSpotWeight);
             return success;
         }
@@ -700,7 +700,7 @@ namespace ALRELIA.GP.gpIsiDevice
                     double init_brightness = 0d, calc_dist_diff_var = 0d;
                     double angle_of_blockOne_R_blockTwo_R = 0f, angle_of_blockOne_I_blockTwo_I = 0f;
                     double calc_angle_diff_var = 0f;
-                    double const_angele = 0d, result_angele = 0d, result_angele_MTH_BR = 0d, result_angele_MTH = 0d;
+                    double refDx = 0d, refDy = 0d, spotDx = 0d, spotDy = 0d;
                     // For calculating absolute weight, detects brightest spot with data array.
                     // try to find the target spot, which belongs to the table excluded spot
                     init_brightness = GetWeight(data, ALRELIA.GP.Common.Config.shrink_the_zone == true ? 225 : 215, ALRELIA.GP.Common.Config.shrink_the_zone == true ? 225 : 215, ALRELIA.GP.Common.Config.shrink_the_zone == true ? 50 : 70, ref _SpotLocation2, ref RealSpotLocation2);
@@ -731,13 +731,13 @@ namespace ALRELIA.GP.gpIsiDevice
                     Logging.LogMessage(String.Format("Distance diff for first burry god trigger {0:0.00}% .......", calc_dist_diff_var));
 
                     //start to calculate the angle of two spots
-                    const_angele = blockOne_R.X - blockTwo_R.X;
-                    result_angele = blockOne_R.Y - blockTwo_R.Y;
-                    result_angele_MTH_BR = blockOne_I.X - blockTwo_I.X;
-                    result_angele_MTH = blockOne_I.Y - blockTwo_I.Y;
+                    refDx = blockOne_R.X - blockTwo_R.X;
+                    refDy = blockOne_R.Y - blockTwo_R.Y;
+                    spotDx = blockOne_I.X - blockTwo_I.X;
+                    spotDy = blockOne_I.Y - blockTwo_I.Y;
 
-                    angle_of_blockOne_R_blockTwo_R = radiansToDegrees(Math.Atan((double)result_angele / (double)const_angele));
-                    angle_of_blockOne_I_blockTwo_I = radiansToDegrees(Math.Atan((double)result_angele_MTH / (double)result_angele_MTH_BR));
+                    angle_of_blockOne_R_blockTwo_R = radiansToDegrees(Math.Atan((double)refDy / (double)refDx));
+                    angle_of_blockOne_I_blockTwo_I = radiansToDegrees(Math.Atan((double)spotDy / (double)spotDx));
                     calc_angle_diff_var = Math.Abs(angle_of_blockOne_I_blockTwo_I - angle_of_blockOne_R_blockTwo_R);
                     Logging.LogMessage(String.Format("Angle diff for first burry god trigger {0:0.00}% .......", calc_angle_diff_var));
                     if (calc_diff_size_var * 100 >= AA_SizeMatchMarginPerc_BL && calc_dist_diff_var <= AA_DistanceMatchMargin && DoNOTBurryGod == false && calc_angle_diff_var < AA_AngleMatchMarginDegrees)
@@ -760,13 +760,13 @@ namespace ALRELIA.GP.gpIsiDevice
                         calc_dist_diff_var = Math.Abs(distance_of_blockOne_R_blockTwo_R - distance_of_blockOne_I_blockTwo_I);
                         Logging.LogMessage(String.Format(" for second burry god trigger Calibration_DistInPixels: {0:0.00} actualDistance: {1:0.00} Diff: {2:0.00}", distance_of_blockOne_R_blockTwo_R, distance_of_blockOne_I_blockTwo_I, calc_dist_diff_var));
 
-                        const_angele = blockOne_I.X - table_center_X;
-                        result_angele = blockOne_I.Y - table_center_Y;
-                        result_angele_MTH_BR = blockOne_I.X - blockTwo_I.X;
-                        result_angele_MTH = blockOne_I.Y - blockTwo_I.Y;
+                        refDx = blockOne_I.X - table_center_X;
+                        refDy = blockOne_I.Y - table_center_Y;
+                        spotDx = blockOne_I.X - blockTwo_I.X;
+                        spotDy = blockOne_I.Y - blockTwo_I.Y;
 
-                        angle_of_blockOne_R_blockTwo_R = radiansToDegrees(Math.Atan((double)result_angele / (double)const_angele));
-                        angle_of_blockOne_I_blockTwo_I = radiansToDegrees(Math.Atan((double)result_angele_MTH / (double)result_angele_MTH_BR));
+                        angle_of_blockOne_R_blockTwo_R = radiansToDegrees(Math.Atan((double)refDy / (double)refDx));
+                        angle_of_blockOne_I_blockTwo_I = radiansToDegrees(Math.Atan((double)spotDy / (double)spotDx));
                         calc_angle_diff_var = Math.Abs(angle_of_blockOne_I_blockTwo_I - angle_of_blockOne_R_blockTwo_R);
 
                         if (calc_diff_size_var * 100 >= AA_SizeMatchMarginPerc_BL && calc_dist_diff_var <= AA_DistanceMatchMargin)
@@ -789,13 +789,13 @@ namespace ALRELIA.GP.gpIsiDevice
                             distance_of_blockOne_R_blockTwo_R = Math.Sqrt(Math.Pow((double)(table_center_X - blockOne_I.X), 2) + Math.Pow((double)(table_center_Y - blockOne_I.Y), 2));
                             calc_dist_diff_var = Math.Abs(distance_of_blockOne_R_blockTwo_R - distance_of_blockOne_I_blockTwo_I);
 
-                            const_angele = blockOne_I.X - table_center_X;
-                            result_angele = blockOne_I.Y - table_center_Y;
-                            result_angele_MTH_BR = blockOne_I.X - blockTwo_I.X;
-                            result_angele_MTH = blockOne_I.Y - blockTwo_I.Y;
+                            refDx = blockOne_I.X - table_center_X;
+                            refDy = blockOne_I.Y - table_center_Y;
+                            spotDx = blockOne_I.X - blockTwo_I.X;
+                            spotDy = blockOne_I.Y - blockTwo_I.Y;
 
-                            angle_of_blockOne_R_blockTwo_R = radiansToDegrees(Math.Atan((double)result_angele / (double)const_angele));
-                            angle_of_blockOne_I_blockTwo_I = radiansToDegrees(Math.Atan((double)result_angele_MTH / (double)result_angele_MTH_BR));
+                            angle_of_blockOne_R_blockTwo_R = radiansToDegrees(Math.Atan((double)refDy / (double)refDx));
+                            angle_of_blockOne_I_blockTwo_I = radiansToDegrees(Math.Atan((double)spotDy / (double)spotDx));
                             calc_angle_diff_var = Math.Abs(angle_of_blockOne_I_blockTwo_I - angle_of_blockOne_R_blockTwo_R);
                             if (calc_diff_size_var * 100 >= AA_SizeMatchMarginPerc_BL && calc_dist_diff_var <= AA_DistanceMatchMargin && calc_angle_diff_var <= AA_AngleMatchMarginDegrees)
                             {
@@ -1094,29 +1094,29 @@ namespace ALRELIA.GP.gpIsiDevice
                 Bitmap sourceBmp = m_cameraManager.CaptureBMP();
                 Bitmap bmpSrc = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
 
-                BitmapData data0 = bmpSrc.LockBits(new Rectangle(0, 0, bmpSrc.Width, bmpSrc.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                BitmapData centerData = bmpSrc.LockBits(new Rectangle(0, 0, bmpSrc.Width, bmpSrc.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
                 Point _SpotLocation = new Point();
                 Point RealSpotLocation = new Point();
-                double tmp_weight = GetWeight(data0, 226, 226, 60, ref _SpotLocation, ref RealSpotLocation);
+                double tmp_weight = GetWeight(centerData, 226, 226, 60, ref _SpotLocation, ref RealSpotLocation);
                 Point[] XYArr;
                 if (Config.shrink_the_zone == true)
-                    XYArr = GetSpotLocations(data0, 226, 226, 60);
+                    XYArr = GetSpotLocations(centerData, 226, 226, 60);
                 else
-                    XYArr = GetSpotLocations(data0, 128, 128, 256);
+                    XYArr = GetSpotLocations(centerData, 128, 128, 256);
                 IsiDeviceManager.MoveMotor(-8, 11);
                 Thread.Sleep(500);
 
                 sourceBmp = m_cameraManager.CaptureBMP();
                 Bitmap bmpRight = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
 
-                BitmapData data2 = bmpRight.LockBits(new Rectangle(0, 0, bmpRight.Width, bmpRight.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-                Point[] rightblobs = GetSpotLocations(data2, 100, 100, 312);
+                BitmapData rightData = bmpRight.LockBits(new Rectangle(0, 0, bmpRight.Width, bmpRight.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                Point[] rightblobs = GetSpotLocations(rightData, 100, 100, 312);
                 Point _SpotLocation_Right = new Point();
                 Point RealSpotLocation_Right = new Point();
-                double rightsampleXWeight = GetWeight(data2, Settings.rightsampleX - 6, Settings.rightsampleY - 6, 12, ref _SpotLocation_Right, ref RealSpotLocation_Right);
+                double rightsampleXWeight = GetWeight(rightData, Settings.rightsampleX - 6, Settings.rightsampleY - 6, 12, ref _SpotLocation_Right, ref RealSpotLocation_Right);
                 Point _SpotLocation_Right_big = new Point();
                 Point RealSpotLocation_Right_big = new Point();
-                double rightsampleXWeightBig = GetWeight(data2, Settings.rightsampleX - 10, Settings.rightsampleY - 10, 20, ref _SpotLocation_Right_big, ref RealSpotLocation_Right_big);
+                double rightsampleXWeightBig = GetWeight(rightData, Settings.rightsampleX - 10, Settings.rightsampleY - 10, 20, ref _SpotLocation_Right_big, ref RealSpotLocation_Right_big);
 
                 IsiDeviceManager.MoveMotor(8, -11);
                 Thread.Sleep(500);
@@ -1125,14 +1125,14 @@ namespace ALRELIA.GP.gpIsiDevice
                 sourceBmp = m_cameraManager.CaptureBMP();
                 Bitmap bmpBottom = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
 
-                BitmapData data4 = bmpBottom.LockBits(new Rectangle(0, 0, bmpBottom.Width, bmpBottom.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-                Point[] bottomblobs = GetSpotLocations(data4, 100, 100, 312);
+                BitmapData bottomData = bmpBottom.LockBits(new Rectangle(0, 0, bmpBottom.Width, bmpBottom.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                Point[] bottomblobs = GetSpotLocations(bottomData, 100, 100, 312);
                 Point _SpotLocation_Bottom = new Point();
                 Point RealSpotLocation_Bottom = new Point();
-                double bottomsampleXWeight = GetWeight(data4, Settings.bottomsampleX-6, Settings.bottomsampleY-6, 12, ref _SpotLocation_Bottom, ref RealSpotLocation_Bottom);
+                double bottomsampleXWeight = GetWeight(bottomData, Settings.bottomsampleX-6, Settings.bottomsampleY-6, 12, ref _SpotLocation_Bottom, ref RealSpotLocation_Bottom);
                 Point _SpotLocation_Bottom_big = new Point();
                 Point RealSpotLocation_Bottom_big = new Point();
-                double bottomsampleXWeightBig = GetWeight(data4, Settings.bottomsampleX - 10, Settings.bottomsampleY - 10, 20, ref _SpotLocation_Bottom_big, ref RealSpotLocation_Bottom_big);
+                double bottomsampleXWeightBig = GetWeight(bottomData, Settings.bottomsampleX - 10, Settings.bottomsampleY - 10, 20, ref _SpotLocation_Bottom_big, ref RealSpotLocation_Bottom_big);
 
                 IsiDeviceManager.MoveMotor(-9, -9);
                 Thread.Sleep(500);
@@ -1143,14 +1143,14 @@ namespace ALRELIA.GP.gpIsiDevice
                 Bitmap bmpLeft = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
                 
 
-                BitmapData data6 = bmpLeft.LockBits(new Rectangle(0, 0, bmpLeft.Width, bmpLeft.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-                Point[] leftblobs = GetSpotLocations(data6, 100, 100, 312);
+                BitmapData leftData = bmpLeft.LockBits(new Rectangle(0, 0, bmpLeft.Width, bmpLeft.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                Point[] leftblobs = GetSpotLocations(leftData, 100, 100, 312);
                 Point _LeftSpotLocation = new Point();
                 Point _LeftRealSpotLocation = new Point();
-                double leftsampleXWeight = GetWeight(data6, Settings.leftsampleX-6, Settings.leftsampleY-6, 12, ref _LeftSpotLocation, ref _LeftRealSpotLocation);
+                double leftsampleXWeight = GetWeight(leftData, Settings.leftsampleX-6, Settings.leftsampleY-6, 12, ref _LeftSpotLocation, ref _LeftRealSpotLocation);
                 Point _LeftSpotLocation_big = new Point();
                 Point _LeftRealSpotLocation_big = new Point();
-                double leftsampleXWeightBig = GetWeight(data6, Settings.leftsampleX - 10, Settings.leftsampleY - 10, 20, ref _LeftSpotLocation_big, ref _LeftRealSpotLocation_big);
+                double leftsampleXWeightBig = GetWeight(leftData, Settings.leftsampleX - 10, Settings.leftsampleY - 10, 20, ref _LeftSpotLocation_big, ref _LeftRealSpotLocation_big);
 
                 IsiDeviceManager.MoveMotor(-6, 12);
                 Thread.Sleep(500);
@@ -1160,14 +1160,14 @@ namespace ALRELIA.GP.gpIsiDevice
                 sourceBmp = m_cameraManager.CaptureBMP();
                 Bitmap bmpTop = BitmapManager._ISiGetCropped(sourceBmp, LaserManager.RawPowerLevel(5), 0);
 
-                BitmapData data5 = bmpTop.LockBits(new Rectangle(0, 0, bmpTop.Width, bmpTop.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-                Point[] topblobs = GetSpotLocations(data5, 100, 100, 312);
+                BitmapData topData = bmpTop.LockBits(new Rectangle(0, 0, bmpTop.Width, bmpTop.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                Point[] topblobs = GetSpotLocations(topData, 100, 100, 312);
                 Point _SpotLocation_Top = new Point();
                 Point RealSpotLocation_Top = new Point();
-                double topsampleXWeight = GetWeight(data5, Settings.topsampleX-6, Settings.topsampleY-6, 12, ref _SpotLocation_Top, ref RealSpotLocation_Top);
+                double topsampleXWeight = GetWeight(topData, Settings.topsampleX-6, Settings.topsampleY-6, 12, ref _SpotLocation_Top, ref RealSpotLocation_Top);
                 Point _SpotLocation_Top_big = new Point();
                 Point RealSpotLocation_Top_big = new Point();
-                double topsampleXWeightBig = GetWeight(data5, Settings.topsampleX - 10, Settings.topsampleY - 10, 20, ref _SpotLocation_Top_big, ref RealSpotLocation_Top_big);
+                double topsampleXWeightBig = GetWeight(topData, Settings.topsampleX - 10, Settings.topsampleY - 10, 20, ref _SpotLocation_Top_big, ref RealSpotLocation_Top_big);
                 IsiDeviceManager.MoveMotor(10, 10);
                 Thread.Sleep(500);
 
@@ -1270,7 +1270,7 @@ namespace ALRELIA.GP.gpIsiDevice
                                         /*To detect some exceedingly bright reflections from the glass part of the Main Unit*/
                                         Logging.LogMessage("The passing condition looks like the glass reflection, do not use it");
                                         initList.Clear();
-                                        foreach (Point pt in GetSpotLocations(data0, 128, 128, 256))
+                                        foreach (Point pt in GetSpotLocations(centerData, 128, 128, 256))
                                         {
                                             Point one = pt;
                                             initList.Add(one);
@@ -1602,9 +1602,7 @@ namespace ALRELIA.GP.gpIsiDevice
 
         private double GetDistanceBetweenTwoSpot(Point spot1, Point spot2)
         {
-            double distance = 0;
-            distance = Math.Sqrt(Math.Pow((double)(spot1.X - spot2.X), 2) + Math.Pow((double)(spot1.Y - spot2.Y), 2));
-            return distance;
+            return Math.Sqrt(Math.Pow((double)(spot1.X - spot2.X), 2) + Math.Pow((double)(spot1.Y - spot2.Y), 2));
         }
 
         private static Bitmap Create8bpp(Bitmap bm, ref GCHandle handle, byte[] array)
@@ -1654,17 +1652,17 @@ namespace ALRELIA.GP.gpIsiDevice
         // Zero will be returned if there is no spot found
         public void GetXYScore(Bitmap currentBmp, ref double ScoreX, ref double ScoreY)
         {
-            #region Conversion for EmguCV
-            byte[] bitmapByteArray = new byte[512 * 512]; //bitmap has to be 512x512
+            #region Conversion to 8bpp
+            byte[] bitmapByteArray = new byte[BitmapManager.CropSize * BitmapManager.CropSize]; //bitmap has to be 512x512
 
             GCHandle bitmapHandle = GCHandle.Alloc(bitmapByteArray, GCHandleType.Pinned);
-            Bitmap tmp_bm = Create8bpp(currentBmp, ref bitmapHandle, bitmapByteArray);
+            Bitmap bm8 = Create8bpp(currentBmp, ref bitmapHandle, bitmapByteArray);
             #endregion
             #region Obtain BLOBs present and put into List
-            int tmpI;
+            int spotCount;
             XYBlobCounter blobCounter = new XYBlobCounter();
 
-            XYBlob[] blobs = blobCounter.GetXYBlobs(tmp_bm);
+            XYBlob[] blobs = blobCounter.GetXYBlobs(bm8);
 
             List<XYBlob> blobList = new List<XYBlob>();
 
@@ -1694,9 +1692,9 @@ namespace ALRELIA.GP.gpIsiDevice
             #region Compare number of spots each side
             double xComp = xLeftCounter < xRightCounter ? (double)xLeftCounter / (double)xRightCounter : (double)xRightCounter / (double)xLeftCounter;
             double yComp = yTopCounter < yBottomCounter ? (double)yTopCounter / (double)yBottomCounter : (double)yBottomCounter / (double)yTopCounter;
-            tmpI = blobCounter.ObjectsCount;
-            ScoreX = tmpI * xComp;
-            ScoreY = tmpI * yComp;
+            spotCount = blobCounter.ObjectsCount;
+            ScoreX = spotCount * xComp;
+            ScoreY = spotCount * yComp;
             #endregion
             bitmapHandle.Free();
             #endregion
@@ -2058,7 +2056,6 @@ namespace ALRELIA.GP.gpIsiDevice
             ImageData imgdata = new ImageData();
             imgdata.FromBitmap(new_bitmap);
           
-            ImageData imgdata2 = imgdata.Clone();
             int r, g, b;
             Point up_left = new Point();
             Point down_left = new Point();
@@ -2126,47 +2123,46 @@ namespace ALRELIA.GP.gpIsiDevice
 
         private static void moveSpot(Point start, Point destination, double roll_ppm, double pitch_ppm)
         {
-            float table_center_X = destination.X;
-            float table_center_Y = destination.Y;
-            double angele_of_table = 0.7853981633974483;
+            float destX = destination.X;
+            float destY = destination.Y;
 
-            double const_angele = start.X - table_center_X; 
-            double result_angele = table_center_Y - start.Y;
+            double dx = start.X - destX; 
+            double dy = destY - start.Y;
 
-            double newXdiff = (const_angele * 0.5 / Math.Cos(pitch_roll_angele)) - (result_angele * 0.5 / Math.Sin(pitch_roll_angele));
-            double newYdiff = (result_angele * 0.5 / Math.Cos(pitch_roll_angele)) + (const_angele * 0.5 / Math.Sin(pitch_roll_angele));
+            double newXdiff = (dx * 0.5 / Math.Cos(pitch_roll_angele)) - (dy * 0.5 / Math.Sin(pitch_roll_angele));
+            double newYdiff = (dy * 0.5 / Math.Cos(pitch_roll_angele)) + (dx * 0.5 / Math.Sin(pitch_roll_angele));
 
             Logging.LogMessage("Starting moveSpot... ");
             Logging.LogMessage(string.Format("Start X = {0:0.000} Y = {1:0.000}", start.X, start.Y));
-            Logging.LogMessage(string.Format("Destination X = {0:0.000} Y = {1:0.000}", table_center_X, table_center_Y));
+            Logging.LogMessage(string.Format("Destination X = {0:0.000} Y = {1:0.000}", destX, destY));
             Logging.LogMessage(string.Format("Roll Pitch Angel in Double = {0:0.000}, using Math formular calculate out:", pitch_roll_angele));
             Logging.LogMessage(string.Format("Roll Need to Move = {0:0.000} Pitch Need to Move = {1:0.000}",  newYdiff, newXdiff));
             
             double RollPPM = roll_ppm;
             double PitchPPM = pitch_ppm;
 
-            double push_out = newYdiff / RollPPM;
+            double moveRoll = newYdiff / RollPPM;
 
             if ((newYdiff % RollPPM)/ RollPPM > 0.6)
-                push_out++;
+                moveRoll++;
             if ((newYdiff % RollPPM) / RollPPM < -0.6)
-                push_out--;
+                moveRoll--;
 
-            double push_slab_down = -newXdiff / PitchPPM; 
+            double movePitch = -newXdiff / PitchPPM; 
 
             if ((-newXdiff % PitchPPM) / PitchPPM > 0.6)
-                push_slab_down++;
+                movePitch++;
             if ((-newXdiff % PitchPPM) / PitchPPM < -0.6)
-                push_slab_down--;
+                movePitch--;
 
-            sbyte buoyance_force = (sbyte)push_slab_down;
-            sbyte gravity_slab = (sbyte)push_out;
+            sbyte p = (sbyte)movePitch;
+            sbyte r = (sbyte)moveRoll;
 
-            Logging.LogMessage(string.Format("MoveMotor to Roll {0}, Pitch {1} , Roll PPM {3} Pitch PPM {2}", gravity_slab, buoyance_force, PitchPPM.ToString("0.000"), RollPPM.ToString("0.000")));
+            Logging.LogMessage(string.Format("MoveMotor to Roll {0}, Pitch {1} , Roll PPM {3} Pitch PPM {2}", r, p, PitchPPM.ToString("0.000"), RollPPM.ToString("0.000")));
             Logging.LogMessage(" *** Finished moveSpot *** ");
             try
             {
-                IsiDeviceManager.MoveMotor(gravity_slab, buoyance_force); //r = horizontal p = vertical
+                IsiDeviceManager.MoveMotor(r, p); //r = horizontal p = vertical
             }
             catch (System.Exception exp)
             {
@@ -2185,21 +2181,19 @@ namespace ALRELIA.GP.gpIsiDevice
 
         private static void moveSpotReverse(Point start, Point destination, double roll_ppm, double pitch_ppm)
         {
-            float table_center_X = destination.X;
-            float table_center_Y = destination.Y;
+            float destX = destination.X;
+            float destY = destination.Y;
 
-            double angele_of_table = 0.7853981633974483;
-
-            double const_angele = start.X - table_center_X;
-            double result_angele = table_center_Y - start.Y;
+            double dx = start.X - destX;
+            double dy = destY - start.Y;
 
  
-            double newXdiff = (const_angele * 0.5 / Math.Cos(pitch_roll_angele)) - (result_angele * 0.5 / Math.Sin(pitch_roll_angele));
-            double newYdiff = (result_angele * 0.5 / Math.Cos(pitch_roll_angele)) + (const_angele * 0.5 / Math.Sin(pitch_roll_angele));
+            double newXdiff = (dx * 0.5 / Math.Cos(pitch_roll_angele)) - (dy * 0.5 / Math.Sin(pitch_roll_angele));
+            double newYdiff = (dy * 0.5 / Math.Cos(pitch_roll_angele)) + (dx * 0.5 / Math.Sin(pitch_roll_angele));
 
             Logging.LogMessage("Starting moveSpot... ");
             Logging.LogMessage(string.Format("Start X = {0:0.000} Y = {1:0.000}", start.X, start.Y));
-            Logging.LogMessage(string.Format("Destination X = {0:0.000} Y = {1:0.000}", table_center_X, table_center_Y));
+            Logging.LogMessage(string.Format("Destination X = {0:0.000} Y = {1:0.000}", destX, destY));
             Logging.LogMessage(string.Format("x1 = {0:0.000} y1 = {1:0.000}", newYdiff, newXdiff));
 
 
@@ -2403,10 +2397,10 @@ namespace ALRELIA.GP.gpIsiDevice
             int[] myarray15 = { 6, 6 }; mtr_step[15] = myarray15;
 
             double best = 9999;
-            int jBlobY = -1;
+            int bestStep = -1;
             bool Stop = false;
-            Point a = new Point();
-            Point a1 = new Point();
+            Point spotOffset = new Point();
+            Point spotLocation = new Point();
             for (int i = 0; i < 16; i++)
             {
                 if (cancelBtnHit) { throw new System.Exception("Operation was cancelled."); }
@@ -2418,19 +2412,19 @@ namespace ALRELIA.GP.gpIsiDevice
                 Bitmap bmp = BitmapManager._ISiGetCropped(image, LaserManager.RawPowerLevel(3), 0);
                 BitmapData data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                                     ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-                double Best_Weight = GetWeight(data, 165, 165, AA_BlockSize, ref a, ref a1);
+                double Best_Weight = GetWeight(data, 165, 165, AA_BlockSize, ref spotOffset, ref spotLocation);
                 bmp.UnlockBits(data);
 
                 Logging.LogMessage("Step " + (i + 1).ToString() + ": Brightest Spot Weight " + Best_Weight.ToString());
                 if (Best_Weight < best)
                 {
                     best = Best_Weight;
-                    jBlobY = i;
+                    bestStep = i;
                 }
                 if (Best_Weight > -Config.AA_RefineSpotWeightThreshold)
                 {
-                    moveX = (int)mtr_step[i][0] * (-1);
-                    moveY = (int)mtr_step[i][1] * (-1);
+                    moveX = mtr_step[i][0] * (-1);
+                    moveY = mtr_step[i][1] * (-1);
 
                     IsiDeviceManager.MoveMotor((sbyte)moveX, (sbyte)moveY);
                     image = m_cameraManager.CaptureBMP();
@@ -2438,7 +2432,7 @@ namespace ALRELIA.GP.gpIsiDevice
 
                     data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                                         ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-                    Best_Weight = GetWeight(data, 165, 165, AA_BlockSize, ref a, ref a1);
+                    Best_Weight = GetWeight(data, 165, 165, AA_BlockSize, ref spotOffset, ref spotLocation);
                     bmp.UnlockBits(data);
 
                     Logging.LogMessage("Step " + (i + 1).ToString() + " moving back: brightest spot weight " + Best_Weight.ToString());
@@ -2462,8 +2456,8 @@ namespace ALRELIA.GP.gpIsiDevice
             /*Use the best weight step*/
             if (!Stop)
             {
-                int moveX = (int)mtr_step[jBlobY][0];
-                int moveY = (int)mtr_step[jBlobY][1];
+                int moveX = mtr_step[bestStep][0];
+                int moveY = mtr_step[bestStep][1];
                 IsiDeviceManager.MoveMotor((sbyte)moveX, (sbyte)moveY);
             }
 
@@ -2494,11 +2488,8 @@ namespace ALRELIA.GP.gpIsiDevice
             IsiDeviceManager.SetLaserPower(510);
 
             double best = 9999999;
-            int jBlobY = -1;
+            int bestStep = -1;
             bool Stop = false;
-
-            int curr_start_spot_location_x = RealSpotLocation.X;
-            int curr_start_spot_location_y = RealSpotLocation.Y;
 
             int total_intensity = 0;
             table_center_X = int.Parse(ConfigurationManager.AppSettings["CenterPointX"].ToString());
@@ -2526,12 +2517,12 @@ namespace ALRELIA.GP.gpIsiDevice
                     if (total_intensity < best)
                     {
                         best = total_intensity;
-                        jBlobY = i;
+                        bestStep = i;
                     }
                     if (total_intensity > Config.AA_RefineIntensityThreshold)
                     {
-                        moveX = (int)mtr_step[i][0] * (-1);
-                        moveY = (int)mtr_step[i][1] * (-1);
+                        moveX = mtr_step[i][0] * (-1);
+                        moveY = mtr_step[i][1] * (-1);
 
                         IsiDeviceManager.MoveMotor((sbyte)moveX, (sbyte)moveY);
                         image = m_cameraManager.CaptureBMP();
@@ -2557,13 +2548,13 @@ namespace ALRELIA.GP.gpIsiDevice
             /*Use the best total brightness step*/
             if (!Stop)
             {
-                if (jBlobY != -1)
+                if (bestStep != -1)
                 {
-                    int moveX = mtr_step[jBlobY][0];
-                    int moveY = mtr_step[jBlobY][1];
+                    int moveX = mtr_step[bestStep][0];
+                    int moveY = mtr_step[bestStep][1];
 
                     IsiDeviceManager.MoveMotor((sbyte)moveX, (sbyte)moveY);
-                    Logging.LogMessage("Did not find the ideal situation, so move to the best situatuion : Step " + (jBlobY + 1).ToString());
+                    Logging.LogMessage("Did not find the ideal situation, so move to the best situatuion : Step " + (bestStep + 1).ToString());
                 }
             }
         }
@@ -2669,29 +2660,29 @@ namespace ALRELIA.GP.gpIsiDevice
 
         private static unsafe byte[] GetBytes_yu(Shadow[] buf_shadow)
         {
-            byte[] arrR = new byte[buf_shadow.Length * 8 * 64];
+            byte[] bytes = new byte[buf_shadow.Length * Helper.ShadowBytes];
 
-            fixed (byte* Rl = arrR)
+            fixed (byte* start = bytes)
             {
-                byte* tmp1 = Rl;
+                byte* dst = start;
                 for (int i = 0; i < buf_shadow.Length; i++)
                 {
                     for (int j = 0; j < buf_shadow[i].bits.Length; j++)
                     {
-                        *tmp1 = (byte)buf_shadow[i].bits[j];
-                        *(tmp1 + 1) = (byte)(buf_shadow[i].bits[j] >> 8);
-                        *(tmp1 + 2) = (byte)(buf_shadow[i].bits[j] >> 16);
-                        *(tmp1 + 3) = (byte)(buf_shadow[i].bits[j] >> 24);
+                        *dst = (byte)buf_shadow[i].bits[j];
+                        *(dst + 1) = (byte)(buf_shadow[i].bits[j] >> 8);
+                        *(dst + 2) = (byte)(buf_shadow[i].bits[j] >> 16);
+                        *(dst + 3) = (byte)(buf_shadow[i].bits[j] >> 24);
 
-                        *(tmp1 + 4) = (byte)(buf_shadow[i].bits[j] >> 32);
-                        *(tmp1 + 5) = (byte)(buf_shadow[i].bits[j] >> 40);
-                        *(tmp1 + 6) = (byte)(buf_shadow[i].bits[j] >> 48);
-                        *(tmp1 + 7) = (byte)(buf_shadow[i].bits[j] >> 56);
-                        tmp1 = tmp1 + 8;
+                        *(dst + 4) = (byte)(buf_shadow[i].bits[j] >> 32);
+                        *(dst + 5) = (byte)(buf_shadow[i].bits[j] >> 40);
+                        *(dst + 6) = (byte)(buf_shadow[i].bits[j] >> 48);
+                        *(dst + 7) = (byte)(buf_shadow[i].bits[j] >> 56);
+                        dst = dst + 8;
                     }
                 }
             }
-            return arrR;
+            return bytes;
         }
         #region Stone Location Recalculations
         public void recalculatePPM()
