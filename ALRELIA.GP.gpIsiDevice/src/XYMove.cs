@@ -42,10 +42,7 @@ namespace ALRELIA.GP.gpIsiDevice
 
             Logging.LogMessage("Process XYMove ....X=" + X + " Y=" + Y);
 
-            IntPtr bHandle = IntPtr.Zero;
             Bitmap bmp = m_CameraManager.CaptureBMP();
-
-            IntPtr cbHandle = IntPtr.Zero;
 
             Bitmap currentBmp;
             if (UseRawImage || UseNumberSpots)
@@ -74,7 +71,7 @@ namespace ALRELIA.GP.gpIsiDevice
         
         public void CalculateScores_BLOB(Bitmap currentBmp)
         {
-            byte[] srcarr = new byte[512 * 512];
+            byte[] srcarr = new byte[BitmapManager.CropSize * BitmapManager.CropSize];
             GCHandle handle = GCHandle.Alloc(srcarr, GCHandleType.Pinned);
             Bitmap bm = null;
             try
@@ -87,26 +84,25 @@ namespace ALRELIA.GP.gpIsiDevice
 
                 List<XYBlob> resultBlobs = new List<XYBlob>();
 
-                int xLeft = 256;
-                int yLeft = 256;
+                int xCenter = 256;
+                int yCenter = 256;
                 int leftTotalXSize = 0;
                 int rightTotalXSize = 0;
                 int leftTotalYSize = 0;
                 int rightTotalYSize = 0;
 
-                foreach (var item in xyBlobs)
+                foreach (XYBlob b in xyBlobs)
                 {
-                    XYBlob b = item;
                     if (b.Rect.Width > 1 && b.Rect.Height > 1)
                     {
                         resultBlobs.Add(b);
 
-                        if (b.Rect.X < xLeft)
+                        if (b.Rect.X < xCenter)
                             leftTotalXSize += b.Rect.Width;
                         else
                             rightTotalXSize += b.Rect.Width;
 
-                        if (b.Rect.Y < yLeft)
+                        if (b.Rect.Y < yCenter)
                             leftTotalYSize += b.Rect.Height;
                         else
                             rightTotalYSize += b.Rect.Height;
@@ -214,7 +210,6 @@ namespace ALRELIA.GP.gpIsiDevice
         {
             int width = bm.Width;
             int height = bm.Height;
-            int width2 = width;
             var bmData = bm.LockBits(new Rectangle(0, 0, bm.Width, bm.Height),
                     ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
             Logging.LogMessage("Bitmap Stride is:" + bmData.Stride);
@@ -241,7 +236,7 @@ namespace ALRELIA.GP.gpIsiDevice
             bm.UnlockBits(bmData);
 
             IntPtr scan0 = handle.AddrOfPinnedObject();
-            Bitmap bmpOut = new Bitmap(width, height, width2, PixelFormat.Format8bppIndexed, (System.IntPtr)scan0);
+            Bitmap bmpOut = new Bitmap(width, height, width, PixelFormat.Format8bppIndexed, scan0);
 
             return bmpOut;
         }
