@@ -43,10 +43,10 @@ namespace ALRELIA.GP.gpIsiDevice
             _sp.Write(actualBytes, 0, actualBytes.Length);
         }
 
-        internal byte[] Receive(string cmd, int k)
+        internal byte[] Receive(string cmd, int respLen)
         {
             Thread.Sleep(Settings.SleepTime);
-            int i = 0;
+            int waits = 0;
             // default timeout wait 5 seconds incrementing based on the current sleep time setting
             int timeout = 5000 / Settings.SleepTime - 1;
             // use a little bit more time for these commands because they do some calibration/vibration
@@ -55,11 +55,11 @@ namespace ALRELIA.GP.gpIsiDevice
             {
                 timeout = 10000 / Settings.SleepTime - 1;
             }
-            while (_sp.BytesToRead < k)
+            while (_sp.BytesToRead < respLen)
             {
                 Thread.Sleep(Settings.SleepTime);
-                i++;
-                if (i > timeout)
+                waits++;
+                if (waits > timeout)
                 {
                     break;
                 }
