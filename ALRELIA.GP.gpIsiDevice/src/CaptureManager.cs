@@ -98,8 +98,7 @@ namespace ALRELIA.GP.gpIsiDevice
             {
                 Logging.LogMessage("Capturing images for simulant calculation... time: " + DateTime.Now.ToString());
                 Bitmap bmp = m_cameraManage.CaptureBMP() ;
-                Bitmap white = null ;
-                    white = BitmapManager._ISiGetCropped(bmp, LaserManager.RawPowerLevel(Settings.PowerLevel), 0);
+                Bitmap white = BitmapManager._ISiGetCropped(bmp, LaserManager.RawPowerLevel(Settings.PowerLevel), 0);
                 SimulantScore = SimulantManager.GetScore(white);
                 white.Dispose();
 
