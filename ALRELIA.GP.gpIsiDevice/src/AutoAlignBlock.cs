@@ -314,9 +314,8 @@ namespace ALRELIA.GP.gpIsiDevice
 
             for (int i = 0; i < blockList.Count; i++)
             {
-                int _ID = i;
-                if (_WorkingThreads[_ID].IsAlive)
-                    _WorkingThreads[_ID].Join();
+                if (_WorkingThreads[i].IsAlive)
+                    _WorkingThreads[i].Join();
             }
 
             return true;
