@@ -569,8 +569,8 @@ namespace ALRELIA.GP.gpIsiDevice
         /// </summary>
         private static void mtrPriZoomTo(int x)
         {
-            byte _lx = (byte)(((Int32)(x)) & 0xFF);
-            byte _hx = (byte)((((Int32)(x)) >> 8) & 0xFF);
+            byte _lx = (byte)(x & 0xFF);
+            byte _hx = (byte)((x >> 8) & 0xFF);
 
             PortManager.ExecuteCommand("S" + Convert.ToChar(_lx) + Convert.ToChar(_hx), 7, 5, "80", new System.Action(() =>
             {
@@ -587,8 +587,8 @@ namespace ALRELIA.GP.gpIsiDevice
         private static void mtrSecondaryZoomTo(int x)
         {
 
-            byte _lx = (byte)(((Int32)(x)) & 0xFF);
-            byte _hx = (byte)((((Int32)(x)) >> 8) & 0xFF);
+            byte _lx = (byte)(x & 0xFF);
+            byte _hx = (byte)((x >> 8) & 0xFF);
 
             PortManager.ExecuteCommand("\\" + Convert.ToChar(_lx) + Convert.ToChar(_hx), 7, 5, "80", new System.Action(() =>
             {
@@ -603,8 +603,8 @@ namespace ALRELIA.GP.gpIsiDevice
         /// </summary>
         private static void mtrPrifocusTo(int x)
         {
-            byte _lx = (byte)(((Int32)(x)) & 0xFF);
-            byte _hx = (byte)((((Int32)(x)) >> 8) & 0xFF);
+            byte _lx = (byte)(x & 0xFF);
+            byte _hx = (byte)((x >> 8) & 0xFF);
 
             PortManager.ExecuteCommand("T" + Convert.ToChar(_lx) + Convert.ToChar(_hx), 7, 5, "80", new System.Action(() =>
             {
@@ -619,8 +619,8 @@ namespace ALRELIA.GP.gpIsiDevice
         /// </summary>
         private static void mtrSecondaryfocusTo(int x)
         {
-            byte _lx = (byte)(((Int32)(x)) & 0xFF);
-            byte _hx = (byte)((((Int32)(x)) >> 8) & 0xFF);
+            byte _lx = (byte)(x & 0xFF);
+            byte _hx = (byte)((x >> 8) & 0xFF);
 
             PortManager.ExecuteCommand("]" + Convert.ToChar(_lx) + Convert.ToChar(_hx), 7, 5, "80", new System.Action(() =>
             {
@@ -637,8 +637,8 @@ namespace ALRELIA.GP.gpIsiDevice
         /// </summary>
         private static void mtrPriIRISTo(int x)
         {
-            byte _lx = (byte)(((Int32)(x)) & 0xFF);
-            byte _hx = (byte)((((Int32)(x)) >> 8) & 0xFF);
+            byte _lx = (byte)(x & 0xFF);
+            byte _hx = (byte)((x >> 8) & 0xFF);
 
             PortManager.ExecuteCommand("U" + Convert.ToChar(_lx) + Convert.ToChar(_hx), 7, 5, "80", new System.Action(() =>
             {
@@ -653,8 +653,8 @@ namespace ALRELIA.GP.gpIsiDevice
         /// </summary>
         private static void mtrSecondaryIRISTo(int x)
         {
-            byte _lx = (byte)(((Int32)(x)) & 0xFF);
-            byte _hx = (byte)((((Int32)(x)) >> 8) & 0xFF);
+            byte _lx = (byte)(x & 0xFF);
+            byte _hx = (byte)((x >> 8) & 0xFF);
 
             PortManager.ExecuteCommand("^" + Convert.ToChar(_lx) + Convert.ToChar(_hx), 7, 5, "80", new System.Action(() =>
             {
@@ -849,8 +849,8 @@ namespace ALRELIA.GP.gpIsiDevice
         /// </summary>
         internal static void mtrDLATo(int x)
         {
-            byte _lx = (byte)(((Int32)(x)) & 0xFF);
-            byte _hx = (byte)((((Int32)(x)) >> 8) & 0xFF);
+            byte _lx = (byte)(x & 0xFF);
+            byte _hx = (byte)((x >> 8) & 0xFF);
 
             PortManager.ExecuteCommand("I" + Convert.ToChar(_lx) + Convert.ToChar(_hx), 7, 5, "80", new System.Action(() =>
             {
