@@ -112,9 +112,9 @@ namespace ALRELIA.GP.Logic.Managers
             }
 
             SortableBindingList<InventoryDisplayItem> items = new SortableBindingList<InventoryDisplayItem>();
-            IDbConnection c_ = MyDB.GetSqlConnection();
+            IDbConnection conn = MyDB.GetSqlConnection();
             IDbCommand cmd = MyDB.GetSqlCommand();
-            cmd.Connection = c_;
+            cmd.Connection = conn;
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = @"SELECT 
 	               g.[StoneNumber]	
@@ -187,7 +187,7 @@ namespace ALRELIA.GP.Logic.Managers
 
 
 
-            c_.Open();
+            conn.Open();
             IDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
             int counter = 1;
 
@@ -201,10 +201,10 @@ namespace ALRELIA.GP.Logic.Managers
                     string lastname_ = "";
 
 
-                    string d_code = reader["DiamondCode"].ToString();
-                    if (dupKonrol.ContainsKey(d_code)) 
+                    string diamondCode = reader["DiamondCode"].ToString();
+                    if (dupKonrol.ContainsKey(diamondCode)) 
                         continue;
-                    dupKonrol.Add(d_code, 1);
+                    dupKonrol.Add(diamondCode, 1);
 
                     if (!VerifyDateFilter)
                     {
@@ -212,20 +212,20 @@ namespace ALRELIA.GP.Logic.Managers
                         lastname_ = reader["LastName"].Equals(System.DBNull.Value) ? "" : (string)reader["LastName"];
                     }
 
-                    string b_ = "NO";
+                    string verified = "NO";
                     if (VerifyManager.RecordExists((string)reader["StoneNumber"], (string)reader["LocationCode"]))
                     {
-                        b_ = "YES";
+                        verified = "YES";
                     }
-                    string b__ = "NO";
+                    string secPhoto = "NO";
                     if (DataManager.GetSecPhoto(reader["DiamondCode"].ToString()) != null)
                     {
-                        b__ = "YES";
+                        secPhoto = "YES";
                     }
                     string repOnline = "NO";
                     GPRegisterInfo regInfo = null;
                     if (Common.Config.LocationCode != "FBI1")
-                        regInfo = ALRELIA.GP.Logic.Managers.WS.WSManager.GetRegInfo((string)reader["DiamondCode"].ToString());
+                        regInfo = ALRELIA.GP.Logic.Managers.WS.WSManager.GetRegInfo(reader["DiamondCode"].ToString());
                     if (regInfo != null)
                     {
                         repOnline = "YES";
@@ -233,19 +233,19 @@ namespace ALRELIA.GP.Logic.Managers
 
                     InventoryDisplayItem item = new InventoryDisplayItem(counter, (string)reader["StoneNumber"],
                         (string)reader["DiamondCode"], (DateTime)reader["DateCreated"], (string)reader["ShapeName"], (string)reader["ShapeCategoryName"], (string)reader["LocationCode"],
-                        (decimal)reader["Weight"], (decimal)reader["Dimension1"], (decimal)reader["Dimension2"], (decimal)reader["Depth"], b_, (bool)reader["LostOrStolen"], repOnline, firstname_, lastname_, b__);
+                        (decimal)reader["Weight"], (decimal)reader["Dimension1"], (decimal)reader["Dimension2"], (decimal)reader["Depth"], verified, (bool)reader["LostOrStolen"], repOnline, firstname_, lastname_, secPhoto);
 
-                    string c = DataManager.get_LP_dataForReport(reader["DiamondCode"].ToString());
-                    string[] tabDataLP = c.Split(',');
+                    string lpData = DataManager.get_LP_dataForReport(reader["DiamondCode"].ToString());
+                    string[] tabDataLP = lpData.Split(',');
                     item.SetLightreturn(tabDataLP[1]);
                     item.SetOpticalSymmetry(tabDataLP[2]);
                     item.SetScintillation(tabDataLP[3]);
 
 
-                    string data1 = DataManager.get_Color_Clarity(reader["DiamondCode"].ToString());
-                    string[] tabData1 = data1.Split(';');
-                    item.SetColor(tabData1[0]);
-                        item.SetClarity(tabData1[1]);
+                    string colorClarity = DataManager.get_Color_Clarity(reader["DiamondCode"].ToString());
+                    string[] colorClarityParts = colorClarity.Split(';');
+                    item.SetColor(colorClarityParts[0]);
+                        item.SetClarity(colorClarityParts[1]);
 
                     counter++;
 
@@ -264,9 +264,9 @@ namespace ALRELIA.GP.Logic.Managers
         public static SortableBindingList<InventoryDisplayItem> GetInventoryByCmd(string filter)
         {
             SortableBindingList<InventoryDisplayItem> items = new SortableBindingList<InventoryDisplayItem>();
-            IDbConnection c_ = MyDB.GetSqlConnection();
+            IDbConnection conn = MyDB.GetSqlConnection();
             IDbCommand cmd = MyDB.GetSqlCommand();
-            cmd.Connection = c_;
+            cmd.Connection = conn;
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = @"SELECT 
 	               g.[StoneNumber]	
@@ -288,7 +288,7 @@ namespace ALRELIA.GP.Logic.Managers
             left join [registrations] r on g.[DiamondCode] = r.[DiamondCode]         
                 where " + filter;
            
-            c_.Open();
+            conn.Open();
             IDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
             int counter = 1;
 
@@ -303,24 +303,24 @@ namespace ALRELIA.GP.Logic.Managers
                     lastname_ = reader["LastName"].Equals(System.DBNull.Value) ? "" : (string)reader["LastName"];
 
 
-                    string b_ = "NO";
+                    string verified = "NO";
                     if (VerifyManager.RecordExists((string)reader["StoneNumber"], (string)reader["LocationCode"]))
                     {
-                        b_ = "YES";
+                        verified = "YES";
                     }
-                    string b__ = "NO";
+                    string secPhoto = "NO";
                     if (DataManager.GetSecPhoto(reader["DiamondCode"].ToString()) != null)
                     {
-                        b__ = "YES";
+                        secPhoto = "YES";
                     }
 
 
                     InventoryDisplayItem item = new InventoryDisplayItem(counter, (string)reader["StoneNumber"],
                         (string)reader["DiamondCode"], (DateTime)reader["DateCreated"], (string)reader["ShapeName"], (string)reader["ShapeCategoryName"], (string)reader["LocationCode"],
-                        (decimal)reader["Weight"], (decimal)reader["Dimension1"], (decimal)reader["Dimension2"], (decimal)reader["Depth"], b_, (bool)reader["LostOrStolen"], (string)reader["Registered"], firstname_, lastname_, b__);
+                        (decimal)reader["Weight"], (decimal)reader["Dimension1"], (decimal)reader["Dimension2"], (decimal)reader["Depth"], verified, (bool)reader["LostOrStolen"], (string)reader["Registered"], firstname_, lastname_, secPhoto);
 
-                    string c = DataManager.get_LP_dataForReport(reader["DiamondCode"].ToString());
-                    string[] tabDataLP = c.Split(',');
+                    string lpData = DataManager.get_LP_dataForReport(reader["DiamondCode"].ToString());
+                    string[] tabDataLP = lpData.Split(',');
                     item.SetLightreturn(tabDataLP[1]);
                     item.SetOpticalSymmetry(tabDataLP[2]);
                     item.SetScintillation(tabDataLP[3]);
@@ -450,19 +450,19 @@ namespace ALRELIA.GP.Logic.Managers
                 where " + sqlDate + "g.[Weight] >= " + weight_from.ToString(CultureInfo.InvariantCulture) + " and g.[Weight] <= " + weight_to.ToString(CultureInfo.InvariantCulture) + " " + locationCodesPart + shapeCodesPart + shapeCatergoriesPart + id_filterization + showFilterdRegName + showRegistered + " \r\n            order by IsLostOrStolen desc, g.[DateCreated] desc\r\n            ";
 
             gpConfig.Logging.LogMessage(cmd);
-            List<GPGlobalInventorySearchResult> reader = ALRELIA.GP.Logic.Managers.WS.WSManager.GetGobalInventory(cmd);
-            if (reader == null) return items;
+            List<GPGlobalInventorySearchResult> results = ALRELIA.GP.Logic.Managers.WS.WSManager.GetGobalInventory(cmd);
+            if (results == null) return items;
 
             int counter = 1;
-            foreach (var i in reader)
+            foreach (var row in results)
             {
-                   string b = "NO";
+                   string secPhoto = "NO";
                 
                 
-                InventoryDisplayItem item = new InventoryDisplayItem(counter, i.StockNumber,
-                    i.DiamondCode, i.DateCreated, i.Shape, i.ShapeCat, i.LocationCode,
-                    i.Weight, i.Dim1, i.Dim2, i.Depth, i.Verified, i.LostOrStolen,
-                    i.Registered, i.FirstName, i.LastName, b);
+                InventoryDisplayItem item = new InventoryDisplayItem(counter, row.StockNumber,
+                    row.DiamondCode, row.DateCreated, row.Shape, row.ShapeCat, row.LocationCode,
+                    row.Weight, row.Dim1, row.Dim2, row.Depth, row.Verified, row.LostOrStolen,
+                    row.Registered, row.FirstName, row.LastName, secPhoto);
 
                 counter++;
 
@@ -500,19 +500,19 @@ namespace ALRELIA.GP.Logic.Managers
                          "order by IsLostOrStolen desc, g.[DateCreated] desc ";
 
             gpConfig.Logging.LogMessage(cmd);
-            List<GPGlobalInventorySearchResult> reader = ALRELIA.GP.Logic.Managers.WS.WSManager.GetGobalInventory(cmd);
-            if (reader == null) return items;
+            List<GPGlobalInventorySearchResult> results = ALRELIA.GP.Logic.Managers.WS.WSManager.GetGobalInventory(cmd);
+            if (results == null) return items;
 
             int counter = 1;
-            foreach (var i in reader)
+            foreach (var row in results)
             {
-                string b = "NO";
+                string secPhoto = "NO";
 
 
-                InventoryDisplayItem item = new InventoryDisplayItem(counter, i.StockNumber,
-                    i.DiamondCode, i.DateCreated, i.Shape, i.ShapeCat, i.LocationCode,
-                    i.Weight, i.Dim1, i.Dim2, i.Depth, i.Verified, i.LostOrStolen,
-                    i.Registered, i.FirstName, i.LastName, b);
+                InventoryDisplayItem item = new InventoryDisplayItem(counter, row.StockNumber,
+                    row.DiamondCode, row.DateCreated, row.Shape, row.ShapeCat, row.LocationCode,
+                    row.Weight, row.Dim1, row.Dim2, row.Depth, row.Verified, row.LostOrStolen,
+                    row.Registered, row.FirstName, row.LastName, secPhoto);
 
                 counter++;
 
