@@ -29,13 +29,13 @@ namespace ALRELIA.GP.Logic.Helpers
                 {
                     try
                     {
-                        string A = reciverCode.Substring(2, 3);
-                        string B = Managers.DataManager.get_BarcodeGroupCode(A);
-                        if (string.IsNullOrEmpty(B))
+                        string barcodeNum = reciverCode.Substring(2, 3);
+                        string groupCode = Managers.DataManager.get_BarcodeGroupCode(barcodeNum);
+                        if (string.IsNullOrEmpty(groupCode))
                         {
                             return reciverCode;
                         }
-                        return B + reciverCode.Substring(5, reciverCode.Length - 5);
+                        return groupCode + reciverCode.Substring(5, reciverCode.Length - 5);
                     }
                     catch
                     {
