@@ -51,7 +51,7 @@ namespace ALRELIA.GP.Logic.Managers
         public static List<Result>[] Search(Bitmap gpImage, string shapeCat, decimal weight
             ,decimal dim1, decimal dim2, decimal depth, List<string> locationCodes, SearchCallbackType callback)
         {
-            SourceItem gpItem = new SourceItem((Bitmap)gpImage);
+            SourceItem gpItem = new SourceItem(gpImage);
             gpItem.CalculateRects();
             gpItem.CreateAllShadows(Config.getTolerance(shapeCat));
 
@@ -65,7 +65,7 @@ namespace ALRELIA.GP.Logic.Managers
             byte[] DistinctShadows_Src
                 = Helper.GetBytes(gpItem.shadowsList.ToArray());
 
-            DateTime startTime = DateTime.Now;
+            DateTime startTime;
 
             List<Result>[] _resultsList = new List<Result>[101];
 
@@ -123,8 +123,8 @@ namespace ALRELIA.GP.Logic.Managers
 
                 cmd.CommandText = @"SELECT count(*) FROM FendevosView " + selectString;
 
-                int cnt = (int)cmd.ExecuteScalar();
-                if (callback != null) callback(-cnt);
+                int total = (int)cmd.ExecuteScalar();
+                if (callback != null) callback(-total);
 
                 cmd.CommandText = @"
                 SELECT [StoneNumber]
@@ -148,11 +148,11 @@ namespace ALRELIA.GP.Logic.Managers
                 ThreadPoolWait tpw = new ThreadPoolWait();
             
                 SearchCancelled = false;
-                int cnt1 = 1;
+                int rowNumber = 1;
                 while (reader.Read())
                 {
 
-                    if (callback !=null && !callback(cnt1++))
+                    if (callback !=null && !callback(rowNumber++))
                     {
                         SearchCancelled = true;
                         break;
