@@ -300,7 +300,7 @@ namespace ALRELIA.GP.Logic.Managers
                 try
                 {
                     Bitmap bm = BitmapHelper.convertToBitmap(imageDate);
-                    sitem = new ALRELIA.GP.GPMATCH.GPMATCH.SourceItem((Bitmap)bm); // the input image
+                    sitem = new ALRELIA.GP.GPMATCH.GPMATCH.SourceItem(bm); // the input image
                     sitem.CalculateRects();
                     sitem.CreateAllShadows(0);
                 }
@@ -519,7 +519,7 @@ namespace ALRELIA.GP.Logic.Managers
                 ALRELIA.GP.GPMATCH.GPMATCH.SourceItem sitem = null;
 
                 Bitmap bm = BitmapHelper.convertToBitmap(imageDate);
-                sitem = new ALRELIA.GP.GPMATCH.GPMATCH.SourceItem((Bitmap)bm); // the input image
+                sitem = new ALRELIA.GP.GPMATCH.GPMATCH.SourceItem(bm); // the input image
                 sitem.CalculateRects();
                 sitem.CreateAllShadows(0);
 
@@ -674,35 +674,35 @@ namespace ALRELIA.GP.Logic.Managers
                 try
                 {
 
-                    ALRELIA.GP.Logic.Entities.GPRecord r = DataManager.GetGPRecord_by_diamondID(custom.DiamondCode);
-                    Bitmap tmp_img = (Bitmap)r.GpImage.Clone();
+                    ALRELIA.GP.Logic.Entities.GPRecord record = DataManager.GetGPRecord_by_diamondID(custom.DiamondCode);
+                    Bitmap tmp_img = (Bitmap)record.GpImage.Clone();
                     MemoryStream ms = new MemoryStream();
-                    r.GpImage.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
-                    var B = new byte[ConfigManager.BitmapExtraBytes.Length + (int)ms.Length];
-                    ConfigManager.BitmapExtraBytes.CopyTo(B, 0);
-                    ms.ToArray().CopyTo(B, ConfigManager.BitmapExtraBytes.Length);
+                    record.GpImage.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
+                    var imageBytes = new byte[ConfigManager.BitmapExtraBytes.Length + (int)ms.Length];
+                    ConfigManager.BitmapExtraBytes.CopyTo(imageBytes, 0);
+                    ms.ToArray().CopyTo(imageBytes, ConfigManager.BitmapExtraBytes.Length);
 
                     var gp = new ALRELIA.GP.Web.FendevoServer.FendevoInfo();
 
-                    gp.DiamondCode = r.DiamondCode;
-                    gp.StoneNumber = r.StoneNumber;
-                    gp.ShapeName = r.ShapeName;
-                    gp.ShapeCategoryName = r.ShapeCatName;
-                    gp.Weight = r.Weight;
-                    gp.ReportNumber = r.CertNo;
-                    gp.ReportLab = r.ReportLab;
-                    gp.Dimension1 = r.Dimension1;
-                    gp.Dimension2 = r.Dimension2;
-                    gp.Depth = r.Depth;
-                    gp.DateModified = r.DateModified;
+                    gp.DiamondCode = record.DiamondCode;
+                    gp.StoneNumber = record.StoneNumber;
+                    gp.ShapeName = record.ShapeName;
+                    gp.ShapeCategoryName = record.ShapeCatName;
+                    gp.Weight = record.Weight;
+                    gp.ReportNumber = record.CertNo;
+                    gp.ReportLab = record.ReportLab;
+                    gp.Dimension1 = record.Dimension1;
+                    gp.Dimension2 = record.Dimension2;
+                    gp.Depth = record.Depth;
+                    gp.DateModified = record.DateModified;
                     gp.ModifiedBy = "";
-                    gp.Comments = r.Comments + "[PowerLevel]-5";
+                    gp.Comments = record.Comments + "[PowerLevel]-5";
 
-                    gp.GpImage = B;
+                    gp.GpImage = imageBytes;
 
-                    gp.LotNumber = r.LotNumber;
-                    gp.RoughId = r.RoughID;
-                    gp.RoughWeight = r.RoughWeight;
+                    gp.LotNumber = record.LotNumber;
+                    gp.RoughId = record.RoughID;
+                    gp.RoughWeight = record.RoughWeight;
                     gp.TotalPix = (int)totpixels;
                     gp.NbNeurons = (int)nN;
                     gp.NbDistinct = (int)nD;
