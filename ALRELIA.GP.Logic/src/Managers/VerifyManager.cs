@@ -22,7 +22,7 @@ namespace ALRELIA.GP.Logic.Managers
         {
             bool ret = false;
             IDbConnection conn = MyDB.GetSqlConnection();
-            IDbCommand command = MyDB.GetSqlCommand(); ;
+            IDbCommand command = MyDB.GetSqlCommand();
             command.Connection = conn;
             command.CommandType = CommandType.Text;
             command.CommandText = @"select [StoneNumber] from [Verifications] where [LocationCode] = @locationCode and 
@@ -45,7 +45,6 @@ namespace ALRELIA.GP.Logic.Managers
                 DataManager.UpdateEXDInventryDB(stoneNumber, true, DateTime.Now.ToString());
             }
 
-            bool ret = false;
             IDbConnection conn = MyDB.GetSqlConnection();
             conn.Open();
 
@@ -190,7 +189,7 @@ namespace ALRELIA.GP.Logic.Managers
         {
             List<RecentRecord> records = new List<RecentRecord>();
             IDbConnection conn = MyDB.GetSqlConnection();
-            IDbCommand command = MyDB.GetSqlCommand(); ;
+            IDbCommand command = MyDB.GetSqlCommand();
             command.Connection = conn;
             command.CommandType = CommandType.Text;
             command.CommandText =
@@ -224,7 +223,7 @@ namespace ALRELIA.GP.Logic.Managers
         {
             List<RecentRecord> records = new List<RecentRecord>();
             IDbConnection conn = MyDB.GetSqlConnection();
-            IDbCommand command = MyDB.GetSqlCommand(); ;
+            IDbCommand command = MyDB.GetSqlCommand();
             command.Connection = conn;
             command.CommandType = CommandType.Text;
             command.CommandText =
@@ -283,7 +282,7 @@ namespace ALRELIA.GP.Logic.Managers
             VerifyRecord record=null;
 
             IDbConnection conn = MyDB.GetSqlConnection();
-            IDbCommand command = MyDB.GetSqlCommand(); ;
+            IDbCommand command = MyDB.GetSqlCommand();
             command.Connection = conn;
             command.CommandType = CommandType.Text;
             command.CommandText = @"select top 1 [StoneNumber] 
@@ -331,7 +330,7 @@ namespace ALRELIA.GP.Logic.Managers
             VerifyRecord record = null;
 
             IDbConnection conn = MyDB.GetSqlConnection();
-            IDbCommand command = MyDB.GetSqlCommand(); ;
+            IDbCommand command = MyDB.GetSqlCommand();
             command.Connection = conn;
             command.CommandType = CommandType.Text;
             command.CommandText = @"select top 1 [StoneNumber] 
@@ -369,10 +368,10 @@ namespace ALRELIA.GP.Logic.Managers
 
         public static DateTime GetLastVerifyRecordDate(string stoneNumber, string locationCode)
         {
-            DateTime record;
-            record = new DateTime();
+            DateTime lastVerifiedOn;
+            lastVerifiedOn = new DateTime();
             IDbConnection conn = MyDB.GetSqlConnection();
-            IDbCommand command = MyDB.GetSqlCommand(); ;
+            IDbCommand command = MyDB.GetSqlCommand();
             command.Connection = conn;
             command.CommandType = CommandType.Text;
             command.CommandText = @"select top 1 
@@ -386,11 +385,11 @@ namespace ALRELIA.GP.Logic.Managers
 
             if (reader.Read())
             {
-                record = reader["VerifiedOn"].Equals(DBNull.Value) ? DateTime.MinValue : (DateTime)reader["VerifiedOn"];
+                lastVerifiedOn = reader["VerifiedOn"].Equals(DBNull.Value) ? DateTime.MinValue : (DateTime)reader["VerifiedOn"];
             }
             reader.Close();
 
-            return record;
+            return lastVerifiedOn;
         }
 
         #endregion 
