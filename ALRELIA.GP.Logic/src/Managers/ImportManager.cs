@@ -363,14 +363,14 @@ namespace ALRELIA.GP.Logic.Managers
                     _auditcmd.Parameters.AddWithValue("@barcode",stoneNumber);
 
                     _auditdb.Open();
-                    SqlDataReader _advr = _auditcmd.ExecuteReader(CommandBehavior.CloseConnection);
+                    SqlDataReader auditReader = _auditcmd.ExecuteReader(CommandBehavior.CloseConnection);
 
-                    if(_advr.Read())
+                    if(auditReader.Read())
                     {
-                        _service = (_advr["service"] == System.DBNull.Value) ? "" : _advr["service"].ToString();
-                        _certno = (_advr["certnumber"] == System.DBNull.Value) ? "" : _advr["certnumber"].ToString();
+                        _service = (auditReader["service"] == System.DBNull.Value) ? "" : auditReader["service"].ToString();
+                        _certno = (auditReader["certnumber"] == System.DBNull.Value) ? "" : auditReader["certnumber"].ToString();
                     }
-                    _advr.Close();
+                    auditReader.Close();
 
                     _Historyreport = GetHistoryReportNumber(_certno);
 
@@ -394,21 +394,21 @@ namespace ALRELIA.GP.Logic.Managers
                         _auditcmd.Parameters.AddWithValue("@ReportNumber", _Historyreport);
 
                         _auditdb.Open();
-                        SqlDataReader _abrv = _auditcmd.ExecuteReader(CommandBehavior.CloseConnection);
+                        SqlDataReader gradingReader = _auditcmd.ExecuteReader(CommandBehavior.CloseConnection);
 
-                        if (_abrv.Read())
+                        if (gradingReader.Read())
                         {
                             _data = new ImportData();
-                            _data.shapeObject = DataManager.GetShapeObject(_abrv["Shape"].ToString());
-                            _data.weight = decimal.Parse(_abrv["Weight"].ToString());
-                            _data.CertNo = _abrv["ReportNumber"].ToString();
+                            _data.shapeObject = DataManager.GetShapeObject(gradingReader["Shape"].ToString());
+                            _data.weight = decimal.Parse(gradingReader["Weight"].ToString());
+                            _data.CertNo = gradingReader["ReportNumber"].ToString();
                             _data.RoughWeight = 0;
-                            _data.dim1 = decimal.Parse(_abrv["Length_Max"].ToString());
-                            _data.dim2 = decimal.Parse(_abrv["Width_Min"].ToString());
-                            _data.depth = decimal.Parse(_abrv["Depth"].ToString());
-                            _data.ReportLab = _abrv["ReportLab"].ToString();
+                            _data.dim1 = decimal.Parse(gradingReader["Length_Max"].ToString());
+                            _data.dim2 = decimal.Parse(gradingReader["Width_Min"].ToString());
+                            _data.depth = decimal.Parse(gradingReader["Depth"].ToString());
+                            _data.ReportLab = gradingReader["ReportLab"].ToString();
                         }
-                        _abrv.Close();
+                        gradingReader.Close();
                        
                         return _data;
                     }
@@ -1565,7 +1565,7 @@ namespace ALRELIA.GP.Logic.Managers
 
                 p2 = "0" + p2;
             }
-            stoneNumber = stoneNumber = "001-" + p1 + "-" + p2;
+            stoneNumber = "001-" + p1 + "-" + p2;
             }
 
 
@@ -2589,16 +2589,16 @@ namespace ALRELIA.GP.Logic.Managers
         //-----------------WCA1---------------------------------------------------------------------
         public static ImportClientInfo GetClientDataforWCA1(string ClientID) 
         {
-            ImportClientInfo _c = new ImportClientInfo();
+            ImportClientInfo _data = new ImportClientInfo();
 
             //clientinfo = FirstName + " " + LastName in WCA Source View
-            string[] samples = ClientID.Split(' ');
+            string[] nameParts = ClientID.Split(' ');
             
-            if (samples.Length != 2)
-                return _c;
+            if (nameParts.Length != 2)
+                return _data;
 
-            string _firstName = samples[0];
-            string _lastName = samples[1];
+            string _firstName = nameParts[0];
+            string _lastName = nameParts[1];
 
             SqlConnection db = new SqlConnection(Common.Config.ImportConnectionString);
             SqlCommand cmd = new SqlCommand();
@@ -2619,14 +2619,14 @@ namespace ALRELIA.GP.Logic.Managers
             {
                 try
                 {
-                    _c.ClientID = dr["UUID"].ToString();
+                    _data.ClientID = dr["UUID"].ToString();
                 }
                 catch
                 {
-                    _c.ClientID = "";
+                    _data.ClientID = "";
                 }
-                _c.FirstName = _firstName;
-                _c.LastName = _lastName;
+                _data.FirstName = _firstName;
+                _data.LastName = _lastName;
             }
             dr.Close();
 
@@ -2640,7 +2640,7 @@ namespace ALRELIA.GP.Logic.Managers
                             from ADDRESSES
                             WHERE UUID = @customerID";
 
-            cmd.Parameters.AddWithValue("@customerID", _c.ClientID);
+            cmd.Parameters.AddWithValue("@customerID", _data.ClientID);
 
             db.Open();
             dr = cmd.ExecuteReader(CommandBehavior.CloseConnection);
@@ -2649,44 +2649,44 @@ namespace ALRELIA.GP.Logic.Managers
             {
                 try
                 {
-                    _c.Address = dr["STREET"].ToString();
+                    _data.Address = dr["STREET"].ToString();
                 }
                 catch
                 {
-                    _c.Address = "";
+                    _data.Address = "";
                 }
-                _c.Address2 = "";
+                _data.Address2 = "";
                 try
                 {
-                    _c.City = dr["CITY"].ToString();
+                    _data.City = dr["CITY"].ToString();
                 }
                 catch
                 {
-                    _c.City = "";
-                }
-                try
-                {
-                    _c.Country = (dr["COUNTRY"].Equals(System.DBNull.Value)) ? "USA" : (string)dr["COUNTRY"];
-                }
-                catch
-                {
-                    _c.Country = "";
+                    _data.City = "";
                 }
                 try
                 {
-                    _c.State = dr["STATE_PROV"].ToString().Trim();
+                    _data.Country = (dr["COUNTRY"].Equals(System.DBNull.Value)) ? "USA" : (string)dr["COUNTRY"];
                 }
                 catch
                 {
-                    _c.State = "";
+                    _data.Country = "";
                 }
                 try
                 {
-                    _c.Zip = dr["POSTAL_CODE"].ToString();
+                    _data.State = dr["STATE_PROV"].ToString().Trim();
                 }
                 catch
                 {
-                    _c.Zip = "";
+                    _data.State = "";
+                }
+                try
+                {
+                    _data.Zip = dr["POSTAL_CODE"].ToString();
+                }
+                catch
+                {
+                    _data.Zip = "";
                 }
             }
             dr.Close();
@@ -2743,11 +2743,11 @@ namespace ALRELIA.GP.Logic.Managers
 
             if (mobile != "")
             {
-                _c.Phone = mobile;
+                _data.Phone = mobile;
             }
             else
             {
-                _c.Phone = work;
+                _data.Phone = work;
             }
             //----------
             //-----Query table for email
@@ -2762,16 +2762,16 @@ namespace ALRELIA.GP.Logic.Managers
             {
                 try
                 {
-                    _c.emailAddress = dr["EMAIL1"].ToString();
+                    _data.emailAddress = dr["EMAIL1"].ToString();
                 }
                 catch
                 {
-                    _c.emailAddress = "";
+                    _data.emailAddress = "";
                 }
             }
             dr.Close();
             //----------
-            return _c;
+            return _data;
         }
         //-----------------AGA3---------------------------------------------------------------------
         public static ImportClientInfo GetClientDataforAGA3(string ClientID)
@@ -3075,7 +3075,6 @@ namespace ALRELIA.GP.Logic.Managers
         //read from csv file in GN01-
         public static void LoadImportDataforGN01()
         {
-            ImportData _data = new ImportData();
             gpConfig.Logging.LogMessage("try to import data for GN");
 
             string path = "C:\\Fendevo\\Import\\";
@@ -3106,26 +3105,26 @@ namespace ALRELIA.GP.Logic.Managers
                             int Dimension1Index = -1;
                             int Dimension2Index = -1;
                             int DepthIndex = -1;
-                            int ReportLab = -1;
-                            int ReportNumber = -1;
-                            int ExtraLink = -1;
-                            int Color = -1;
-                            int Clarity = -1;
-                            int Polish = -1;
-                            int Symmetry = -1;
+                            int ReportLabIndex = -1;
+                            int ReportNumberIndex = -1;
+                            int ExtraLinkIndex = -1;
+                            int ColorIndex = -1;
+                            int ClarityIndex = -1;
+                            int PolishIndex = -1;
+                            int SymmetryIndex = -1;
 
                             string header = lines[0];
                             string errormsg = "";
                             if (getIndexesGN01(header, ref StoneNumberIndex, ref WeightIndex, ref ShapeIndex
-                                , ref Dimension1Index, ref Dimension2Index, ref DepthIndex, ref ReportLab, ref ReportNumber
-                                , ref ExtraLink, ref Color, ref Clarity, ref Polish, ref Symmetry, ref errormsg) == false)
+                                , ref Dimension1Index, ref Dimension2Index, ref DepthIndex, ref ReportLabIndex, ref ReportNumberIndex
+                                , ref ExtraLinkIndex, ref ColorIndex, ref ClarityIndex, ref PolishIndex, ref SymmetryIndex, ref errormsg) == false)
                             {
                                 gpConfig.Logging.LogMessage(file + " has error header: " + errormsg);
                             }
                             else
                             {
-                                getItemsValuesGN01(lines, StoneNumberIndex, WeightIndex, ShapeIndex, Dimension1Index, Dimension2Index, DepthIndex, ReportLab, ReportNumber
-                                ,Color, Clarity, Polish, Symmetry,ExtraLink);
+                                getItemsValuesGN01(lines, StoneNumberIndex, WeightIndex, ShapeIndex, Dimension1Index, Dimension2Index, DepthIndex, ReportLabIndex, ReportNumberIndex
+                                ,ColorIndex, ClarityIndex, PolishIndex, SymmetryIndex,ExtraLinkIndex);
                                 //Finished Import, Move to Processed Folder
                                 newPath = file.Replace(path, pathDes);
                                 System.IO.File.Move(file, newPath);
@@ -3161,24 +3160,24 @@ namespace ALRELIA.GP.Logic.Managers
                             int Dimension1Index = -1;
                             int Dimension2Index = -1;
                             int DepthIndex = -1;
-                            int ReportLab = -1;
-                            int ReportNumber = -1;
-                            int Clarity = -1;
-                            int Color = -1;
-                            int ExtraLink = -1;
-                            int Symmetry = -1;
-                            int Polish = -1;
+                            int ReportLabIndex = -1;
+                            int ReportNumberIndex = -1;
+                            int ClarityIndex = -1;
+                            int ColorIndex = -1;
+                            int ExtraLinkIndex = -1;
+                            int SymmetryIndex = -1;
+                            int PolishIndex = -1;
                             string header = lines[0];
                             string errormsg = "";
                             if (getIndexesGN01(header, ref StoneNumberIndex, ref WeightIndex, ref ShapeIndex
-                                , ref Dimension1Index, ref Dimension2Index, ref DepthIndex, ref ReportLab, ref ReportNumber
-                                , ref ExtraLink, ref Color, ref Clarity, ref Polish, ref Symmetry ,  ref errormsg) == false)
+                                , ref Dimension1Index, ref Dimension2Index, ref DepthIndex, ref ReportLabIndex, ref ReportNumberIndex
+                                , ref ExtraLinkIndex, ref ColorIndex, ref ClarityIndex, ref PolishIndex, ref SymmetryIndex ,  ref errormsg) == false)
                             {
                                 gpConfig.Logging.LogMessage(file + " has error header: " + errormsg);
                             }
                             else
                             {
-                                getItemsValuesGN01EarStuds(lines, StoneNumberIndex, WeightIndex, ShapeIndex, Dimension1Index, Dimension2Index, DepthIndex, ReportLab, ReportNumber,ExtraLink);
+                                getItemsValuesGN01EarStuds(lines, StoneNumberIndex, WeightIndex, ShapeIndex, Dimension1Index, Dimension2Index, DepthIndex, ReportLabIndex, ReportNumberIndex,ExtraLinkIndex);
                                 //Finished Import, Move to Processed Folder
                                 newPath = file.Replace(path, pathDes);
                                 System.IO.File.Move(file, newPath);
@@ -3191,7 +3190,6 @@ namespace ALRELIA.GP.Logic.Managers
         //------------------------------------------------------
          public static void LoadImportDataforDDT1()
         {
-            ImportData _data = new ImportData();
             string path = "C:\\Fendevo\\Import\\";
             string pathDes = "C:\\Fendevo\\Import\\Processed\\";
             string newPath = "";
@@ -3217,8 +3215,8 @@ namespace ALRELIA.GP.Logic.Managers
                         int Dimension1Index = -1;
                         int Dimension2Index = -1;
                         int DepthIndex = -1;
-                        int ReportLab = -1;
-                        int ReportNumber = -1;
+                        int ReportLabIndex = -1;
+                        int ReportNumberIndex = -1;
 
                         string header = lines[0];
 
@@ -3228,7 +3226,7 @@ namespace ALRELIA.GP.Logic.Managers
                         //Make sure theres enough stuff to continue
 
                         if (getIndexes(header, ref StoneNumberIndex, ref WeightIndex, ref ShapeIndex
-                                , ref Dimension1Index, ref Dimension2Index, ref DepthIndex, ref ReportLab, ref ReportNumber 
+                                , ref Dimension1Index, ref Dimension2Index, ref DepthIndex, ref ReportLabIndex, ref ReportNumberIndex 
 ) == false)
                         {
                             //File Format not correct, Move to Processed Folder
@@ -3238,7 +3236,7 @@ namespace ALRELIA.GP.Logic.Managers
                         }
 
                         //Read from CSV file in DXLSA
-                        getItemsValues(lines, StoneNumberIndex, WeightIndex, ShapeIndex, Dimension1Index, Dimension2Index, DepthIndex, ReportLab, ReportNumber);
+                        getItemsValues(lines, StoneNumberIndex, WeightIndex, ShapeIndex, Dimension1Index, Dimension2Index, DepthIndex, ReportLabIndex, ReportNumberIndex);
                       
                         //Finished Import, Move to Processed Folder
                         newPath = file.Replace(path, pathDes);
@@ -3654,8 +3652,8 @@ namespace ALRELIA.GP.Logic.Managers
                                 , ref int Dimension1Index
                                 , ref int Dimension2Index
                                 , ref int DepthIndex
-                                , ref int ReportLab
-                                , ref int ReportNumber)
+                                , ref int ReportLabIndex
+                                , ref int ReportNumberIndex)
         {
             bool bval = false;
             string missingheader = "";
@@ -3679,10 +3677,10 @@ namespace ALRELIA.GP.Logic.Managers
                         Dimension2Index = i;
                     else if (DepthIndex == -1 && allvalues[i].ToUpper() == "NMEASURED")
                         DepthIndex = i;
-                    else if (ReportLab == -1 && allvalues[i].ToUpper() == "CCERT")
-                        ReportLab = i;
-                     else if (ReportNumber == -1 && allvalues[i].ToUpper() == "CCERTNO")
-                        ReportNumber = i;
+                    else if (ReportLabIndex == -1 && allvalues[i].ToUpper() == "CCERT")
+                        ReportLabIndex = i;
+                     else if (ReportNumberIndex == -1 && allvalues[i].ToUpper() == "CCERTNO")
+                        ReportNumberIndex = i;
                 }
             }
             //DXLSA.input requires the Stone Number
@@ -3698,9 +3696,9 @@ namespace ALRELIA.GP.Logic.Managers
                 missingheader += "DIMENSION2, ";
             if (DepthIndex == -1)
                 missingheader += "DEPTH, ";
-            if (ReportLab == -1)
+            if (ReportLabIndex == -1)
                 missingheader += "REPORTLAB, ";
-            if (ReportNumber == -1)
+            if (ReportNumberIndex == -1)
                 missingheader += "REPORTNUMBER, ";
 
             if (missingheader.Length > 0)
@@ -3720,9 +3718,9 @@ namespace ALRELIA.GP.Logic.Managers
                                     , ref int Dimension1Index
                                     , ref int Dimension2Index
                                     , ref int DepthIndex
-                                    , ref int ReportLab
-                                    , ref int ReportNumber
-                                    , ref int ExtraLink
+                                    , ref int ReportLabIndex
+                                    , ref int ReportNumberIndex
+                                    , ref int ExtraLinkIndex
                                     , ref int ColorIndex
                                     , ref int ClarityIndex
                                     , ref int PolishIndex
@@ -3761,12 +3759,12 @@ namespace ALRELIA.GP.Logic.Managers
                         Dimension2Index = i;
                     else if (DepthIndex == -1 && allvalues[i] == "Height")
                         DepthIndex = i;
-                    else if (ReportLab == -1 && allvalues[i] == "Cert")
-                        ReportLab = i;
-                    else if (ReportNumber == -1 && allvalues[i] == "Cert #")
-                        ReportNumber = i;
-                    else if (ExtraLink == -1 && allvalues[i] == "Sarine Page")
-                        ExtraLink = i;
+                    else if (ReportLabIndex == -1 && allvalues[i] == "Cert")
+                        ReportLabIndex = i;
+                    else if (ReportNumberIndex == -1 && allvalues[i] == "Cert #")
+                        ReportNumberIndex = i;
+                    else if (ExtraLinkIndex == -1 && allvalues[i] == "Sarine Page")
+                        ExtraLinkIndex = i;
                     else if (ColorIndex == -1 && allvalues[i] == "Color")
                         ColorIndex = i;
                     else if (ClarityIndex == -1 && allvalues[i] == "Clarity")
@@ -3804,13 +3802,13 @@ namespace ALRELIA.GP.Logic.Managers
                                             , int Dimension1Index
                                             , int Dimension2Index
                                             , int DepthIndex
-                                            , int ReportLab
-                                            , int ReportNumber
+                                            , int ReportLabIndex
+                                            , int ReportNumberIndex
                                             , int ColorIndex
                                             , int ClarityIndex
                                             , int PolishIndex
                                             , int SymmetryIndex
-                                            , int Link)
+                                            , int LinkIndex)
         {
             string[] columns;
             decimal weight = 0;
@@ -3842,7 +3840,7 @@ namespace ALRELIA.GP.Logic.Managers
 
                 for (int i = 1; i < lines.Length; i++)
                 {
-                    weight = new decimal(0);
+                    weight = 0m;
                     shape = "";
                     dim1 = 0;
                     dim2 = 0;
@@ -3893,13 +3891,13 @@ namespace ALRELIA.GP.Logic.Managers
                         dim3 = (tmp != "") ? decimal.Parse(tmp) : 0;
                     }
                     //Get Report if provided
-                    if (ReportLab != -1)
+                    if (ReportLabIndex != -1)
                     {
-                        rlab = columns[ReportLab].ToString().Trim().Replace(" ", "");
+                        rlab = columns[ReportLabIndex].ToString().Trim().Replace(" ", "");
                     }
-                    if (ReportNumber != -1)
+                    if (ReportNumberIndex != -1)
                     {
-                        rnumber = columns[ReportNumber].ToString().Trim().Replace(" ", "");
+                        rnumber = columns[ReportNumberIndex].ToString().Trim().Replace(" ", "");
                     }
                     if (ColorIndex != -1)
                     {
@@ -3934,9 +3932,9 @@ namespace ALRELIA.GP.Logic.Managers
                         symmetry = "";
                     }
 
-                    if (Link != -1)
+                    if (LinkIndex != -1)
                     {
-                        sarinlink = columns[Link].ToString().Trim().Replace(" ", "");
+                        sarinlink = columns[LinkIndex].ToString().Trim().Replace(" ", "");
                     }
                     else
                     {
@@ -4030,9 +4028,9 @@ namespace ALRELIA.GP.Logic.Managers
                                             , int Dimension1Index
                                             , int Dimension2Index
                                             , int DepthIndex
-                                            , int ReportLab
-                                            , int ReportNumber
-                                            , int Link)
+                                            , int ReportLabIndex
+                                            , int ReportNumberIndex
+                                            , int LinkIndex)
         {
             string[] columns;
             decimal weight = 0;
@@ -4093,18 +4091,18 @@ namespace ALRELIA.GP.Logic.Managers
                 }
                 dim3 = (tmp != "") ? decimal.Parse(tmp) : 0;
                 //Get Report if provided
-                if (ReportLab != -1)
+                if (ReportLabIndex != -1)
                 {
-                    rlab = columns[ReportLab].ToString().Trim().Replace(" ", "");
+                    rlab = columns[ReportLabIndex].ToString().Trim().Replace(" ", "");
                 }
-                if (ReportNumber != -1)
+                if (ReportNumberIndex != -1)
                 {
-                    rnumber = columns[ReportNumber].ToString().Trim().Replace(" ", "");
+                    rnumber = columns[ReportNumberIndex].ToString().Trim().Replace(" ", "");
                 }
 
-                if (Link != -1)
+                if (LinkIndex != -1)
                 {
-                    sarinlink = columns[Link].ToString().Trim().Replace(" ", "");
+                    sarinlink = columns[LinkIndex].ToString().Trim().Replace(" ", "");
                 }
 
                 cmd.CommandText = @"SELECT * FROM [ImportedData]
@@ -4258,8 +4256,8 @@ namespace ALRELIA.GP.Logic.Managers
                                             ,int Dimension1Index
                                             ,int Dimension2Index
                                             ,int DepthIndex
-                                            ,int ReportLab
-                                            ,int ReportNumber)
+                                            ,int ReportLabIndex
+                                            ,int ReportNumberIndex)
         {
             string[] columns;
             decimal weight = 0;
@@ -4293,8 +4291,8 @@ namespace ALRELIA.GP.Logic.Managers
                 tmp = columns[DepthIndex].ToString().Trim().Replace(" ", "");
                 dim3 = (tmp != "") ? decimal.Parse(tmp) : 0;
                 //Get Report if provided
-                rlab = columns[ReportLab].ToString().Trim().Replace(" ","");
-                rnumber = columns[ReportNumber].ToString().Trim().Replace(" ","");
+                rlab = columns[ReportLabIndex].ToString().Trim().Replace(" ","");
+                rnumber = columns[ReportNumberIndex].ToString().Trim().Replace(" ","");
               
                 cmd.CommandText = @"SELECT * FROM [ImportedData]
                                     WHERE [StoneNumber] = @StoneNumber";
