@@ -292,7 +292,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
                 };
 
                 gpRecord.CertNo = string.IsNullOrEmpty(gpInfo.ReportNumber) ? "" : gpInfo.ReportNumber;
-                gpRecord.ReportLab = string.IsNullOrEmpty(gpInfo.ReportLab) ? "" : gpInfo.ReportLab;;
+                gpRecord.ReportLab = string.IsNullOrEmpty(gpInfo.ReportLab) ? "" : gpInfo.ReportLab;
 
                 byte[] imgBytes = gpInfo.GpImage;
                 gpRecord.GpImage = BitmapHelper.convertToBitmap(imgBytes);
@@ -375,9 +375,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
 
         public static List<GPGlobalInventorySearchResult> GetGobalInventory(string sqlcommand)
         {
-            ChannelFactory<IGPServer> channelFactory = null;
-
-            channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -440,9 +438,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
         //secondary Photo
         public static void UpdateSecPhoto(SecPhotoInfo photoinfo)
         {
-            ChannelFactory<IGPServer> channelFactory = null;
-
-                channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -473,9 +469,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
         //send calibration record
         public static void SendCalibrationRecord(byte[] image)
         {
-            ChannelFactory<IGPServer> channelFactory = null;
-
-            channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -534,9 +528,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
         {
             SecPhotoInfo photoinfo = new SecPhotoInfo();
             photoinfo.DiamondCode = DiamondCode;
-            ChannelFactory<IGPServer> channelFactory = null;
-
-                channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -570,9 +562,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
         //update polished date
         public static void UpdatePolishedDate(string PolishedDate, string DiamondCode)
         {
-            ChannelFactory<IGPServer> channelFactory = null;
-
-                channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -605,9 +595,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
         {
             String PolishedDate ="";
 
-            ChannelFactory<IGPServer> channelFactory = null;
-
-                channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
  
             IGPServer client; 
             if (channelFactory != null)
@@ -648,9 +636,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
         {
             bool islabgrown = false;
 
-            ChannelFactory<IGPServer> channelFactory = null;
-
-                channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -684,9 +670,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
         //get LocationCodes
         public static List<string> GetGlobalLocationCodes()
         {
-            ChannelFactory<IGPServer> channelFactory = null;
-
-                channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -721,9 +705,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
         //get Lost/Stolen DiamondCodes
         public static List<string> GetGlobalLostStonesDiamondCodes()
         {
-            ChannelFactory<IGPServer> channelFactory = null;
-
-                channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -758,9 +740,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
         //get shapes
         public static List<string> GetGlobalShape()
         {
-            ChannelFactory<IGPServer> channelFactory = null;
-
-                channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -796,9 +776,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
         //get shape categories
         public static List<string> GetGlobalShapeCatergory()
         {
-            ChannelFactory<IGPServer> channelFactory = null;
-
-                channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -870,9 +848,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
 
         public static List<GPUpdateHistoryInfo> GetGPUpdateInfo(string DiamondCode)
         {
-            ChannelFactory<IGPServer> channelFactory = null;
-
-            channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -886,7 +862,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
 
             try
             {
-                List<GPUpdateInfo> reslist = new List<GPUpdateInfo>();
+                List<GPUpdateInfo> reslist;
                 var result = client.GetGPUpdateInfo(DiamondCode,out reslist);
                 if (result.Code != CodeType.Success)
                     throw new Exception(result.Code.ToString());
@@ -926,9 +902,7 @@ namespace ALRELIA.GP.Logic.Managers.WS
 
         public static VerificationInfo GetVerificationInfo(string DiamondCode)
         {
-            ChannelFactory<IGPServer> channelFactory = null;
-
-            channelFactory = WSManager.channelFactory;
+            ChannelFactory<IGPServer> channelFactory = WSManager.channelFactory;
 
             IGPServer client;
             if (channelFactory != null)
@@ -999,16 +973,16 @@ namespace ALRELIA.GP.Logic.Managers.WS
                     throw new Exception(result.Code.ToString());
 
                 List<Result>[] returnResult = new List<Result>[101];
-                List<Result> returnRes = DataManager.getHighest20SearchResult(searchID);
+                List<Result> topResults = DataManager.getHighest20SearchResult(searchID);
 
-                foreach(Result Res in returnRes)
+                foreach(Result found in topResults)
                     {
-                        if(returnResult[Res.score]==null)
+                        if(returnResult[found.score]==null)
                         {
-                             returnResult[Res.score] =  new List<Result>();
+                             returnResult[found.score] =  new List<Result>();
                         }
 
-                        returnResult[Res.score].Add(Res);
+                        returnResult[found.score].Add(found);
 
                     }
 
