@@ -7,7 +7,7 @@ namespace ALRELIA.GP.Logic.Managers
 {
     class temp_SQLToSDF
     {
-        private void button1_Click()
+        private void CopyFendevosToSdf()
         {
 
             SqlCeConnection sdfConnection = new SqlCeConnection(@"Data Source = C:\My Work 2008\Test\Fendevo.sdf; Password = '<SDF_PASSWORD>'");
