@@ -162,10 +162,14 @@ namespace ALRELIA.GP.Tests
         }
 
         // Answers the dialogs this thread opens while it waits in them: a form of that type gets its button clicked
-        // (texts: their captions).
+        // (texts: their captions). Disposed, it gives the thread back the synchronization context it had: a dialog leaves
+        // WinForms' there, whose messages no one pumps once it is closed, and Mono's HttpWebRequest posts to it the reading
+        // of the reply that a WCF call of this thread then waits for.
         internal static System.Windows.Forms.Timer Answer(string formType, string button, List<string> texts = null)
         {
+            SynchronizationContext context = SynchronizationContext.Current;
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Disposed += delegate { SynchronizationContext.SetSynchronizationContext(context); };
             timer.Tick += delegate
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == formType && f.Visible).ToArray())
